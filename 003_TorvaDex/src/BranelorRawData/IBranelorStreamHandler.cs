@@ -1,0 +1,19 @@
+using Branelor.DataInterface.BranelorNeoCore;
+using Branelor.DataStream;
+using Branelor.SettingBase;
+
+namespace TorvaDex.BranelorRawData
+{
+    /// <summary>
+    /// Contract for handlers of a data stream typed by an info stream class.
+    /// </summary>
+    public interface IBranelorStreamHandler<T> where T : Branelor.DataStream.InfoStreamBase
+    {
+        /// <summary>
+        /// Handles the stream's items; the stream is opened first.
+        /// </summary>
+        void ProcessItems();
+        void OpenStream();
+        void CloseStream();
+    }
+}

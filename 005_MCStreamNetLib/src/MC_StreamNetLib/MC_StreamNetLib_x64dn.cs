@@ -1,0 +1,323 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace MC_StreamNetLib
+{
+    /// <summary>
+    /// Borrowed pointer. This wrapper never frees it.
+    /// </summary>
+    public unsafe class CMC_ChannelNet
+    {
+        private CMCSAChannel* m_channel;
+
+        public CMC_ChannelNet(CMCSAChannel* channel)
+        {
+            m_channel = channel;
+        }
+
+        public void SetChID(int lChID)
+        {
+            Module1.yi(m_channel, lChID);
+        }
+    }
+
+    public unsafe class CMC_ChunkNet
+    {
+        public CMCSAChunk* m_chunk;
+
+        public CMC_ChunkNet(CMCSAChunk* chunck)
+        {
+            m_chunk = chunck;
+        }
+
+        /// <summary>
+        /// Each call returns a new timestamp wrapper, which should be disposed.
+        /// </summary>
+        public CMC_TimeStampNet GetTimeStampFrom()
+        {
+            return new CMC_TimeStampNet(Module1.yk(m_chunk));
+        }
+
+        public CMC_TimeStampNet GetTimeStampTo()
+        {
+            return new CMC_TimeStampNet(Module1.yj(m_chunk));
+        }
+
+        public int GetSize()
+        {
+            return Module1.yo(m_chunk);
+        }
+    }
+
+    public unsafe partial class CMC_TimeStampNet : IDisposable
+    {
+        private CMCSATimeStamp* m_timestamp;
+
+        /// <summary>
+        /// Stores what acf returns, not the pointer passed in.
+        /// </summary>
+        public CMC_TimeStampNet(CMCSATimeStamp* timestamp)
+        {
+            m_timestamp = Module1.acf(timestamp);
+        }
+
+        /// <summary>
+        /// The DateTime constructor throws ArgumentOutOfRangeException for any component out of
+        /// range. Precision below a millisecond is dropped here.
+        /// </summary>
+        public DateTime GetGmtDateTime()
+        {
+            DateTime ldatetime = new DateTime
+                ((int)Module1.aby(m_timestamp),
+                (int)Module1.abz(m_timestamp),
+                (int)Module1.aca(m_timestamp),
+                (int)Module1.acb(m_timestamp),
+                (int)Module1.acc(m_timestamp),
+                (int)Module1.acd(m_timestamp),
+                (int)Module1.ace(m_timestamp),
+                DateTimeKind.Utc);
+            return ldatetime;
+        }
+
+        /// <summary>
+        /// DateTimeKind.Local only labels the value; no time zone conversion happens. A tick is 100
+        /// ns.
+        /// </summary>
+        public long GetLocalDateTimeTicks()
+        {
+            long ldotnetticks;
+            DateTime ldatetime = new DateTime
+                ((int)Module1.aby(m_timestamp),
+                (int)Module1.abz(m_timestamp),
+                (int)Module1.aca(m_timestamp),
+                (int)Module1.acb(m_timestamp),
+                (int)Module1.acc(m_timestamp),
+                (int)Module1.acd(m_timestamp),
+                (int)Module1.ace(m_timestamp),
+                DateTimeKind.Local);
+            ldotnetticks = ldatetime.Ticks;
+            // abw is scaled by 10 and abv by 1/100, truncating. For example, abw 250 and abv 370
+            // add 2500 + 3 = 2503 ticks.
+            ldotnetticks = Module1.abw(m_timestamp) * 10 + ldotnetticks;
+            return Module1.abv(m_timestamp) / 100 + ldotnetticks;
+        }
+
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        {
+            if (disposing)
+            {
+                adj();
+            }
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+
+    public unsafe class CMC_EventNet
+    {
+        protected CMCSAEvent* m_event;
+
+        public CMC_EventNet(CMCSAEvent* evt)
+        {
+            m_event = evt;
+        }
+
+        public short GetYear()
+        {
+            return Module1.zc(m_event);
+        }
+
+        public short GetMonth()
+        {
+            return Module1.zb(m_event);
+        }
+
+        public short GetDay()
+        {
+            return Module1.za(m_event);
+        }
+
+        public short GetHour()
+        {
+            return Module1.yz(m_event);
+        }
+
+        public short GetMinute()
+        {
+            return Module1.yy(m_event);
+        }
+
+        public short GetSecond()
+        {
+            return Module1.yx(m_event);
+        }
+
+        public short GetMillisecond()
+        {
+            return Module1.yw(m_event);
+        }
+
+        public short GetMicrosecond()
+        {
+            return Module1.yv(m_event);
+        }
+
+        public short GetNanosecond()
+        {
+            return Module1.yu(m_event);
+        }
+
+        public int GetSecondFromStart()
+        {
+            return Module1.yt(m_event);
+        }
+
+        public short GetMillisecondFromStart()
+        {
+            return Module1.ys(m_event);
+        }
+
+        public short GetMicrosecondFromStart()
+        {
+            return Module1.yr(m_event);
+        }
+
+        public short GetNanosecondFromStart()
+        {
+            return Module1.yq(m_event);
+        }
+
+        /// <summary>
+        /// U1 marshals the result as a one-byte bool.
+        /// </summary>
+        [return: MarshalAs(UnmanagedType.U1)]
+        public bool Next()
+        {
+            return Module1.yp(m_event);
+        }
+    }
+
+    /// <summary>
+    /// The getters cast m_event back to CMCSAEvtSpike. They assume the instance was built from a
+    /// spike pointer.
+    /// </summary>
+    public unsafe class CMC_EvtSpikeNet : CMC_EventNet
+    {
+        public CMC_EvtSpikeNet(CMCSAEvtSpike* evt)
+            : base((CMCSAEvent*)evt)
+        {
+        }
+
+        /// <summary>
+        /// Leaves m_event null, so every getter then passes null to native code.
+        /// </summary>
+        public CMC_EvtSpikeNet()
+            : base(null)
+        {
+        }
+
+        public int GetCount()
+        {
+            return Module1.zk((CMCSAEvtSpike*)m_event);
+        }
+
+        public int GetPreEvent()
+        {
+            return Module1.zj((CMCSAEvtSpike*)m_event);
+        }
+
+        public short GetChannel()
+        {
+            return Module1.zi((CMCSAEvtSpike*)m_event);
+        }
+
+        public short GetUnitID()
+        {
+            return Module1.zh((CMCSAEvtSpike*)m_event);
+        }
+
+        public short GetHWID()
+        {
+            return Module1.zg((CMCSAEvtSpike*)m_event);
+        }
+
+        /// <summary>
+        /// iIndex is not range-checked here.
+        /// </summary>
+        public short GetADData(int iIndex)
+        {
+            return Module1.ze((CMCSAEvtSpike*)m_event, iIndex);
+        }
+
+        public CMC_TimeStampNet GetTimeStamp()
+        {
+            return new CMC_TimeStampNet(Module1.zd(m_event));
+        }
+    }
+
+    public unsafe class CMC_EvtTriggerNet : CMC_EventNet
+    {
+        /// <summary>
+        /// The getters cast m_event back to CMCSAEvtTrigger. They assume a trigger pointer was
+        /// given.
+        /// </summary>
+        public CMC_EvtTriggerNet(CMCSAEvtTrigger* evt)
+            : base((CMCSAEvent*)evt)
+        {
+        }
+
+        public CMC_EvtTriggerNet()
+            : base(null)
+        {
+        }
+
+        public CMC_TimeStampNet GetTimeStamp()
+        {
+            return new CMC_TimeStampNet(Module1.zd(m_event));
+        }
+
+        public int GetTrialNumber()
+        {
+            return Module1.zo((CMCSAEvtTrigger*)m_event);
+        }
+
+        public int GetStimulusNumber()
+        {
+            return Module1.zn((CMCSAEvtTrigger*)m_event);
+        }
+
+        public int GetManualTriggerCount()
+        {
+            return Module1.zm((CMCSAEvtTrigger*)m_event);
+        }
+
+        public short GetADData()
+        {
+            return Module1.zl((CMCSAEvtTrigger*)m_event);
+        }
+    }
+
+    public unsafe class CMC_InfoSpikeNet
+    {
+        private CMCSAInfoSpike* m_InfoSpike;
+
+        public CMC_InfoSpikeNet(CMCSAInfoSpike* infoSpike)
+        {
+            m_InfoSpike = infoSpike;
+        }
+
+        public int GetPreTrigger_us()
+        {
+            return Module1.zq(m_InfoSpike);
+        }
+
+        public int GetPostTrigger_us()
+        {
+            return Module1.zp(m_InfoSpike);
+        }
+    }
+}

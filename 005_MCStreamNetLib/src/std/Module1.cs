@@ -1,0 +1,621 @@
+#define DEBUG
+using System;
+using System.Collections;
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using System.Runtime.ConstrainedExecution;
+using System.Runtime.InteropServices;
+using System.Runtime.Serialization;
+using System.Security;
+using System.Threading;
+
+namespace std
+{
+    /// <summary>
+    /// Opaque mirror of a native type. Only the declared 16-byte size matters, and managed code
+    /// never reads m_data.
+    /// </summary>
+    [global::System.Runtime.InteropServices.StructLayout(global::System.Runtime.InteropServices.LayoutKind.Sequential, Size = 16), global::System.Runtime.CompilerServices.NativeCppClass]
+    internal struct exception_ptr
+    {
+        /// <summary>
+        /// Copying and destroying go through native helpers because the managed side cannot see the
+        /// native contents.
+        /// </summary>
+        [global::System.Runtime.CompilerServices.SpecialName]
+        public unsafe static void CopyPointer(exception_ptr* target, exception_ptr* source)
+        {
+            Module1.__ExceptionPtrCopy((void*)target, (void*)source);
+        }
+
+        [global::System.Runtime.CompilerServices.SpecialName]
+        public unsafe static void DestroyPointer(exception_ptr* target)
+        {
+            Module1.__ExceptionPtrDestroy((void*)target);
+        }
+
+        private long m_data;
+    }
+}
+
+namespace MC_StreamNetLib
+{
+    public partial class CMC_LayoutNet : IDisposable
+    {
+        public unsafe uint GetCount()
+        {
+            return Module1.aaz(this.m_layout);
+        }
+
+        public unsafe void InitLayoutIfNeeded(MeaSourceTypeNet iLayoutType, uint iTotal, uint iElec, uint iAnlg, uint iDigi)
+        {
+            Module1.aal(this.m_layout, (MeaSourceType)iLayoutType, iTotal, iElec, iAnlg, iDigi, false);
+        }
+
+        public unsafe int GetNumberOfConfigAmps()
+        {
+            return Module1.aai(this.m_layout);
+        }
+
+        public unsafe int GetNumberOfConfigMEAs()
+        {
+            return Module1.aag(this.m_layout);
+        }
+
+        public unsafe int GetRelativeChannelPosX(int MeaIndex, uint HWID)
+        {
+            // DEBUG is defined at the top of this file, so this assertion is live in every build
+            // of it. Only values up to 264 pass.
+            Debug.Assert(HWID <= 264u);
+            // The cast keeps only the low 16 bits, so a uint above 65535 wraps (65536 becomes 0)
+            // before the native call sees it.
+            return Module1.aad(this.m_layout, MeaIndex, (ushort)HWID);
+        }
+
+        public unsafe int GetRelativeChannelPosY(int MeaIndex, uint HWID)
+        {
+            Debug.Assert(HWID <= 264u);
+            return Module1.aac(this.m_layout, MeaIndex, (ushort)HWID);
+        }
+
+        /// <summary>
+        /// Each call makes a new wrapper around a borrowed native pointer. The wrapper owns nothing
+        /// and must not be used after this layout is disposed.
+        /// </summary>
+        public unsafe CMC_LayoutNet.CConfigurationNet GetMeaConfig()
+        {
+            return new CMC_LayoutNet.CConfigurationNet(Module1.aaa(this.m_layout));
+        }
+
+        public unsafe CMC_LayoutNet.CConfigurationNet GetAmplConfig()
+        {
+            return new CMC_LayoutNet.CConfigurationNet(Module1.zz(this.m_layout));
+        }
+
+        public unsafe CMC_LayoutNet.CConfigurationNet GetHwConfig()
+        {
+            return new CMC_LayoutNet.CConfigurationNet(Module1.zy(this.m_layout));
+        }
+
+        public unsafe int GetMeaNumber(ushort HWID)
+        {
+            return Module1.zx(this.m_layout, HWID);
+        }
+
+        public unsafe MeaSubTypeNet GetMeaSubType(ushort HWID)
+        {
+            return (MeaSubTypeNet)Module1.zw(this.m_layout, HWID);
+        }
+
+        /// <summary>
+        /// Adopts an existing native layout pointer as is. Nothing is copied or allocated.
+        /// </summary>
+        public unsafe CMC_LayoutNet(CMCLayout* layout)
+        {
+            this.m_layout = layout;
+        }
+
+        /// <summary>
+        /// Allocates 248 bytes, matching CMCLayout's declared Size, then constructs in place with
+        /// zs. If zs throws, flag stays false and finally frees the raw block. On success m_layout
+        /// owns the result.
+        /// </summary>
+        public unsafe CMC_LayoutNet()
+        {
+            CMCLayout* ptr = (CMCLayout*)Module1.@new(248);
+            bool flag = false;
+            CMCLayout* result;
+            try
+            {
+                // A null allocation leaves m_layout null, and later calls pass that null straight
+                // to native code.
+                if (ptr != null)
+                {
+                    result = Module1.zs(ptr);
+                    flag = true;
+                }
+                else
+                {
+                    result = null;
+                    flag = true;
+                }
+            }
+            finally
+            {
+                if (!flag)
+                {
+                    Module1.delete((void*)ptr, 248u);
+                }
+            }
+            this.m_layout = result;
+        }
+
+        /// <summary>
+        /// Native cleanup runs only through an explicit Dispose. There is no finalizer, so an
+        /// undisposed wrapper never reaches agu.
+        /// </summary>
+        protected virtual void Dispose([global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing)
+        {
+            if (disposing)
+            {
+                agu();
+            }
+        }
+
+        public void Dispose()
+        {
+            this.Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        private unsafe CMCLayout* m_layout;
+
+        public class CAvailTypesNet
+        {
+            /// <summary>
+            /// The string is converted to ANSI, so characters outside the current code page are
+            /// replaced. The copy is freed right after the call, so native code must not keep the
+            /// pointer.
+            /// </summary>
+            public unsafe int GetAvailTypeIndex(string type)
+            {
+                sbyte* ptr;
+                IntPtr intPtr2 = Marshal.StringToHGlobalAnsi(type);
+                ptr = (sbyte*)intPtr2.ToPointer();
+                int availTypeIndex = Module1.aax(this.m_avail, ptr);
+                IntPtr intPtr = new IntPtr((void*)ptr);
+                Marshal.FreeHGlobal(intPtr);
+                return availTypeIndex;
+            }
+
+            public unsafe int GetAvailOffsetAsInt(int typeindex, int offsetindex)
+            {
+                return Module1.aau(this.m_avail, typeindex, offsetindex);
+            }
+
+            public unsafe int GetAvailOffsetIndex(int typeindex, int offset)
+            {
+                return Module1.aat(this.m_avail, typeindex, offset);
+            }
+
+            /// <summary>
+            /// Borrowed pointer into the configuration it was obtained from. Its lifetime is bound
+            /// to that layout.
+            /// </summary>
+            public unsafe CMCLayout.CAvailTypes* m_avail;
+
+            public CMC_LayoutNet.CTypeNet[] m_types;
+        }
+
+        public class CConfigurationNet
+        {
+            public unsafe CConfigurationNet(CMCLayout.CConfiguration* conf)
+            {
+                this.m_conf = conf;
+            }
+
+            public unsafe CMC_LayoutNet.CAvailTypesNet GetAvail()
+            {
+                // A new wrapper is made per call, and none owns the pointer it holds.
+                return new CMC_LayoutNet.CAvailTypesNet { m_avail = Module1.abk(this.m_conf) };
+            }
+
+            public unsafe int GetNumberOfLayouts()
+            {
+                return Module1.abj(this.m_conf);
+            }
+
+            public unsafe void AddNewType(int meaindex, int offsetindex)
+            {
+                Module1.abi(this.m_conf, meaindex, offsetindex);
+            }
+
+            public unsafe void ChangeType(int index, int meaindex)
+            {
+                Module1.abh(this.m_conf, index, meaindex);
+            }
+
+            public unsafe void ChangeTypeOffset(int index, int offsetindex)
+            {
+                Module1.abg(this.m_conf, index, offsetindex);
+            }
+
+            public unsafe void RemoveType(int index)
+            {
+                Module1.abf(this.m_conf, index);
+            }
+
+            public unsafe void RemoveAll()
+            {
+                Module1.abe(this.m_conf);
+            }
+
+            public unsafe void MoveType(int index, int direction)
+            {
+                Module1.abd(this.m_conf, index, direction);
+            }
+
+            public unsafe int GetSelectedTypeIndex(int index)
+            {
+                return Module1.abc(this.m_conf, index);
+            }
+
+            public unsafe int GetSelectedOffsetIndex(int index)
+            {
+                return Module1.abb(this.m_conf, index);
+            }
+
+            public unsafe int GetSelectedOffsetAsInt(int index)
+            {
+                return Module1.aba(this.m_conf, index);
+            }
+
+            public unsafe CMCLayout.CConfiguration* m_conf;
+        }
+
+        public class CChannelLayoutNet
+        {
+            public int hwid;
+
+            public MeaSubTypeNet subtype;
+
+            public int gain;
+
+            public int lowF;
+
+            public int highF;
+
+            public string name;
+
+            public string decoratedname;
+
+            public int meanumber;
+
+            public string meaname;
+
+            public int electype;
+
+            public int x;
+
+            public int y;
+
+            public int z;
+
+            public int xextend;
+
+            public int yextend;
+
+            public int diameter;
+
+            public int dx;
+
+            public int dy;
+
+            public int dxextend;
+
+            public int dyextend;
+
+            public string pinname;
+
+            public string amplifiername;
+
+            public int map_hwid;
+
+            public int max_channels;
+        }
+
+        public class CTypeNet
+        {
+            public string m_name;
+
+            public int[] m_offsets;
+
+            public CMC_LayoutNet.CChannelLayoutNet[] m_channels;
+        }
+    }
+}
+
+namespace MC_StreamNetLib
+{
+    public partial class CMC_StreamFileNet : IDisposable
+    {
+        /// <summary>
+        /// Same allocate-then-construct pattern as the layout, with 960 bytes matching
+        /// CMCSAStreamFile's declared Size. A failed construction frees the block.
+        /// </summary>
+        public unsafe CMC_StreamFileNet()
+        {
+            CMCSAStreamFile* ptr = (CMCSAStreamFile*)Module1.@new(960);
+            bool flag = false;
+            CMCSAStreamFile* result;
+            try
+            {
+                if (ptr != null)
+                {
+                    result = Module1.abt(ptr);
+                    flag = true;
+                }
+                else
+                {
+                    result = null;
+                    flag = true;
+                }
+            }
+            finally
+            {
+                if (!flag)
+                {
+                    Module1.delete((void*)ptr, 960u);
+                }
+            }
+            this.m_streamfile = result;
+        }
+
+        /// <summary>
+        /// The ANSI path is made lazily by GetLPCTSTR and freed in finally even if the native open
+        /// throws. The pointer is valid only during that call.
+        /// </summary>
+        public unsafe FileOpenResultNet OpenFile(string szFileName)
+        {
+            CStringTransition cStringTransition = null;
+            FileOpenResultNet result;
+            try
+            {
+                cStringTransition = new CStringTransition(szFileName);
+                result = (FileOpenResultNet)Module1.abs(this.m_streamfile, cStringTransition.GetLPCTSTR());
+            }
+            finally
+            {
+                IDisposable disposable = cStringTransition;
+                if (disposable != null)
+                {
+                    disposable.Dispose();
+                }
+            }
+            return result;
+        }
+
+        public unsafe short CloseFile()
+        {
+            return Module1.abr(this.m_streamfile);
+        }
+
+        public unsafe string GetDataSourceName()
+        {
+            // Copies native text up to its terminator into a new managed string. The native buffer
+            // is not kept.
+            return new string(Module1.abq(this.m_streamfile));
+        }
+
+        public unsafe int GetVoltageRange()
+        {
+            return Module1.abp(this.m_streamfile);
+        }
+
+        public unsafe short GetElectrodeChannels()
+        {
+            return Module1.abo(this.m_streamfile);
+        }
+
+        public unsafe short GetAnalogChannels()
+        {
+            return Module1.abn(this.m_streamfile);
+        }
+
+        public unsafe short GetDigitalChannels()
+        {
+            return Module1.abm(this.m_streamfile);
+        }
+
+        public unsafe short GetTotalChannels()
+        {
+            return Module1.abl(this.m_streamfile);
+        }
+
+        protected virtual void Dispose([global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing)
+        {
+            if (disposing)
+            {
+                aii();
+            }
+        }
+
+        public void Dispose()
+        {
+            this.Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        private unsafe CMCSAStreamFile* m_streamfile;
+    }
+}
+
+/// <summary>
+/// Pairs a managed string with an ANSI copy made on first request. Later requests reuse that copy
+/// until disposal frees it.
+/// </summary>
+internal class CStringTransition : IDisposable
+{
+    public unsafe CStringTransition(string str)
+    {
+        this.m_str = str;
+        this.m_ptr = null;
+    }
+
+    private unsafe void FreeString()
+    {
+        sbyte* ptr = this.m_ptr;
+        if (ptr != null)
+        {
+            IntPtr intPtr = new IntPtr((void*)ptr);
+            Marshal.FreeHGlobal(intPtr);
+        }
+    }
+
+    /// <summary>
+    /// Repeated calls return the same pointer. Callers must not use it after Dispose.
+    /// </summary>
+    public unsafe sbyte* GetLPCTSTR()
+    {
+        if (this.m_ptr == null)
+        {
+            IntPtr intPtr = Marshal.StringToHGlobalAnsi(this.m_str);
+            this.m_ptr = (sbyte*)intPtr.ToPointer();
+        }
+        return this.m_ptr;
+    }
+
+    protected virtual void Dispose([global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing)
+    {
+        if (disposing)
+        {
+            this.FreeString();
+        }
+    }
+
+    public void Dispose()
+    {
+        this.Dispose(true);
+        GC.SuppressFinalize(this);
+    }
+
+    private string m_str;
+
+    private unsafe sbyte* m_ptr;
+}
+
+namespace MC_StreamNetLib
+{
+    public class CMC_StreamNet
+    {
+        public unsafe CMC_StreamNet(CMCSAStream* stream)
+        {
+            this.m_stream = stream;
+        }
+
+        public unsafe string GetBufferID()
+        {
+            return new string(Module1.abu(this.m_stream));
+        }
+
+        private unsafe CMCSAStream* m_stream;
+    }
+}
+
+namespace b
+{
+    /// <summary>
+    /// Process-wide stack of cleanup handlers. One shared handler is hooked to both DomainUnload
+    /// and ProcessExit, so the stack runs on whichever event fires.
+    /// </summary>
+    internal class ModuleUninitializer : Stack
+    {
+        /// <summary>
+        /// The lock is created before the instance, so AddHandler always finds a lock.
+        /// </summary>
+        [SecurityCritical]
+        static ModuleUninitializer()
+        {
+            ModuleUninitializer.@lock = new object();
+            ModuleUninitializer._ModuleUninitializer = new ModuleUninitializer();
+        }
+
+        [SecuritySafeCritical]
+        private ModuleUninitializer()
+        {
+            EventHandler handler = new EventHandler(this.SingletonDomainUnload);
+            AppDomain.CurrentDomain.DomainUnload += handler;
+            AppDomain.CurrentDomain.ProcessExit += handler;
+        }
+
+        [SecuritySafeCritical]
+        internal void AddHandler(EventHandler handler)
+        {
+            bool flag = false;
+            // Constrained regions plus PrepareDelegate prepare the handler ahead of time, so it
+            // can run during unload without being compiled then.
+            RuntimeHelpers.PrepareConstrainedRegions();
+            try
+            {
+                RuntimeHelpers.PrepareConstrainedRegions();
+                // The ref flag records whether the lock was really taken, so finally releases only
+                // a lock that is held.
+                Monitor.Enter(ModuleUninitializer.@lock, ref flag);
+                RuntimeHelpers.PrepareDelegate(handler);
+                base.Push(handler);
+            }
+            finally
+            {
+                if (flag)
+                {
+                    Monitor.Exit(ModuleUninitializer.@lock);
+                }
+            }
+        }
+
+        [PrePrepareMethod]
+        [SecurityCritical]
+        private void SingletonDomainUnload(object source, EventArgs arguments)
+        {
+            bool flag = false;
+            RuntimeHelpers.PrepareConstrainedRegions();
+            try
+            {
+                RuntimeHelpers.PrepareConstrainedRegions();
+                Monitor.Enter(ModuleUninitializer.@lock, ref flag);
+                // A Stack enumerates the last pushed handler first, so cleanups run in reverse
+                // order of registration.
+                foreach (EventHandler handler in this)
+                {
+                    handler(source, arguments);
+                }
+            }
+            finally
+            {
+                if (flag)
+                {
+                    Monitor.Exit(ModuleUninitializer.@lock);
+                }
+            }
+        }
+
+        private static object @lock;
+
+        internal static ModuleUninitializer _ModuleUninitializer;
+    }
+
+    [Serializable]
+    internal class OpenMPWithMultipleAppdomainsException : Exception
+    {
+        /// <summary>
+        /// The serialization constructor lets this exception cross AppDomain boundaries.
+        /// </summary>
+        protected OpenMPWithMultipleAppdomainsException(SerializationInfo info, StreamingContext context) : base(info, context)
+        {
+        }
+
+        public OpenMPWithMultipleAppdomainsException()
+        {
+        }
+    }
+}

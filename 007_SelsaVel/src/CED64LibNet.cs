@@ -1,0 +1,301 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace SelsaVel
+{
+    /// <summary>
+    /// Thin instance wrapper: each method passes its arguments straight to the matching native S64
+    /// call and returns that call's result unchanged. No state is kept, so any instance can be used
+    /// with any file handle.
+    /// </summary>
+    public class CED64LibNet
+    {
+        public CED64LibNet()
+        {
+        }
+
+        /// <summary>
+        /// The file name is copied to an unmanaged ANSI buffer with Marshal.StringToHGlobalAnsi.
+        /// Characters outside the current ANSI code page are replaced during that conversion, so
+        /// such paths reach the native call altered.
+        /// </summary>
+        unsafe public int OpenFile(string Filename, int nFlag)
+        {
+            var p = Marshal.StringToHGlobalAnsi(Filename);
+            return Module1.S64Open((sbyte*)p.ToPointer(), nFlag);
+        }
+        public int CloseFile(int nFid)
+        {
+            return Module1.S64Close(nFid);
+        }
+        public int FileCount()
+        {
+            return Module1.S64FileCount();
+        }
+        public int CloseAll()
+        {
+            return Module1.S64CloseAll();
+        }
+        /// <summary>
+        /// The name is marshalled the same way as in OpenFile, so the same ANSI code-page rule
+        /// applies to new file names.
+        /// </summary>
+        unsafe public int Create(string Filename, int nChans, int nBig)
+        {
+            var p = Marshal.StringToHGlobalAnsi(Filename);
+            return Module1.S64Create((sbyte*)p.ToPointer(), nChans, nBig);
+        }
+        public int isOpen(int nFid)
+        {
+            return Module1.S64IsOpen(nFid);
+        }
+        public int Empty(int nFid)
+        {
+            return Module1.S64Empty(nFid);
+        }
+        /// <summary>
+        /// The native call receives a pointer to an unmanaged ANSI copy of Comment, never to the
+        /// managed string itself. nGetSize is passed through as given; it is not checked against
+        /// the length of that copy.
+        /// </summary>
+        unsafe public int GetFileComment(int nFid, int nInd, string Comment, int nGetSize)
+        {
+            var p = Marshal.StringToHGlobalAnsi(Comment);
+            var pchar = (sbyte*)p.ToPointer();
+            return Module1.S64GetFileComment(nFid, nInd, pchar, nGetSize);
+        }
+        /// <summary>
+        /// Comment is passed as an unmanaged ANSI copy, so the text the native side stores is the
+        /// code-page-converted form.
+        /// </summary>
+        unsafe public int SetFileComment(int nFid, int nInd, string Comment)
+        {
+            var p = Marshal.StringToHGlobalAnsi(Comment);
+            var pchar = (sbyte*)p.ToPointer();
+            return Module1.S64SetFileComment(nFid, nInd, pchar);
+        }
+        public int GetFreeChan(int nFid)
+        {
+            return Module1.S64GetFreeChan(nFid);
+        }
+        public int MaxChans(int nFid)
+        {
+            return Module1.S64MaxChans(nFid);
+        }
+        public double GetTimeBase(int nFid)
+        {
+            return Module1.S64GetTimeBase(nFid);
+        }
+        public int SetTimeBase(int nFid, double dSecPerTick)
+        {
+            return Module1.S64SetTimeBase(nFid, dSecPerTick);
+        }
+        public Int64 SecsToTicks(int nFid, double dSec)
+        {
+            return Module1.S64SecsToTicks(nFid, dSec);
+        }
+        public double TicksToSecs(int nFid, Int64 tSec)
+        {
+            return Module1.S64TicksToSecs(nFid, tSec);
+        }
+        public int GetVersion(int nFid)
+        {
+            return Module1.S64GetVersion(nFid);
+        }
+        /// <summary>
+        /// The native result is cast to UInt64. A negative native value therefore comes back as a
+        /// huge number (for example, -1 becomes 18446744073709551615) rather than below zero.
+        /// </summary>
+        public UInt64 FileSize(int nFid)
+        {
+            return ((UInt64)Module1.S64FileSize(nFid));
+        }
+        /// <summary>
+        /// The same signed-to-unsigned cast as FileSize applies here, so a negative native result
+        /// becomes a very large tick count.
+        /// </summary>
+        public UInt64 MaxTime(int nFid)
+        {
+            return ((UInt64)Module1.S64MaxTime(nFid));
+        }
+        public int ChanType(int nFid, int nChan)
+        {
+            return Module1.S64ChanType(nFid, nChan);
+        }
+        /// <summary>
+        /// Cast to UInt64 like FileSize, so any negative native value becomes a very large divide.
+        /// </summary>
+        public UInt64 ChanDivide(int nFid, int nChan)
+        {
+            return (UInt64)Module1.S64ChanDivide(nFid, nChan);
+        }
+        public double GetIdealRate(int nFid, int nChan)
+        {
+            return Module1.S64GetIdealRate(nFid, nChan);
+        }
+        public double SetIdealRate(int nFid, int nChan, double dRate)
+        {
+            return Module1.S64SetIdealRate(nFid, nChan, dRate);
+        }
+        /// <summary>
+        /// Like GetFileComment, the native side is handed a pointer to an ANSI copy of Comment
+        /// together with the caller's nGetSize.
+        /// </summary>
+        unsafe public int GetChanComment(int nFid, int nChan, string Comment, int nGetSize)
+        {
+            var p = Marshal.StringToHGlobalAnsi(Comment);
+            var pchar = (sbyte*)p.ToPointer();
+            return Module1.S64GetChanComment(nFid, nChan, pchar, nGetSize);
+        }
+        unsafe public int SetChanComment(int nFid, int nChan, string Comment)
+        {
+            var p = Marshal.StringToHGlobalAnsi(Comment);
+            var pchar = (sbyte*)p.ToPointer();
+            return Module1.S64SetChanComment(nFid, nChan, pchar);
+        }
+        /// <summary>
+        /// Title follows the same copy-to-ANSI pattern as GetChanComment, and nGetSize is passed
+        /// through unchecked.
+        /// </summary>
+        unsafe public int GetChanTitle(int nFid, int nChan, string Title, int nGetSize)
+        {
+            var p = Marshal.StringToHGlobalAnsi(Title);
+            var pchar = (sbyte*)p.ToPointer();
+            return Module1.S64GetChanTitle(nFid, nChan, pchar, nGetSize);
+        }
+        unsafe public int SetChanTitle(int nFid, int nChan, string Title)
+        {
+            var p = Marshal.StringToHGlobalAnsi(Title);
+            var pchar = (sbyte*)p.ToPointer();
+            return Module1.S64SetChanTitle(nFid, nChan, pchar);
+        }
+        public int SetChanScale(int nFid, int nChan, double dScale)
+        {
+            return Module1.S64SetChanScale(nFid, nChan, dScale);
+        }
+        public int SetChanOffset(int nFid, int nChan, double dOffset)
+        {
+            return Module1.S64SetChanOffset(nFid, nChan, dOffset);
+        }
+        /// <summary>
+        /// Units follows the same copy-to-ANSI pattern as GetChanComment, and nGetSize is passed
+        /// through unchecked.
+        /// </summary>
+        unsafe public int GetChanUnits(int nFid, int nChan, string Units, int nGetSize) 
+        {
+            var p = Marshal.StringToHGlobalAnsi(Units);
+            var pchar = (sbyte*)p.ToPointer();
+            return Module1.S64GetChanUnits(nFid, nChan, pchar, nGetSize);
+        }
+        unsafe public int SetChanUnits(int nFid, int nChan, string Units)
+        {
+            var p = Marshal.StringToHGlobalAnsi(Units);
+            var pchar = (sbyte*)p.ToPointer();
+            return Module1.S64SetChanUnits(nFid, nChan, pchar);
+        }
+        /// <summary>
+        /// A negative native result is turned into a large unsigned value by the cast.
+        /// </summary>
+        public UInt64 ChanMaxTime(int nFid, int nChan)
+        {
+            return ((UInt64)Module1.S64ChanMaxTime(nFid, nChan));
+        }
+        /// <summary>
+        /// tFrom and tTo are cast unchecked to Int64, so values above Int64.MaxValue wrap to
+        /// negative times. The result is cast back to UInt64 the same way as in FileSize.
+        /// </summary>
+        public UInt64 PrevNTime(int nFid, int nChan, UInt64 tFrom, UInt64 tTo, int n, int nMask, int nAsWave)
+        {
+            return ((UInt64)Module1.S64PrevNTime(nFid, nChan, (Int64)tFrom, (Int64)tTo, n, nMask, nAsWave));
+        }
+        public int ChanDelete(int nFid, int nChan)
+        {
+            return Module1.S64ChanDelete(nFid, nChan);
+        }
+        public int ChanUndelete(int nFid, int nChan)
+        {
+            return Module1.S64ChanUndelete(nFid, nChan);
+        }
+        public int SetChanYRange(int nFid, int nChan, double dLow, double dHigh)
+        {
+            return Module1.S64SetChanYRange(nFid, nChan, dLow, dHigh);
+        }
+        public int ItemSize(int nFid, int nChan)
+        {
+            return Module1.S64ItemSize(nFid, nChan);
+        }
+        public int SetEventChan(int nFid, int nChan, double dRate, int iType)
+        {
+            return Module1.S64SetEventChan(nFid, nChan, dRate, iType);
+        }
+        public int SetMarkerChan(int nFid, int nChan, double dRate, int nkind)
+        {
+            return Module1.S64SetMarkerChan(nFid, nChan, dRate, nkind);
+        }
+        /// <summary>
+        /// The mask calls take no file handle, so their mask state is not tied to any one file.
+        /// </summary>
+        public int GetMaskMode(int nMask)
+        {
+            return Module1.S64GetMaskMode(nMask);
+        }
+        public int SetMaskMode(int nMask, int nMode)
+        {
+            return Module1.S64SetMaskMode(nMask, nMode);
+        }
+        public int SetMaskCol(int nMask, int nCol)
+        {
+            return Module1.S64SetMaskCol(nMask, nCol);
+        }
+        public int GetMaskCol(int nMask)
+        {
+            return Module1.S64GetMaskCol(nMask);
+        }
+        public int ResetMask(int nMask)
+        {
+            return Module1.S64ResetMask(nMask);
+        }
+        public int ResetAllMasks()
+        {
+            return Module1.S64ResetAllMasks();
+        }
+        public int SetLevelChan(int nFid, int nChan, double dRate)
+        {
+            return Module1.S64SetLevelChan(nFid, nChan, dRate);
+        }
+        public int SetInitLevel(int nFid, int nChan, int nLevel)
+        {
+            return Module1.S64SetInitLevel(nFid, nChan, nLevel);
+        }
+        public int SetTextMarkChan(int nFid, int nChan, double dRate, int nMax)
+        {
+            return Module1.S64SetTextMarkChan(nFid, nChan, dRate, nMax);
+        }
+        public int SetExtMarkChan(int nFid, int nChan, double dRate, int nType, int nRows, int nCols, Int64 tDiv)
+        {
+            return Module1.S64SetExtMarkChan(nFid, nChan, dRate, nType, nRows, nCols, tDiv);
+        }
+        public int SetWaveChan(int nFid, int nChan, Int64 tDiv, int nType, double dRate)
+        {
+            return Module1.S64SetWaveChan(nFid, nChan, tDiv, nType, dRate);
+        }
+
+        /// <summary>
+        /// Returns a pointer into a new unmanaged ANSI copy of s. The pointer stays usable only
+        /// while that HGlobal block exists.
+        /// </summary>
+        unsafe sbyte* StringToCharPConst(string s)
+        {
+            var p = Marshal.StringToHGlobalAnsi(s);
+            return (sbyte*)p.ToPointer();
+        }
+        /// <summary>
+        /// Behaves exactly like StringToCharPConst; the two differ only in name.
+        /// </summary>
+        unsafe sbyte* StringToCharP(string s)
+        {
+            var p = Marshal.StringToHGlobalAnsi(s);
+            return (sbyte*)p.ToPointer();
+        }
+    }
+}
