@@ -4,9 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Branelor.DataInterface;
-using Mcs.DataStream;
-using Mcs.RawDataFileIO;
-using Mcs.Tools;
+using Branelor.DataStream;
+using Branelor.RawDataFileIO;
+using Branelor.Tools;
 using TorvaDex;
 using TorvaDex.ASCII;
 using TorvaDex.CED;
@@ -15,7 +15,7 @@ using TorvaDex.H5;
 using TorvaDex.HDF5;
 using TorvaDex.Nex;
 using TorvaDex.Utilities;
-using McsDeviceTools.DevInfo;
+using Branelor.DeviceTools;
 using NorneMex.Core.Streams;
 
 namespace McsDataCommandLineConverter

@@ -5,10 +5,10 @@ using System.Diagnostics;
 using System.IO;
 
 using EdfNetLib;
-using Mcs.DataStream;
-using Mcs.RawDataFileIO;
-using Mcs.RawDataFileIO.Hdf;
-using Mcs.Tools;
+using Branelor.DataStream;
+using Branelor.RawDataFileIO;
+using Branelor.RawDataFileIO.Hdf;
+using Branelor.Tools;
 using NorneMex.Core.Streams;
 using TorvaDex.Utilities;
 using TorvaDex.McsRawData;

@@ -159,9 +159,9 @@ namespace TorvaDex.Utilities
         /// shift. Example: factor 5, exponent -9, shift 2 gives 5e-6 * 4 = 2e-5 mV per count.
         /// Throws for any unit other than potential difference.
         /// </summary>
-        public static System.Tuple<double, double> ScalingADCtoMilliVoltWithAdcScaleFactor(long conversionFactor, Mcs.DataStream.Unit unit, int adZero, int adcScaleFactor)
+        public static System.Tuple<double, double> ScalingADCtoMilliVoltWithAdcScaleFactor(long conversionFactor, Branelor.DataStream.Unit unit, int adZero, int adcScaleFactor)
         {
-            if (unit.Type == Mcs.DataStream.enUnit.Electr_PotentialDifference)
+            if (unit.Type == Branelor.DataStream.enUnit.Electr_PotentialDifference)
             {
                 var exponent = unit.Exponent + 3;
                 var scalingFactor = conversionFactor * System.Math.Pow(10, exponent);
@@ -178,9 +178,9 @@ namespace TorvaDex.Utilities
         /// <summary>
         /// Same as above without the 2^n term, for data that was not shifted.
         /// </summary>
-        public static System.Tuple<double, double> ScalingADCtoMilliVoltWithFixRange(long conversionFactor, Mcs.DataStream.Unit unit, int adZero)
+        public static System.Tuple<double, double> ScalingADCtoMilliVoltWithFixRange(long conversionFactor, Branelor.DataStream.Unit unit, int adZero)
         {
-            if (unit.Type == Mcs.DataStream.enUnit.Electr_PotentialDifference)
+            if (unit.Type == Branelor.DataStream.enUnit.Electr_PotentialDifference)
             {
                 var exponent = unit.Exponent + 3;
                 var scalingFactor = conversionFactor * System.Math.Pow(10, exponent);

@@ -1,4 +1,4 @@
-using Mcs.DataStream;
+using Branelor.DataStream;
 using System;
 using System.Collections.Generic;
 using System.Linq;
