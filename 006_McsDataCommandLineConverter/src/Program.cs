@@ -24,9 +24,8 @@ namespace McsDataCommandLineConverter
 	{
 		private static string configFilePath;
 		/// <summary>
-		/// One shared factory for all exports: gzip followed by shuffling, enabled for both
-		/// compressible and non-compressible data. The level 5 set here is separate from the
-		/// compressionLevel passed to the HDF5 writer.
+		/// One shared factory for all exports: gzip followed by shuffling, both enabled. The level 5
+		/// set here is separate from the compressionLevel passed to the HDF5 writer.
 		/// </summary>
 		private static H5FilterPipelineFactory H5FilterPipelineFactory =
 			new H5FilterPipelineFactory(new H5Filter[]
@@ -39,10 +38,10 @@ namespace McsDataCommandLineConverter
 			}, new Dictionary<H5Filter.TypeId, bool>
 			{
 				{
-					H5Filter.TypeId.NOT_COMPRESSABLE, true
+					H5Filter.TypeId.GZIP, true
 				},
 				{
-					H5Filter.TypeId.COMPRESSABLE, true
+					H5Filter.TypeId.SHUFFLING, true
 				}
 			});
 
@@ -474,7 +473,7 @@ namespace McsDataCommandLineConverter
 				selectedGuids.Add(id);
 			}
 
-			var edfDataFile = new EdfBdfRawDataFile(EdfBdfExportType.EDF, outputFileName, recorderStart);
+			var edfDataFile = new EdfBdfRawDataFile(EdfBdfExportType.Edf, outputFileName, recorderStart);
 			edfDataFile.ConvertData(false, selectedGuids, reader, aci, info);
 		}
 
@@ -490,7 +489,7 @@ namespace McsDataCommandLineConverter
 				selectedGuids.Add(id);
 			}
 
-			var edfDataFile = new EdfBdfRawDataFile(EdfBdfExportType.BDF, outputFileName, recorderStart);
+			var edfDataFile = new EdfBdfRawDataFile(EdfBdfExportType.Bdf, outputFileName, recorderStart);
 			edfDataFile.ConvertData(false, selectedGuids, reader, aci, info);
 		}
 

@@ -1,6 +1,4 @@
-using Branelor.DataInterface.BranelorNeoCore;
 using Branelor.DataStream;
-using Branelor.SettingBase;
 
 namespace TorvaDex.BranelorRawData
 {

@@ -1,6 +1,4 @@
-using Branelor.Usb;
 using TorvaDex.Utilities;
-using BranelorEdfLib;
 
 namespace TorvaDex.EdfBdf
 {

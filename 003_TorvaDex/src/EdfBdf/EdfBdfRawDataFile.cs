@@ -11,7 +11,7 @@ using Branelor.RawDataFileIO.Hdf;
 using Branelor.Tools;
 using NorneMex.Core.Streams;
 using TorvaDex.Utilities;
-using TorvaDex.McsRawData;
+using TorvaDex.BranelorRawData;
 
 namespace TorvaDex.EdfBdf
 {
