@@ -259,7 +259,8 @@ namespace NorneMex.Core.Streams
             Unknown,
             Disabled,
             Selected,
-            Unselected
+            Unselected,
+            Digital
         }
     }
 }
