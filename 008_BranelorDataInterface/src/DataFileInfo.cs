@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Branelor.MeaConfigurations;
 using Branelor.Tools;
 using NorneMex.Core.Instruments.TriggerHandling;
+using NorneMex.Utilities;
 using YAXLib;
 
 namespace Branelor.DataInterface {
