@@ -1,4 +1,3 @@
-using NorneMex.Core.Drawables;
 using NorneMex.Core.Instruments.Accessories;
 using NorneMex.Core.Streams;
 using System;

@@ -1,5 +1,4 @@
 using Branelor.DeviceTools;
-using NorneMex.Core.Drawables;
 using NorneMex.Core.Instruments.Contracts;
 using NorneMex.Core.Streams;
 using System.Collections.Generic;

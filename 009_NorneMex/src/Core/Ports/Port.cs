@@ -35,8 +35,9 @@ namespace NorneMex.Core.Ports
         /// <summary>
         /// Called on the receiving side with the source as argument. Stream types must match
         /// exactly; specific types match when equal, when this side is DontCare, or when
-        /// ElectrodeData here takes FilteredData or CrossChannelData from the source. The reverse,
-        /// FilteredData here fed by ElectrodeData, fails.
+        /// Electrode here takes FirstProcessFirstChannelDetector (filtered) or
+        /// FirstProcessCrossChannelCrossingDetector (cross-channel) data from the source. The
+        /// reverse, filtered data here fed by Electrode, fails.
         /// </summary>
         public virtual ResultTuple CanConnectToOutPort(Port outPort)
         {
@@ -53,13 +54,13 @@ namespace NorneMex.Core.Ports
                     }
                     else
                     {
-                        if((ID.StreamSpecificType == NorneMex.Core.Streams.EnStreamSpecificType.ElectrodeData) && (outPort.ID.StreamSpecificType == NorneMex.Core.Streams.EnStreamSpecificType.FilteredData))
+                        if((ID.StreamSpecificType == NorneMex.Core.Streams.EnStreamSpecificType.Electrode) && (outPort.ID.StreamSpecificType == NorneMex.Core.Streams.EnStreamSpecificType.FirstProcessFirstChannelDetector))
                         {
                             result = ResultTuple.CreateOkTuple();
                         }
                         else
                         {
-                            if ((ID.StreamSpecificType == NorneMex.Core.Streams.EnStreamSpecificType.ElectrodeData) && (outPort.ID.StreamSpecificType == NorneMex.Core.Streams.EnStreamSpecificType.CrossChannelData))
+                            if ((ID.StreamSpecificType == NorneMex.Core.Streams.EnStreamSpecificType.Electrode) && (outPort.ID.StreamSpecificType == NorneMex.Core.Streams.EnStreamSpecificType.FirstProcessCrossChannelCrossingDetector))
                             {
                                 result = ResultTuple.CreateOkTuple();
                             }

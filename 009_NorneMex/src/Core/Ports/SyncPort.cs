@@ -1,6 +1,5 @@
 using NorneMex.Core.Instruments.Accessories;
 using NorneMex.Core.Instruments.Contracts;
-using NorneMex.Core.BranelorDataStreamAccess.Models;
 using NorneMex.Core.Streams;
 using System;
 using System.Collections.Generic;

@@ -311,24 +311,24 @@ namespace NorneMex.Core.Streams
         public static Branelor.MeaConfigurations.MeaLayout GetMeaLayout(System.Collections.Generic.List<StreamSettings> streamSettingsList)
         {
             var streams = streamSettingsList.Where(i =>
-                i.StreamID.SpecificType == EnStreamSpecificType.ElectrodeData ||
-                i.StreamID.SpecificType == EnStreamSpecificType.FilteredData ||
-                i.StreamID.SpecificType == EnStreamSpecificType.SpikeCutouts ||
-                i.StreamID.SpecificType == EnStreamSpecificType.SpikeTimestamps ||
-                i.StreamID.SpecificType == EnStreamSpecificType.HeartbeatTimestamps ||
-                i.StreamID.SpecificType == EnStreamSpecificType.ConstantSweeps ||
-                i.StreamID.SpecificType == EnStreamSpecificType.SweepAverage
+                i.StreamID.SpecificType == EnStreamSpecificType.Electrode ||
+                i.StreamID.SpecificType == EnStreamSpecificType.FirstProcessFirstChannelDetector ||
+                i.StreamID.SpecificType == EnStreamSpecificType.Cutouts ||
+                i.StreamID.SpecificType == EnStreamSpecificType.AccumulatedTimestamps ||
+                i.StreamID.SpecificType == EnStreamSpecificType.ChannelHeartbeatTimestamps ||
+                i.StreamID.SpecificType == EnStreamSpecificType.RawTimeEvent ||
+                i.StreamID.SpecificType == EnStreamSpecificType.TimeEventAveraged
                 );
             if (streams.Any()) return streams.First().MeaLayout;
 
-            streams = streamSettingsList.Where(i => i.StreamID.SpecificType == EnStreamSpecificType.CrossChannelData);
+            streams = streamSettingsList.Where(i => i.StreamID.SpecificType == EnStreamSpecificType.FirstProcessCrossChannelCrossingDetector);
             if (streams.Any()) return streams.First().MeaLayout;
 
             streams = streamSettingsList.Where(i =>
-                i.StreamID.SpecificType == EnStreamSpecificType.GyroData ||
-                i.StreamID.SpecificType == EnStreamSpecificType.AccData ||
-                i.StreamID.SpecificType == EnStreamSpecificType.QualityData ||
-                i.StreamID.SpecificType == EnStreamSpecificType.SidebandData ||
+                i.StreamID.SpecificType == EnStreamSpecificType.Gyroscope ||
+                i.StreamID.SpecificType == EnStreamSpecificType.Acceleration ||
+                i.StreamID.SpecificType == EnStreamSpecificType.Quality ||
+                i.StreamID.SpecificType == EnStreamSpecificType.Sideband ||
                 i.StreamID.SpecificType == EnStreamSpecificType.ScuSidebandData ||
                 i.StreamID.SpecificType == EnStreamSpecificType.OptoStim
                 );

@@ -1,0 +1,14 @@
+using NorneMex.Core.Instruments.Accessories;
+using NorneMex.Core.Ports;
+
+namespace NorneMex.Core.Instruments.Contracts
+{
+    /// <summary>
+    /// An instrument of the data-flow graph: its identity and its sync ports.
+    /// </summary>
+    public interface IMultichannelSuiteInstrument
+    {
+        InstrumentIdentifier ID { get; }
+        SynchronizationPorts SyncPorts { get; }
+    }
+}
