@@ -44,7 +44,7 @@ namespace HDF5DotNet
 
     public static class H5F
     {
-        public enum CreateMode : uint { ACC_TRUNC = 2 }
+        public enum CreateMode : uint { ACC_TRUNC = 2, ACC_EXCL = 4 }
         public enum OpenMode : uint { ACC_RDONLY = 0, ACC_RDWR = 1 }
 
         public static H5FileId create(string fileName, CreateMode mode) =>
