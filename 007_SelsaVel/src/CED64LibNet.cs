@@ -54,15 +54,17 @@ namespace SelsaVel
             return Module1.S64Empty(nFid);
         }
         /// <summary>
-        /// The native call receives a pointer to an unmanaged ANSI copy of Comment, never to the
-        /// managed string itself. nGetSize is passed through as given; it is not checked against
-        /// the length of that copy.
+        /// The native call writes the comment into an unmanaged buffer of nGetSize bytes, which is
+        /// read back into Comment as ANSI text.
         /// </summary>
-        unsafe public int GetFileComment(int nFid, int nInd, string Comment, int nGetSize)
+        unsafe public int GetFileComment(int nFid, int nInd, out string Comment, int nGetSize)
         {
-            var p = Marshal.StringToHGlobalAnsi(Comment);
+            var p = Marshal.AllocHGlobal(nGetSize);
             var pchar = (sbyte*)p.ToPointer();
-            return Module1.S64GetFileComment(nFid, nInd, pchar, nGetSize);
+            var result = Module1.S64GetFileComment(nFid, nInd, pchar, nGetSize);
+            Comment = Marshal.PtrToStringAnsi(p);
+            Marshal.FreeHGlobal(p);
+            return result;
         }
         /// <summary>
         /// Comment is passed as an unmanaged ANSI copy, so the text the native side stores is the
@@ -138,14 +140,17 @@ namespace SelsaVel
             return Module1.S64SetIdealRate(nFid, nChan, dRate);
         }
         /// <summary>
-        /// Like GetFileComment, the native side is handed a pointer to an ANSI copy of Comment
-        /// together with the caller's nGetSize.
+        /// Like GetFileComment, the native side fills a buffer of nGetSize bytes that comes back as
+        /// Comment.
         /// </summary>
-        unsafe public int GetChanComment(int nFid, int nChan, string Comment, int nGetSize)
+        unsafe public int GetChanComment(int nFid, int nChan, out string Comment, int nGetSize)
         {
-            var p = Marshal.StringToHGlobalAnsi(Comment);
+            var p = Marshal.AllocHGlobal(nGetSize);
             var pchar = (sbyte*)p.ToPointer();
-            return Module1.S64GetChanComment(nFid, nChan, pchar, nGetSize);
+            var result = Module1.S64GetChanComment(nFid, nChan, pchar, nGetSize);
+            Comment = Marshal.PtrToStringAnsi(p);
+            Marshal.FreeHGlobal(p);
+            return result;
         }
         unsafe public int SetChanComment(int nFid, int nChan, string Comment)
         {
@@ -154,14 +159,16 @@ namespace SelsaVel
             return Module1.S64SetChanComment(nFid, nChan, pchar);
         }
         /// <summary>
-        /// Title follows the same copy-to-ANSI pattern as GetChanComment, and nGetSize is passed
-        /// through unchecked.
+        /// Title follows the same buffer pattern as GetChanComment.
         /// </summary>
-        unsafe public int GetChanTitle(int nFid, int nChan, string Title, int nGetSize)
+        unsafe public int GetChanTitle(int nFid, int nChan, out string Title, int nGetSize)
         {
-            var p = Marshal.StringToHGlobalAnsi(Title);
+            var p = Marshal.AllocHGlobal(nGetSize);
             var pchar = (sbyte*)p.ToPointer();
-            return Module1.S64GetChanTitle(nFid, nChan, pchar, nGetSize);
+            var result = Module1.S64GetChanTitle(nFid, nChan, pchar, nGetSize);
+            Title = Marshal.PtrToStringAnsi(p);
+            Marshal.FreeHGlobal(p);
+            return result;
         }
         unsafe public int SetChanTitle(int nFid, int nChan, string Title)
         {
@@ -178,14 +185,16 @@ namespace SelsaVel
             return Module1.S64SetChanOffset(nFid, nChan, dOffset);
         }
         /// <summary>
-        /// Units follows the same copy-to-ANSI pattern as GetChanComment, and nGetSize is passed
-        /// through unchecked.
+        /// Units follows the same buffer pattern as GetChanComment.
         /// </summary>
-        unsafe public int GetChanUnits(int nFid, int nChan, string Units, int nGetSize) 
+        unsafe public int GetChanUnits(int nFid, int nChan, out string Units, int nGetSize) 
         {
-            var p = Marshal.StringToHGlobalAnsi(Units);
+            var p = Marshal.AllocHGlobal(nGetSize);
             var pchar = (sbyte*)p.ToPointer();
-            return Module1.S64GetChanUnits(nFid, nChan, pchar, nGetSize);
+            var result = Module1.S64GetChanUnits(nFid, nChan, pchar, nGetSize);
+            Units = Marshal.PtrToStringAnsi(p);
+            Marshal.FreeHGlobal(p);
+            return result;
         }
         unsafe public int SetChanUnits(int nFid, int nChan, string Units)
         {
@@ -278,6 +287,95 @@ namespace SelsaVel
         public int SetWaveChan(int nFid, int nChan, Int64 tDiv, int nType, double dRate)
         {
             return Module1.S64SetWaveChan(nFid, nChan, tDiv, nType, dRate);
+        }
+
+        /// <summary>
+        /// Writes nCount samples from tFrom on and returns the time after the last one (or a
+        /// negative error), which is where the next contiguous block starts.
+        /// </summary>
+        unsafe public Int64 WriteWaveS(int nFid, int nChan, short[] Data, int nCount, Int64 tFrom)
+        {
+            fixed (short* p = Data)
+            {
+                return Module1.S64WriteWaveS(nFid, nChan, p, nCount, tFrom);
+            }
+        }
+        /// <summary>
+        /// The marker is copied into the native fixed layout; Data holds its nCount wave points.
+        /// </summary>
+        unsafe public int Write1WaveMark(int nFid, int nChan, S64MarkerNet Marker, short[] Data, int nCount)
+        {
+            var m = ToNative(Marker);
+            fixed (short* p = Data)
+            {
+                return Module1.S64Write1WaveMark(nFid, nChan, &m, p, nCount);
+            }
+        }
+        unsafe public int WriteEvents(int nFid, int nChan, Int64[] Times, int nCount)
+        {
+            fixed (Int64* p = Times)
+            {
+                return Module1.S64WriteEvents(nFid, nChan, p, nCount);
+            }
+        }
+        /// <summary>
+        /// Marker holds one marker, copied into the native fixed layout, so at most one is written.
+        /// </summary>
+        unsafe public int WriteMarkers(int nFid, int nChan, S64MarkerNet Marker, int nCount)
+        {
+            var m = ToNative(Marker);
+            return Module1.S64WriteMarkers(nFid, nChan, &m, Math.Min(nCount, 1));
+        }
+        /// <summary>
+        /// Reads up to nMax contiguous samples from the first one at or after tFrom and before
+        /// tUpto; tFirst gets the time of the first. Returns the count read or a negative error.
+        /// </summary>
+        unsafe public int ReadWaveS(int nFid, int nChan, short[] Data, int nMax, Int64 tFrom, Int64 tUpto, out Int64 tFirst, int nMask)
+        {
+            Int64 t = -1;
+            int result;
+            fixed (short* p = Data)
+            {
+                result = Module1.S64ReadWaveS(nFid, nChan, p, nMax, tFrom, tUpto, &t, nMask);
+            }
+            tFirst = t;
+            return result;
+        }
+        /// <summary>
+        /// Reads up to nMax marks in [tFrom, tUpto) into Markers; the wave points of each (the
+        /// item size less the 16-byte marker, as shorts) follow one another in Data when it is given.
+        /// Returns the count read or a negative error.
+        /// </summary>
+        unsafe public int ReadExtMarks(int nFid, int nChan, S64MarkerNet[] Markers, short[] Data, int nMax, Int64 tFrom, Int64 tUpto, int nMask)
+        {
+            int size = Module1.S64ItemSize(nFid, nChan);
+            if (size < 0)
+                return size;
+            var buffer = new byte[size * nMax];
+            int result;
+            fixed (byte* p = buffer)
+            {
+                result = Module1.S64ReadExtMarks(nFid, nChan, p, nMax, tFrom, tUpto, nMask);
+            }
+            int points = (size - 16) / 2;
+            for (int i = 0; i < result; i++)
+            {
+                Markers[i] = new S64MarkerNet
+                {
+                    m_Time = BitConverter.ToInt64(buffer, i * size),
+                    m_Code1 = buffer[i * size + 8],
+                    m_Code2 = buffer[i * size + 9],
+                    m_Code3 = buffer[i * size + 10],
+                    m_Code4 = buffer[i * size + 11]
+                };
+                if (Data != null)
+                    Buffer.BlockCopy(buffer, i * size + 16, Data, i * points * 2, points * 2);
+            }
+            return result;
+        }
+        static S64Marker ToNative(S64MarkerNet m)
+        {
+            return new S64Marker { m_Time = m.m_Time, m_Code1 = m.m_Code1, m_Code2 = m.m_Code2, m_Code3 = m.m_Code3, m_Code4 = m.m_Code4 };
         }
 
         /// <summary>
