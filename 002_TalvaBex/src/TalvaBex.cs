@@ -173,6 +173,11 @@ namespace TalvaBex
     {
       Module1.afd(neuron, ts);
     }
+    public unsafe void AddTimestampRange(int[] timestamps)
+    {
+      fixed (int* values = timestamps)
+        Module1.afe(neuron, values, timestamps.Length);
+    }
     unsafe ~NeuronNet()
     {
       Dispose(false);
@@ -260,6 +265,11 @@ namespace TalvaBex
     public unsafe void AddTimestampInSeconds(double ts)
     {
       Module1.aey(@event, ts);
+    }
+    public unsafe void AddTimestampRange(int[] timestamps)
+    {
+      fixed (int* values = timestamps)
+        Module1.aez(@event, values, timestamps.Length);
     }
     unsafe ~EventNet()
     {
@@ -350,6 +360,15 @@ namespace TalvaBex
     public unsafe void AddTimestampIntervalInSeconds(double tsStart, double tsEnd)
     {
       Module1.aet(interval, tsStart, tsEnd);
+    }
+    /// <summary>
+    /// Adds the pairs (tsStarts[i], tsEnds[i]); both arrays must have the same length.
+    /// </summary>
+    public unsafe void AddTimestampIntervalRange(int[] tsStarts, int[] tsEnds)
+    {
+      fixed (int* starts = tsStarts)
+      fixed (int* ends = tsEnds)
+        Module1.aeu(interval, starts, ends, tsStarts.Length);
     }
     unsafe ~IntervalNet()
     {
@@ -496,6 +515,14 @@ namespace TalvaBex
         Module1.acy(waveform, value);
       }
     }
+    /// <summary>
+    /// Adds one waveform at timestamp ts; it is stored with WaveformSamplePoints values.
+    /// </summary>
+    public unsafe void AddWaveform(int ts, short[] values)
+    {
+      fixed (short* samples = values)
+        Module1.aeq(waveform, ts, samples, values.Length);
+    }
     unsafe ~WaveformNet()
     {
       Dispose(false);
@@ -617,6 +644,22 @@ namespace TalvaBex
       {
         Module1.acr(continuous, value);
       }
+    }
+    /// <summary>
+    /// Starts a new fragment at timestamp ts with these values.
+    /// </summary>
+    public unsafe void AddSignalFragment(int ts, short[] values)
+    {
+      fixed (short* samples = values)
+        Module1.aen(continuous, ts, samples, values.Length);
+    }
+    /// <summary>
+    /// Appends the values to the last fragment.
+    /// </summary>
+    public unsafe void ContinueCurrentSignalFragment(short[] values)
+    {
+      fixed (short* samples = values)
+        Module1.aem(continuous, samples, values.Length);
     }
     unsafe ~ContinuousNet()
     {
@@ -845,6 +888,13 @@ namespace TalvaBex
     void Destroy()
     {
       ReleaseNexFile();
+    }
+    /// <summary>
+    /// Stores the variable's header and data in the file; the variable may be disposed afterwards.
+    /// </summary>
+    public unsafe void SaveFileVariable(INexFileVariableNet variable)
+    {
+      Module1.adz(nexFile, variable.GetNexVariablePointer().variable);
     }
     /// <summary>
     /// Both branches end in ReleaseNexFile, so the disposing flag does not change what is released.

@@ -1,0 +1,101 @@
+using BranelorNexLib;
+
+namespace TalvaBex
+{
+  public partial class NeuronNet
+  {
+    /// <summary>
+    /// Destroys the native Neuron and frees its 24 bytes; clearing the field makes a second call do nothing.
+    /// </summary>
+    unsafe void afi()
+    {
+      Neuron* current = neuron;
+      if (current != null)
+      {
+        Module1.afg(current);
+        Module1.delete(current, 24u);
+        neuron = null;
+      }
+    }
+  }
+  public partial class EventNet
+  {
+    /// <summary>
+    /// Destroys the native Event and frees its 24 bytes; clearing the field makes a second call do nothing.
+    /// </summary>
+    unsafe void afk()
+    {
+      Event* current = @event;
+      if (current != null)
+      {
+        Module1.afb(current);
+        Module1.delete(current, 24u);
+        @event = null;
+      }
+    }
+  }
+  public partial class IntervalNet
+  {
+    /// <summary>
+    /// Destroys the native Interval and frees its 24 bytes; clearing the field makes a second call do nothing.
+    /// </summary>
+    unsafe void afm()
+    {
+      Interval* current = interval;
+      if (current != null)
+      {
+        Module1.aew(current);
+        Module1.delete(current, 24u);
+        interval = null;
+      }
+    }
+  }
+  public partial class WaveformNet
+  {
+    /// <summary>
+    /// Destroys the native Waveform and frees its 24 bytes; clearing the field makes a second call do nothing.
+    /// </summary>
+    unsafe void afo()
+    {
+      Waveform* current = waveform;
+      if (current != null)
+      {
+        Module1.aer(current);
+        Module1.delete(current, 24u);
+        waveform = null;
+      }
+    }
+  }
+  public partial class ContinuousNet
+  {
+    /// <summary>
+    /// Destroys the native Continuous and frees its 24 bytes; clearing the field makes a second call do nothing.
+    /// </summary>
+    unsafe void afq()
+    {
+      Continuous* current = continuous;
+      if (current != null)
+      {
+        Module1.aeo(current);
+        Module1.delete(current, 24u);
+        continuous = null;
+      }
+    }
+  }
+  public partial class MarkerNet
+  {
+    /// <summary>
+    /// Destroys the native Marker and frees its 24 bytes; clearing the field makes a second call do nothing.
+    /// </summary>
+    unsafe void afs()
+    {
+      Marker* current = marker;
+      if (current != null)
+      {
+        Module1.aek(current);
+        Module1.delete(current, 24u);
+        marker = null;
+      }
+    }
+  }
+}
