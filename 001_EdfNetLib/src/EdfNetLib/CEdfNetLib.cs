@@ -82,6 +82,28 @@ namespace EdfNetLib
         {
             return Module1.edf_set_datarecord_duration(handle, duration);
         }
+
+        /// <summary>
+        /// Writes one data record's samples of the next signal (EDF, 16 bit).
+        /// </summary>
+        public unsafe int EdfWrite_Digital_Short_Samples(int handle, short[] buf)
+        {
+            fixed (short* p = buf)
+            {
+                return Module1.edfwrite_digital_short_samples(handle, p);
+            }
+        }
+
+        /// <summary>
+        /// Writes one data record's samples of the next signal (BDF, 24 bit in an int each).
+        /// </summary>
+        public unsafe int EdfWrite_Digital_Samples(int handle, int[] buf)
+        {
+            fixed (int* p = buf)
+            {
+                return Module1.edfwrite_digital_samples(handle, p);
+            }
+        }
         /// <summary>
         /// Pass these as the filetype argument to EdfOpen_File_WriteOnly. They are mutable instance
         /// fields, not constants.
