@@ -289,3 +289,13 @@ internal struct CMGenericParameterEventDataIterator
 {
     private long m_data;
 }
+
+/// <summary>
+/// Native layout source; values match MeaSourceTypeNet.
+/// </summary>
+internal enum MeaSourceType
+{
+    FINALMEA = 0,
+    PLAYINPUT = 1,
+    PRESETS = 2
+}

@@ -19,6 +19,21 @@ namespace MC_StreamNetLib
         {
             Module1.yi(m_channel, lChID);
         }
+
+        public int GetChID()
+        {
+            return Module1.CMCSAChannel_GetChID(m_channel);
+        }
+
+        public short GetHWID()
+        {
+            return Module1.CMCSAChannel_GetHWID(m_channel);
+        }
+
+        public string GetName()
+        {
+            return new string(Module1.CMCSAChannel_GetName(m_channel));
+        }
     }
 
     public unsafe class CMC_ChunkNet
@@ -46,6 +61,29 @@ namespace MC_StreamNetLib
         public int GetSize()
         {
             return Module1.yo(m_chunk);
+        }
+
+        /// <summary>
+        /// i-th AD value of a raw data chunk; the values of the stream's channels are interleaved.
+        /// </summary>
+        public short GetADData(int iIndex)
+        {
+            return Module1.CMCSAChunk_GetADData(m_chunk, iIndex);
+        }
+
+        /// <summary>
+        /// The chunk's event cursor at its first trigger, or null when the chunk holds no events.
+        /// </summary>
+        public CMC_EvtTriggerNet GetFirstEvtTrigger()
+        {
+            CMCSAEvent* evt = Module1.CMCSAChunk_GetFirstEvent(m_chunk);
+            return evt == null ? null : new CMC_EvtTriggerNet((CMCSAEvtTrigger*)evt);
+        }
+
+        public CMC_EvtSpikeNet GetFirstEvtSpike()
+        {
+            CMCSAEvent* evt = Module1.CMCSAChunk_GetFirstEvent(m_chunk);
+            return evt == null ? null : new CMC_EvtSpikeNet((CMCSAEvtSpike*)evt);
         }
     }
 

@@ -432,6 +432,21 @@ namespace MC_StreamNetLib
             return Module1.abl(this.m_streamfile);
         }
 
+        public unsafe CMC_TimeStampNet GetStartTime()
+        {
+            return new CMC_TimeStampNet(Module1.CMCSAStreamFile_GetStartTime(this.m_streamfile));
+        }
+
+        public unsafe int GetStreamCount()
+        {
+            return Module1.CMCSAStreamFile_GetStreamCount(this.m_streamfile);
+        }
+
+        public unsafe CMC_StreamNet GetStream(int index)
+        {
+            return new CMC_StreamNet(Module1.CMCSAStreamFile_GetStream(this.m_streamfile, index));
+        }
+
         protected virtual void Dispose([global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing)
         {
             if (disposing)
@@ -516,6 +531,60 @@ namespace MC_StreamNetLib
         public unsafe string GetBufferID()
         {
             return new string(Module1.abu(this.m_stream));
+        }
+
+        public unsafe string GetName()
+        {
+            return new string(Module1.CMCSAStream_GetName(this.m_stream));
+        }
+
+        public unsafe int GetSampleRate()
+        {
+            return Module1.CMCSAStream_GetSampleRate(this.m_stream);
+        }
+
+        public unsafe int GetADZero()
+        {
+            return Module1.CMCSAStream_GetADZero(this.m_stream);
+        }
+
+        public unsafe double GetUnitsPerAD()
+        {
+            return Module1.CMCSAStream_GetUnitsPerAD(this.m_stream);
+        }
+
+        public unsafe string GetUnitSign()
+        {
+            return new string(Module1.CMCSAStream_GetUnitSign(this.m_stream));
+        }
+
+        public unsafe int GetChannelCount()
+        {
+            return Module1.CMCSAStream_GetChannelCount(this.m_stream);
+        }
+
+        public unsafe CMC_ChannelNet GetChannel(int index)
+        {
+            return new CMC_ChannelNet(Module1.CMCSAStream_GetChannel(this.m_stream, index));
+        }
+
+        public unsafe int GetChunkCount()
+        {
+            return Module1.CMCSAStream_GetChunkCount(this.m_stream);
+        }
+
+        public unsafe CMC_ChunkNet GetChunk(int index)
+        {
+            return new CMC_ChunkNet(Module1.CMCSAStream_GetChunk(this.m_stream, index));
+        }
+
+        /// <summary>
+        /// The spike window of a spike stream, or null for any other stream.
+        /// </summary>
+        public unsafe CMC_InfoSpikeNet GetInfoSpike()
+        {
+            CMCSAInfoSpike* info = Module1.CMCSAStream_GetInfoSpike(this.m_stream);
+            return info == null ? null : new CMC_InfoSpikeNet(info);
         }
 
         private unsafe CMCSAStream* m_stream;
