@@ -65,6 +65,8 @@ namespace Branelor.RawDataFileIO
                         Cursor = Chunks.Count;
                     else if (t > Chunks[Cursor].ts)
                         Offset = (int)((t - Chunks[Cursor].ts + Tick - 1) / Tick);
+                    if (Cursor < Chunks.Count && Offset >= Chunks[Cursor].data.Length)
+                        (Cursor, Offset) = (Cursor + 1, 0);
                     return;
                 }
                 var times = Chunks.Select(c => c.ts).Concat(Events.Select(e => e.ts)).Concat(Segments.Select(s => s.ts)).Concat(Stamps).ToList();
