@@ -93,6 +93,23 @@ namespace NorneMex.Core.Ports
         }
 
         /// <summary>
+        /// Adds an in port for trigger timestamps of the stream the settings describe.
+        /// </summary>
+        public void AddTriggerInPort(IMultichannelSuiteInstrument parentInstrument, StreamSettings streamSettings, EnPortMultiplicity multiplicity)
+        {
+            TriggerInPort newPort = new TriggerInPort(new PortID(parentInstrument, streamSettings.StreamID.StreamType, streamSettings.StreamID.SpecificType, Port.EnPortType.TriggerInput), multiplicity);
+            this.ports.Add(newPort);
+        }
+
+        /// <summary>
+        /// Returns the first trigger in port, or null if there is none.
+        /// </summary>
+        public TriggerInPort GetTriggerInPort()
+        {
+            return (TriggerInPort)this.ports.Find(p => p is TriggerInPort);
+        }
+
+        /// <summary>
         /// With this OutPort is is,let's say, officially removed from this instrument.
         /// (and removed from the Port list)
         /// </summary>

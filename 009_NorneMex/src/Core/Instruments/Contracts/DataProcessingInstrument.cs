@@ -6,13 +6,11 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Branelor.Tools;
-using MeaConfigurations;
 using NorneMex.Core.Instruments;
 using NorneMex.Core.Instruments.Accessories;
 using NorneMex.Core.Instruments.TriggerHandling;
 using NorneMex.Core.Ports;
-using NorneMex.Core.Ports.InPort;
-using NorneMex.Core.Ports.DataOutPort;
+using static NorneMex.Core.Ports.DataOutPort;
 using NorneMex.Core.Streams;
 using Branelor.DeviceTools;
 
@@ -190,14 +188,14 @@ namespace NorneMex.Core.Instruments.Contracts
 
 		protected void AddDataOutPort(StreamSettings streamSettings)
 		{
-			Ports.AddDataOutPort(this, EnPortMultiplicity.Multiple, streamSettings);
-			streamSettings.SetOwnPort(Ports.GetDataOutPort(streamSettings.StreamID.StreamType, streamSettings.StreamID.SpecificType));
-			streamSettings.SetOriginPort(Ports.GetDataOutPort(streamSettings.StreamID.StreamType, streamSettings.StreamID.SpecificType));
+			Ports.AddOutPort(this, EnPortMultiplicity.Multiple, streamSettings);
+			streamSettings.SetOwnPort(Ports.FindOutPort(streamSettings.StreamID.StreamType, streamSettings.StreamID.SpecificType));
+			streamSettings.SetOriginPort(Ports.FindOutPort(streamSettings.StreamID.StreamType, streamSettings.StreamID.SpecificType));
 		}
 
 		protected void RemoveDataOutPort(Port outPort)
 		{
-			Ports.RemoveDataOutPort(outPort);
+			Ports.RemoveOutPort(outPort);
 		}
 
 		protected void AddDataInPort(StreamSettings streamSettings)
@@ -207,8 +205,8 @@ namespace NorneMex.Core.Instruments.Contracts
 
 		protected void AddDataInPort(StreamSettings streamSettings, EnPortMultiplicity multiplicity)
 		{
-			Ports.AddDataInPort(this, multiplicity, streamSettings);
-			streamSettings.SetOwnPort(Ports.GetDataInPort(streamSettings.StreamID.StreamType, streamSettings.StreamID.SpecificType));
+			Ports.AddInPort(this, multiplicity, streamSettings);
+			streamSettings.SetOwnPort(Ports.FindInPort(streamSettings.StreamID.StreamType, streamSettings.StreamID.SpecificType));
 		}
 
 		protected void AddContinuousDataInPort(List<StreamSettings> streamSettings, EnPortMultiplicity multiplicity)
@@ -216,7 +214,7 @@ namespace NorneMex.Core.Instruments.Contracts
 			Ports.AddContinuousDataInPort(this, multiplicity, streamSettings);
 			foreach (var streamSetting in streamSettings)
 			{
-				streamSetting.SetOwnPort(Ports.GetDataInPort(streamSetting.StreamID.StreamType, streamSetting.StreamID.SpecificType));
+				streamSetting.SetOwnPort(Ports.FindInPort(streamSetting.StreamID.StreamType, streamSetting.StreamID.SpecificType));
 			}
 		}
 
@@ -225,7 +223,7 @@ namespace NorneMex.Core.Instruments.Contracts
 			Ports.AddTriggeredDataInPort(this, multiplicity, streamSettings);
 			foreach (var streamSetting in streamSettings)
 			{
-				streamSetting.SetOwnPort(Ports.GetTriggeredDataInPort());
+				streamSetting.SetOwnPort(Ports.FindTriggeredDataInPort());
 			}
 		}
 

@@ -4,7 +4,7 @@ using NorneMex.Core.Ports;
 namespace NorneMex.Core.Instruments.Contracts
 {
     /// <summary>
-    /// Base of all instruments: identity and sync ports. Sync messages from a connected out port
+    /// Base of all instruments: identity, data ports and sync ports. Sync messages from a connected out port
     /// arrive at HandleSyncOutportMessage, answers of a connected in port at HandleSyncInportMessage;
     /// an instrument that acts on them overrides these.
     /// </summary>
@@ -12,11 +12,14 @@ namespace NorneMex.Core.Instruments.Contracts
     {
         public InstrumentIdentifier ID { get; protected set; }
 
+        public DataPorts Ports { get; private set; }
+
         public SynchronizationPorts SyncPorts { get; private set; }
 
         protected InstrumentBase()
         {
             ID = new InstrumentIdentifier();
+            Ports = new DataPorts();
             SyncPorts = new SynchronizationPorts();
         }
 
