@@ -1,5 +1,6 @@
+using System.IO;
 using Branelor.DataInterface;
-using Branelor.DataStream;
+using Branelor.RawDataFileIO;
 
 namespace TorvaDex
 {
@@ -12,5 +13,16 @@ namespace TorvaDex
         public static string ConfigFilePath { get; set; }
         public string BaseDataFilePath { get; set; }
         #endregion
+
+        /// <summary>
+        /// Reads the .mcd file into memory through MC_StreamNetLib and closes it again; throws
+        /// ExcFileIO when it cannot be opened.
+        /// </summary>
+        public IRawDataReader OpenMcdFile(ExperimentFileInfo info)
+        {
+            McdRawDataReader reader = new McdRawDataReader();
+            reader.FileOpen(Path.Combine(info.FileDirectory, info.FileName));
+            return reader;
+        }
     }
 }
