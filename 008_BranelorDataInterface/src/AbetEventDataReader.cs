@@ -214,6 +214,7 @@ namespace Branelor.DataInterface {
             List<int> channelIDs = new List<int>{0};
             settings.ChannelStateMap = new ChannelStateMap();
             settings.ChannelStateMap.GenerateMapFromHwIDs(channelIDs, channelIDs);
+            channelIDs.ForEach(id => settings.ChannelStateMap.Add(id, ChannelStateMap.EnChannelState.Digital));
             settings.MeaLayout = MeaLayout.GetStandardValidLinearLayout(channelIDs, "Abet", "Single", 1);
 
             return settings;
