@@ -11,6 +11,7 @@ namespace Examples
         private static readonly Dictionary<string, Action> Examples = new Dictionary<string, Action>
         {
             { "instrument", InstrumentExample.Run },
+            { "abet", AbetExample.Run },
         };
 
         public static int Main(string[] args)
