@@ -701,7 +701,9 @@ namespace NorneMex.Core.Instruments.Contracts
 		private void StopTasks()
 		{
 			// Clearing the flag and completing the queue ends both worker loops. Wait blocks until
-			// they return and rethrows any exception from them as an AggregateException.
+			// they return and rethrows any exception from them as an AggregateException. Data that
+			// arrives while stopped or suspended is dropped, as Add on the completed queue would throw.
+			IsAddToDataQueueAllowed = false;
 			consumeWorkRunning = false;
 			ContinuousWorkItems?.CompleteAdding();
 
