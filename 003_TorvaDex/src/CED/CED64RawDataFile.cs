@@ -163,7 +163,7 @@ namespace TorvaDex.CED
                 int nFid = handle.Create(name1, rdFileStatistics.NumberOfEntities, -1);
                 if (nFid < 0)
                 {
-                    string message = String.Format("Error creating file {0}. Error Code {1:d}. ", filename, nFid);
+                    string message = String.Format("Error creating file {0}. Error Code {1:d}. ", name1, nFid);
 
                     // Umlauts get a specific hint, and any other character above 127 gets the
                     // generic non-ASCII hint. Either way the conversion aborts with an exception
@@ -244,11 +244,11 @@ namespace TorvaDex.CED
                     else
                     {
                         WriteAnalogData(nFid, handle, analogStream.Stream, entities, scaleConversionFactor);
-
-                        // This reserves one channel per entity, counting the full entity list,
-                        // including entities removed above for having size 0.
-                        numChannels += stream.Value.Entities.Count;
                     }
+
+                    // This reserves one channel per entity, counting the full entity list,
+                    // including entities removed above for having size 0.
+                    numChannels += stream.Value.Entities.Count;
                 }
                 #endregion
 
@@ -807,6 +807,7 @@ namespace TorvaDex.CED
             // The probe read above advanced the reader, so the position is reset and the first
             // block is read again inside the loop.
             rawDataReader.SetReaderPosition(recCount, streamGuid);
+            var channelIDs = rawDataReader.RecordingHdr[recCount].AnalogStreams[streamGuid].Entities.GetIDs();
             DataChunk<Int32> streamFrame = firstDataChunk;
             do
             {
@@ -830,10 +831,11 @@ namespace TorvaDex.CED
                             sData = AdcConversion.ShiftingBits(streamFrame.Data, scaleConversionFactor);
                         }
                         
-                        // Only the first entity's write result becomes the start offset for the
-                        // next block. All other entities of the stream are written at the same n0,
-                        // which keeps their channels time-aligned block by block.
-                        blockNumOfSamples = fileHandle.WriteWaveS(nFid, i + numChannels, sData, sData.Length, n0);
+                        // Each block starts at the time of its first entity's chunk. All other
+                        // entities of the stream are written at the same n0, which keeps their
+                        // channels time-aligned block by block.
+                        n0 = streamFrame.TimeStamp;
+                        blockNumOfSamples = fileHandle.WriteWaveS(nFid, channelIDs.IndexOf(entityList[i]) + numChannels, sData, sData.Length, n0);
                     }
                     else
                     {
@@ -847,7 +849,7 @@ namespace TorvaDex.CED
                             sData = AdcConversion.ShiftingBits(streamFrame.Data, scaleConversionFactor);
                         }
                         
-                        fileHandle.WriteWaveS(nFid, i + numChannels, sData, sData.Length, n0);
+                        fileHandle.WriteWaveS(nFid, channelIDs.IndexOf(entityList[i]) + numChannels, sData, sData.Length, n0);
                     }
                 }
             } while (!streamFrame.Last);
@@ -867,6 +869,7 @@ namespace TorvaDex.CED
             for (int i = 0; i < entityList.Count; i++)
             {
                 int maximumNumberOfSegments = Convert.ToInt32(rawDataReader.RecordingHdr[recCount].GetSize(streamGuid, entityList[i]));
+                long preInterval = rawDataReader.RecordingHdr[recCount].SegmentStreams[streamGuid].Entities.GetItem(entityList[i]).PreInterval;
 
                 // The reader is repositioned to this entity on every pass of the outer loop. Each
                 // pass reads up to GetSize segments, and passes repeat until the last frame read
@@ -894,7 +897,7 @@ namespace TorvaDex.CED
                             var sData = streamFrame.Segments[key].Select(AdcConversion.MapAdcIntValueToShort)
                                 .ToArray();
 
-                            markItem.m_Time = streamFrame.TimeStamp;
+                            markItem.m_Time = streamFrame.TimeStamp - preInterval;
 
                             fileHandle.Write1WaveMark(nFid, i + numChannels, markItem, sData, sData.Length);
                         }
@@ -905,7 +908,7 @@ namespace TorvaDex.CED
                             // range instead of using the plain per-value mapping.
                             var sData = AdcConversion.MapValuesFrom24BitTo16Bit(streamFrame.Segments[key],
                                 min_max_info.StreamMax, min_max_info.StreamMin);
-                            markItem.m_Time = streamFrame.TimeStamp;
+                            markItem.m_Time = streamFrame.TimeStamp - preInterval;
                             fileHandle.Write1WaveMark(nFid, i + numChannels, markItem, sData, sData.Length);
                         }
                     }
