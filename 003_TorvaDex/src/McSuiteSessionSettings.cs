@@ -54,7 +54,7 @@ namespace TorvaDex
                 return string.Empty;
             }
 
-            string dataFileName = streamSettings.GetDataFileName(fileName, arrayName);
+            string dataFileName = streamSettings.GetDataFileName(fileName, arrayName, string.Empty);
             return Path.Combine(BaseDataFilePath, dataFileName);
         }
 
@@ -83,8 +83,7 @@ namespace TorvaDex
                 int channelIndex = 0;
                 foreach (var channelId in channelIds)
                 {
-                    // This reads recording header 1, while GetRawDataVector reads header 0.
-                    var channelData = reader.GetChannelData<int>(1, streamGuid, channelId);
+                    var channelData = reader.GetChannelData<int>(0, streamGuid, channelId);
                     long samples = 0;
                     foreach (var signalData in channelData)
                     {

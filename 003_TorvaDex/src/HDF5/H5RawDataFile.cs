@@ -965,8 +965,7 @@ namespace TorvaDex.HDF5
                             }
                             else if (actDataEvent.Info.Length == 4)
                             {
-                                // This array has six values for a five-row dataset.
-                                eventEntityDataSet.WriteToBufferCol(i, new long[] { actDataEvent.TimeStamp, actDataEvent.Duration, actDataEvent.Info[0], actDataEvent.Info[1], actDataEvent.Info[2], actDataEvent.Info[3] });
+                                eventEntityDataSet.WriteToBufferCol(i, new long[] { actDataEvent.TimeStamp, actDataEvent.Duration, actDataEvent.Info[0], actDataEvent.Info[1], actDataEvent.Info[2] });
                             }
 
                         }
@@ -1231,7 +1230,7 @@ namespace TorvaDex.HDF5
                             else
                                 bufferSizeSegmentData = chunkSize;
 
-                            using (var eventEntityDataSet = new Hyperslab3DimDataSet<Int32>(groupId, segmentDataSetName, columns, rows,
+                            using (var eventEntityDataSet = new Hyperslab3DimDataSet<Int32>(groupId, segmentDataSetName, rows, columns,
                                 bufferSizeSegmentData, chunkSize, DataFilterPipeline))
                             {
                                 do
