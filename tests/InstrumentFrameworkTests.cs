@@ -240,6 +240,11 @@ namespace Tests
 
             outPort.OnEvtOutPortMessage(new SyncMessageEventArgs(outPort, EnSyncMessageAction.Start) { MessageName = "video" });
             inPort.OnEvtInPortMessage(new SyncMessageEventArgs(inPort, EnSyncMessageAction.Stop) { MessageName = "done" });
+            // After the disconnect, neither side hears the other.
+            inPort.HandleDisconnectFromOutPort(outPort.SyncPortID);
+            outPort.OnEvtOutPortMessage(new SyncMessageEventArgs(outPort, EnSyncMessageAction.Stop) { MessageName = "late" });
+            inPort.OnEvtInPortMessage(new SyncMessageEventArgs(inPort, EnSyncMessageAction.Stop) { MessageName = "late" });
+            Assert.True(inPort.CanConnectToSyncOutPort(outPort).IsOK());
             Assert.Equal(new[] { "sync Start video" }, instrument.Log);
             Assert.Equal(new[] { "reply done" }, camera.Log);
         }

@@ -276,20 +276,18 @@ namespace NorneMex.Core.Ports
 
         public void HandleDisconnectFromOutPort(SyncPortID outPortID)
         {
-            // Looks the output up again from its owner's ports by ID. If nothing matches, only the
-            // message subscription is skipped.
+            // Looks the output up again from its owner's ports by ID. If nothing matches, the
+            // message subscriptions are skipped.
             var outport = outPortID.ParentInstrument.SyncPorts.GetSyncOutPorts().ToList().Find(port => port.SyncPortID.Equals(outPortID));
             if (outport != null)
             {
                 outport.EvtOutPortMessage -= HandleEvtOutPortMessage;
+                // Connect subscribed the output's handler to this input's messages.
+                EvtInPortMessage -= outport.HandleEvtInPortMessage;
             }
 
             // The counter drops even when the output was not found.
             numberOfConnections--;
-            // Takes the owner's first output port, not the matched one; it throws if the owner has
-            // no outputs.
-            var syncInPort = outPortID.ParentInstrument.SyncPorts.GetSyncOutPort();
-            syncInPort.EvtInPortMessage -= HandleEvtInPortMessage;
         }
 
         private void SubscribeToInPortMessage(SyncPort syncPort)
