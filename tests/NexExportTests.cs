@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using Branelor.RawDataFileIO;
 using TalvaBex;
+using TorvaDex.Nex;
+using TorvaDex.Utilities;
 using Xunit;
 
 namespace Tests
@@ -53,53 +56,73 @@ namespace Tests
             return (freq, beg, end, vars);
         }
 
-        [Fact]
-        public void VariablesOfEveryKindAreWrittenInTheNexLayout()
+        static readonly string Sample = Path.Combine(AppContext.BaseDirectory, "../../../../stubs/sample/Recording.msrd");
+
+        // Converts a recording as Program does: all streams selected, NexRawDataFile.ConvertData.
+        static (double Freq, int Beg, int End, List<NexVar> Vars) Export(string recording)
         {
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".nex");
             try
             {
-                using (var file = new NexFileNet(path, 1000, 0, 5000, 5))
-                {
-                    using (var n = new NeuronNet("n", 1000)) { n.AddTimestampRange(new[] { 1, 7 }); file.SaveFileVariable(n); }
-                    using (var e = new EventNet("e", 1000)) { e.AddTimestampRange(new[] { 3 }); file.SaveFileVariable(e); }
-                    using (var i = new IntervalNet("i", 1000)) { i.AddTimestampIntervalRange(new[] { 10, 30 }, new[] { 20, 40 }); file.SaveFileVariable(i); }
-                    using (var w = new WaveformNet("w", 1000))
-                    {
-                        w.WaveformSamplePoints = 2;
-                        w.WaveformFrequency = 500;
-                        w.AddWaveform(4, new short[] { 1, 2 });
-                        w.AddWaveform(9, new short[] { 3, 4 });
-                        file.SaveFileVariable(w);
-                    }
-                    using (var c = new ContinuousNet("c", 1000))
-                    {
-                        c.SampleFrequency = 1000;
-                        c.ADtoMilliVolt = 0.5;
-                        c.MilliVoltOffset = -2;
-                        c.AddSignalFragment(0, new short[] { 5, 6 });
-                        c.ContinueCurrentSignalFragment(new short[] { 7 });
-                        c.AddSignalFragment(100, new short[] { 8 });
-                        Assert.Equal(4, c.SamplePoints);
-                        file.SaveFileVariable(c);
-                    }
-                }
-                var (freq, beg, end, vars) = ReadNex(path);
-                Assert.Equal((1000.0, 0, 5000), (freq, beg, end));
-                Assert.Equal(new[] { "n", "e", "i", "w", "c" }, vars.Select(v => v.Name));
-                Assert.Equal(new[] { 0, 1, 2, 3, 5 }, vars.Select(v => v.Type));
-                Assert.Equal(new[] { 1, 7 }, vars[0].Ts);
-                Assert.Equal(new[] { 3 }, vars[1].Ts);
-                Assert.Equal(new[] { 10, 30, 20, 40 }, vars[2].Ts.Concat(vars[2].Ends));
-                Assert.Equal(new[] { 4, 9 }, vars[3].Ts);
-                Assert.Equal((2, 500.0), (vars[3].NPointsWave, vars[3].WFrequency));
-                Assert.Equal(new short[] { 1, 2, 3, 4 }, vars[3].Values);
-                var c2 = vars[4];
-                Assert.Equal(new[] { 0, 100, 0, 3 }, c2.Ts.Concat(c2.FragmentStarts));
-                Assert.Equal(new short[] { 5, 6, 7, 8 }, c2.Values);
-                Assert.Equal((1000.0, 0.5, -2.0), (c2.WFrequency, c2.ADtoMV, c2.MVOffset));
+                var reader = new Reader();
+                reader.FileOpen(recording);
+                var header = reader.RecordingHdr[0];
+                var infos = new ExportSettingsInfos();
+                infos.SetSelectedStreamGuids(header.AnalogStreams.Keys.Concat(header.EventStreams.Keys)
+                    .Concat(header.SegmentStreams.Keys).Concat(header.TimeStampStreams.Keys).ToList());
+                using (var nex = new NexRawDataFile(path))
+                    nex.ConvertData(reader, infos);
+                return ReadNex(path);
             }
             finally { File.Delete(path); }
+        }
+
+        [Fact]
+        public void SampleExportsOneVariablePerEntity()
+        {
+            var (freq, beg, end, vars) = Export(Sample);
+            // The 100 µs tick of the analog channels gives 10 kHz; the 10 ms recording ends at tick 100.
+            Assert.Equal((10000.0, 0, 100), (freq, beg, end));
+            Assert.Equal(new[] {
+                "AnSt-Label_E1_ID_0_Str_Electrode Raw Data", "AnSt-Label_E2_ID_1_Str_Electrode Raw Data",
+                "EvSt-Label_TTL 1_ID_0_Str_Digital Events", "SeSt-Label_Spikes E1_ID_0_Str_Spike Cutouts",
+                "TsSt-Label_Heartbeat_ID_0_Str_Heartbeat Timestamps" }, vars.Select(v => v.Name));
+            Assert.Equal(new[] { 5, 5, 2, 3, 0 }, vars.Select(v => v.Type));
+            foreach (var (c, sign) in new[] { (vars[0], 1), (vars[1], -1) })
+            {
+                Assert.Equal(new[] { 0, 0 }, c.Ts.Concat(c.FragmentStarts));
+                Assert.Equal(Enumerable.Range(0, 100).Select(i => (short)(sign * i)), c.Values);
+                Assert.Equal((10000.0, 1e-9, 0.0), (c.WFrequency, c.ADtoMV, c.MVOffset));
+            }
+            // Events at 1000, 3000 (500 µs long) and 7500 µs; one has a duration, so all are intervals.
+            Assert.Equal(new[] { 10, 30, 75, 10, 35, 75 }, vars[2].Ts.Concat(vars[2].Ends));
+            // Cut-outs at 2000 and 6000 µs start 200 µs earlier.
+            var w = vars[3];
+            Assert.Equal(new[] { 18, 58 }, w.Ts);
+            Assert.Equal((5, 10000.0, 1e-9), (w.NPointsWave, w.WFrequency, w.ADtoMV));
+            Assert.Equal(new short[] { 10, 20, 30, 20, 10, -5, -10, -15, -10, -5 }, w.Values);
+            Assert.Equal(new[] { 5, 25, 45, 65, 85 }, vars[4].Ts);
+        }
+
+        [Fact]
+        public void ContinuousDataIsSplitIntoFragmentsAtGaps()
+        {
+            // E1 gets 1e6 samples (read chunk by chunk): 400000 at 0 µs, 400000 right after them and
+            // 200000 after a 10 s gap, the values being the chunk's number.
+            string Chunk(long ts, int n, int v) => $"<Chunk ID=\"0\" TimeStamp=\"{ts}\">{string.Join(" ", Enumerable.Repeat(v, n))}</Chunk>";
+            string text = System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(Sample), "<Chunk .*</Chunk>", "")
+                .Replace("</InfoStreamAnalog>", Chunk(0, 400000, 1) + Chunk(40000000, 400000, 2) + Chunk(90000000, 200000, 3) + "</InfoStreamAnalog>");
+            string recording = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".msrd");
+            File.WriteAllText(recording, text);
+            try
+            {
+                var c = Export(recording).Vars[0];
+                Assert.Equal(new[] { 0, 900000 }, c.Ts);
+                Assert.Equal(new[] { 0, 800000 }, c.FragmentStarts);
+                Assert.Equal(new[] { (1, 400000), (2, 400000), (3, 200000) },
+                    c.Values.GroupBy(v => (int)v).Select(g => (g.Key, g.Count())));
+            }
+            finally { File.Delete(recording); }
         }
 
         [Fact]

@@ -41,7 +41,7 @@ namespace TorvaDex.Nex
             {
                 string evSeriesName = "SeSt-Label_" + entity.Label + "_ID_" + entity.ID.ToString() + "_Str_" + item.Value.Label;
 
-                using (var nexWaveformNet = new WaveformNet(evSeriesName, 1e+6))
+                using (var nexWaveformNet = new WaveformNet(evSeriesName, (double)BranelorRawDataDefintions.ConvertTickInMicroSecToFrequencyInHz((int)entity.SourceChannels.Values.First().Tick)))
                 {
                     int bitsToShift = nexRawDataFile.StreamScaleConversionFactor[item.Key];
 
@@ -130,7 +130,7 @@ namespace TorvaDex.Nex
             {
                 string evSeriesName = "SeSt-Label_" + entity.Label + "_ID_" + entity.ID.ToString() + "_Str_" + item.Value.Label;
 
-                using (var nexWaveformNet = new WaveformNet(evSeriesName, 1e+6))
+                using (var nexWaveformNet = new WaveformNet(evSeriesName, (double)BranelorRawDataDefintions.ConvertTickInMicroSecToFrequencyInHz((int)entity.SourceChannels.Values.First().Tick)))
                 {
                     var channelSampleRate = entity.SourceChannels.Values.FirstOrDefault();
                     if (channelSampleRate.Unit.Type == enUnit.None)

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System;
 using System.Linq;
 using TorvaDex.BranelorRawData;
-using TorvaDex.BranelorRawDataStream;
 
 namespace TorvaDex.Nex
 {
