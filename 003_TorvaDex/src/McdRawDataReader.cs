@@ -13,8 +13,9 @@ namespace TorvaDex
     /// <summary>
     /// An .mcd file read through MC_StreamNetLib and held in memory as one recording (ID 0): raw data
     /// streams as analog streams (entity ID = channel HWID), trigger streams as event streams (entity 0)
-    /// and spike streams as segment streams (entity ID = channel HWID). Times are µs from the start of
-    /// the recording. Reading is cursor based per entity: SetReaderPosition rewinds (or seeks) and
+    /// and spike streams as segment streams (entity ID = channel HWID). Values are the AD values minus
+    /// the stream's AD zero, as Int32 with ADZero 0, so that value × ConversionFactor is the physical
+    /// value in every export. Times are µs from the start of the recording. Reading is cursor based per entity: SetReaderPosition rewinds (or seeks) and
     /// ReadNext* give the items in time order, Last set on the final one, null after it.
     /// </summary>
     public class McdRawDataReader : IRawDataReader
@@ -92,11 +93,12 @@ namespace TorvaDex
                 CMC_StreamNet stream = file.GetStream(s);
                 string id = stream.GetBufferID();
                 var guid = new Guid(s, 0, 0, Encoding.ASCII.GetBytes(id));
+                int zero = stream.GetADZero();
                 var channels = Enumerable.Range(0, stream.GetChannelCount()).Select(i => stream.GetChannel(i))
                     .Select(c => new InfoChannel
                     {
-                        ID = c.GetHWID(), Label = c.GetName(), Tick = 1000000 / stream.GetSampleRate(), ADZero = stream.GetADZero(), ADCBits = 16,
-                        RawDataType = enRawDataType.UInt16, RawDataBytes = 2,
+                        ID = c.GetHWID(), Label = c.GetName(), Tick = 1000000 / stream.GetSampleRate(), ADZero = 0, ADCBits = 16,
+                        RawDataType = enRawDataType.Int32, RawDataBytes = 4,
                         Unit = stream.GetUnitSign() == "V" ? new Unit(enUnit.V, -12) : new Unit(enUnit.None, 0),
                         ConversionFactor = (long)Math.Round(stream.GetUnitsPerAD() * (stream.GetUnitSign() == "V" ? 1e12 : 1))
                     }).ToList();
@@ -133,7 +135,7 @@ namespace TorvaDex
                         CMC_EvtSpikeNet evt = chunk.GetFirstEvtSpike();
                         if (evt != null)
                             do entities[evt.GetHWID()].Segments.Add((FromStart(evt), evt.GetUnitID(),
-                                Enumerable.Range(0, evt.GetCount()).Select(i => (long)(ushort)evt.GetADData(i)).ToArray())); while (evt.Next());
+                                Enumerable.Range(0, evt.GetCount()).Select(i => (long)(ushort)evt.GetADData(i) - zero).ToArray())); while (evt.Next());
                     });
                 }
                 else
@@ -159,7 +161,7 @@ namespace TorvaDex
                         {
                             var values = new long[size / channels.Count];
                             for (int k = 0; k < values.Length; k++)
-                                values[k] = (ushort)chunk.GetADData(k * channels.Count + i);
+                                values[k] = (ushort)chunk.GetADData(k * channels.Count + i) - zero;
                             entities[channels[i].ID].Chunks.Add((ts, values));
                         }
                     });
