@@ -7,15 +7,14 @@ namespace NorneMex.Core.Instruments.TriggerHandling
     /// <summary>
     /// Collects trigger events and turns each into a window from PreTrigger before the trigger to
     /// PostTrigger after it (µs). Windows of overlapping triggers are kept apart, so data inside
-    /// both belongs to each. A trigger is taken once: a second event with the same Guid, or
-    /// without a Guid at the same time stamp, is ignored.
+    /// both belongs to each. A trigger is taken once: a second event at the same time stamp with
+    /// the same Guid (or, like the first, without one) is ignored.
     /// </summary>
     public class TriggerIntervalHandler
     {
         private readonly object syncLock = new object();
         private readonly List<long> pendingTriggers = new List<long>();
         private readonly HashSet<(long, Guid?)> seenTriggers = new HashSet<(long, Guid?)>();
-        private readonly HashSet<Guid> seenGuids = new HashSet<Guid>();
 
         public long PreTrigger { get; private set; }
         public long PostTrigger { get; private set; }
@@ -43,7 +42,6 @@ namespace NorneMex.Core.Instruments.TriggerHandling
             {
                 Reset();
                 seenTriggers.Clear();
-                seenGuids.Clear();
             }
         }
 
@@ -62,7 +60,7 @@ namespace NorneMex.Core.Instruments.TriggerHandling
         {
             lock (syncLock)
             {
-                if (guid.HasValue ? !seenGuids.Add(guid.Value) : !seenTriggers.Add((timestamp, null)))
+                if (!seenTriggers.Add((timestamp, guid)))
                     return;
                 int pos = pendingTriggers.FindLastIndex(t => t <= timestamp) + 1;
                 pendingTriggers.Insert(pos, timestamp);
