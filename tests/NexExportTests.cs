@@ -126,6 +126,21 @@ namespace Tests
         }
 
         [Fact]
+        public void MilliVoltOffsetTakesOffTheAdZero()
+        {
+            // NEX gives mV = value × ADtoMV + MVOffset; the recording's value is (raw − ADZero) × factor.
+            string recording = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".msrd");
+            File.WriteAllText(recording, File.ReadAllText(Sample).Replace("ADZero=\"0\"", "ADZero=\"10\""));
+            try
+            {
+                var vars = Export(recording).Vars;
+                Assert.Equal(-10e-9, vars[0].MVOffset, 15);
+                Assert.Equal(-10e-9, vars[3].MVOffset, 15);
+            }
+            finally { File.Delete(recording); }
+        }
+
+        [Fact]
         public void TimestampsAreConvertedToTheFileFrequency()
         {
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".nex");

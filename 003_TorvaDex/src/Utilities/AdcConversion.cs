@@ -165,8 +165,8 @@ namespace TorvaDex.Utilities
             {
                 var exponent = unit.Exponent + 3;
                 var scalingFactor = conversionFactor * System.Math.Pow(10, exponent);
+                var offset = -adZero * scalingFactor;
                 scalingFactor *= System.Math.Pow(2, adcScaleFactor);
-                var offset = adZero * scalingFactor;
 
                 var returnValue = new System.Tuple<double, double>(scalingFactor, offset);
                 return returnValue;
@@ -184,7 +184,7 @@ namespace TorvaDex.Utilities
             {
                 var exponent = unit.Exponent + 3;
                 var scalingFactor = conversionFactor * System.Math.Pow(10, exponent);
-                var offset = adZero * scalingFactor;
+                var offset = -adZero * scalingFactor;
 
                 var returnValue = new System.Tuple<double, double>(scalingFactor, offset);
                 return returnValue;
