@@ -373,7 +373,7 @@ API i32 CMCSAInfoSpike_GetPostTrigger_us(CMCSAInfoSpike* i) { return i->post_us;
 API CMCLayout* CMCLayout_ctor(CMCLayout* l) { return new (l) CMCLayout{}; }
 API void CMCLayout_dtor(CMCLayout* l) { l->~CMCLayout(); }
 API unsigned CMCLayout_GetCount(CMCLayout* l) { return l->total; }
-API void CMCLayout_InitLayoutIfNeeded(CMCLayout* l, i32 type, unsigned total, unsigned elec, unsigned anlg, unsigned digi, bool force) {
+API void CMCLayout_InitLayoutIfNeeded(CMCLayout* l, MeaSourceType type, unsigned total, unsigned elec, unsigned anlg, unsigned digi, bool force) {
     l->Init(type, total, elec, anlg, digi, force);
 }
 API i32 CMCLayout_GetNumberOfConfigAmps(CMCLayout* l) { return (i32)l->ampl.entries.size(); }
