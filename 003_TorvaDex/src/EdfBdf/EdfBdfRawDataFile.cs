@@ -809,7 +809,7 @@ namespace TorvaDex.EdfBdf
             }
             else
             {
-                digitalMaximum = 32767;
+                digitalMaximum = this.exportType == EdfBdfExportType.Bdf ? 8388607 : 32767;
                 digitalMinimum = -digitalMaximum - 1;
             }
         }
