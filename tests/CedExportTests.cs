@@ -1,63 +1,207 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using Branelor.RawDataFileIO;
 using SelsaVel;
+using TorvaDex;
+using TorvaDex.CED;
+using TorvaDex.Utilities;
 using Xunit;
 
 namespace Tests
 {
     public class CedExportTests
     {
-        [Fact]
-        public void WrapperWritesChannelsAndReadsThemBack()
+        private static readonly string Sample = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "stubs", "sample", "Recording.msrd");
+
+        // As Program converts a raw data file: all streams selected, the default ADC bits of the input type.
+        private static void Export(string input, string output)
         {
-            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".smrx");
-            var ced = new CED64LibNet();
-            int fid = ced.Create(path, 4, -1);
-            Assert.True(fid >= 0);
-            Assert.Equal(0, ced.SetTimeBase(fid, 1e-6));
-            Assert.Equal(0, ced.SetWaveChan(fid, 1, 50, 1, 20000));
-            ced.SetChanTitle(fid, 1, "E:ch1");
-            ced.SetChanUnits(fid, 1, "mV");
-            ced.SetChanComment(fid, 1, "Analog");
-            Assert.Equal(150, ced.WriteWaveS(fid, 1, new short[] { 1, -2, 3 }, 3, 0));
-            Assert.Equal(250, ced.WriteWaveS(fid, 1, new short[] { 4, 5 }, 2, 150));
-            Assert.Equal(0, ced.SetEventChan(fid, 2, 100, 2));
-            Assert.Equal(0, ced.WriteEvents(fid, 2, new long[] { 10, 70 }, 2));
-            Assert.Equal(0, ced.SetMarkerChan(fid, 3, 100, 5));
-            Assert.Equal(0, ced.WriteMarkers(fid, 3, new S64MarkerNet { m_Time = 33, m_Code1 = 7 }, 1));
-            Assert.Equal(0, ced.SetExtMarkChan(fid, 4, 20000, 6, 3, 1, 50));
-            Assert.Equal(0, ced.Write1WaveMark(fid, 4, new S64MarkerNet { m_Time = 500 }, new short[] { 9, 8 }, 2));
-            Assert.True(ced.WriteEvents(fid, 2, new long[] { 5 }, 1) < 0);
-            Assert.Equal(0, ced.CloseFile(fid));
+            IRawDataReader reader = new Reader();
+            reader.FileOpen(input);
+            var header = reader.RecordingHdr.Values.First();
+            var info = new ExportSettingsInfos();
+            info.SetSelectedStreamGuids(header.AnalogStreams.Keys.Concat(header.EventStreams.Keys).Concat(header.FrameStreams.Keys)
+                .Concat(header.SegmentStreams.Keys).Concat(header.TimeStampStreams.Keys).ToList());
+            new CED64RawDataFile(output).ConvertData(reader, new AdditionalConversionInfo { DefaultAdcBits = 16 }, info);
+        }
+
+        private static string Dir()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        private static string Variant(string dir, Action<XElement> edit)
+        {
+            var doc = XDocument.Load(Sample);
+            edit(doc.Root);
+            var path = Path.Combine(dir, "variant.msrd");
+            doc.Save(path);
+            return path;
+        }
+
+        private static (int kind, string title, string units, string comment) Channel(CED64LibNet ced, int fid, int chan)
+        {
+            ced.GetChanTitle(fid, chan, out string title, 64);
+            ced.GetChanUnits(fid, chan, out string units, 64);
+            ced.GetChanComment(fid, chan, out string comment, 64);
+            return (ced.ChanType(fid, chan), title, units, comment);
+        }
+
+        private static long[] Times(CED64LibNet ced, int fid, int chan)
+        {
+            var times = new List<long>();
+            for (int n = 1; ; n++)
+            {
+                long t = (long)ced.PrevNTime(fid, chan, long.MaxValue, 0, n, -1, 0);
+                if (t < 0)
+                    return times.AsEnumerable().Reverse().ToArray();
+                times.Add(t);
+            }
+        }
+
+        private static short[] Wave(CED64LibNet ced, int fid, int chan, out long first)
+        {
+            var data = new short[1000];
+            int n = ced.ReadWaveS(fid, chan, data, data.Length, 0, long.MaxValue, out first, -1);
+            return data[..n];
+        }
+
+        [Fact]
+        public void SampleExportsOneChannelPerEntityWithItsData()
+        {
+            var dir = Dir();
             try
             {
-                fid = ced.OpenFile(path, 1);
+                var path = Path.Combine(dir, "Recording.smrx");
+                Export(Sample, path);
+                var ced = new CED64LibNet();
+                int fid = ced.OpenFile(path, 1);
                 Assert.True(fid >= 0);
-                Assert.Equal(1e-6, ced.GetTimeBase(fid));
-                Assert.Equal(new[] { 1, 2, 5, 6 }, new[] { ced.ChanType(fid, 1), ced.ChanType(fid, 2), ced.ChanType(fid, 3), ced.ChanType(fid, 4) });
-                Assert.Equal(50UL, ced.ChanDivide(fid, 1));
-                ced.GetChanTitle(fid, 1, out string title, 32);
-                ced.GetChanUnits(fid, 1, out string units, 32);
-                ced.GetChanComment(fid, 1, out string comment, 32);
-                Assert.Equal(("E:ch1", "mV", "Analog"), (title, units, comment));
-                var wave = new short[10];
-                Assert.Equal(5, ced.ReadWaveS(fid, 1, wave, 10, 0, 1000, out long first, -1));
-                Assert.Equal(0, first);
-                Assert.Equal(new short[] { 1, -2, 3, 4, 5 }, wave[..5]);
-                Assert.Equal(200UL, ced.ChanMaxTime(fid, 1));
-                Assert.Equal(70UL, ced.PrevNTime(fid, 2, 1000, 0, 1, -1, 0));
-                Assert.Equal(10UL, ced.PrevNTime(fid, 2, 1000, 0, 2, -1, 0));
-                var marks = new S64MarkerNet[2];
-                Assert.Equal(1, ced.ReadExtMarks(fid, 3, marks, null, 2, 0, 1000, -1));
-                Assert.Equal((33L, (byte)7), (marks[0].m_Time, marks[0].m_Code1));
-                var points = new short[3];
-                Assert.Equal(1, ced.ReadExtMarks(fid, 4, marks, points, 2, 0, 1000, -1));
-                Assert.Equal(new short[] { 9, 8, 0 }, points);
+                Assert.Equal((1, ":E1", "mV", "InfoStreamAnalog"), Channel(ced, fid, 1));
+                Assert.Equal((1, ":E2", "mV", "InfoStreamAnalog"), Channel(ced, fid, 2));
+                Assert.Equal((6, "Spikes E1", "mV", "InfoStreamSegment"), Channel(ced, fid, 3));
+                Assert.Equal((2, "TTL 1", "", "InfoStreamEvent"), Channel(ced, fid, 4));
+                Assert.Equal((5, "Heartbeat", "", "InfoStreamTimeStamp"), Channel(ced, fid, 5));
+                Assert.Equal(Enumerable.Range(0, 100).Select(i => (short)i), Wave(ced, fid, 1, out long first1));
+                Assert.Equal(Enumerable.Range(0, 100).Select(i => (short)-i), Wave(ced, fid, 2, out long first2));
+                Assert.Equal((0L, 0L), (first1, first2));
+                var marks = new S64MarkerNet[4];
+                var points = new short[20];
+                Assert.Equal(2, ced.ReadExtMarks(fid, 3, marks, points, 4, 0, long.MaxValue, -1));
+                Assert.Equal(new long[] { 1800, 5800 }, marks.Take(2).Select(m => m.m_Time));
+                Assert.Equal(new short[] { 10, 20, 30, 20, 10, -5, -10, -15, -10, -5 }, points[..10]);
+                Assert.Equal(new long[] { 1000, 3000, 7500 }, Times(ced, fid, 4));
+                Assert.Equal(new long[] { 500, 2500, 4500, 6500, 8500 }, Times(ced, fid, 5));
                 Assert.Equal(0, ced.CloseFile(fid));
             }
             finally
             {
-                File.Delete(path);
+                Directory.Delete(dir, true);
+            }
+        }
+        [Fact]
+        public void TimeBaseIsOneMicrosecondAndWavesKeepTheirChunkTicks()
+        {
+            var dir = Dir();
+            try
+            {
+                // 20 kHz (tick 50 µs); the first chunks start at 1000 µs, the second ones after a gap at 6000 µs
+                var input = Variant(dir, root =>
+                {
+                    foreach (var channel in root.Descendants("InfoChannel"))
+                        channel.SetAttributeValue("Tick", 50);
+                    foreach (var chunk in root.Descendants("Chunk"))
+                        chunk.SetAttributeValue("TimeStamp", (int)chunk.Attribute("TimeStamp") == 0 ? 1000 : 6000);
+                });
+                var path = Path.Combine(dir, "ticks.smr");
+                Export(input, path);
+                var ced = new CED64LibNet();
+                int fid = ced.OpenFile(path, 1);
+                Assert.Equal(1e-6, ced.GetTimeBase(fid));
+                Assert.Equal(50UL, ced.ChanDivide(fid, 1));
+                Assert.Equal(20000, ced.GetIdealRate(fid, 1));
+                Assert.Equal(Enumerable.Range(0, 50).Select(i => (short)i), Wave(ced, fid, 1, out long first));
+                Assert.Equal(1000, first);
+                var data = new short[100];
+                Assert.Equal(50, ced.ReadWaveS(fid, 2, data, 100, 3500, long.MaxValue, out first, -1));
+                Assert.Equal((6000L, (short)-50), (first, data[0]));
+                Assert.Equal(0.00845, ced.TicksToSecs(fid, (long)ced.ChanMaxTime(fid, 2)), 9);
+                ced.CloseFile(fid);
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void ChannelsAreNumberedOnOverStreamsAndEmptyEntitiesKeepTheirChannel()
+        {
+            var dir = Dir();
+            try
+            {
+                // E1 has no samples; a second analog stream (Auxilary, X1 and X2) has none at all
+                var input = Variant(dir, root =>
+                {
+                    var analog = root.Descendants("InfoStreamAnalog").First();
+                    var second = new XElement(analog);
+                    second.Elements("Chunk").Remove();
+                    var info = second.Element("StreamInfo");
+                    info.SetAttributeValue("Stream", "a2a2a2a2-0000-4000-8000-000000000005");
+                    info.SetAttributeValue("DataSubType", "Auxilary");
+                    foreach (var channel in info.Elements("InfoChannel"))
+                        channel.SetAttributeValue("Label", "X" + ((int)channel.Attribute("ID") + 1));
+                    analog.AddAfterSelf(second);
+                    analog.Elements("Chunk").Where(c => (int)c.Attribute("ID") == 0).Remove();
+                });
+                var path = Path.Combine(dir, "streams.smrx");
+                Export(input, path);
+                var ced = new CED64LibNet();
+                int fid = ced.OpenFile(path, 1);
+                var titles = Enumerable.Range(1, 7).Select(c => Channel(ced, fid, c)).Select(c => (c.kind, c.title)).ToArray();
+                Assert.Equal(new[] { (1, ":E1"), (1, ":E2"), (1, "A:X1"), (1, "A:X2"), (6, "Spikes E1"), (2, "TTL 1"), (5, "Heartbeat") }, titles);
+                Assert.Empty(Wave(ced, fid, 1, out _));
+                Assert.Equal(Enumerable.Range(0, 100).Select(i => (short)-i), Wave(ced, fid, 2, out _));
+                Assert.Equal(new long[] { 1000, 3000, 7500 }, Times(ced, fid, 6));
+                Assert.Equal(5, Times(ced, fid, 7).Length);
+                ced.CloseFile(fid);
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void SeveralRecordingsGetTheRecordingIndexBeforeTheSmrOrSmrxExtension()
+        {
+            var dir = Dir();
+            try
+            {
+                var input = Variant(dir, root =>
+                {
+                    var second = new XElement(root.Element("Recording"));
+                    second.SetAttributeValue("ID", 1);
+                    root.Add(second);
+                });
+                Export(input, Path.Combine(dir, "rec.smr"));
+                Export(input, Path.Combine(dir, "rec.smrx"));
+                Export(Sample, Path.Combine(dir, "one.smr"));
+                Assert.Equal(new[] { "one.smr", "rec0.smr", "rec0.smrx", "rec1.smr", "rec1.smrx", "variant.msrd" },
+                    Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+                var ced = new CED64LibNet();
+                int fid = ced.OpenFile(Path.Combine(dir, "rec1.smrx"), 1);
+                Assert.Equal(new long[] { 1000, 3000, 7500 }, Times(ced, fid, 4));
+                ced.CloseFile(fid);
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
             }
         }
     }
