@@ -71,39 +71,30 @@ namespace Tests
             return data[..n];
         }
 
-        [Fact]
-        public void SampleExportsOneChannelPerEntityWithItsData()
+        // Checks a CED file written from the sample: a channel per entity with its data.
+        internal static void AssertHoldsSample(string path)
         {
-            var dir = Dir();
-            try
-            {
-                var path = Path.Combine(dir, "Recording.smrx");
-                Export(Sample, path);
-                var ced = new CED64LibNet();
-                int fid = ced.OpenFile(path, 1);
-                Assert.True(fid >= 0);
-                Assert.Equal((1, ":E1", "mV", "InfoStreamAnalog"), Channel(ced, fid, 1));
-                Assert.Equal((1, ":E2", "mV", "InfoStreamAnalog"), Channel(ced, fid, 2));
-                Assert.Equal((6, "Spikes E1", "mV", "InfoStreamSegment"), Channel(ced, fid, 3));
-                Assert.Equal((2, "TTL 1", "", "InfoStreamEvent"), Channel(ced, fid, 4));
-                Assert.Equal((5, "Heartbeat", "", "InfoStreamTimeStamp"), Channel(ced, fid, 5));
-                Assert.Equal(Enumerable.Range(0, 100).Select(i => (short)i), Wave(ced, fid, 1, out long first1));
-                Assert.Equal(Enumerable.Range(0, 100).Select(i => (short)-i), Wave(ced, fid, 2, out long first2));
-                Assert.Equal((0L, 0L), (first1, first2));
-                var marks = new S64MarkerNet[4];
-                var points = new short[20];
-                Assert.Equal(2, ced.ReadExtMarks(fid, 3, marks, points, 4, 0, long.MaxValue, -1));
-                Assert.Equal(new long[] { 1800, 5800 }, marks.Take(2).Select(m => m.m_Time));
-                Assert.Equal(new short[] { 10, 20, 30, 20, 10, -5, -10, -15, -10, -5 }, points[..10]);
-                Assert.Equal(new long[] { 1000, 3000, 7500 }, Times(ced, fid, 4));
-                Assert.Equal(new long[] { 500, 2500, 4500, 6500, 8500 }, Times(ced, fid, 5));
-                Assert.Equal(0, ced.CloseFile(fid));
-            }
-            finally
-            {
-                Directory.Delete(dir, true);
-            }
+            var ced = new CED64LibNet();
+            int fid = ced.OpenFile(path, 1);
+            Assert.True(fid >= 0);
+            Assert.Equal((1, ":E1", "mV", "InfoStreamAnalog"), Channel(ced, fid, 1));
+            Assert.Equal((1, ":E2", "mV", "InfoStreamAnalog"), Channel(ced, fid, 2));
+            Assert.Equal((6, "Spikes E1", "mV", "InfoStreamSegment"), Channel(ced, fid, 3));
+            Assert.Equal((2, "TTL 1", "", "InfoStreamEvent"), Channel(ced, fid, 4));
+            Assert.Equal((5, "Heartbeat", "", "InfoStreamTimeStamp"), Channel(ced, fid, 5));
+            Assert.Equal(Enumerable.Range(0, 100).Select(i => (short)i), Wave(ced, fid, 1, out long first1));
+            Assert.Equal(Enumerable.Range(0, 100).Select(i => (short)-i), Wave(ced, fid, 2, out long first2));
+            Assert.Equal((0L, 0L), (first1, first2));
+            var marks = new S64MarkerNet[4];
+            var points = new short[20];
+            Assert.Equal(2, ced.ReadExtMarks(fid, 3, marks, points, 4, 0, long.MaxValue, -1));
+            Assert.Equal(new long[] { 1800, 5800 }, marks.Take(2).Select(m => m.m_Time));
+            Assert.Equal(new short[] { 10, 20, 30, 20, 10, -5, -10, -15, -10, -5 }, points[..10]);
+            Assert.Equal(new long[] { 1000, 3000, 7500 }, Times(ced, fid, 4));
+            Assert.Equal(new long[] { 500, 2500, 4500, 6500, 8500 }, Times(ced, fid, 5));
+            Assert.Equal(0, ced.CloseFile(fid));
         }
+
         [Fact]
         public void TimeBaseIsOneMicrosecondAndWavesKeepTheirChunkTicks()
         {

@@ -97,14 +97,9 @@ namespace Tests
             return e;
         }
 
-        [Fact]
-        public void CsvExportWritesOneFilePerStreamWithTheSampleValues()
+        // Checks the CSV files written from the sample into dir: one file per stream with its values.
+        internal static void AssertCsvHoldsSample(string dir)
         {
-            string dir = Dir();
-            var (reader, info) = Open(Sample);
-            var warnings = new ASCIIRawDataFile(Path.Combine(dir, "Recording.csv")).ConvertData(reader, new AdditionalConversionInfo { DefaultAdcBits = 16 }, info);
-
-            Assert.Empty(warnings);
             string[] Lines(string stream) => File.ReadAllLines(Path.Combine(dir, "Recording_Recording-0_(" + stream + ".csv"));
             var analog = Lines("Electrode Raw Data)_ANALOG");
             Assert.Equal(new[] { "File version: 1", "Stream label: Electrode Raw Data", "Stream type: ANALOG", "Data subtype: Electric", "" }, analog.Skip(1).Take(5));
@@ -119,16 +114,10 @@ namespace Tests
             Assert.Equal(4, Directory.GetFiles(dir).Length);
         }
 
-        [Theory]
-        [InlineData(EdfBdfExportType.Edf)]
-        [InlineData(EdfBdfExportType.Bdf)]
-        public void EdfAndBdfExportsWriteTheSampleChannels(EdfBdfExportType type)
+        // Checks an EDF+ or BDF+ file written from the sample: header and samples of the analog channels.
+        internal static void AssertEdfHoldsSample(string path, bool bdf)
         {
-            string path = Path.Combine(Dir(), type == EdfBdfExportType.Edf ? "Recording.edf" : "Recording.bdf");
-            Assert.True(ExportEdf(Sample, path, type, 16).IsOK());
-
             var edf = Read(path);
-            bool bdf = type == EdfBdfExportType.Bdf;
             Assert.Equal(bdf ? "\u00ffBIOSEMI" : "0       ", edf.Version);
             Assert.Equal(bdf ? "BDF+C" : "EDF+C", edf.Reserved);
             Assert.Equal(("06.05.24", "07.08.09"), (edf.StartDate, edf.StartTime));

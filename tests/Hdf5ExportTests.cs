@@ -50,15 +50,27 @@ namespace Tests
     {
         public static string SamplePath(string name) => Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/sample", name));
 
-        /// <summary>Checks an HDF5 file written from stubs/sample/Recording.msrd.</summary>
-        internal static void AssertHoldsSample(string file)
+        /// <summary>
+        /// Checks an HDF5 file written from stubs/sample/Recording.msrd. Through its settings file the
+        /// sample's analog stream is an Electrode stream, which H5RawDataFile writes no data for.
+        /// </summary>
+        internal static void AssertHoldsSample(string file, bool analogData)
         {
             const string rec = "/Data/Recording_0/";
-            var analog = H5Read.Dataset<int>(file, rec + "AnalogStream/Stream_0/ChannelData", out var dims);
-            Assert.Equal(new long[] { 2, 100 }, dims);
-            Assert.Equal(Enumerable.Range(0, 100), analog.Take(100));
-            Assert.Equal(Enumerable.Range(0, 100).Select(i => -i), analog.Skip(100));
-            Assert.Equal(new long[] { 0, 0, 99 }, H5Read.Dataset<long>(file, rec + "AnalogStream/Stream_0/ChannelDataTimeStamps", out _));
+            long[] dims;
+            if (analogData)
+            {
+                var analog = H5Read.Dataset<int>(file, rec + "AnalogStream/Stream_0/ChannelData", out dims);
+                Assert.Equal(new long[] { 2, 100 }, dims);
+                Assert.Equal(Enumerable.Range(0, 100), analog.Take(100));
+                Assert.Equal(Enumerable.Range(0, 100).Select(i => -i), analog.Skip(100));
+                Assert.Equal(new long[] { 0, 0, 99 }, H5Read.Dataset<long>(file, rec + "AnalogStream/Stream_0/ChannelDataTimeStamps", out _));
+                string channels = H5Read.Dump(file, "-d", rec + "AnalogStream/Stream_0/InfoChannel");
+                Assert.Contains("\"E1\"", channels);
+                Assert.Contains("\"E2\"", channels);
+            }
+            else
+                Assert.DoesNotContain("ChannelData", H5Read.Dump(file, "-n"));
 
             var events = H5Read.Dataset<long>(file, rec + "EventStream/Stream_0/EventEntity_0", out dims);
             long n = dims[1];
@@ -75,35 +87,10 @@ namespace Tests
             Assert.Equal(new long[] { 2000, 6000 }, H5Read.Dataset<long>(file, rec + "SegmentStream/Stream_0/SegmentData_ts_0", out _).Take(2));
             Assert.Equal(new long[] { 500, 2500, 4500, 6500, 8500 }, H5Read.Dataset<long>(file, rec + "TimeStampStream/Stream_0/TimeStampEntity_0", out _).Take(5));
 
-            string channels = H5Read.Dump(file, "-d", rec + "AnalogStream/Stream_0/InfoChannel");
-            Assert.Contains("\"E1\"", channels);
-            Assert.Contains("\"E2\"", channels);
             Assert.Contains("Multi Channel Experimenter", H5Read.Dump(file, "-a", "/Data/ProgramName"));
         }
 
         [Fact]
-        public void SampleConvertsToHdf5()
-        {
-            var reader = new Reader();
-            reader.FileOpen(SamplePath("Recording.msrd"));
-            var infos = new ExportSettingsInfos();
-            var header = reader.RecordingHdr.Values.First();
-            infos.SetSelectedStreamGuids(header.AnalogStreams.Keys.Concat(header.EventStreams.Keys).Concat(header.SegmentStreams.Keys).Concat(header.TimeStampStreams.Keys).ToList());
-            var factory = new H5FilterPipelineFactory(new H5Filter[] { new GzipFilter { CompressionLevel = 5 }, new ShufflingFilter() },
-                new Dictionary<H5Filter.TypeId, bool> { { H5Filter.TypeId.GZIP, true }, { H5Filter.TypeId.SHUFFLING, true } });
-            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".h5");
-            try
-            {
-                using (var h5 = new H5RawDataFile(file, factory.GetConfiguredH5FilterPipeline(), 5))
-                {
-                    var result = h5.ConvertData(reader, new AdditionalConversionInfo(), infos, false, string.Empty, null);
-                    Assert.True(result.Item1.IsOK(), result.Item1.Message);
-                }
-                AssertHoldsSample(file);
-            }
-            finally { File.Delete(file); }
-        }
-            [Fact]
         public void FilterPipelineFactoryGivesCopiesOfEnabledFiltersOnly()
         {
             var gzip = new GzipFilter { CompressionLevel = 3 };

@@ -68,10 +68,10 @@ namespace Tests
             return path;
         }
 
-        [Fact]
-        public void ConvertData_WritesTheAcquisitionItsStreamsSamplesAndEvents()
+        // Checks an HDF5New file written from the sample: the acquisition, its streams, samples and events.
+        internal static void AssertHoldsSample(string path)
         {
-            var file = H5F.open(Export(Sample), H5F.OpenMode.ACC_RDONLY);
+            var file = H5F.open(path, H5F.OpenMode.ACC_RDONLY);
             var acquisition = H5G.open(file, "/Acquisition");
             var duration = new long[1];
             var attribute = H5A.open(acquisition, "Duration");

@@ -77,10 +77,10 @@ namespace Tests
             finally { File.Delete(path); }
         }
 
-        [Fact]
-        public void SampleExportsOneVariablePerEntity()
+        // Checks a .nex file written from the sample: a variable per entity with its values.
+        internal static void AssertHoldsSample(string path)
         {
-            var (freq, beg, end, vars) = Export(Sample);
+            var (freq, beg, end, vars) = ReadNex(path);
             // The 100 µs tick of the analog channels gives 10 kHz; the 10 ms recording ends at tick 100.
             Assert.Equal((10000.0, 0, 100), (freq, beg, end));
             Assert.Equal(new[] {

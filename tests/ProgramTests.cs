@@ -1,0 +1,134 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>The program MCDataConv as users run it: the built program started as a process.</summary>
+    public class ProgramTests
+    {
+        private static readonly string Program = Path.Combine(AppContext.BaseDirectory, "MCDataConv.dll");
+        private static readonly string SampleDir = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/sample"));
+
+        private static (int code, string output) Run(params string[] args)
+        {
+            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true };
+            psi.ArgumentList.Add(Program);
+            foreach (var a in args) psi.ArgumentList.Add(a);
+            using var p = Process.Start(psi);
+            p.StandardInput.Close();
+            string output = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            return (p.ExitCode, output);
+        }
+
+        // Paths that wait for a key need a terminal: script gives them one, and a key is sent.
+        private static (int code, string output) RunInTerminal(string args)
+        {
+            var psi = new ProcessStartInfo("script") { RedirectStandardOutput = true, RedirectStandardInput = true };
+            foreach (var a in new[] { "-qec", "dotnet " + Program + " " + args, "/dev/null" }) psi.ArgumentList.Add(a);
+            using var p = Process.Start(psi);
+            p.StandardInput.Write("x");
+            p.StandardInput.Close();
+            string output = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            return (p.ExitCode, output);
+        }
+
+        private static string Dir()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        [Fact]
+        public void NoArgumentsPrintsTheHelp()
+        {
+            var (code, output) = Run();
+            Assert.Equal(1, code);
+            Assert.Contains("Usage: MCDataConv [OPTION] [-t exportType] [FILES]", output);
+            Assert.Contains("hdf5new, hdf5, ced, ced64, nex, edf, bdf, ascii", output);
+            Assert.Contains(".msrs", output);
+        }
+
+        [Fact]
+        public void VersionFlagAndParseErrorsAreReported()
+        {
+            var (code, output) = RunInTerminal("-v");
+            Assert.Equal(1, code);
+            Assert.Contains("Version: 1.0.0.0", output);
+            foreach (var (args, message) in new[] { ("-x a.msrs", "Unknown option: -x"), ("-t pdf a.msrs", "Unknown export type: pdf"),
+                ("a.txt", "Unsupported input file: a.txt"), ("-t hdf5", "No input file given."), ("-c 12 a.msrs", "Invalid compression level: 12") })
+            {
+                (code, output) = RunInTerminal(args);
+                Assert.Equal(1, code);
+                Assert.Contains("Error parsing arguments: " + message, output);
+            }
+        }
+
+        [Theory]
+        [InlineData("hdf5", "Recording.h5")]
+        [InlineData("hdf5new", "Recording_New.h5")]
+        [InlineData("ced", "Recording.smr")]
+        [InlineData("ced64", "Recording.smrx")]
+        [InlineData("nex", "Recording.nex")]
+        [InlineData("edf", "Recording.edf")]
+        [InlineData("bdf", "Recording.bdf")]
+        [InlineData("ascii", "")]
+        public void SettingsFileConvertsToEachExportType(string type, string file)
+        {
+            string dir = Dir();
+            try
+            {
+                var (code, output) = Run("-t", type, "-o", dir, Path.Combine(SampleDir, "Recording.msrs"));
+                Assert.Equal(0, code);
+                Assert.DoesNotContain("Error", output);
+                string path = Path.Combine(dir, file);
+                switch (type)
+                {
+                    case "hdf5": Hdf5ExportTests.AssertHoldsSample(path, false); break;
+                    case "hdf5new": Hdf5NewExportTests.AssertHoldsSample(path); break;
+                    case "ced": case "ced64": CedExportTests.AssertHoldsSample(path); break;
+                    case "nex": NexExportTests.AssertHoldsSample(path); break;
+                    case "edf": case "bdf": EdfCsvExportTests.AssertEdfHoldsSample(path, type == "bdf"); break;
+                    default: EdfCsvExportTests.AssertCsvHoldsSample(dir); break;
+                }
+            }
+            finally { Directory.Delete(dir, true); }
+        }
+
+        [Fact]
+        public void RawFileConvertsAndAFailingInputDoesNotStopTheOthers()
+        {
+            string dir = Dir();
+            try
+            {
+                string raw = Path.Combine(dir, "Recording.mwd");
+                File.Copy(Path.Combine(SampleDir, "Recording.msrd"), raw);
+                string missing = Path.Combine(dir, "Missing.msrs");
+                var (code, output) = Run("-t", "hdf5", missing, raw);
+                Assert.Equal(0, code);
+                Assert.Contains("Error converting file " + missing + " to HDF5", output);
+                Hdf5ExportTests.AssertHoldsSample(Path.Combine(dir, "Recording_mwd.h5"), true);
+            }
+            finally { Directory.Delete(dir, true); }
+        }
+
+        [Fact]
+        public void McdFileConverts()
+        {
+            string dir = Dir();
+            try
+            {
+                var (code, output) = Run("-t", "ascii", "-o", dir, Path.Combine(SampleDir, "Recording.mcd"));
+                Assert.Equal(0, code);
+                Assert.DoesNotContain("Error", output);
+                Assert.NotEmpty(Directory.GetFiles(dir, "Recording_*.csv"));
+            }
+            finally { Directory.Delete(dir, true); }
+        }
+    }
+}
