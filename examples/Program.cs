@@ -12,6 +12,7 @@ namespace Examples
         {
             { "instrument", InstrumentExample.Run },
             { "abet", AbetExample.Run },
+            { "session", SessionSettingsExample.Run },
         };
 
         public static int Main(string[] args)
