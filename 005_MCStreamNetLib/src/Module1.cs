@@ -65,8 +65,6 @@ internal class Module1
     [DllImport("mcstream", CallingConvention = CallingConvention.Cdecl, EntryPoint = "CMCSAChannel_SetChID")]
     internal static extern unsafe void yi(CMCSAChannel* p0, int p1);
     [DllImport("mcstream", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe int CMCSAChannel_GetChID(CMCSAChannel* p0);
-    [DllImport("mcstream", CallingConvention = CallingConvention.Cdecl)]
     internal static extern unsafe short CMCSAChannel_GetHWID(CMCSAChannel* p0);
     [DllImport("mcstream", CallingConvention = CallingConvention.Cdecl)]
     internal static extern unsafe sbyte* CMCSAChannel_GetName(CMCSAChannel* p0);

@@ -305,7 +305,6 @@ API CMCSAChunk* CMCSAStream_GetChunk(CMCSAStream* s, i32 i) { return &s->chunks[
 API CMCSAInfoSpike* CMCSAStream_GetInfoSpike(CMCSAStream* s) { return s->hasInfo ? &s->info : nullptr; }
 
 API void CMCSAChannel_SetChID(CMCSAChannel* c, i32 id) { c->id = id; }
-API i32 CMCSAChannel_GetChID(CMCSAChannel* c) { return c->id; }
 API i16 CMCSAChannel_GetHWID(CMCSAChannel* c) { return c->hwid; }
 API const char* CMCSAChannel_GetName(CMCSAChannel* c) { return c->name.c_str(); }
 

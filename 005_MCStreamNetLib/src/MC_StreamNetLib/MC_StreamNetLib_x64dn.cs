@@ -20,11 +20,6 @@ namespace MC_StreamNetLib
             Module1.yi(m_channel, lChID);
         }
 
-        public int GetChID()
-        {
-            return Module1.CMCSAChannel_GetChID(m_channel);
-        }
-
         public short GetHWID()
         {
             return Module1.CMCSAChannel_GetHWID(m_channel);
