@@ -14,7 +14,7 @@ namespace Tests
 {
     public class CedExportTests
     {
-        private static readonly string Sample = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "stubs", "sample", "Recording.msrd");
+        private static readonly string Sample = TestFiles.Sample("Recording.msrd");
 
         // As Program converts a raw data file: all streams selected, the default ADC bits of the input type.
         private static void Export(string input, string output)
@@ -26,22 +26,6 @@ namespace Tests
             info.SetSelectedStreamGuids(header.AnalogStreams.Keys.Concat(header.EventStreams.Keys).Concat(header.FrameStreams.Keys)
                 .Concat(header.SegmentStreams.Keys).Concat(header.TimeStampStreams.Keys).ToList());
             new CED64RawDataFile(output).ConvertData(reader, new AdditionalConversionInfo { DefaultAdcBits = 16 }, info);
-        }
-
-        private static string Dir()
-        {
-            var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
-
-        private static string Variant(string dir, Action<XElement> edit)
-        {
-            var doc = XDocument.Load(Sample);
-            edit(doc.Root);
-            var path = Path.Combine(dir, "variant.msrd");
-            doc.Save(path);
-            return path;
         }
 
         private static (int kind, string title, string units, string comment) Channel(CED64LibNet ced, int fid, int chan)
@@ -98,11 +82,11 @@ namespace Tests
         [Fact]
         public void TimeBaseIsOneMicrosecondAndWavesKeepTheirChunkTicks()
         {
-            var dir = Dir();
+            var dir = TestFiles.NewDir();
             try
             {
                 // 20 kHz (tick 50 µs); the first chunks start at 1000 µs, the second ones after a gap at 6000 µs
-                var input = Variant(dir, root =>
+                var input = TestFiles.Variant(dir, root =>
                 {
                     foreach (var channel in root.Descendants("InfoChannel"))
                         channel.SetAttributeValue("Tick", 50);
@@ -133,11 +117,11 @@ namespace Tests
         [Fact]
         public void ChannelsAreNumberedOnOverStreamsAndEmptyEntitiesKeepTheirChannel()
         {
-            var dir = Dir();
+            var dir = TestFiles.NewDir();
             try
             {
                 // E1 has no samples; a second analog stream (Auxilary, X1 and X2) has none at all
-                var input = Variant(dir, root =>
+                var input = TestFiles.Variant(dir, root =>
                 {
                     var analog = root.Descendants("InfoStreamAnalog").First();
                     var second = new XElement(analog);
@@ -171,14 +155,14 @@ namespace Tests
         [Fact]
         public void SeveralRecordingsGetTheRecordingIndexBeforeTheSmrOrSmrxExtension()
         {
-            var dir = Dir();
+            var dir = TestFiles.NewDir();
             try
             {
-                var input = Variant(dir, root =>
+                var input = TestFiles.Variant(dir, root =>
                 {
-                    var second = new XElement(root.Element("Recording"));
+                    var second = new XElement(root);
                     second.SetAttributeValue("ID", 1);
-                    root.Add(second);
+                    root.AddAfterSelf(second);
                 });
                 Export(input, Path.Combine(dir, "rec.smr"));
                 Export(input, Path.Combine(dir, "rec.smrx"));

@@ -15,15 +15,6 @@ namespace Tests
 {
     public class DataInterfaceTests
     {
-        private static readonly string SampleDir = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/sample"));
-
-        private static string NewDir()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
-
         private static (ResultTuple, StreamSettingsPersistent) Open(string dir, string baseName)
         {
             var result = new SettingsFileHandler(dir, dir).OpenSettingsFile(baseName, out StreamSettingsPersistent ssp, false, out ExperimentSettingsInfo _);
@@ -33,12 +24,12 @@ namespace Tests
         [Fact]
         public void SampleSettingsFileGivesWhatProgramReads()
         {
-            var (result, ssp) = Open(SampleDir, "Recording");
+            var (result, ssp) = Open(TestFiles.SampleDir, "Recording");
             Assert.True(result.IsOK(), result.Message);
 
             // Every stream of the raw file finds its settings entry by Guid, as Program's GetAllStreamInfo looks it up.
             var reader = new Reader();
-            reader.FileOpen(Path.Combine(SampleDir, "Recording." + StreamSettingsPersistent.SampledDataFileExtension));
+            reader.FileOpen(TestFiles.Sample("Recording." + StreamSettingsPersistent.SampledDataFileExtension));
             var header = reader.RecordingHdr[0];
             var guids = header.AnalogStreams.Keys.Concat(header.EventStreams.Keys).Concat(header.SegmentStreams.Keys).Concat(header.TimeStampStreams.Keys);
             var found = guids.Select(g => ssp.AllSettings.Find(x => x.StreamID.Guid == g)).ToList();
@@ -63,23 +54,23 @@ namespace Tests
             Assert.Equal((2, 2), (info.TotalElectrodeChannels, info.SelectedElectrodeChannels));
             Assert.Equal(10000, info.RecordingDuration);
             Assert.Equal("Spike Cutouts: Spike Detector-1", info.SpikeCutoutToolTip);
-            info.PathToDataFiles = SampleDir;
+            info.PathToDataFiles = TestFiles.SampleDir;
             info.BaseFileName = "Recording";
             StreamSettingsPersistent.GetRawDataFileSize(info);
-            Assert.Equal(new FileInfo(Path.Combine(SampleDir, "Recording.msrd")).Length, info.FileSize);
+            Assert.Equal(new FileInfo(TestFiles.Sample("Recording.msrd")).Length, info.FileSize);
             Assert.Equal(SettingsFileInfo.EnDataFileErrorType.None, info.DataFileErrorType);
         }
 
         [Fact]
         public void MultiFileAndMultiLinearRecordingsNameOneRawFilePerArrayOrSerial()
         {
-            string sample = File.ReadAllText(Path.Combine(SampleDir, "Recording.msrs"));
+            string sample = File.ReadAllText(TestFiles.Sample("Recording.msrs"));
             var multiFile = new Regex("<String>A</String>").Replace(sample
                 .Replace("<AllInOneFile>True", "<AllInOneFile>False").Replace("<MultiwellType>0", "<MultiwellType>1"),
                 "<String>A</String><String>B</String><String>?3</String>", 1);
             var multiLinear = sample.Replace("<MultiLinearType>0</MultiLinearType>",
                 "<MultiLinearType>1</MultiLinearType><MultiLinearLayoutInfo><SerialNumbers><String>111</String><String>222</String></SerialNumbers></MultiLinearLayoutInfo>");
-            string dir = NewDir();
+            string dir = TestFiles.NewDir();
             try
             {
                 SettingsFileInfo Make(string xml, params string[] rawFiles)
@@ -120,8 +111,8 @@ namespace Tests
         [Fact]
         public void MissingOrMalformedSettingsFileGivesFailedResult()
         {
-            string sample = File.ReadAllText(Path.Combine(SampleDir, "Recording.msrs"));
-            string dir = NewDir();
+            string sample = File.ReadAllText(TestFiles.Sample("Recording.msrs"));
+            string dir = TestFiles.NewDir();
             try
             {
                 var (missing, none) = Open(dir, "Recording");
@@ -151,7 +142,7 @@ namespace Tests
         [Fact]
         public void AbetEventFileMergesIntoReaderWithAndWithoutDurationCorrection()
         {
-            string dir = NewDir();
+            string dir = TestFiles.NewDir();
             try
             {
                 string abet = Path.Combine(dir, "abet.xml");
@@ -163,7 +154,7 @@ namespace Tests
 
                 // A second recording whose event stream is digital, plus a digital stop trigger stream at 9000 µs.
                 Guid start = new Guid("e1e1e1e1-0000-4000-8000-000000000002"), stop = new Guid("e2e2e2e2-0000-4000-8000-000000000002");
-                string xml = File.ReadAllText(Path.Combine(SampleDir, "Recording.msrd"));
+                string xml = File.ReadAllText(TestFiles.Sample("Recording.msrd"));
                 string block = Regex.Match(xml, "<InfoStreamEvent>.*?</InfoStreamEvent>", RegexOptions.Singleline).Value;
                 string startBlock = block.Replace("\"TTL\"", "\"Digital\"");
                 string stopBlock = Regex.Replace(startBlock.Replace(start.ToString(), stop.ToString()), "<Event .*?/>\\s*", "")
@@ -187,7 +178,7 @@ namespace Tests
                 }
 
                 // The sample's TTL stream is no digital trigger, so the markers come back as written.
-                Assert.Equal(new[] { (1000L, 200L), (5000L, 400L) }, Read(Path.Combine(SampleDir, "Recording.msrd"), out var plain, "Lever"));
+                Assert.Equal(new[] { (1000L, 200L), (5000L, 400L) }, Read(TestFiles.Sample("Recording.msrd"), out var plain, "Lever"));
                 var streams = plain.RecordingHdr[0].EventStreams;
                 Assert.Equal(3, streams.Count);
                 foreach (var (name, index) in new[] { ("Lever", 0), ("Light", 1) })

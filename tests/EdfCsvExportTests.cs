@@ -18,24 +18,7 @@ namespace Tests
 {
     public class EdfCsvExportTests
     {
-        private static readonly string Sample = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "stubs", "sample", "Recording.msrd");
-
-        private static string Dir()
-        {
-            var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
-
-        // The sample with its first analog stream changed, or a copy of it added, saved into dir.
-        private static string Variant(string dir, Action<XElement> edit)
-        {
-            var doc = XDocument.Load(Sample);
-            edit(doc.Root.Element("Recording"));
-            string path = Path.Combine(dir, "variant.msrd");
-            doc.Save(path);
-            return path;
-        }
+        private static readonly string Sample = TestFiles.Sample("Recording.msrd");
 
         // As Program converts a raw data file: all streams selected.
         private static (IRawDataReader reader, ExportSettingsInfos info) Open(string input)
@@ -140,9 +123,9 @@ namespace Tests
         [Fact]
         public void EdfRecordLengthAndSampleCountsFollowTheSampleRates()
         {
-            string dir = Dir();
+            string dir = TestFiles.NewDir();
             // a second analog stream at 1 kHz: every tenth sample of the first
-            string input = Variant(dir, rec =>
+            string input = TestFiles.Variant(dir, rec =>
             {
                 var copy = new XElement(rec.Element("InfoStreamAnalog"));
                 copy.Element("StreamInfo").SetAttributeValue("Stream", "a2a2a2a2-0000-4000-8000-000000000005");
@@ -167,8 +150,8 @@ namespace Tests
         [Fact]
         public void ChannelInfoOf24BitDataIsShiftedForEdfAndKeptForBdf()
         {
-            string dir = Dir();
-            string input = Variant(dir, rec =>
+            string dir = TestFiles.NewDir();
+            string input = TestFiles.Variant(dir, rec =>
             {
                 var analog = rec.Element("InfoStreamAnalog");
                 foreach (var c in analog.Descendants("InfoChannel")) c.SetAttributeValue("ADCBits", "24");
@@ -192,8 +175,8 @@ namespace Tests
         [Fact]
         public void CsvFileNamesOfSeveralStreams()
         {
-            string dir = Dir();
-            string input = Variant(dir, rec =>
+            string dir = TestFiles.NewDir();
+            string input = TestFiles.Variant(dir, rec =>
             {
                 var copy = new XElement(rec.Element("InfoStreamAnalog"));
                 copy.Element("StreamInfo").SetAttributeValue("Stream", "a2a2a2a2-0000-4000-8000-000000000005");

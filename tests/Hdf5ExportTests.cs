@@ -48,8 +48,6 @@ namespace Tests
 
     public class Hdf5ExportTests
     {
-        public static string SamplePath(string name) => Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/sample", name));
-
         /// <summary>
         /// Checks an HDF5 file written from stubs/sample/Recording.msrd. Through its settings file the
         /// sample's analog stream is an Electrode stream, which H5RawDataFile writes no data for.
@@ -185,7 +183,7 @@ namespace Tests
         [Fact]
         public void SessionSettingsGiveTheSelectedElectrodeSamples()
         {
-            var settings = new McSuiteSessionSettings { BaseDataFilePath = Path.GetDirectoryName(SamplePath("Recording.msrs")) };
+            var settings = new McSuiteSessionSettings { BaseDataFilePath = TestFiles.SampleDir };
             McSuiteSessionSettings.ConfigFilePath = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../006_McsDataCommandLineConverter/ConfigFiles"));
             settings.OpenSettingsFile("Recording");
             Assert.Equal("Multi Channel Experimenter", settings.GetRawDataReader().FileHdr.ProgramName);

@@ -15,7 +15,7 @@ namespace Tests
 {
     public class Hdf5NewExportTests
     {
-        private static readonly string Sample = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "stubs", "sample", "Recording.msrd");
+        private static readonly string Sample = TestFiles.Sample("Recording.msrd");
 
         // As Program's GenerateH5File converts a raw data file.
         private static string Export(string input)
@@ -59,15 +59,6 @@ namespace Tests
             return data;
         }
 
-        private static string Variant(Action<XElement> edit)
-        {
-            var doc = XDocument.Load(Sample);
-            edit(doc.Root.Element("Recording"));
-            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".msrd");
-            doc.Save(path);
-            return path;
-        }
-
         // Checks an HDF5New file written from the sample: the acquisition, its streams, samples and events.
         internal static void AssertHoldsSample(string path)
         {
@@ -106,7 +97,7 @@ namespace Tests
         {
             // UInt16 channels lose their ADZero; a stream without entities gets no group; frames go in blocks of a
             // tenth of a second ([frames, Width, Height]) with their time range; timestamp streams are not written.
-            var input = Variant(recording =>
+            var input = TestFiles.Variant(TestFiles.NewDir(), recording =>
             {
                 foreach (var channel in recording.Descendants("InfoChannel"))
                 {

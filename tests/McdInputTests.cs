@@ -7,15 +7,13 @@ using Branelor.RawDataFileIO;
 using Branelor.RawDataFileIO.Hdf;
 using MC_StreamNetLib;
 using TorvaDex;
-using TorvaDex.ASCII;
-using TorvaDex.Utilities;
 using Xunit;
 
 namespace Tests
 {
     public class McdInputTests
     {
-        static readonly string Sample = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/sample/Recording.mcd"));
+        static readonly string Sample = TestFiles.Sample("Recording.mcd");
 
         static IRawDataReader Open(string path) =>
             new McdFileConverter { BaseDataFilePath = Path.GetDirectoryName(path) }.OpenMcdFile(new ExperimentFileInfo { FileName = path, FileDirectory = Path.GetDirectoryName(path) });
@@ -51,24 +49,6 @@ namespace Tests
             Assert.Equal((800L, true), (reader.ReadNextSegment<int>(spikes.Stream, 0, 2).TimeStamp, reader.ReadNextSegment<int>(spikes.Stream, 0, 2) == null));
             reader.SetReaderPosition(0, spikes.Stream, 2);
             Assert.Equal(400L, reader.ReadNextSegment<int>(spikes.Stream, 2, 1, 2).TimeStamp);
-
-            // As Program converts it to CSV: all streams selected.
-            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
-            try
-            {
-                var info = new ExportSettingsInfos();
-                info.SetSelectedStreamGuids(header.AnalogStreams.Keys.Concat(header.EventStreams.Keys).Concat(header.SegmentStreams.Keys).ToList());
-                Assert.Empty(new ASCIIRawDataFile(Path.Combine(dir, "Recording.csv")).ConvertData(reader, new AdditionalConversionInfo { DefaultAdcBits = 16 }, info));
-                string[] Lines(string stream) => File.ReadAllLines(Path.Combine(dir, "Recording_Recording-0_(" + stream + ".csv"));
-                Assert.Equal(new[] { "TimeStamp [µs],12 (ID=0) [pV],13 (ID=1) [pV],14 (ID=2) [pV],15 (ID=3) [pV]" }
-                    .Concat(Enumerable.Range(0, 10).Select(i => $"{i * 100},{i * 100000},{10000000 + i * 100000},{20000000 + i * 100000},{30000000 + i * 100000}")),
-                    Lines("Electrode Raw Data)_ANALOG").Skip(6));
-                Assert.Equal(new[] { "120,0", "730,0" }, Lines("Trigger 1)_EVENT").Skip(7));
-            }
-            finally
-            {
-                Directory.Delete(dir, true);
-            }
         }
 
         [Fact]

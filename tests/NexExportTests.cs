@@ -56,7 +56,7 @@ namespace Tests
             return (freq, beg, end, vars);
         }
 
-        static readonly string Sample = Path.Combine(AppContext.BaseDirectory, "../../../../stubs/sample/Recording.msrd");
+        static readonly string Sample = TestFiles.Sample("Recording.msrd");
 
         // Converts a recording as Program does: all streams selected, NexRawDataFile.ConvertData.
         static (double Freq, int Beg, int End, List<NexVar> Vars) Export(string recording)

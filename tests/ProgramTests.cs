@@ -10,7 +10,6 @@ namespace Tests
     public class ProgramTests
     {
         private static readonly string Program = Path.Combine(AppContext.BaseDirectory, "MCDataConv.dll");
-        private static readonly string SampleDir = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/sample"));
 
         private static (int code, string output) Run(params string[] args)
         {
@@ -35,13 +34,6 @@ namespace Tests
             string output = p.StandardOutput.ReadToEnd();
             p.WaitForExit();
             return (p.ExitCode, output);
-        }
-
-        private static string Dir()
-        {
-            var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            Directory.CreateDirectory(dir);
-            return dir;
         }
 
         [Fact]
@@ -80,10 +72,10 @@ namespace Tests
         [InlineData("ascii", "")]
         public void SettingsFileConvertsToEachExportType(string type, string file)
         {
-            string dir = Dir();
+            string dir = TestFiles.NewDir();
             try
             {
-                var (code, output) = Run("-t", type, "-o", dir, Path.Combine(SampleDir, "Recording.msrs"));
+                var (code, output) = Run("-t", type, "-o", dir, TestFiles.Sample("Recording.msrs"));
                 Assert.Equal(0, code);
                 Assert.DoesNotContain("Error", output);
                 string path = Path.Combine(dir, file);
@@ -103,11 +95,11 @@ namespace Tests
         [Fact]
         public void RawFileConvertsAndAFailingInputDoesNotStopTheOthers()
         {
-            string dir = Dir();
+            string dir = TestFiles.NewDir();
             try
             {
                 string raw = Path.Combine(dir, "Recording.mwd");
-                File.Copy(Path.Combine(SampleDir, "Recording.msrd"), raw);
+                File.Copy(TestFiles.Sample("Recording.msrd"), raw);
                 string missing = Path.Combine(dir, "Missing.msrs");
                 var (code, output) = Run("-t", "hdf5", missing, raw);
                 Assert.Equal(0, code);
@@ -120,13 +112,17 @@ namespace Tests
         [Fact]
         public void McdFileConverts()
         {
-            string dir = Dir();
+            string dir = TestFiles.NewDir();
             try
             {
-                var (code, output) = Run("-t", "ascii", "-o", dir, Path.Combine(SampleDir, "Recording.mcd"));
+                var (code, output) = Run("-t", "ascii", "-o", dir, TestFiles.Sample("Recording.mcd"));
                 Assert.Equal(0, code);
                 Assert.DoesNotContain("Error", output);
-                Assert.NotEmpty(Directory.GetFiles(dir, "Recording_*.csv"));
+                string[] Lines(string stream) => File.ReadAllLines(Path.Combine(dir, "Recording_Recording-0_(" + stream + ".csv"));
+                Assert.Equal(new[] { "TimeStamp [µs],12 (ID=0) [pV],13 (ID=1) [pV],14 (ID=2) [pV],15 (ID=3) [pV]" }
+                    .Concat(Enumerable.Range(0, 10).Select(i => $"{i * 100},{i * 100000},{10000000 + i * 100000},{20000000 + i * 100000},{30000000 + i * 100000}")),
+                    Lines("Electrode Raw Data)_ANALOG").Skip(6));
+                Assert.Equal(new[] { "120,0", "730,0" }, Lines("Trigger 1)_EVENT").Skip(7));
             }
             finally { Directory.Delete(dir, true); }
         }
