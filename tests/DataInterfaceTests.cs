@@ -41,7 +41,7 @@ namespace Tests
 
             var dfi = ssp.RecorderDataFileSettings;
             Assert.Equal(new Version(2, 20, 0, 23000), new Version(dfi.SwVersion));
-            Assert.Equal("MEA2100-Mini", dfi.DeviceID.Name);
+            Assert.Equal("MEA-Mini", dfi.DeviceID.Name);
             Assert.False(dfi.DeviceID.IsW2100Device() || dfi.DeviceID.IsMea256Device());
             Assert.Null(dfi.MultiLinearLayoutInfo);
 

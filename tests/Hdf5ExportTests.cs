@@ -85,7 +85,7 @@ namespace Tests
             Assert.Equal(new long[] { 2000, 6000 }, H5Read.Dataset<long>(file, rec + "SegmentStream/Stream_0/SegmentData_ts_0", out _).Take(2));
             Assert.Equal(new long[] { 500, 2500, 4500, 6500, 8500 }, H5Read.Dataset<long>(file, rec + "TimeStampStream/Stream_0/TimeStampEntity_0", out _).Take(5));
 
-            Assert.Contains("Multi Channel Experimenter", H5Read.Dump(file, "-a", "/Data/ProgramName"));
+            Assert.Contains("Sample Recorder", H5Read.Dump(file, "-a", "/Data/ProgramName"));
         }
 
         [Fact]
@@ -186,7 +186,7 @@ namespace Tests
             var settings = new McSuiteSessionSettings { BaseDataFilePath = TestFiles.SampleDir };
             McSuiteSessionSettings.ConfigFilePath = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../006_McsDataCommandLineConverter/ConfigFiles"));
             settings.OpenSettingsFile("Recording");
-            Assert.Equal("Multi Channel Experimenter", settings.GetRawDataReader().FileHdr.ProgramName);
+            Assert.Equal("Sample Recorder", settings.GetRawDataReader().FileHdr.ProgramName);
             int[,] raw = settings.GetRawData();
             Assert.Equal(new[] { 2, 100 }, new[] { raw.GetLength(0), raw.GetLength(1) });
             Assert.Equal((99, -99), (raw[0, 99], raw[1, 99]));

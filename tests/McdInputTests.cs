@@ -23,7 +23,7 @@ namespace Tests
         {
             IRawDataReader reader = Open(Sample);
             RecordingHeader header = reader.RecordingHdr[0];
-            Assert.Equal(("MC_Rack", new DateTime(2026, 3, 14, 9, 26, 53, 589), 1000L), (reader.FileHdr.ProgramName, reader.FileHdr.Date, header.Duration));
+            Assert.Equal(("McdRec1", new DateTime(2026, 3, 14, 9, 26, 53, 589), 1000L), (reader.FileHdr.ProgramName, reader.FileHdr.Date, header.Duration));
             Assert.Equal(new[] { "Electrode Raw Data", "Analog Raw Data", "Digital Data" }, header.AnalogStreams.Values.Select(s => s.Label));
             InfoStreamAnalog elec = header.AnalogStreams.Values.First();
             Assert.Equal(new[] { "12", "13", "14", "15" }, elec.Entities.Select(c => c.Label));

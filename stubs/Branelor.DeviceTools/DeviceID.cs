@@ -10,8 +10,7 @@ namespace Branelor.DeviceTools
         Wireless,
         McCard,
         UsbMe,
-        Mea256,
-        Mea2100
+        Mea256
     }
 
     public class DeviceID
