@@ -46,6 +46,8 @@ namespace Tests
         }
     }
 
+    // libhdf5 is built without thread safety: the classes that call it in-process run one at a time.
+    [Collection("libhdf5")]
     public class Hdf5ExportTests
     {
         /// <summary>

@@ -13,6 +13,7 @@ using Xunit;
 
 namespace Tests
 {
+    [Collection("libhdf5")]
     public class Hdf5NewExportTests
     {
         private static readonly string Sample = TestFiles.Sample("Recording.msrd");

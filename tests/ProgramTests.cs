@@ -7,6 +7,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>The program MCDataConv as users run it: the built program started as a process.</summary>
+    [Collection("libhdf5")]
     public class ProgramTests
     {
         private static readonly string Program = Path.Combine(AppContext.BaseDirectory, "MCDataConv.dll");
