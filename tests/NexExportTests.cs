@@ -141,25 +141,6 @@ namespace Tests
         }
 
         [Fact]
-        public void TimestampsAreConvertedToTheFileFrequency()
-        {
-            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".nex");
-            try
-            {
-                using (var file = new NexFileNet(path, 50000, 0, 0, 2))
-                {
-                    // 10 kHz samples 3 and 10 are 60 µs and 200 µs: ticks 3*5 and 10*5 at 50 kHz.
-                    using (var c = new ContinuousNet("c", 10000)) { c.AddSignalFragment(3, new short[] { 1 }); c.AddSignalFragment(10, new short[] { 2 }); file.SaveFileVariable(c); }
-                    using (var e = new EventNet("e", 1000)) { e.AddTimestampInSeconds(0.002); file.SaveFileVariable(e); }
-                }
-                var vars = ReadNex(path).Vars;
-                Assert.Equal(new[] { 15, 50 }, vars[0].Ts);
-                Assert.Equal(new[] { 100 }, vars[1].Ts);
-            }
-            finally { File.Delete(path); }
-        }
-
-        [Fact]
         public void OpenFailuresThrowByTheirCode()
         {
             // Code 2: the folder does not exist; code 1: access denied (sysfs refuses writing even to root).

@@ -811,8 +811,8 @@ namespace TorvaDex.CED
             DataChunk<Int32> streamFrame = firstDataChunk;
             do
             {
-                // n0 is captured before the entity loop so every entity of this block starts at
-                // the same sample offset.
+                // n0 is set below to the first entity's chunk time, and every entity of this
+                // block is written at it.
                 long n0 = blockNumOfSamples;
 
                 for (int i = 0; i < entityList.Count; i++)
