@@ -340,6 +340,18 @@ namespace Tests
             WaitUntil(() => instrument.Log.Length == 4);
             instrument.StopDataProcessing(false);
             Assert.Equal(new[] { "C A 100", "suspend", "resume 5000000", "C A 5000" }, instrument.Log);
+
+            // A timer start after a resume is due at the resume time (ns, taken to µs) plus the timer.
+            var timer = new Instrument("TimerRecorder") { Recorder = true };
+            Connect(timer, a);
+            timer.Setups = new List<TriggerSetup> { new TriggerSetup(
+                new TriggerConfiguration { TriggerType = EnTriggerType.TimerStart, StartTime = 1500000 }, Manual(), Manual(), Manual()) };
+            timer.StartDataProcessing(false, new StartDataProcessingEventArgs());
+            timer.SuspendDataProcessing();
+            timer.ResumeDataProcessing(20000000);
+            Progress(22000, a);
+            WaitUntil(() => timer.Log.Contains("start 21500"));
+            timer.StopDataProcessing(false);
         }
 
         [Fact]

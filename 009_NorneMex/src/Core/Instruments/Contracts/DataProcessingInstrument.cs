@@ -312,14 +312,14 @@ namespace NorneMex.Core.Instruments.Contracts
 						//calculate recorder Start and stop times in mikroseconds
 						if (triggerSetups.First().StartTriggerConfiguration.GetTriggerMode() == EnTriggerMode.Off)
 						{
-							recorderStartTime = currentTimeStampInNanoSeconds;
+							recorderStartTime = currentTimeStampInNanoSeconds / 1000L;
 							// The stop time is the start time plus StopTime / 1000. For example, a
 							// StopTime of 5,000,000 adds 5,000.
 							recorderStopTime = recorderStartTime + triggerSetups.First().StopTriggerConfiguration.StopTime / 1000;
 						}
 						else
 						{
-							recorderStartTime = currentTimeStampInNanoSeconds + triggerSetups.First().StartTriggerConfiguration.StartTime / 1000;
+							recorderStartTime = currentTimeStampInNanoSeconds / 1000L + triggerSetups.First().StartTriggerConfiguration.StartTime / 1000;
 							recorderStopTime = recorderStartTime + triggerSetups.First().StopTriggerConfiguration.StopTime / 1000;
 						}
 					}
