@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>The program MCDataConv as users run it: the built program started as a process.</summary>
+    /// <summary>The program MCDataConv as users run it: the built program started as a process in the repository root.</summary>
     [Collection("libhdf5")]
     public class ProgramTests
     {
@@ -14,7 +14,7 @@ namespace Tests
 
         private static (int code, string output) Run(params string[] args)
         {
-            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true };
+            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, WorkingDirectory = Path.Combine(TestFiles.SampleDir, "../..") };
             psi.ArgumentList.Add(Program);
             foreach (var a in args) psi.ArgumentList.Add(a);
             using var p = Process.Start(psi);
@@ -50,13 +50,16 @@ namespace Tests
         [Fact]
         public void VersionFlagAndParseErrorsAreReported()
         {
-            var (code, output) = RunInTerminal("-v");
-            Assert.Equal(1, code);
-            Assert.Contains("Version: 1.0.0.0", output);
+            foreach (var args in new[] { "-v", "-t pdf -v" })
+            {
+                var (code, output) = RunInTerminal(args);
+                Assert.Equal(1, code);
+                Assert.Contains("Version: 1.0.0.0", output);
+            }
             foreach (var (args, message) in new[] { ("-x a.msrs", "Unknown option: -x"), ("-t pdf a.msrs", "Unknown export type: pdf"),
                 ("a.txt", "Unsupported input file: a.txt"), ("-t hdf5", "No input file given."), ("-c 12 a.msrs", "Invalid compression level: 12") })
             {
-                (code, output) = RunInTerminal(args);
+                var (code, output) = RunInTerminal(args);
                 Assert.Equal(1, code);
                 Assert.Contains("Error parsing arguments: " + message, output);
             }
@@ -116,7 +119,7 @@ namespace Tests
             string dir = TestFiles.NewDir();
             try
             {
-                var (code, output) = Run("-t", "ascii", "-o", dir, TestFiles.Sample("Recording.mcd"));
+                var (code, output) = Run("-t", "ascii", "-o", dir, "stubs/sample/Recording.mcd"); // as users run it, from the repository root
                 Assert.Equal(0, code);
                 Assert.DoesNotContain("Error", output);
                 string[] Lines(string stream) => File.ReadAllLines(Path.Combine(dir, "Recording_Recording-0_(" + stream + ".csv"));

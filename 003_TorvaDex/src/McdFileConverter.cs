@@ -21,7 +21,7 @@ namespace TorvaDex
         public IRawDataReader OpenMcdFile(ExperimentFileInfo info)
         {
             McdRawDataReader reader = new McdRawDataReader();
-            reader.FileOpen(Path.Combine(info.FileDirectory, info.FileName));
+            reader.FileOpen(Path.Combine(info.FileDirectory, Path.GetFileName(info.FileName)));
             return reader;
         }
     }

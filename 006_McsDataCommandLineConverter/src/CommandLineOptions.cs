@@ -75,12 +75,13 @@ namespace McsDataCommandLineConverter
 
         public ResultTuple Parse(string[] args)
         {
+            // A version request anywhere is seen, whatever else fails to parse.
+            ShowVersionOnly = args.Contains("-v") || args.Contains("--version");
             for (int i = 0; i < args.Length; i++)
             {
                 string arg = args[i];
                 if (arg == "-v" || arg == "--version")
                 {
-                    ShowVersionOnly = true;
                     continue;
                 }
                 if (arg == "-t" || arg == "-o" || arg == "-c")
