@@ -22,7 +22,9 @@ namespace SelsaVel
         unsafe public int OpenFile(string Filename, int nFlag)
         {
             var p = Marshal.StringToHGlobalAnsi(Filename);
-            return Module1.S64Open((sbyte*)p.ToPointer(), nFlag);
+            var result = Module1.S64Open((sbyte*)p.ToPointer(), nFlag);
+            Marshal.FreeHGlobal(p);
+            return result;
         }
         public int CloseFile(int nFid)
         {
@@ -43,7 +45,9 @@ namespace SelsaVel
         unsafe public int Create(string Filename, int nChans, int nBig)
         {
             var p = Marshal.StringToHGlobalAnsi(Filename);
-            return Module1.S64Create((sbyte*)p.ToPointer(), nChans, nBig);
+            var result = Module1.S64Create((sbyte*)p.ToPointer(), nChans, nBig);
+            Marshal.FreeHGlobal(p);
+            return result;
         }
         public int isOpen(int nFid)
         {
@@ -74,7 +78,9 @@ namespace SelsaVel
         {
             var p = Marshal.StringToHGlobalAnsi(Comment);
             var pchar = (sbyte*)p.ToPointer();
-            return Module1.S64SetFileComment(nFid, nInd, pchar);
+            var result = Module1.S64SetFileComment(nFid, nInd, pchar);
+            Marshal.FreeHGlobal(p);
+            return result;
         }
         public int GetFreeChan(int nFid)
         {
@@ -156,7 +162,9 @@ namespace SelsaVel
         {
             var p = Marshal.StringToHGlobalAnsi(Comment);
             var pchar = (sbyte*)p.ToPointer();
-            return Module1.S64SetChanComment(nFid, nChan, pchar);
+            var result = Module1.S64SetChanComment(nFid, nChan, pchar);
+            Marshal.FreeHGlobal(p);
+            return result;
         }
         /// <summary>
         /// Title follows the same buffer pattern as GetChanComment.
@@ -174,7 +182,9 @@ namespace SelsaVel
         {
             var p = Marshal.StringToHGlobalAnsi(Title);
             var pchar = (sbyte*)p.ToPointer();
-            return Module1.S64SetChanTitle(nFid, nChan, pchar);
+            var result = Module1.S64SetChanTitle(nFid, nChan, pchar);
+            Marshal.FreeHGlobal(p);
+            return result;
         }
         public int SetChanScale(int nFid, int nChan, double dScale)
         {
@@ -200,7 +210,9 @@ namespace SelsaVel
         {
             var p = Marshal.StringToHGlobalAnsi(Units);
             var pchar = (sbyte*)p.ToPointer();
-            return Module1.S64SetChanUnits(nFid, nChan, pchar);
+            var result = Module1.S64SetChanUnits(nFid, nChan, pchar);
+            Marshal.FreeHGlobal(p);
+            return result;
         }
         /// <summary>
         /// A negative native result is turned into a large unsigned value by the cast.
