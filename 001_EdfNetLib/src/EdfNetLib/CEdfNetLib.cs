@@ -18,7 +18,9 @@ namespace EdfNetLib
             // The path is converted to the system ANSI code page, so characters outside it may not
             // survive the conversion.
             IntPtr pathptr = Marshal.StringToHGlobalAnsi(path);
-            return Module1.edfopen_file_writeonly((sbyte*)pathptr.ToPointer(), filetype, number_of_signals);
+            int result = Module1.edfopen_file_writeonly((sbyte*)pathptr.ToPointer(), filetype, number_of_signals);
+            Marshal.FreeHGlobal(pathptr);
+            return result;
         }
 
         public int EdfClose_File(int handle)
@@ -52,7 +54,9 @@ namespace EdfNetLib
         {
             IntPtr pathptr = Marshal.StringToHGlobalAnsi(phys_dim);
             sbyte* buffer = (sbyte*)pathptr.ToPointer();
-            return Module1.edf_set_physical_dimension(handle, edfsignal, buffer);
+            int result = Module1.edf_set_physical_dimension(handle, edfsignal, buffer);
+            Marshal.FreeHGlobal(pathptr);
+            return result;
         }
 
         public int Edf_Set_Digital_Maximum(int handle, int edfsignal, int dig_max)
@@ -70,7 +74,9 @@ namespace EdfNetLib
         {
             IntPtr pathptr = Marshal.StringToHGlobalAnsi(label);
             sbyte* buffer = (sbyte*)pathptr.ToPointer();
-            return Module1.edf_set_label(handle, edfsignal, buffer);
+            int result = Module1.edf_set_label(handle, edfsignal, buffer);
+            Marshal.FreeHGlobal(pathptr);
+            return result;
         }
 
         public int Edf_Set_Samples_Per_Record(int handle, int edfsignal, int samples_per_record)
