@@ -842,8 +842,6 @@ namespace TalvaBex
         // Result codes: 0 continues normally, 1 throws UnauthorizedAccessException, and 2 throws
         // IOException.
         int result = Module1.aec(nexFile);
-        // The path buffer is freed before either throw, so the error paths below do not hold it.
-        Marshal.FreeHGlobal(pathAnsi);
         if (result != 0)
         {
           if (result == 1)
@@ -860,6 +858,8 @@ namespace TalvaBex
       }
       finally
       {
+        // The path buffer is freed here, so neither a throw above nor the error paths hold it.
+        Marshal.FreeHGlobal(pathAnsi);
         // The size given to delete must match the 8 bytes allocated above.
         if (!constructed)
           Module1.delete(memory, 8u);
