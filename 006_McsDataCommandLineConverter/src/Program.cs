@@ -188,10 +188,9 @@ namespace McsDataCommandLineConverter
 						var serialList = ssp.RecorderDataFileSettings.MultiLinearLayoutInfo?.GetSerialNumbers();
 						string swVersion = ssp.RecorderDataFileSettings.SwVersion;
 
-						// Each loop pass overwrites the error list, so only the messages from the
-						// last raw file in the list reach the caller; earlier ones are dropped.
-						generatedExportErrorMessages = GenerateExportFiles(exportType, reader, baseName, aci, info,
-							true, swVersion, serialList, compressionLevel);
+						// Each loop pass adds its messages, so those of every raw file reach the caller.
+						generatedExportErrorMessages = generatedExportErrorMessages.Concat(GenerateExportFiles(exportType, reader, baseName, aci, info,
+							true, swVersion, serialList, compressionLevel));
 					}
 				}
 				else
