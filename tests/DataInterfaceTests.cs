@@ -94,7 +94,7 @@ namespace Tests
                 Assert.True(info.IsMultiFile);
                 Assert.Equal(new[] { "A", "B", "?3" }, info.ArrayNames);
                 Assert.Equal(SettingsFileInfo.EnDataFileErrorType.None, info.DataFileErrorType);
-                Assert.Equal("Rec_B.msrd".Length, info.FileSize);
+                Assert.Equal("Rec_A.msrd".Length + "Rec_B.msrd".Length, info.FileSize);
                 Assert.Equal(SettingsFileInfo.EnDataFileErrorType.NoRawDataFile, Make(multiFile, "Rec_A.msrd").DataFileErrorType);
 
                 // Multi-linear: one raw file per serial number of the linear devices.
@@ -135,6 +135,8 @@ namespace Tests
                     Assert.False(string.IsNullOrEmpty(result.Message));
                     Assert.Null(ssp);
                 }
+                // The last one, a Version that is no number, fails with its own message.
+                Assert.Contains("Version attribute", Open(dir, "Recording").Item1.Message);
             }
             finally { Directory.Delete(dir, true); }
         }

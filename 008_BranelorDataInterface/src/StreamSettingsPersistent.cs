@@ -1040,11 +1040,12 @@ namespace Branelor.DataInterface
                     info.StreamIDs.Add(setting.StreamID);
                 }
             }
-            // Cross-channel tooltip text is written into FilterToolTip, which is reset first.
+            // Cross-channel tooltip text is written into FilterToolTip, after the filter text on a
+            // line of its own where there is one.
             if (HasCrossChannelData())
             {
                 var triggerEvents = GetCrossChannelDataSettings();
-                info.FilterToolTip = string.Empty;
+                info.FilterToolTip = HasFilterData() ? info.FilterToolTip + "\n" : string.Empty;
                 foreach (var item in triggerEvents.WithIndex())
                 {
                     var setting = item.Value;
@@ -1105,17 +1106,15 @@ namespace Branelor.DataInterface
                         if (File.Exists(fName))
                         {
                             var fi = new FileInfo(fName);
-                            // FileSize is overwritten for each array rather than summed, so it
-                            // holds the size of the last array file checked.
-                            info.FileSize = fi.Length;
+                            // FileSize sums the sizes of the array files.
+                            info.FileSize += fi.Length;
                         }
                         else
                         {
                             // this is not necessarily a error: for MC_2100 multiwell recordings this means that one of the interfaces may have crashed
                             info.FileSize = 0;
                             // A missing array file sets the error type, and a later existing file
-                            // does not reset it. FileSize can still be overwritten by a later
-                            // file.
+                            // does not reset it. Later files add their sizes to FileSize again.
                             info.DataFileErrorType = SettingsFileInfo.EnDataFileErrorType.NoRawDataFile;
                         }
                     }
@@ -1337,6 +1336,12 @@ namespace Branelor.DataInterface
                             throw new FieldAccessException("Expected field SampledDataStreamSettings or StreamSettings.");
                         }
                     } while (reader.NodeType != XmlNodeType.EndElement || reader.Name != "AllSettings");
+                    // A settings element that could not be read ends parsing with its failure.
+                    if (!result.IsOK())
+                    {
+                        streamSettingsPersistent = null;
+                        return result;
+                    }
 
                     // This consumes the closing AllSettings tag. The root end tag is left unread,
                     // because the reader is disposed right afterwards.
@@ -1403,8 +1408,8 @@ namespace Branelor.DataInterface
                         }
                     }
 
-                    // The out parameter is assigned only on this path. Every other outcome of a
-                    // root element that is not "StreamSettingsPersistent" throws.
+                    // The out parameter is assigned the settings only on this path. A root element
+                    // that is not "StreamSettingsPersistent" throws.
                     streamSettingsPersistent = retVal;
                 }
                 else
