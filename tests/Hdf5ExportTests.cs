@@ -126,6 +126,8 @@ namespace Tests
             Assert.Equal(2, AdcConversion.GetBitShiftFromInt32ToInt16(-100000, 5000));
             Assert.Equal(0, AdcConversion.GetBitShiftFromInt32ToInt24(-100000, 5000));
             Assert.Equal(new short[] { 18750, -1 }, AdcConversion.MapValuesFrom24BitTo16Bit(new[] { 300000, -1 }, 300000, -1));
+            Assert.Equal(new short[] { 16384, 0 }, AdcConversion.MapValuesFrom24BitTo16Bit(new[] { 32768, 0 }, 32768, 0));
+            Assert.Equal(new short[] { 16384, 0 }, AdcConversion.MapValuesFrom24BitTo16Bit(new[] { 65536, 0 }, 65536, 0));
             var scale = AdcConversion.ScalingADCtoMilliVoltWithAdcScaleFactor(5, new Unit(enUnit.V, -9), 10, 2);
             Assert.Equal(2e-5, scale.Item1, 12);
             Assert.Equal(-5e-5, scale.Item2, 12);

@@ -108,42 +108,42 @@ namespace TorvaDex.Utilities
         /// </summary>
         public static short[] MapValuesFrom24BitTo16Bit(int[] unshiftedValues, double streamMax, double streamMin)
         {
-            if (streamMax > System.Math.Pow(2, 22) || streamMin < -System.Math.Pow(2, 22))
+            if (streamMax >= System.Math.Pow(2, 22) || streamMin < -System.Math.Pow(2, 22))
             {
                 return ShiftingBits(unshiftedValues, 8);
             }
 
-            if (streamMax > System.Math.Pow(2, 21) || streamMin < -System.Math.Pow(2, 21))
+            if (streamMax >= System.Math.Pow(2, 21) || streamMin < -System.Math.Pow(2, 21))
             {
                 return ShiftingBits(unshiftedValues, 7);
             }
 
-            if (streamMax > System.Math.Pow(2, 20) || streamMin < -System.Math.Pow(2, 20))
+            if (streamMax >= System.Math.Pow(2, 20) || streamMin < -System.Math.Pow(2, 20))
             {
                 return ShiftingBits(unshiftedValues, 6);
             }
 
-            if (streamMax > System.Math.Pow(2, 19) || streamMin < -System.Math.Pow(2, 19))
+            if (streamMax >= System.Math.Pow(2, 19) || streamMin < -System.Math.Pow(2, 19))
             {
                 return ShiftingBits(unshiftedValues, 5);
             }
 
-            if (streamMax > System.Math.Pow(2, 18) || streamMin < -System.Math.Pow(2, 18))
+            if (streamMax >= System.Math.Pow(2, 18) || streamMin < -System.Math.Pow(2, 18))
             {
                 return ShiftingBits(unshiftedValues, 4);
             }
 
-            if (streamMax > System.Math.Pow(2, 17) || streamMin < -System.Math.Pow(2, 17))
+            if (streamMax >= System.Math.Pow(2, 17) || streamMin < -System.Math.Pow(2, 17))
             {
                 return ShiftingBits(unshiftedValues, 3);
             }
 
-            if (streamMax > System.Math.Pow(2, 16) || streamMin < -System.Math.Pow(2, 16))
+            if (streamMax >= System.Math.Pow(2, 16) || streamMin < -System.Math.Pow(2, 16))
             {
                 return ShiftingBits(unshiftedValues, 2);
             }
 
-            if (streamMax > System.Math.Pow(2, 15) || streamMin < -System.Math.Pow(2, 15))
+            if (streamMax >= System.Math.Pow(2, 15) || streamMin < -System.Math.Pow(2, 15))
             {
                 return ShiftingBits(unshiftedValues, 1);
             }
