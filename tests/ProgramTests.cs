@@ -105,10 +105,13 @@ namespace Tests
                 string raw = Path.Combine(dir, "Recording.mwd");
                 File.Copy(TestFiles.Sample("Recording.msrd"), raw);
                 string missing = Path.Combine(dir, "Missing.msrs");
-                var (code, output) = Run("-t", "hdf5", missing, raw);
+                string noVersion = Path.Combine(dir, "NoVersion.mwd"); // its header names no program version
+                File.WriteAllText(noVersion, File.ReadAllText(raw).Replace(" ProgramVersion=\"2.20.0.23000\"", ""));
+                var (code, output) = Run("-t", "hdf5", missing, raw, noVersion);
                 Assert.Equal(0, code);
                 Assert.Contains("Error converting file " + missing + " to HDF5", output);
                 Hdf5ExportTests.AssertHoldsSample(Path.Combine(dir, "Recording_mwd.h5"), true);
+                Hdf5ExportTests.AssertHoldsSample(Path.Combine(dir, "NoVersion_mwd.h5"), true);
             }
             finally { Directory.Delete(dir, true); }
         }

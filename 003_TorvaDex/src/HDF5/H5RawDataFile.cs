@@ -108,9 +108,10 @@ namespace TorvaDex.HDF5
 
             var errorMessages = new List<string>();
             // This check runs after the /Data group and its attributes were created, so a failure
-            // leaves that group in the file and open.
+            // leaves that group in the file.
             if (dataReader.RecordingHdr == null)
             {
+                H5G.close(dataGroupId);
                 return (ResultTuple.CreateFailTuple("No recording header found"), errorMessages);
             }
 
@@ -242,12 +243,11 @@ namespace TorvaDex.HDF5
                 string streamGroupName = "Stream_" + n.ToString();
                 var streamGroupId = H5G.create(groupId, streamGroupName);
                 AddStreamMetaInfo(streamGroupId, streamList[n].Value);
-                // Parsed on every stream, and fails on an empty string, so the caller must provide
-                // or fill in softwareVersion.
-                Version currentVersion = new Version(softwareVersion);
+                // Parsed on every stream; a missing or invalid softwareVersion gives null.
+                Version.TryParse(softwareVersion, out Version currentVersion);
                 // serials are passed only for files whose software version is at or below this
-                // version; a softwareVersion that is not a valid version string throws here.
-                bool streamGuidIsInGuids = currentVersion.CompareTo(new Version("2.18.93.21273")) <= 0;
+                // version.
+                bool streamGuidIsInGuids = currentVersion != null && currentVersion.CompareTo(new Version("2.18.93.21273")) <= 0;
 
                 switch (streamType)
                 {
@@ -654,10 +654,11 @@ namespace TorvaDex.HDF5
                     var subGroupdId = H5G.create(groupId, subGroupName);
                     AddInfoFrameConversionFactorMatrices(subGroupdId, entityIDs[i],
                         infoStreamFrame.Entities);
-                    // resultTupel keeps only the result of the last entity; an earlier entity's
-                    // failure is overwritten by a later success.
-                    resultTupel = AddDataFrameStream(subGroupdId, recordingID, entityIDs[i],
+                    // resultTupel keeps the last failing entity's result, so a later success
+                    // does not hide an earlier failure.
+                    var entityResult = AddDataFrameStream(subGroupdId, recordingID, entityIDs[i],
                         infoStreamFrame, getSizeOfStreamEntity);
+                    if (!entityResult.IsOK()) resultTupel = entityResult;
 
                     H5G.close(subGroupdId);
                 }
@@ -1199,7 +1200,7 @@ namespace TorvaDex.HDF5
 
                     // Timestamps are flushed in blocks of at most 1000, independent of the segment
                     // buffer size.
-                    int bufferSizeInt32 = 1000L < bufferSize ? 1000 : (int)bufferSize;
+                    int bufferSizeInt32 = bufferSize == -1 || 1000L < bufferSize ? 1000 : (int)bufferSize;
 
                     using (var segTimeSet = new Hyperslab1DimDataSet<long>(groupId, segmentDataTimeStampDataSetName, bufferSizeInt32, chunkSizeTs, DataFilterPipeline))
                     {
@@ -1222,7 +1223,7 @@ namespace TorvaDex.HDF5
                             int chunkSize = EstimateOptimalChunkSize(new long[] { columns, rows }, bufferSize, (int)4);
                             int bufferSizeSegmentData;
 
-                            if (bufferSize < chunkSize)
+                            if (bufferSize != -1 && bufferSize < chunkSize)
                             {
                                 bufferSizeSegmentData = (int)bufferSize;
                                 chunkSize = (int)bufferSize;
@@ -1282,7 +1283,7 @@ namespace TorvaDex.HDF5
                             int chunkSize = EstimateOptimalChunkSize(new long[] { columns }, bufferSize, (int)4);
 
                             int bufferSizeSegmentData;
-                            if (bufferSize < chunkSize)
+                            if (bufferSize != -1 && bufferSize < chunkSize)
                             {
                                 bufferSizeSegmentData = (int)bufferSize;
                                 chunkSize = (int)bufferSize;
@@ -1405,7 +1406,7 @@ namespace TorvaDex.HDF5
 
                 int chunkSize = EstimateOptimalChunkSize(new long[] { 3 }, entitySize, (int)8);
                 int bufferSize;
-                if (entitySize < chunkSize)
+                if (entitySize != -1 && entitySize < chunkSize)
                 {
                     bufferSize = (int)entitySize;
                     chunkSize = (int)entitySize;
@@ -1425,7 +1426,7 @@ namespace TorvaDex.HDF5
                         int rows = 2;
                         int chunkSizeData = EstimateOptimalChunkSize(new long[] { rows, columns }, entitySize, (int)4);
                         int bufferSizeAveragedData;
-                        if (entitySize < chunkSizeData)
+                        if (entitySize != -1 && entitySize < chunkSizeData)
                         {
                             bufferSizeAveragedData = (int)entitySize;
                             chunkSizeData = (int)entitySize;
@@ -1543,8 +1544,9 @@ namespace TorvaDex.HDF5
 
                 var chunkSize = EstimateOptimalChunkSize(new long[] { 1 }, entitySize, (int)8);
 
-                // Timestamp buffers hold at most 1000 values, or the entity size when smaller.
-                int bufferSize = 1000L < entitySize ? 1000 : (int)entitySize;
+                // Timestamp buffers hold at most 1000 values, or the entity size when smaller and
+                // known (not -1).
+                int bufferSize = entitySize == -1 || 1000L < entitySize ? 1000 : (int)entitySize;
 
                 var timeStamps = new List<long>();
                 using (var eventEntityDataSet = new Hyperslab1DimDataSet<Int64>(groupId, dataSetName, bufferSize, chunkSize, DataFilterPipeline))
