@@ -106,6 +106,7 @@ namespace TorvaDex
                     }
                     ++channelIndex;                                        
                 }
+                reader.FileClose();
             }
             return rawData;
         }
@@ -154,6 +155,7 @@ namespace TorvaDex
                     }
                     ++channelIndex;
                 }
+                reader.FileClose();
             }
             // With no channels selected, this returns (0, 0, null).
             return new Tuple<int, long, int[]>(channelIds.Count, samples, rawDataVector);

@@ -122,9 +122,9 @@ namespace TorvaDex.H5
 
                         // The buffer holds a tenth of a second of frames: with a Tick of 50 (20
                         // kHz sampling), 1000000 / 50 / 10 = 2000 frames. The integer division
-                        // truncates, so a Tick above 100000 gives zero frames and the buffer never
-                        // fills.
-                        ulong lengthNumberOfFrames = (ulong)((1000000 / ((InfoBaseAnalog)entityInfo).Tick) / 10); // always span the data buffer over a tenth of a second, irrespective of its length
+                        // truncates, so a Tick above 100000 would give zero frames; the buffer then
+                        // holds one frame.
+                        ulong lengthNumberOfFrames = (ulong)Math.Max(1, (1000000 / ((InfoBaseAnalog)entityInfo).Tick) / 10); // always span the data buffer over a tenth of a second, irrespective of its length
                         DataBlockMeta lastMeta = new DataBlockMeta() { From = -1, To = -1 };
 
                         // Note that the chunk lengths may differ and are not stable, hence we need to aggregate and write to H5 only as soon as the buffer is full (otherwise only the first frame would be written!)

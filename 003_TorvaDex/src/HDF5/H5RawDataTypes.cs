@@ -514,13 +514,15 @@ namespace TorvaDex.HDF5
                 }
 
                 var stringBuilder = new StringBuilder();
+                var first = true;
                 foreach (var t in list)
                 {
-                    if (stringBuilder.Length > 0)
+                    if (!first)
                     {
                         stringBuilder.Append(separator);
                     }
 
+                    first = false;
                     stringBuilder.Append(t);
                 }
 
@@ -721,13 +723,15 @@ namespace TorvaDex.HDF5
                 }
 
                 var stringBuilder = new StringBuilder();
+                var first = true;
                 foreach (var t in list)
                 {
-                    if (stringBuilder.Length > 0)
+                    if (!first)
                     {
                         stringBuilder.Append(separator);
                     }
 
+                    first = false;
                     stringBuilder.Append(t);
                 }
 
