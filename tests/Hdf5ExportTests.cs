@@ -166,7 +166,39 @@ namespace Tests
                     three.AddFrameToBufferZColumnMajor(0, new[] { 1, 4, 2, 5, 3, 6 });
                     three.AddFrameToBufferZColumnMajor(1, new[] { 7, 10, 8, 11, 9, 12 });
                     three.FlushBufferToFile();
+                    // A buffer grown before the first flush is written whole; one cut before it leaves no empty tail in the file.
+                    var grow = h5.CreateHyperslab2DimDataSet<int>("grow", 1, 2, 2, h5.DataFilterPipeline);
+                    grow.ChangeStructureToNewNumberOfColumns(3);
+                    grow.WriteToBufferRow(0, new[] { 1, 2, 3 });
+                    grow.FlushBufferToFile();
+                    var cut = h5.CreateHyperslab2DimDataSet<int>("cut", 1, 3, 3, h5.DataFilterPipeline);
+                    cut.ChangeStructureToNewNumberOfColumns(2);
+                    cut.WriteToBufferRow(0, new[] { 1, 2 });
+                    cut.FlushBufferToFile();
+                    var grow3 = h5.CreateHyperslab3DimDataSet<int>("grow3", 1, 1, 1, 1, h5.DataFilterPipeline);
+                    grow3.ChangeStructureToNewNumberOfZValues(2);
+                    grow3.AddSliceRowToBuffer(0, 0, new[] { 1 });
+                    grow3.AddSliceRowToBuffer(1, 0, new[] { 2 });
+                    grow3.FlushBufferToFile();
+                    var cut3 = h5.CreateHyperslab3DimDataSet<int>("cut3", 1, 1, 3, 3, h5.DataFilterPipeline);
+                    cut3.ChangeStructureToNewNumberOfZValues(1);
+                    cut3.AddSliceRowToBuffer(0, 0, new[] { 1 });
+                    cut3.FlushBufferToFile();
+                    var grow1 = h5.CreateHyperslab1DimDataSet<int>("grow1", 2, 2, h5.DataFilterPipeline);
+                    grow1.ChangeStructureToNewLength(3);
+                    grow1.WriteToBuffer(new[] { 1, 2, 3 });
+                    grow1.FlushBufferToFile();
+                    var cut1 = h5.CreateHyperslab1DimDataSet<int>("cut1", 3, 3, h5.DataFilterPipeline);
+                    cut1.ChangeStructureToNewLength(2);
+                    cut1.WriteToBuffer(new[] { 1, 2 });
+                    cut1.FlushBufferToFile();
                 }
+                Assert.Equal(new[] { 1, 2, 3 }, H5Read.Dataset<int>(file, "/data/grow", out _));
+                Assert.Equal(new[] { 1, 2 }, H5Read.Dataset<int>(file, "/data/cut", out _));
+                Assert.Equal(new[] { 1, 2 }, H5Read.Dataset<int>(file, "/data/grow3", out _));
+                Assert.Equal(new[] { 1 }, H5Read.Dataset<int>(file, "/data/cut3", out _));
+                Assert.Equal(new[] { 1, 2, 3 }, H5Read.Dataset<int>(file, "/data/grow1", out _));
+                Assert.Equal(new[] { 1, 2 }, H5Read.Dataset<int>(file, "/data/cut1", out _));
                 Assert.Equal(new[] { 1, 2, 3, 4, 5, 6 }, H5Read.Dataset<int>(file, "/data/one", out var dims));
                 Assert.Equal(new long[] { 1, 6 }, dims);
                 Assert.Equal(new short[] { 1, 3, 2, 4 }, H5Read.Dataset<short>(file, "/data/two", out dims));
@@ -180,6 +212,28 @@ namespace Tests
                 }
                 H5G.close(g);
                 H5F.close(f);
+            }
+            finally { File.Delete(file); }
+        }
+
+        [Fact]
+        public void H5UtilsWritesAndReadsAttributesAndArrays()
+        {
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".h5");
+            try
+            {
+                H5FileId f = H5F.create(file, H5F.CreateMode.ACC_TRUNC);
+                H5GroupId g = H5G.create(f, "/g");
+                H5Utils.WriteAttributesGroup(g, "one", new[] { 5 });
+                Assert.Equal(new[] { 5 }, H5Utils.ReadAttributesGroup<int>(g, "one"));
+                H5Utils.WriteAttributesGroup(g, "names", new[] { "ab", "c" });
+                H5Utils.WriteArray(g, "plain", new long[] { 1, 2 }, new[] { 1, 2 }, -1, 0);
+                H5Utils.WriteArray(g, "plain2", new long[] { 1, 2 }, new[] { 3, 4 }, new Dictionary<H5Filter.TypeId, H5Filter>(), 0);
+                H5G.close(g);
+                H5F.close(f);
+                Assert.Contains("\"ab\", \"c\"", H5Read.Dump(file, "-a", "/g/names"));
+                Assert.Equal(new[] { 1, 2 }, H5Read.Dataset<int>(file, "/g/plain", out _));
+                Assert.Equal(new[] { 3, 4 }, H5Read.Dataset<int>(file, "/g/plain2", out _));
             }
             finally { File.Delete(file); }
         }

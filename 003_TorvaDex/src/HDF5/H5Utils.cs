@@ -129,19 +129,19 @@ namespace TorvaDex.HDF5
             }
             var typeId = H5T.copy(clrType.Value);
 
-            // For strings only the first element is written, whatever the array length, while the
-            // space still uses the full length.
+            // Every string is written, each padded with zeros to the size of the longest one.
             if (type.FullName == "System.String")
             {
-                var attrValue = (Attr[0]).ToString();
-                var attrBytes = Encoding.ASCII.GetBytes(attrValue);                
                 // The size comes from the character count, which equals the ASCII byte count, e.g.
-                // "abc" gives 3.
-                var length = attrValue.Length;
+                // {"abc", "d"} gives 3 and the bytes "abcd\0\0".
+                var length = Attr.Max(a => a.ToString().Length);
+                var attrBytes = new byte[length * Attr.Length];
+                for (int i = 0; i < Attr.Length; i++)
+                    Encoding.ASCII.GetBytes(Attr[i].ToString(), 0, Attr[i].ToString().Length, attrBytes, i * length);
                 typeId = H5T.copy(H5T.H5Type.C_S1);
                 H5T.setSize(typeId, length);
                 var id = H5A.create(attrObjId, attrName, typeId, spaceId);
-                H5A.write<byte>(id, typeId, new H5Array<byte>(Encoding.ASCII.GetBytes(attrValue)));
+                H5A.write<byte>(id, typeId, new H5Array<byte>(attrBytes));
                 H5A.close(id);
             }
             else
@@ -171,8 +171,8 @@ namespace TorvaDex.HDF5
             var dims = H5S.getSimpleExtentDims(spaceId);
 
             // Element count is the product of all dims, e.g. {3,4} gives 12; a scalar attribute
-            // returns no dims, so it is not handled by this product.
-            var attrVal = new T[dims.Aggregate((long x, long y) => x * y)];
+            // returns no dims and gives 1.
+            var attrVal = new T[dims.Aggregate(1L, (long x, long y) => x * y)];
 
             H5A.read<T>(id, memtype, new H5Array<T>(attrVal));
             H5S.close(spaceId);
@@ -295,8 +295,12 @@ namespace TorvaDex.HDF5
             // maximally expandable is '1'
             H5DataSpaceId spaceId = null;
             // Only the values 0 and 1 are handled; any other value leaves spaceId null and dataset
-            // creation fails.
-            if (extendableDimension == 1)
+            // creation fails. Without chunks the space cannot grow, so it keeps its dimensions.
+            if (chunkSize <= 0)
+            {
+                spaceId = H5S.create_simple(dimensions.Length, dimensions);
+            }
+            else if (extendableDimension == 1)
             {
                 spaceId = H5S.create_simple(dimensions.Length, dimensions, new long[] {dimensions[0], -1});
             }
@@ -375,7 +379,11 @@ namespace TorvaDex.HDF5
         {
             // maximally expandable is '1'
             H5DataSpaceId spaceId = null;
-            if (extendableDimension == 1)
+            if (chunkSize <= 0)
+            {
+                spaceId = H5S.create_simple(dimensions.Length, dimensions);
+            }
+            else if (extendableDimension == 1)
             {
                 spaceId = H5S.create_simple(dimensions.Length, dimensions, new long[] { dimensions[0], -1 });
             }

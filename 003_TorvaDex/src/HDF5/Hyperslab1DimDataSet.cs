@@ -147,15 +147,13 @@ namespace TorvaDex.HDF5
             {
                 // check if file dimensions have to be extended
                 var currentDim = H5S.getSimpleExtentDims(fSpaceID);
-                var candidateLength = currentDim[1] - 1;
+                var candidateLength = startFile[1] + Length;
 
-                // Extends when the next write starts past the last existing column; one write adds
-                // exactly one Length.
-                if (startFile[1] > candidateLength)
+                // The file ends where this write ends: extended for each write, and the initial
+                // extent shrunk when the buffer was cut before the first flush.
+                if (candidateLength != currentDim[1])
                 {
-                    // The initial extent already covers the first slab, so the first flush needs
-                    // no extension.
-                    ExtendFileDataSet(currentDim[1] + Length);
+                    ExtendFileDataSet(candidateLength);
                 }
 
                 // setup hyperslabs for multi block write procedure

@@ -103,8 +103,8 @@ namespace TorvaDex.HDF5
             H5PropertyListId pcreate, paccess;
             pcreate = new H5PropertyListId(H5P.Template.DEFAULT);
             paccess = pcreate;
-            // The initial file extent equals one buffer, so the first flush fits without
-            // extending.
+            // The initial file extent equals one buffer, so the first flush of an unchanged buffer
+            // fits without extending.
             dataSetID = H5D.create(groupId, dataSetName, typeID, fSpaceID,
                 pcreate, dataProp, paccess);
 
@@ -243,10 +243,11 @@ namespace TorvaDex.HDF5
                 // fSpaceID.
                 long[] currentFileDim = H5S.getSimpleExtentDims(fSpaceID);
 
-                //Check the size and if necessary extend the data set
-                if (startFile[1] > (currentFileDim[1] - 1))
+                //Check the size and if necessary extend the data set to the end of this block (a buffer cut
+                // before the first flush shrinks the initial extent, so no empty columns stay behind)
+                if (startFile[1] + Cols != currentFileDim[1])
                 {
-                    ExtendFileDataSet(currentFileDim[1] + Cols);
+                    ExtendFileDataSet(startFile[1] + Cols);
                 }
 
                 //Select the hyperslab region to write to

@@ -229,10 +229,11 @@ namespace TorvaDex.HDF5
                 // Extent is read fresh because extending replaces fSpaceID.
                 long[] currentFileDim = H5S.getSimpleExtentDims(fSpaceID);
 
-                //Check the size and if necessary extend the data set
-                if (startFile[2] > (currentFileDim[2] - 1))
+                //Check the size and if necessary extend the data set to the end of this block (a buffer cut
+                // before the first flush shrinks the initial extent, so no empty frames stay behind)
+                if (startFile[2] + Z != currentFileDim[2])
                 {
-                    ExtendFileDataSet(currentFileDim[2] + Z);
+                    ExtendFileDataSet(startFile[2] + Z);
                 }
 
                 //Select the hyperslab region to write to
