@@ -45,8 +45,9 @@ namespace TorvaDex.HDF5
             // The group handle is only needed while the dataset is created and is closed before
             // returning, so the dataset must not keep using it for later group operations.
             var groupId = H5G.open(fileId, DataSetsGroupName);
-            var dataSet = new Hyperslab1DimDataSet<T>(groupId, dataSetName, lengthSlab, chunkSize, filterPipeline);
-            H5G.close(groupId);
+            Hyperslab1DimDataSet<T> dataSet;
+            try { dataSet = new Hyperslab1DimDataSet<T>(groupId, dataSetName, lengthSlab, chunkSize, filterPipeline); }
+            finally { H5G.close(groupId); }
             // Registered with the file so its lifetime follows the file's, not the caller's.
             children.Add(dataSet);
             return dataSet;
@@ -65,8 +66,9 @@ namespace TorvaDex.HDF5
         public Hyperslab2DimDataSet<T> CreateHyperslab2DimDataSet<T>(string dataSetName, int rows, int colsSlab, int chunkSize, Dictionary<H5Filter.TypeId, H5Filter> filterPipeline)
         {
             var groupId = H5G.open(fileId, DataSetsGroupName);
-            var dataSet = new Hyperslab2DimDataSet<T>(groupId, dataSetName, rows, colsSlab, chunkSize, filterPipeline);
-            H5G.close(groupId);
+            Hyperslab2DimDataSet<T> dataSet;
+            try { dataSet = new Hyperslab2DimDataSet<T>(groupId, dataSetName, rows, colsSlab, chunkSize, filterPipeline); }
+            finally { H5G.close(groupId); }
             children.Add(dataSet);
             return dataSet;
         }
@@ -86,11 +88,15 @@ namespace TorvaDex.HDF5
         public Hyperslab3DimDataSet<T> CreateHyperslab3DimDataSet<T>(string dataSetName, int rows, int cols, int zSlab, int chunkSizeZ, Dictionary<H5Filter.TypeId, H5Filter> filterPipeline)
         {
             var groupId = H5G.open(fileId, DataSetsGroupName);
-            Hyperslab3DimDataSet<T> dataSet = new Hyperslab3DimDataSet<T>(groupId, dataSetName, rows, cols, zSlab, chunkSizeZ, filterPipeline);
-            // Same steps as the other create methods, only in a different order; registering
-            // before or after closing the group makes no difference here.
-            children.Add(dataSet);
-            H5G.close(groupId);
+            Hyperslab3DimDataSet<T> dataSet;
+            try
+            {
+                dataSet = new Hyperslab3DimDataSet<T>(groupId, dataSetName, rows, cols, zSlab, chunkSizeZ, filterPipeline);
+                // Same steps as the other create methods, only in a different order; registering
+                // before or after closing the group makes no difference here.
+                children.Add(dataSet);
+            }
+            finally { H5G.close(groupId); }
             return dataSet;
         }
     }

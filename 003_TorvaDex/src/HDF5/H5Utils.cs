@@ -63,6 +63,8 @@ namespace TorvaDex.HDF5
             }
 
             H5A.close(id);
+            H5T.close(typeId);
+            H5S.close(spaceId);
         }
 
         public static string ReadStringAttribute(H5ObjectWithAttributes attrObjId, string attrName)
@@ -138,6 +140,7 @@ namespace TorvaDex.HDF5
                 var attrBytes = new byte[length * Attr.Length];
                 for (int i = 0; i < Attr.Length; i++)
                     Encoding.ASCII.GetBytes(Attr[i].ToString(), 0, Attr[i].ToString().Length, attrBytes, i * length);
+                H5T.close(typeId);
                 typeId = H5T.copy(H5T.H5Type.C_S1);
                 H5T.setSize(typeId, length);
                 var id = H5A.create(attrObjId, attrName, typeId, spaceId);
@@ -192,6 +195,7 @@ namespace TorvaDex.HDF5
 
             if (clrType.HasValue)
             {
+                H5T.close(typeId);
                 typeId = H5T.copy(clrType.Value);
             }
 
@@ -217,6 +221,7 @@ namespace TorvaDex.HDF5
 
             if (clrType.HasValue)
             {
+                H5T.close(typeId);
                 typeId = H5T.copy(clrType.Value);
             }
 
@@ -235,6 +240,7 @@ namespace TorvaDex.HDF5
             var defPropId = new H5PropertyListId(H5P.Template.DEFAULT); // for all other properties take the template
 
             var datasetId = H5D.create(groupId, dataLabel, typeId, spaceId, defPropId, prop, defPropId);
+            H5P.close(prop);
 
             // write all data
             H5D.write<T>(datasetId, typeId, new H5Array<T>(dataArray));
@@ -265,6 +271,7 @@ namespace TorvaDex.HDF5
             H5S.selectHyperslab(mSpaceId, H5S.SelectOperator.SET, new long[2], new long[] { 8, 100 });
 
             H5D.write<T>(dataSetTuple.Item1, dataSetTuple.Item2, mSpaceId, fSpaceId, new H5PropertyListId(H5P.Template.DEFAULT), new H5Array<T>(dataArray));
+            H5S.close(mSpaceId);
 
             return dataSetTuple;
         }
@@ -316,6 +323,7 @@ namespace TorvaDex.HDF5
 
             if (clrType.HasValue)
             {
+                H5T.close(typeId);
                 typeId = H5T.copy(clrType.Value);
             }
 
@@ -333,7 +341,7 @@ namespace TorvaDex.HDF5
                 //setup filter pipeline if necessary                        
                 if (compressionLevel > -1) {
                     H5P.setShuffle(prop);
-                    H5P.setDeflate(prop, 9);
+                    H5P.setDeflate(prop, compressionLevel);
                 }
             }
 
@@ -343,6 +351,7 @@ namespace TorvaDex.HDF5
                 dataLabel, typeId, spaceId,
                 defPropId,
                 prop, defPropId);
+            H5P.close(prop);
 
             // write all data
             H5D.write<T>(datasetId, typeId, new H5Array<T>(dataArray));
@@ -399,6 +408,7 @@ namespace TorvaDex.HDF5
 
             if (clrType.HasValue)
             {
+                H5T.close(typeId);
                 typeId = H5T.copy(clrType.Value);
             }
 
@@ -434,6 +444,7 @@ namespace TorvaDex.HDF5
                 dataLabel, typeId, spaceId,
                 defPropId,
                 prop, defPropId);
+            H5P.close(prop);
 
             // write all data
             H5D.write<T>(datasetId, typeId, new H5Array<T>(dataArray));

@@ -77,6 +77,7 @@ namespace TorvaDex.HDF5
             var defPropId = new H5PropertyListId(H5P.Template.DEFAULT);
             dataSetID = H5D.create(groupId, dataSetName, typeID,
                 fSpaceID, defPropId, prop, defPropId);
+            H5P.close(prop);
 
             // initial setup of storage selections
             // in file

@@ -107,6 +107,7 @@ namespace TorvaDex.HDF5
             paccess = pcreate;
             dataSetID = H5D.create(groupId, dataSetName, typeID, fSpaceID,
                 pcreate, dataProp, paccess);
+            H5P.close(dataProp);
 
             //Hyperslab sizes
             startFile[0] = 0;

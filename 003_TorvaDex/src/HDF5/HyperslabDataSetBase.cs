@@ -163,6 +163,11 @@ namespace TorvaDex.HDF5
                 H5D.close(dataSetID);
                 dataSetID = null;
             }
+            if (typeID != null)
+            {
+                H5T.close(typeID);
+                typeID = null;
+            }
         }
     }
 }

@@ -149,6 +149,10 @@ namespace TorvaDex.HDF5
             {
                 H5D.close(dataSetID);
             }
+            if (typeID != null)
+            {
+                H5T.close(typeID);
+            }
 
 
         }
