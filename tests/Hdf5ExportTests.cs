@@ -239,6 +239,28 @@ namespace Tests
         }
 
         [Fact]
+        public void EntitiesOfUnknownSizeAreWritten()
+        {
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".h5");
+            try
+            {
+                IRawDataReader reader = new Reader();
+                reader.FileOpen(TestFiles.Sample("Recording.msrd"));
+                var header = reader.RecordingHdr.Values.First();
+                // A reader that cannot tell an entity's size reports -1.
+                foreach (var guid in header.SegmentStreams.Keys.Concat(header.TimeStampStreams.Keys))
+                    header.SetSize(guid, 0, -1);
+                var info = new ExportSettingsInfos();
+                info.SetSelectedStreamGuids(header.AnalogStreams.Keys.Concat(header.EventStreams.Keys)
+                    .Concat(header.SegmentStreams.Keys).Concat(header.TimeStampStreams.Keys).ToList());
+                using (var h5 = new H5RawDataFile(file, new Dictionary<H5Filter.TypeId, H5Filter>(), -1))
+                    Assert.Empty(h5.ConvertData(reader, new AdditionalConversionInfo(), info, false, "", null).Item2);
+                AssertHoldsSample(file, true);
+            }
+            finally { File.Delete(file); }
+        }
+
+        [Fact]
         public void SessionSettingsGiveTheSelectedElectrodeSamples()
         {
             var settings = new McSuiteSessionSettings { BaseDataFilePath = TestFiles.SampleDir };
