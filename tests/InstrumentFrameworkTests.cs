@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Branelor.DataStream;
 using Branelor.DeviceTools;
 using Branelor.Tools;
@@ -317,6 +318,28 @@ namespace Tests
             var multi = instrument.Ports.GetDataInPorts()[0];
             Assert.Contains("same port twice", multi.CanConnectToOutPort(electrode).Message);
             Assert.True(multi.CanConnectToOutPort(analog).IsOK());
+        }
+
+        [Fact]
+        public void ProgressHandlerTakesStreamsWhileProgressIsRead()
+        {
+            var a = new StreamID(EnStreamType.AnalogSource, EnStreamSpecificType.Electrode, "A");
+            var b = new StreamID(EnStreamType.AnalogSource, EnStreamSpecificType.Analog, "B");
+            a.SetSourceInstrument(new InstrumentIdentifier("S", "S", 1, Guid.Empty));
+            b.SetSourceInstrument(a.SourceInstrumentID);
+            var handler = new ProgressHandler();
+            handler.AddStream(a, false);
+            var adding = Task.Run(() =>
+            {
+                for (int i = 0; i < 20000; i++)
+                {
+                    handler.AddStream(b, false);
+                    handler.RemoveStream(b);
+                }
+            });
+            while (!adding.IsCompleted)
+                Assert.Equal(0, handler.GetMinimalProgress());
+            adding.Wait();
         }
 
         [Fact]

@@ -33,21 +33,27 @@ namespace NorneMex.Core.Instruments.TriggerHandling
     {
       // Adding a stream that is already tracked is ignored, so its progress, finished flag and
       // send flag are left as they were.
-      if (!ContainsStreamID(streamID))
+      lock (syncLock)
       {
-        progressDictionary.Add(streamID, 0);
-        streamFinished.Add(streamID, false);
-        doesNotSendProgress.Add(streamID, doesNotSend);
+        if (!ContainsStreamID(streamID))
+        {
+          progressDictionary.Add(streamID, 0);
+          streamFinished.Add(streamID, false);
+          doesNotSendProgress.Add(streamID, doesNotSend);
+        }
       }
     }
 
     public void RemoveStream(StreamID streamID)
     {
-      if (ContainsStreamID(streamID))
+      lock (syncLock)
       {
-        progressDictionary.Remove(streamID);
-        streamFinished.Remove(streamID);
-        doesNotSendProgress.Remove(streamID);
+        if (ContainsStreamID(streamID))
+        {
+          progressDictionary.Remove(streamID);
+          streamFinished.Remove(streamID);
+          doesNotSendProgress.Remove(streamID);
+        }
       }
     }
 
@@ -107,7 +113,10 @@ namespace NorneMex.Core.Instruments.TriggerHandling
     {
       // True when the tracker is empty is false; true only if at least one tracked stream is
       // flagged as sending progress.
-      return doesNotSendProgress.Any(i => i.Value == false);
+      lock (syncLock)
+      {
+        return doesNotSendProgress.Any(i => i.Value == false);
+      }
     }
 
     public long GetMinimalProgress()
