@@ -86,6 +86,7 @@ namespace Tests
             Assert.Equal(id.Guid, idBack.Guid);
             Assert.Equal(id.Name, idBack.Name);
             Assert.Equal(id.SourceInstrumentID, idBack.SourceInstrumentID);
+            Assert.False(new StreamID(EnStreamType.AnalogSource, EnStreamSpecificType.Analog, "No source yet").Equals(id));
 
             var map = new ChannelStateMap();
             map.GenerateMapFromHwIDs(new List<int> { 4, 5, 6 }, new List<int> { 5, 6 });

@@ -69,8 +69,7 @@ namespace NorneMex.Core.Streams
                 return false;
             }
 
-            // Throws if this stream has no source instrument.
-            return SourceInstrumentID.Equals(streamObj.SourceInstrumentID) && StreamType == streamObj.StreamType 
+            return Equals(SourceInstrumentID, streamObj.SourceInstrumentID) && StreamType == streamObj.StreamType 
                                                                            && SpecificType == streamObj.SpecificType;
         }
 
