@@ -92,12 +92,13 @@ namespace Tests
             protected override void HandleStartTrigger(WorkingInterval wi) => Add("start " + wi.TriggerStart);
             protected override void HandleStopTrigger(WorkingInterval wi) => Add("stop " + wi.TriggerStart);
             protected override bool IsRecorderEnabled() => Recorder;
+            protected override void HandleExplorerStarted(long t) => Add("explorer " + t);
 
             public override void HandleInPortStreamSettingsChanged(StreamSettingsChangedEventArgs args, EnStreamSettingsChangedAction action,
                 out bool notifyOutPort, bool isFromDeserialize, DeviceID deviceID)
             {
                 notifyOutPort = false;
-                if (action == EnStreamSettingsChangedAction.ConnectionAdded)
+                if (action == EnStreamSettingsChangedAction.ConnectionAdded && args.StreamSettings != null)
                     progressHandler.AddStream(args.StreamSettings.StreamID, false);
             }
 
@@ -318,6 +319,31 @@ namespace Tests
             var multi = instrument.Ports.GetDataInPorts()[0];
             Assert.Contains("same port twice", multi.CanConnectToOutPort(electrode).Message);
             Assert.True(multi.CanConnectToOutPort(analog).IsOK());
+        }
+
+        [Fact]
+        public void InPortsTakeOutPortsWithoutSettingsAndLetGoOnDisconnect()
+        {
+            var source = new Source("Source");
+            var a = source.Stream(EnStreamType.AnalogSource, EnStreamSpecificType.Analog, "A");
+            var triggers = source.Stream(EnStreamType.DigitalSource, EnStreamSpecificType.Digital, "Triggers");
+            var instrument = new Instrument("Analyzer");
+            var triggerPorts = new DataPorts();
+            triggerPorts.AddTriggerInPort(instrument, triggers.OutPortStreamSettings, EnPortMultiplicity.Multiple);
+            var triggerIn = triggerPorts.GetTriggerInPort();
+            var settings = a.OutPortStreamSettings;
+            a.OutPortStreamSettings = null;
+            Connect(instrument, a);
+            triggerIn.HandleConnectToOutPort(instrument, a, false, null);
+            // Settings that come later replace nothing, as neither in port stored any.
+            a.OutPortStreamSettings = settings;
+            a.SendEvtStreamSettingsChanged(new StreamSettingsChangedEventArgs(settings, a, EnStreamSettingsChangedAction.SettingsChanged));
+            Assert.Empty(instrument.Ports.GetDataInPorts()[0].InPortStreamSettings);
+
+            triggerIn.HandleConnectToOutPort(instrument, triggers, false, null);
+            triggerIn.HandleDisconnectFromOutPort(triggers.ID);
+            triggers.SendEvtExplorerStarted(7);
+            Assert.Empty(instrument.Log);
         }
 
         [Fact]

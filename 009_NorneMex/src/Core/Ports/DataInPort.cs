@@ -41,8 +41,8 @@ namespace NorneMex.Core.Ports
             // The counter is raised even when the out port has no settings, so it can exceed the
             // number of entries in InPortStreamSettings.
             this.NumberOfConnections++;
-            // Without settings nothing is stored, and the ConnectionAdded handling below will find
-            // no entry for this stream.
+            // Without settings nothing is stored, and the ConnectionAdded handling below finds no
+            // entry to replace.
             if (outPort.OutPortStreamSettings != null)
                 CopyStreamSettingsFromOutPort(outPort, inInstrument);
             // Each handler added here has a matching removal in HandleDisconnectFromOutPort; a
@@ -126,7 +126,11 @@ namespace NorneMex.Core.Ports
                 case EnStreamSettingsChangedAction.OffsetCorrectionChanged:
                 case EnStreamSettingsChangedAction.DetectSearchIntervalsChanged:
                     //look up old configuration and copy calculated stuff
-                    int useIndex = InPortStreamSettings.FindIndex((settings) => settings.StreamID.Guid.Equals(args.StreamSettings.StreamID.Guid));
+                    int useIndex = InPortStreamSettings.FindIndex((settings) => settings.StreamID.Guid.Equals(args.StreamSettings?.StreamID.Guid));
+                    if (useIndex < 0)
+                    {
+                        break;
+                    }
 
                     // The channel difference has to be worked out before the stored copy is
                     // replaced, because it compares the old selection with the new one.

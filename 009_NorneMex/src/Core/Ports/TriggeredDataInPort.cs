@@ -45,7 +45,6 @@ namespace NorneMex.Core.Ports
             outPort.EvtTriggerTimestamps += outPort_EvtTriggerTimestamps;
             outPort.EvtStopPacket += outPort_EvtStopPacket;
             outPort.EvtExplorerDataPacket += outPort_EvtExplorerDataPacket;
-            // Started and finished are subscribed here but not removed on disconnect.
             outPort.EvtExplorerStarted += outPort_EvtExplorerStarted;
             outPort.EvtExplorerFinished += outPort_EvtExplorerFinished;
             outPort.EvtProgress += OnOutPortEvtProgress;
@@ -95,6 +94,8 @@ namespace NorneMex.Core.Ports
 
             outPort.EvtTriggerTimestamps -= outPort_EvtTriggerTimestamps;
             outPort.EvtExplorerDataPacket -= outPort_EvtExplorerDataPacket;
+            outPort.EvtExplorerStarted -= outPort_EvtExplorerStarted;
+            outPort.EvtExplorerFinished -= outPort_EvtExplorerFinished;
             outPort.EvtStopPacket -= outPort_EvtStopPacket;
             outPort.EvtProgress -= OnOutPortEvtProgress;
             outPort.EvtStreamSettingsChanged -= OnOutPortEvtStreamSettingsChanged;
@@ -102,8 +103,8 @@ namespace NorneMex.Core.Ports
         }
 
         /// <summary>
-        /// For the listed changes, the stored copy whose stream Guid matches is replaced. If no
-        /// copy matches, the index is -1 and the assignment throws.
+        /// For the listed changes, the stored copy whose stream Guid matches is replaced; without
+        /// a match nothing is replaced.
         /// </summary>
         private void HandleStreamSettingsChanged(StreamSettingsChangedEventArgs args, EnStreamSettingsChangedAction changedAction, bool isFromDeserialize, DeviceID deviceID)
         {
@@ -115,7 +116,11 @@ namespace NorneMex.Core.Ports
                 case EnStreamSettingsChangedAction.GainsChanged:
                 case EnStreamSettingsChangedAction.OffsetCorrectionChanged:
                     {
-                        var index = InPortStreamSettings.FindIndex(settings => settings.StreamID.Guid.Equals(args.StreamSettings.StreamID.Guid));
+                        var index = InPortStreamSettings.FindIndex(settings => settings.StreamID.Guid.Equals(args.StreamSettings?.StreamID.Guid));
+                        if (index < 0)
+                        {
+                            break;
+                        }
                         InPortStreamSettings[index] = args.StreamSettings.CopyForNewPort(this, args.SourcePort, ID.ParentInstrument, args.SourcePort.OutPortStreamSettings);
 
                         break;
