@@ -384,6 +384,7 @@ namespace Tests
             WaitUntil(() => instrument.Log.Length == 1);
             instrument.SuspendDataProcessing();
             Send(a, 200);
+            a.SendEvtStopPacket(new StopPacketEventsArgs(a.OutPortStreamSettings.StreamID, 300));
             instrument.ResumeDataProcessing(5000000);
             Send(a, 5000);
             WaitUntil(() => instrument.Log.Length == 4);

@@ -782,11 +782,15 @@ namespace NorneMex.Core.Instruments.Contracts
 		}
 
 		/// <summary>
-		/// Stop packets are queued even when adding is not allowed.
+		/// Stop packets are queued even when adding is not allowed, but dropped once a stop or
+		/// suspend has completed the queue.
 		/// </summary>
 		public void OnEvtStopPacket(StopPacketEventsArgs stopPacketEventsArgs)
 		{
-			ContinuousWorkItems.Add(stopPacketEventsArgs);
+			if (!ContinuousWorkItems.IsAddingCompleted)
+			{
+				ContinuousWorkItems.Add(stopPacketEventsArgs);
+			}
 		}
 		public void OnEvtSpikeTimestamps(SpikeTimestampsEventArgs spikeTimestampsEventArgs)
 		{
