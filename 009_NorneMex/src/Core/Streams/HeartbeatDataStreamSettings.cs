@@ -64,9 +64,7 @@ namespace NorneMex.Core.Streams
                 outStreamSettings.ChannelStateMap = null;
             }
 
-            // The interval dictionary is shared with the source, not copied, so later changes to
-            // either affect both.
-            outStreamSettings.DetectSearchIntervals = ((HeartbeatDataStreamSettings) outPortStreamSettings).DetectSearchIntervals;
+            outStreamSettings.DetectSearchIntervals = new Dictionary<string, long>(((HeartbeatDataStreamSettings) outPortStreamSettings).DetectSearchIntervals);
             outStreamSettings.SelectedArrayIndex = ((HeartbeatDataStreamSettings) outPortStreamSettings).SelectedArrayIndex;
 
             // InfoStream must not be null here, since Copy is called on it unconditionally.

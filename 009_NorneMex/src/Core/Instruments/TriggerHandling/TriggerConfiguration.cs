@@ -329,11 +329,10 @@ namespace NorneMex.Core.Instruments.TriggerHandling
         }
         else
         {
-          // A sweep trigger always follows the latest stream: an existing StreamID object is
-          // changed in place through its Guid, which also changes every holder of that same
-          // object, and no change event is raised.
-          EventStreamIDStart.Guid = streamID.Guid;
+          // A sweep trigger always follows the latest stream.
+          EventStreamIDStart = streamID;
           EventEntityIDStart = entityID;
+          OnEvtConfigurationChanged();
         }
       }
 
