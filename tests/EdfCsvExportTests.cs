@@ -205,5 +205,27 @@ namespace Tests
             Assert.Equal("Stream label: Aux: 1*2", File.ReadAllLines(Path.Combine(outDir, "rec_Recording-0_(Aux_ 1_2)_ANALOG.csv"))[2]);
             Assert.Equal(new[] { "No entities found for Analog stream InfoStreamAnalog, Empty" }, warnings);
         }
+
+        [Fact]
+        public void CsvOfUnsigned16BitDataHoldsTheSampleValues()
+        {
+            string dir = TestFiles.NewDir();
+            // the sample as unsigned 16-bit raw data around an AD zero of 32768
+            string input = TestFiles.Variant(dir, rec =>
+            {
+                foreach (var c in rec.Descendants().Where(e => e.Attribute("ADZero") != null))
+                    c.SetAttributeValue("ADZero", "32768");
+                foreach (var c in rec.Descendants().Where(e => e.Attribute("RawDataBytes") != null))
+                    c.SetAttributeValue("RawDataBytes", "2");
+                foreach (var c in rec.Descendants("Chunk").Concat(rec.Descendants("Samples")))
+                    c.Value = string.Join(" ", c.Value.Split(' ').Select(v => int.Parse(v) + 32768));
+            });
+            var (reader, info) = Open(input);
+            string outDir = Path.Combine(dir, "out");
+            Directory.CreateDirectory(outDir);
+
+            Assert.Empty(new ASCIIRawDataFile(Path.Combine(outDir, "Recording.csv")).ConvertData(reader, new AdditionalConversionInfo(), info));
+            AssertCsvHoldsSample(outDir);
+        }
     }
 }

@@ -292,6 +292,7 @@ namespace TorvaDex.ASCII
         {
             Dictionary<int, long> ticks = new Dictionary<int, long>();
             Dictionary<int, long> conversionFactors = new Dictionary<int, long>();
+            Dictionary<int, int> adZeros = new Dictionary<int, int>();
 
             // Header
             writer.Write("TimeStamp [µs]");
@@ -334,6 +335,7 @@ namespace TorvaDex.ASCII
                 // A conversion factor of 0 is replaced by 1, so the raw values are still written
                 // unscaled instead of every value becoming 0.
                 conversionFactors.Add(entityId, (channelInfo.ConversionFactor == 0) ? 1 : channelInfo.ConversionFactor);
+                adZeros.Add(entityId, channelInfo.ADZero);
             }
 
             // Check for synchronous entities (sampling frequency)
@@ -397,9 +399,9 @@ namespace TorvaDex.ASCII
 
                         foreach (int entityId in entityIDs)
                         {
-                            // The analog value is raw × conversion factor. No AD zero offset is
-                            // subtracted here, unlike in the segment and average writers.
-                            writer.Write("," + (dataChunkDict[entityId].Data[i] * conversionFactors[entityId]).ToString(CultureInfo.InvariantCulture));
+                            // The analog value is (raw − ADZero) × conversion factor, as in the
+                            // segment and average writers.
+                            writer.Write("," + ((dataChunkDict[entityId].Data[i] - adZeros[entityId]) * conversionFactors[entityId]).ToString(CultureInfo.InvariantCulture));
                         }
                     }
                 }
@@ -437,7 +439,7 @@ namespace TorvaDex.ASCII
                         writer.Write(Environment.NewLine);
                         writer.Write((currentTimeStamp + i * tick).ToString(CultureInfo.InvariantCulture));
                         foreach (int entityId in entityIDs)
-                            writer.Write("," + (dataChunkDict[entityId].Data[i] * conversionFactors[entityId]).ToString(CultureInfo.InvariantCulture));
+                            writer.Write("," + ((dataChunkDict[entityId].Data[i] - adZeros[entityId]) * conversionFactors[entityId]).ToString(CultureInfo.InvariantCulture));
                     }
                 }
             }
@@ -899,8 +901,8 @@ namespace TorvaDex.ASCII
         }
 
         /// <summary>
-        /// Writes one row per 16-bit sample. A null unit leaves its cell empty but keeps the
-        /// separator.
+        /// Writes one row per 16-bit sample. A null unit drops the unit column together with its
+        /// separator, matching headers without the "Sorter Unit" column.
         /// </summary>
         static void WriteSegmentUshort(StreamWriter writer, long startTimeStamp, ushort[] rawDataValues, int entityId, int? unit, string segmentLabel,
                                        int subSegmentId, int sourceChannelId, string sourceChannelLabel, int adZero,
@@ -912,9 +914,8 @@ namespace TorvaDex.ASCII
 				writer.Write(startTimeStamp.ToString(CultureInfo.InvariantCulture));
 				writer.Write(",");
 				writer.Write(entityId.ToString(CultureInfo.InvariantCulture));
-				writer.Write(",");
 				if (unit != null)
-					writer.Write(unit.Value.ToString(CultureInfo.InvariantCulture));
+					writer.Write("," + unit.Value.ToString(CultureInfo.InvariantCulture));
 
 				writer.Write(",");
 				writer.Write(segmentLabel);
