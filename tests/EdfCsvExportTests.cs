@@ -124,7 +124,7 @@ namespace Tests
         public void EdfRecordLengthAndSampleCountsFollowTheSampleRates()
         {
             string dir = TestFiles.NewDir();
-            // a second analog stream at 1 kHz: every tenth sample of the first
+            // a second analog stream at 1 kHz: every tenth sample of the first; a third without channels adds none
             string input = TestFiles.Variant(dir, rec =>
             {
                 var copy = new XElement(rec.Element("InfoStreamAnalog"));
@@ -132,6 +132,10 @@ namespace Tests
                 foreach (var c in copy.Descendants("InfoChannel")) c.SetAttributeValue("Tick", "1000");
                 foreach (var c in copy.Elements("Chunk")) c.Value = string.Join(" ", c.Value.Split(' ').Where((v, i) => i % 10 == 0));
                 rec.Element("InfoStreamAnalog").AddAfterSelf(copy);
+                var empty = new XElement("InfoStreamAnalog", new XElement(copy.Element("StreamInfo")));
+                empty.Element("StreamInfo").SetAttributeValue("Stream", "a3a3a3a3-0000-4000-8000-000000000006");
+                empty.Element("StreamInfo").Elements().Remove();
+                copy.AddAfterSelf(empty);
             });
 
             Assert.True(ExportEdf(input, Path.Combine(dir, "a.edf"), EdfBdfExportType.Edf, 16).IsOK());
@@ -170,6 +174,12 @@ namespace Tests
             // BDF: 24 bits fit, the samples are written as they are, not clipped to 16 bits
             Assert.Equal((-8388608, 8388607), (bdf.DigMin[0], bdf.DigMax[0]));
             Assert.Equal(Enumerable.Range(0, 100).Select(i => -i * 1000), bdf.Samples[1].Take(100));
+
+            // the stream's own 24 bits count, whatever the default ADC bits of the input type
+            Assert.True(ExportEdf(input, Path.Combine(dir, "b.edf"), EdfBdfExportType.Edf, 16).IsOK());
+            var edf16 = Read(Path.Combine(dir, "b.edf"));
+            Assert.Equal((edf.DigMin[0], edf.DigMax[0], edf.PhysMax[0]), (edf16.DigMin[0], edf16.DigMax[0], edf16.PhysMax[0]));
+            Assert.Equal(edf.Samples[0], edf16.Samples[0]);
         }
 
         [Fact]

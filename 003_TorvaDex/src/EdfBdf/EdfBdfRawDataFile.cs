@@ -39,8 +39,8 @@ namespace TorvaDex.EdfBdf
             if (expSelInfo.GetSelectedStreamGuids() == null || expSelInfo.GetSelectedStreamGuids().Count == 0) return ResultTuple.CreateOkTuple();
             if (dataReader?.RecordingHdr != null && dataReader.RecordingHdr.Any() && dataReader.RecordingHdr.First().Value != null)
             {
-                // Only electric, optical and "other" analog streams are exported. Auxiliary
-                // streams are excluded by matching text in their label.
+                // Only electric, optical and "other" analog streams with channels are exported.
+                // Auxiliary streams are excluded by matching text in their label.
                 bool ValidForExport(KeyValuePair<Guid, InfoStreamAnalog> kvp) =>
                     (kvp.Value.DataSubType == enAnalogSubType.Electric ||
                      kvp.Value.DataSubType == enAnalogSubType.Optical ||
@@ -49,6 +49,7 @@ namespace TorvaDex.EdfBdf
                     && !kvp.Value.Label.Contains("Optical Stimulation")
                     && !kvp.Value.Label.Contains("Gyroscope Data")
                     && !kvp.Value.Label.Contains("Accelerometer Data")
+                    && kvp.Value.Entities.Count > 0
                     ;
 
                 var relevantAnalogStreams = 
@@ -68,8 +69,9 @@ namespace TorvaDex.EdfBdf
                 }
 
                 // This must run before the channel setup and the writing, because both read
-                // listMinMaxInfo to pick ranges and bit shifts.
-                SetListMinMaxInfo(dataReader, guidsForExport, aci.DefaultAdcBits);
+                // listMinMaxInfo to pick ranges and bit shifts. Like the channel setup, it goes by
+                // the streams' own ADC bits.
+                SetListMinMaxInfo(dataReader, guidsForExport, analogStreamsForExport.Values.Max(s => s.Entities.First().ADCBits));
 
                 // get edf data
                 int numberOfChannels = analogStreamsForExport.Sum(kvp => kvp.Value.Entities.Count);
@@ -82,8 +84,7 @@ namespace TorvaDex.EdfBdf
                 Dictionary<Guid, Tuple<int, int>> streamInfos = new Dictionary<Guid, Tuple<int, int>>();
                 foreach (var kvp in analogStreamsForExport)
                 {
-                    // Every channel of a stream is assumed to share the first channel's tick. An
-                    // empty entity list throws here.
+                    // Every channel of a stream is assumed to share the first channel's tick.
                     long tick = kvp.Value.Entities.GetItems().Values.First().Tick;
                     Guid streamID = kvp.Key;
                     int sampleRate = 0;
@@ -596,9 +597,9 @@ namespace TorvaDex.EdfBdf
                     else
                     {
                         MinMaxInfo minMaxInfo = listMinMaxInfo.minMaxInfo.Find(info => info.Stream == guid);
-                        // This uses DefaultAdcBits, while SetEdfChannelInfo uses the stream's own
-                        // ADCBits. The shift only matches when both sides give the same value.
-                        int shift = GetShift(minMaxInfo, aci.DefaultAdcBits);
+                        // The stream's own ADC bits, as in SetEdfChannelInfo, so the shift matches
+                        // the digital range declared there.
+                        int shift = GetShift(minMaxInfo, minMaxInfo.AdcBits);
                         buffer = AdcConversion.ShiftingBits(buf, shift);
                     }
 
@@ -620,7 +621,7 @@ namespace TorvaDex.EdfBdf
                     else
                     {
                         MinMaxInfo minMaxInfo = listMinMaxInfo.minMaxInfo.Find(info => info.Stream == guid);
-                        int shift = GetShift(minMaxInfo, aci.DefaultAdcBits);
+                        int shift = GetShift(minMaxInfo, minMaxInfo.AdcBits);
                         buffer_bdf = AdcConversion.ShiftingBitsInt(buf, shift);
                     }
 
