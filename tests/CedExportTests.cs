@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using Branelor.RawDataFileIO;
+using Branelor.Tools;
 using SelsaVel;
 using TorvaDex;
 using TorvaDex.CED;
@@ -17,7 +18,7 @@ namespace Tests
         private static readonly string Sample = TestFiles.Sample("Recording.msrd");
 
         // As Program converts a raw data file: all streams selected, the default ADC bits of the input type.
-        private static void Export(string input, string output)
+        private static ResultTuple Export(string input, string output)
         {
             IRawDataReader reader = new Reader();
             reader.FileOpen(input);
@@ -25,7 +26,7 @@ namespace Tests
             var info = new ExportSettingsInfos();
             info.SetSelectedStreamGuids(header.AnalogStreams.Keys.Concat(header.EventStreams.Keys).Concat(header.FrameStreams.Keys)
                 .Concat(header.SegmentStreams.Keys).Concat(header.TimeStampStreams.Keys).ToList());
-            new CED64RawDataFile(output).ConvertData(reader, new AdditionalConversionInfo { DefaultAdcBits = 16 }, info);
+            return new CED64RawDataFile(output).ConvertData(reader, new AdditionalConversionInfo { DefaultAdcBits = 16 }, info);
         }
 
         private static (int kind, string title, string units, string comment) Channel(CED64LibNet ced, int fid, int chan)
@@ -120,7 +121,7 @@ namespace Tests
             var dir = TestFiles.NewDir();
             try
             {
-                // E1 has no samples; a second analog stream (Auxilary, X1 and X2) has none at all
+                // E1 has no samples; a second analog stream (Auxilary, X1 and X2) has none at all; a third has no channels
                 var input = TestFiles.Variant(dir, root =>
                 {
                     var analog = root.Descendants("InfoStreamAnalog").First();
@@ -133,9 +134,14 @@ namespace Tests
                         channel.SetAttributeValue("Label", "X" + ((int)channel.Attribute("ID") + 1));
                     analog.AddAfterSelf(second);
                     analog.Elements("Chunk").Where(c => (int)c.Attribute("ID") == 0).Remove();
+                    var third = new XElement(second);
+                    third.Element("StreamInfo").SetAttributeValue("Stream", "a3a3a3a3-0000-4000-8000-000000000006");
+                    third.Element("StreamInfo").Elements().Remove();
+                    second.AddAfterSelf(third);
                 });
                 var path = Path.Combine(dir, "streams.smrx");
-                Export(input, path);
+                // the second and the third stream each give a warning
+                Assert.Equal(string.Concat(Enumerable.Repeat("No entities found for Analog stream InfoStreamAnalog ANALOG Auxilary \n", 2)), Export(input, path).Message);
                 var ced = new CED64LibNet();
                 int fid = ced.OpenFile(path, 1);
                 var titles = Enumerable.Range(1, 7).Select(c => Channel(ced, fid, c)).Select(c => (c.kind, c.title)).ToArray();
@@ -166,8 +172,9 @@ namespace Tests
                 });
                 Export(input, Path.Combine(dir, "rec.smr"));
                 Export(input, Path.Combine(dir, "rec.smrx"));
+                Export(input, Path.Combine(dir, "rec.SMR"));
                 Export(Sample, Path.Combine(dir, "one.smr"));
-                Assert.Equal(new[] { "one.smr", "rec0.smr", "rec0.smrx", "rec1.smr", "rec1.smrx", "variant.msrd" },
+                Assert.Equal(new[] { "one.smr", "rec0.SMR", "rec0.smr", "rec0.smrx", "rec1.SMR", "rec1.smr", "rec1.smrx", "variant.msrd" },
                     Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
                 var ced = new CED64LibNet();
                 int fid = ced.OpenFile(Path.Combine(dir, "rec1.smrx"), 1);

@@ -151,12 +151,11 @@ namespace TorvaDex.CED
                 var handle = new CED64LibNet();
 
                 var name1 = filename;
-                // With several recordings, the recording index is inserted before ".smr", for
-                // example "data.smr" with recCount 2 becomes "data2.smr". A name without ".smr" is
-                // left unchanged, and every recording then uses the same name.
+                // With several recordings, the recording index is inserted before the extension, for
+                // example "data.smr" with recCount 2 becomes "data2.smr" and "data.smrx" "data2.smrx".
                 if (rawDataReader.RecordingHdr.Count > 1)
                 {
-                    name1 = filename.Replace(".smr", recCount.ToString() + ".smr");
+                    name1 = filename.Insert(filename.Length - System.IO.Path.GetExtension(filename).Length, recCount.ToString());
                 }
                 // The library returns a negative value on failure. Otherwise the returned file id
                 // is used for every later call on this recording.
@@ -630,7 +629,8 @@ namespace TorvaDex.CED
             
             Tuple<Int64, Unit, int> gain_unitPrefix_ADCBits = GetConversionFactorAndADCBitsAnalog(stream);
 
-            double dUnitPrefix = Math.Pow(10, gain_unitPrefix_ADCBits.Item2.Exponent + 3);
+            // A stream without entities has no unit; it defines no channel, so any prefix serves.
+            double dUnitPrefix = Math.Pow(10, (gain_unitPrefix_ADCBits.Item2?.Exponent ?? 0) + 3);
             
             // This is the channel scale: conversion factor * 10^(exponent + 3) * 6553.6 * 2^shift.
             // The +3 refers the unit exponent to milli, matching the fixed "mV" units. For
