@@ -141,6 +141,25 @@ namespace Tests
         }
 
         [Fact]
+        public void ASecondConversionWritesItsFileToo()
+        {
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".nex");
+            try
+            {
+                var reader = new Reader();
+                reader.FileOpen(Sample);
+                var infos = new ExportSettingsInfos();
+                infos.SetSelectedStreamGuids(reader.RecordingHdr[0].AnalogStreams.Keys.ToList());
+                using var nex = new NexRawDataFile(path);
+                nex.ConvertData(reader, infos);
+                File.Delete(path);
+                nex.ConvertData(reader, infos);
+                Assert.Equal(new short[] { 0, 1, 2 }, ReadNex(path).Vars[0].Values[..3]);
+            }
+            finally { File.Delete(path); }
+        }
+
+        [Fact]
         public void OpenFailuresThrowByTheirCode()
         {
             // Code 2: the folder does not exist; code 1: access denied (sysfs refuses writing even to root).

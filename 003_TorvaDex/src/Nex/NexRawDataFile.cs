@@ -86,7 +86,8 @@ namespace TorvaDex.Nex
 
         protected void Close()
         {
-            this.Dispose();
+            nexFileNet.Dispose();
+            nexFileNet = null;
         }
 
         ~NexRawDataFile()
