@@ -347,7 +347,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ProgressHandlerTakesStreamsWhileProgressIsRead()
+        public async Task ProgressHandlerTakesStreamsWhileProgressIsRead()
         {
             var a = new StreamID(EnStreamType.AnalogSource, EnStreamSpecificType.Electrode, "A");
             var b = new StreamID(EnStreamType.AnalogSource, EnStreamSpecificType.Analog, "B");
@@ -365,7 +365,7 @@ namespace Tests
             });
             while (!adding.IsCompleted)
                 Assert.Equal(0, handler.GetMinimalProgress());
-            adding.Wait();
+            await adding;
         }
 
         [Fact]
