@@ -1,4 +1,3 @@
-using NorneMex.Core.Streams;
 using System.Collections.Generic;
 
 namespace NorneMex.Core.Ports

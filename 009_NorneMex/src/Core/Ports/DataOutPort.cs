@@ -1,7 +1,6 @@
 using NorneMex.Core.Instruments.Accessories;
 using NorneMex.Core.Streams;
 using System;
-using System.Linq;
 
 namespace NorneMex.Core.Ports
 {

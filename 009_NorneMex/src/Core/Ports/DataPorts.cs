@@ -1,8 +1,6 @@
-using Branelor.DeviceTools;
 using NorneMex.Core.Instruments.Contracts;
 using NorneMex.Core.Streams;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace NorneMex.Core.Ports
 {

@@ -1,7 +1,4 @@
 using Branelor.Tools;
-using NorneMex.Core.Instruments.Contracts;
-using NorneMex.Core.Streams;
-using System;
 
 namespace NorneMex.Core.Ports
 {

@@ -1,4 +1,3 @@
-using NorneMex.Core.Instruments.Accessories;
 using NorneMex.Core.Instruments.Contracts;
 using NorneMex.Core.Streams;
 using System;

@@ -4,7 +4,6 @@ using Branelor.MeaConfigurations;
 using Branelor.Tools;
 using NorneMex.Core.Instruments.Contracts;
 using NorneMex.Core.Ports;
-using System;
 using System.Linq;
 using System.Xml;
 using YAXLib;

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Branelor.Tools;
-using NorneMex.Core.Instruments;
 using NorneMex.Core.Instruments.Accessories;
 using NorneMex.Core.Instruments.TriggerHandling;
 using NorneMex.Core.Ports;
