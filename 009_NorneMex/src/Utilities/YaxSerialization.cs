@@ -37,13 +37,13 @@ namespace NorneMex.Utilities
             {
                 result = new ResultTuple(false, "Missing Element: " + ex.ElementName);
             }
-            catch (YAXBadlyFormedXML ex2)
+            catch (YAXBadlyFormedXML ex)
             {
-                result = new ResultTuple(false, "File format error: Badly formed XML: " + ex2.Message);
+                result = new ResultTuple(false, "File format error: Badly formed XML: " + ex.Message);
             }
-            catch (YAXException ex3)
+            catch (YAXException ex)
             {
-                result = new ResultTuple(false, "Could not load xml file. File is not compatible\n" + ex3.Message);
+                result = new ResultTuple(false, "Could not load xml file. File is not compatible\n" + ex.Message);
             }
 
             return deserializedObj;
@@ -77,17 +77,17 @@ namespace NorneMex.Utilities
             {
                 result = new ResultTuple(false, "Missing element in XML file: " + ex.ElementName);
             }
-            catch (YAXAttributeMissingException ex2)
+            catch (YAXAttributeMissingException ex)
             {
-                result = new ResultTuple(false, "Missing attribute in XML file: " + ex2.Message);
+                result = new ResultTuple(false, "Missing attribute in XML file: " + ex.Message);
             }
-            catch (YAXBadlyFormedXML ex3)
+            catch (YAXBadlyFormedXML ex)
             {
-                result = new ResultTuple(false, "File format error: Badly formed XML: " + ex3.Message);
+                result = new ResultTuple(false, "File format error: Badly formed XML: " + ex.Message);
             }
-            catch (YAXException ex4)
+            catch (YAXException ex)
             {
-                result = new ResultTuple(false, "Could not load XML file. File is not compatible\n" + ex4.Message);
+                result = new ResultTuple(false, "Could not load XML file. File is not compatible\n" + ex.Message);
             }
 
             return result;
