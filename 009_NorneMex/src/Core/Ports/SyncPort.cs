@@ -266,7 +266,7 @@ namespace NorneMex.Core.Ports
         /// Subscribes in both directions. This port hears the output's messages, and the output
         /// hears what this input sends back. The flag is not used.
         /// </summary>
-        public void HandleConnectToOutPort(IMultichannelSuiteInstrument inInstrument, SyncPort outPort, bool b)
+        public void HandleConnectToOutPort(IMultichannelSuiteInstrument inInstrument, SyncPort outPort, bool isFromDeserialize)
         {
             numberOfConnections++;
             outPort.EvtOutPortMessage += HandleEvtOutPortMessage;

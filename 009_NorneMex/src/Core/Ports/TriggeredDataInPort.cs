@@ -53,8 +53,8 @@ namespace NorneMex.Core.Ports
 
             // This notice is passed even when the source has no settings; the args then carry null
             // settings.
-            var vent = new StreamSettingsChangedEventArgs(outPort.OutPortStreamSettings, outPort, EnStreamSettingsChangedAction.ConnectionAdded);
-            HandleStreamSettingsChanged(vent, EnStreamSettingsChangedAction.ConnectionAdded, isFromDeserialize, deviceID);
+            var args = new StreamSettingsChangedEventArgs(outPort.OutPortStreamSettings, outPort, EnStreamSettingsChangedAction.ConnectionAdded);
+            HandleStreamSettingsChanged(args, EnStreamSettingsChangedAction.ConnectionAdded, isFromDeserialize, deviceID);
         }
 
         private void outPort_EvtExplorerDataPacket(DataEventArgs obj)
@@ -89,8 +89,8 @@ namespace NorneMex.Core.Ports
             // Throws if the source can no longer be found among its owner's outputs.
             DataOutPort outPort = outPortID.ParentInstrument.Ports.GetDataOutPorts().Find(port => port.ID.Equals(outPortID));
 
-            var vent = new StreamSettingsChangedEventArgs(outPort.OutPortStreamSettings, outPort, EnStreamSettingsChangedAction.ConnectionRemoved);
-            HandleStreamSettingsChanged(vent, EnStreamSettingsChangedAction.ConnectionRemoved, false, null);
+            var args = new StreamSettingsChangedEventArgs(outPort.OutPortStreamSettings, outPort, EnStreamSettingsChangedAction.ConnectionRemoved);
+            HandleStreamSettingsChanged(args, EnStreamSettingsChangedAction.ConnectionRemoved, false, null);
 
             outPort.EvtTriggerTimestamps -= outPort_EvtTriggerTimestamps;
             outPort.EvtExplorerDataPacket -= outPort_EvtExplorerDataPacket;
@@ -134,10 +134,10 @@ namespace NorneMex.Core.Ports
                 port.OutPortStreamSettings.DeviceID = deviceID;
             }
 
-            bool b;
-            ((DataProcessingInstrument)ID.ParentInstrument).HandleTriggerInPortStreamSettingsChanged(args, changedAction, out b, isFromDeserialize, deviceID);
+            bool notifyOutPorts;
+            ((DataProcessingInstrument)ID.ParentInstrument).HandleTriggerInPortStreamSettingsChanged(args, changedAction, out notifyOutPorts, isFromDeserialize, deviceID);
             // The owner reports through the out flag whether its outputs must pass the change on.
-            if (b)
+            if (notifyOutPorts)
             {
                 foreach (DataOutPort port in ID.ParentInstrument.Ports.GetDataOutPorts())
                 {

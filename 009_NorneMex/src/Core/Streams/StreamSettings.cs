@@ -342,9 +342,9 @@ namespace NorneMex.Core.Streams
         [YAXDontSerialize]
         public SyncPort OwnPort { get; private set; }
 
-        public void SetOwnPort(SyncPort getSyncOutPort)
+        public void SetOwnPort(SyncPort syncPort)
         {
-            OwnPort = getSyncOutPort;
+            OwnPort = syncPort;
         }
     }
 }

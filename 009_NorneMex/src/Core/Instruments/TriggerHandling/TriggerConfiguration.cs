@@ -34,10 +34,10 @@ namespace NorneMex.Core.Instruments.TriggerHandling
       EventEntityIDStart = -1;
       EventEntityIDStop = -1;
       // The two InfoStreamEvent objects are recreated here rather than taken from arguments.
-      InitDefaultInforStreamEventStartStop();
+      InitDefaultInfoStreamEventStartStop();
     }
 
-    public void InitDefaultInforStreamEventStartStop()
+    public void InitDefaultInfoStreamEventStartStop()
     {
       InfoEventStart = new InfoStreamEvent();
       InfoEventStop = new InfoStreamEvent();
