@@ -33,8 +33,7 @@ namespace NorneMex.Utilities
                     objectToSerialize.Write(writer);
                 }
 
-                XElement xmlString = XElement.Parse(sb.ToString());
-                elemToFill.Add(xmlString);
+                elemToFill.Add(XElement.Parse(sb.ToString()));
             }
         }
 

@@ -137,8 +137,7 @@ namespace NorneMex.Core.Ports
                     if (changedAction == EnStreamSettingsChangedAction.ChannelChanged)
                     {
                         var changed = InPortStreamSettings[useIndex].ChannelStateMap.CompareSelectedHwIDs(args.StreamSettings.ChannelStateMap);
-                        var channelchanged = new ChannelChangedActionInfo(changed.Item1, changed.Item2);
-                        args.ChannelChangedActionInfo = channelchanged;
+                        args.ChannelChangedActionInfo = new ChannelChangedActionInfo(changed.Item1, changed.Item2);
                     }
                     // The old copy is replaced as a whole, so nothing stored on it earlier carries
                     // over.

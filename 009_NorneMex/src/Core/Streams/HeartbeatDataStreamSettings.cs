@@ -65,7 +65,7 @@ namespace NorneMex.Core.Streams
             }
 
             outStreamSettings.DetectSearchIntervals = new Dictionary<string, long>(((HeartbeatDataStreamSettings) outPortStreamSettings).DetectSearchIntervals);
-            outStreamSettings.SelectedArrayIndex = ((HeartbeatDataStreamSettings) outPortStreamSettings).SelectedArrayIndex;
+            outStreamSettings.SelectedArrayIndex = outPortStreamSettings.SelectedArrayIndex;
 
             // InfoStream must not be null here, since Copy is called on it unconditionally.
             outStreamSettings.InfoStream = outPortStreamSettings.InfoStream.Copy();

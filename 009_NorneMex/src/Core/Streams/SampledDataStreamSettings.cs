@@ -61,7 +61,7 @@ namespace NorneMex.Core.Streams
 
             // The unit info handler is shared with the source rather than copied.
             outStreamSettings.PhysicalUnitInfoHandler = ((SampledDataStreamSettings) outPortStreamSettings).PhysicalUnitInfoHandler;
-            outStreamSettings.SelectedArrayIndex = ((SampledDataStreamSettings) outPortStreamSettings).SelectedArrayIndex;
+            outStreamSettings.SelectedArrayIndex = outPortStreamSettings.SelectedArrayIndex;
 
             // InfoStream must not be null here, since Copy is called on it unconditionally.
             outStreamSettings.InfoStream = outPortStreamSettings.InfoStream.Copy();

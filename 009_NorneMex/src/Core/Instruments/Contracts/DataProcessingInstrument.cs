@@ -539,10 +539,9 @@ namespace NorneMex.Core.Instruments.Contracts
 				{
 					biggestPreTrigger = Math.Max(biggestPreTrigger, TriggerIntervalHandlers2.Max(t => t.PreTrigger));
 				}
-				long processUpTo = minimalProgress;
 				// Only intervals that end at or before the minimal progress are returned, so every
 				// packet they need has already arrived on all streams.
-				List<WorkingInterval> intervals = triggerIntervalHandler.GetIntervalsUpTo(processUpTo);
+				List<WorkingInterval> intervals = triggerIntervalHandler.GetIntervalsUpTo(minimalProgress);
 				if (intervals != null && intervals.Count > 0)
 				{
 					// move every data packet in the correct triggerInterval and call DoWork
