@@ -585,8 +585,8 @@ namespace NorneMex.Core.Instruments.Contracts
 		protected virtual void HandleProgressForTriggeredInstrument(long progress) { }
 
         /// <summary>
-        /// Start Trigger Queue checks if an event has happend and keeps track of the number of consecutive raised events
-        /// If the number of events are norte or equal to the defined ammount, the Start Trigger will be invoked
+        /// Start Trigger Queue takes the earliest start trigger up to the minimal progress, if there is one,
+        /// and invokes the Start Trigger with it
         /// </summary>
         /// <param name="triggerIntervalHandler"></param>
         /// <param name="minimalProgress"></param>

@@ -110,7 +110,7 @@ namespace NorneMex.Core.Instruments.TriggerHandling
 
     public bool DoesAnyStreamSendProgress()
     {
-      // True when the tracker is empty is false; true only if at least one tracked stream is
+      // False when no stream is tracked; true only if at least one tracked stream is
       // flagged as sending progress.
       lock (syncLock)
       {
