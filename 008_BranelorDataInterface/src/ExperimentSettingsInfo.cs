@@ -1,8 +1,5 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
-using Branelor.DeviceTools;
-using NorneMex.Core.Streams;
 
 namespace Branelor.DataInterface {
     public class ExperimentSettingsInfo {
