@@ -125,7 +125,7 @@ namespace Branelor.DataInterface {
         public DateTime DateTimeFirstRecordedData {
             // The offset is in microseconds, and one TimeSpan tick is 100 ns, so it is multiplied
             // by 10. An offset of 1500 us becomes 15000 ticks, which is 1.5 ms.
-            get { return DateTimeRecorderStart + new TimeSpan((TimeOffsetFirstRecordedData * 10L));}
+            get { return DateTimeRecorderStart + new TimeSpan(TimeOffsetFirstRecordedData * TimeSpan.TicksPerMicrosecond);}
         }
 
         /// <summary>
@@ -150,7 +150,7 @@ namespace Branelor.DataInterface {
         /// </summary>
         [YAXDontSerialize]
         public DateTime DateTimeLastRecordedData {
-            get { return DateTimeRecorderStart + new TimeSpan((TimeOffsetLastRecordedData * 10L));}
+            get { return DateTimeRecorderStart + new TimeSpan(TimeOffsetLastRecordedData * TimeSpan.TicksPerMicrosecond);}
         }
 
         /// <summary>
