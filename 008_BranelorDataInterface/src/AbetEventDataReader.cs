@@ -114,16 +114,16 @@ namespace Branelor.DataInterface {
             if (startTriggerGuid!=Guid.Empty && stopTriggerGuid!=Guid.Empty) {
                 // The header is copied with ToList before the loop, and only digital event streams
                 // whose key matches a trigger Guid are used.
-                foreach (var infoStreamBase in RecordingHdr[0].EventStreams.ToList()) {
-                    if (infoStreamBase.Value != null) {
-                        if (infoStreamBase.Value.DataSubType == enEventSubType.Digital &&
-                            infoStreamBase.Key == startTriggerGuid) {
-                            startTriggerEventTimestamp = GetSingleEventTime(infoStreamBase);
+                foreach (var eventStream in RecordingHdr[0].EventStreams.ToList()) {
+                    if (eventStream.Value != null) {
+                        if (eventStream.Value.DataSubType == enEventSubType.Digital &&
+                            eventStream.Key == startTriggerGuid) {
+                            startTriggerEventTimestamp = GetSingleEventTime(eventStream);
                         }
 
-                        if (infoStreamBase.Value.DataSubType == enEventSubType.Digital &&
-                            infoStreamBase.Key == stopTriggerGuid) {
-                            stopTriggerEventTimestamp = GetSingleEventTime(infoStreamBase);
+                        if (eventStream.Value.DataSubType == enEventSubType.Digital &&
+                            eventStream.Key == stopTriggerGuid) {
+                            stopTriggerEventTimestamp = GetSingleEventTime(eventStream);
                         }
                     }
                 }
@@ -142,12 +142,12 @@ namespace Branelor.DataInterface {
         /// none of them has any event. The value -1 is the "not found" marker that
         /// SetDurationCorrection tests for.
         /// </summary>
-        private long GetSingleEventTime(KeyValuePair<Guid, InfoStreamEvent> t) {
+        private long GetSingleEventTime(KeyValuePair<Guid, InfoStreamEvent> eventStream) {
             // The reader position is reset to the start of the stream, so the earliest event is
             // the one returned.
-            rawDataReader.SetReaderPosition(0, t.Key);
-            foreach (int id in t.Value.Entities.GetIDs()) {
-                List<DataEvent<int>> events = rawDataReader.GetEvents<int>(0, t.Key, id);
+            rawDataReader.SetReaderPosition(0, eventStream.Key);
+            foreach (int id in eventStream.Value.Entities.GetIDs()) {
+                List<DataEvent<int>> events = rawDataReader.GetEvents<int>(0, eventStream.Key, id);
                 if (events.Count > 0) {
                     return events[0].TimeStamp;
                 }

@@ -1044,9 +1044,9 @@ namespace Branelor.DataInterface
             // line of its own where there is one.
             if (HasCrossChannelData())
             {
-                var triggerEvents = GetCrossChannelDataSettings();
+                var crossChannelStreams = GetCrossChannelDataSettings();
                 info.FilterToolTip = HasFilterData() ? info.FilterToolTip + "\n" : string.Empty;
-                foreach (var item in triggerEvents.WithIndex())
+                foreach (var item in crossChannelStreams.WithIndex())
                 {
                     var setting = item.Value;
 
@@ -1163,8 +1163,8 @@ namespace Branelor.DataInterface
         /// <returns></returns>
         public string ToXmlString()
         {
-            var StringWriter = new StringWriter();
-            XmlWriter writer = XmlWriter.Create(StringWriter);
+            var stringWriter = new StringWriter();
+            XmlWriter writer = XmlWriter.Create(stringWriter);
 
             writer.WriteStartElement("StreamSettingsPersistent");
             writer.WriteAttributeString("Version", this.Version.ToString());
@@ -1189,7 +1189,7 @@ namespace Branelor.DataInterface
             // The writer is flushed before the text is taken, so buffered output is not lost.
             writer.Flush();
 
-            return StringWriter.ToString();
+            return stringWriter.ToString();
         }
 
         /// <summary>
@@ -1303,14 +1303,14 @@ namespace Branelor.DataInterface
                         }
                         else if ("StreamSettings" == reader.Name)
                         {
-                            var timestampSettings = new StreamSettings();
+                            var streamSettings = new StreamSettings();
                             string version = reader.GetAttribute("Version");
                             if (version != null)
                             {
                                 int v;
                                 if (int.TryParse(version, out v))
                                 {
-                                    timestampSettings.SetVersion(v);
+                                    streamSettings.SetVersion(v);
                                 }
                                 else
                                 {
@@ -1322,14 +1322,14 @@ namespace Branelor.DataInterface
                             }
                             else
                             {
-                                timestampSettings.SetVersion(1);
+                                streamSettings.SetVersion(1);
                             }
-                            result = timestampSettings.Read(reader);
+                            result = streamSettings.Read(reader);
                             if (!result.IsOK())
                             {
                                 break;
                             }
-                            retVal.AllSettings.Add(timestampSettings);
+                            retVal.AllSettings.Add(streamSettings);
                         }
                         else
                         {
