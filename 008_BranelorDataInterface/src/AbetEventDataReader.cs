@@ -88,7 +88,6 @@ namespace Branelor.DataInterface {
 
             channelIndex = 0;
             foreach (StreamSettings abetStreamEvent in abetChannelEventStreams) {
-                allAbetEvents[abetStreamEvent.StreamID.Guid] = new List<Tuple<long, long>>();
                 allAbetEvents[abetStreamEvent.StreamID.Guid] = abet.GetAllEventsForMarkerIndex(channelIndex, durationCorrectionUsed);
                 channelIndex++;
             }
@@ -281,7 +280,7 @@ namespace Branelor.DataInterface {
                 bool isLastElement = (currentReadingIndex == (allAbetEvents[stream].Count-1));
                 // The marker is always built as DataEvent<int>. For any other T the "as" cast
                 // turns it into null.
-                return CreateDataEventFromMarker<int>(eventID, currentEvent, isLastElement) as DataEvent<T>;
+                return CreateDataEventFromMarker<T>(eventID, currentEvent, isLastElement);
             } else {
                 return rawDataReader.ReadNextEvent<T>(stream, eventID, typeSize);
             }

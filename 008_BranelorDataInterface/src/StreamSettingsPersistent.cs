@@ -486,7 +486,7 @@ namespace Branelor.DataInterface
             foreach (var streamSettings in AllSettings)
             {
                 // Any sampled segment stream counts here, whatever its specific type.
-                if (streamSettings is SampledDataStreamSettings && ((SampledDataStreamSettings)streamSettings).StreamID.StreamType == EnStreamType.SegmentSource)
+                if (streamSettings is SampledDataStreamSettings && streamSettings.StreamID.StreamType == EnStreamType.SegmentSource)
                 {
                     return true;
                 }
