@@ -45,7 +45,7 @@ namespace TalvaBex
       sbyte* nameChars = (sbyte*)(void*)nameAnsi;
       // The native object takes 24 bytes, and the delete in the finally block must use the same
       // size.
-      Neuron* memory = (Neuron*)(void*)Module1.@new(24u);
+      Neuron* memory = (Neuron*)(void*)NativeMethods.@new(24u);
       // The flag becomes true once afh returns, so the raw block is freed only when afh throws. If
       // @new returns null, no constructor runs and the field stays null.
       bool constructed = false;
@@ -54,7 +54,7 @@ namespace TalvaBex
         Neuron* created;
         if (memory != null)
         {
-          created = Module1.afh(memory, nameChars, timestampFrequency);
+          created = NativeMethods.afh(memory, nameChars, timestampFrequency);
           constructed = true;
         }
         else
@@ -67,7 +67,7 @@ namespace TalvaBex
       finally
       {
         if (!constructed)
-          Module1.delete(memory, 24u);
+          NativeMethods.delete(memory, 24u);
       }
       // The ANSI buffer is released only after construction has finished with it.
       Marshal.FreeHGlobal(nameAnsi);
@@ -89,7 +89,7 @@ namespace TalvaBex
       {
         // Every variable type reads its frequency through adx by casting its pointer to
         // INexFileVariable*.
-        return Module1.adx((INexFileVariable*)neuron);
+        return NativeMethods.adx((INexFileVariable*)neuron);
       }
     }
     public virtual unsafe INexFileVariablePointer GetNexVariablePointer()
@@ -100,66 +100,66 @@ namespace TalvaBex
     {
       get
       {
-        return Module1.adw(neuron);
+        return NativeMethods.adw(neuron);
       }
       set
       {
-        Module1.adv(neuron, value);
+        NativeMethods.adv(neuron, value);
       }
     }
     public unsafe int UnitNumber
     {
       get
       {
-        return Module1.adu(neuron);
+        return NativeMethods.adu(neuron);
       }
       set
       {
-        Module1.adt(neuron, value);
+        NativeMethods.adt(neuron, value);
       }
     }
     public unsafe int Gain
     {
       get
       {
-        return Module1.ads(neuron);
+        return NativeMethods.ads(neuron);
       }
       set
       {
-        Module1.adr(neuron, value);
+        NativeMethods.adr(neuron, value);
       }
     }
     public unsafe int Filter
     {
       get
       {
-        return Module1.adq(neuron);
+        return NativeMethods.adq(neuron);
       }
       set
       {
-        Module1.adp(neuron, value);
+        NativeMethods.adp(neuron, value);
       }
     }
     public unsafe double XPos
     {
       get
       {
-        return Module1.ado(neuron);
+        return NativeMethods.ado(neuron);
       }
       set
       {
-        Module1.adn(neuron, value);
+        NativeMethods.adn(neuron, value);
       }
     }
     public unsafe double YPos
     {
       get
       {
-        return Module1.adm(neuron);
+        return NativeMethods.adm(neuron);
       }
       set
       {
-        Module1.adl(neuron, value);
+        NativeMethods.adl(neuron, value);
       }
     }
     /// <summary>
@@ -167,16 +167,16 @@ namespace TalvaBex
     /// </summary>
     public unsafe void AddTimestamp(int ts)
     {
-      Module1.aff(neuron, ts);
+      NativeMethods.aff(neuron, ts);
     }
     public unsafe void AddTimestampInSeconds(double ts)
     {
-      Module1.afd(neuron, ts);
+      NativeMethods.afd(neuron, ts);
     }
     public unsafe void AddTimestampRange(int[] timestamps)
     {
       fixed (int* values = timestamps)
-        Module1.afe(neuron, values, timestamps.Length);
+        NativeMethods.afe(neuron, values, timestamps.Length);
     }
     unsafe ~NeuronNet()
     {
@@ -212,14 +212,14 @@ namespace TalvaBex
       IntPtr nameAnsi = Marshal.StringToHGlobalAnsi(name);
       sbyte* nameChars = (sbyte*)(void*)nameAnsi;
       // The object uses the same 24-byte allocation and the same ownership handoff as NeuronNet.
-      Event* memory = (Event*)(void*)Module1.@new(24u);
+      Event* memory = (Event*)(void*)NativeMethods.@new(24u);
       bool constructed = false;
       try
       {
         Event* created;
         if (memory != null)
         {
-          created = Module1.afc(memory, nameChars, timestampFrequency);
+          created = NativeMethods.afc(memory, nameChars, timestampFrequency);
           constructed = true;
         }
         else
@@ -232,7 +232,7 @@ namespace TalvaBex
       finally
       {
         if (!constructed)
-          Module1.delete(memory, 24u);
+          NativeMethods.delete(memory, 24u);
       }
       Marshal.FreeHGlobal(nameAnsi);
     }
@@ -251,7 +251,7 @@ namespace TalvaBex
     {
       get
       {
-        return Module1.adx((INexFileVariable*)@event);
+        return NativeMethods.adx((INexFileVariable*)@event);
       }
     }
     public virtual unsafe INexFileVariablePointer GetNexVariablePointer()
@@ -260,16 +260,16 @@ namespace TalvaBex
     }
     public unsafe void AddTimestamp(int ts)
     {
-      Module1.afa(@event, ts);
+      NativeMethods.afa(@event, ts);
     }
     public unsafe void AddTimestampInSeconds(double ts)
     {
-      Module1.aey(@event, ts);
+      NativeMethods.aey(@event, ts);
     }
     public unsafe void AddTimestampRange(int[] timestamps)
     {
       fixed (int* values = timestamps)
-        Module1.aez(@event, values, timestamps.Length);
+        NativeMethods.aez(@event, values, timestamps.Length);
     }
     unsafe ~EventNet()
     {
@@ -304,14 +304,14 @@ namespace TalvaBex
       this.name = name;
       IntPtr nameAnsi = Marshal.StringToHGlobalAnsi(name);
       sbyte* nameChars = (sbyte*)(void*)nameAnsi;
-      Interval* memory = (Interval*)(void*)Module1.@new(24u);
+      Interval* memory = (Interval*)(void*)NativeMethods.@new(24u);
       bool constructed = false;
       try
       {
         Interval* created;
         if (memory != null)
         {
-          created = Module1.aex(memory, nameChars, timestampFrequency);
+          created = NativeMethods.aex(memory, nameChars, timestampFrequency);
           constructed = true;
         }
         else
@@ -324,7 +324,7 @@ namespace TalvaBex
       finally
       {
         if (!constructed)
-          Module1.delete(memory, 24u);
+          NativeMethods.delete(memory, 24u);
       }
       Marshal.FreeHGlobal(nameAnsi);
     }
@@ -343,7 +343,7 @@ namespace TalvaBex
     {
       get
       {
-        return Module1.adx((INexFileVariable*)interval);
+        return NativeMethods.adx((INexFileVariable*)interval);
       }
     }
     public virtual unsafe INexFileVariablePointer GetNexVariablePointer()
@@ -355,11 +355,11 @@ namespace TalvaBex
     /// </summary>
     public unsafe void AddTimestampInterval(int tsStart, int tsEnd)
     {
-      Module1.aev(interval, tsStart, tsEnd);
+      NativeMethods.aev(interval, tsStart, tsEnd);
     }
     public unsafe void AddTimestampIntervalInSeconds(double tsStart, double tsEnd)
     {
-      Module1.aet(interval, tsStart, tsEnd);
+      NativeMethods.aet(interval, tsStart, tsEnd);
     }
     /// <summary>
     /// Adds the pairs (tsStarts[i], tsEnds[i]); both arrays must have the same length.
@@ -368,7 +368,7 @@ namespace TalvaBex
     {
       fixed (int* starts = tsStarts)
       fixed (int* ends = tsEnds)
-        Module1.aeu(interval, starts, ends, tsStarts.Length);
+        NativeMethods.aeu(interval, starts, ends, tsStarts.Length);
     }
     unsafe ~IntervalNet()
     {
@@ -403,14 +403,14 @@ namespace TalvaBex
       this.name = name;
       IntPtr nameAnsi = Marshal.StringToHGlobalAnsi(name);
       sbyte* nameChars = (sbyte*)(void*)nameAnsi;
-      Waveform* memory = (Waveform*)(void*)Module1.@new(24u);
+      Waveform* memory = (Waveform*)(void*)NativeMethods.@new(24u);
       bool constructed = false;
       try
       {
         Waveform* created;
         if (memory != null)
         {
-          created = Module1.aes(memory, nameChars, timestampFrequency);
+          created = NativeMethods.aes(memory, nameChars, timestampFrequency);
           constructed = true;
         }
         else
@@ -423,7 +423,7 @@ namespace TalvaBex
       finally
       {
         if (!constructed)
-          Module1.delete(memory, 24u);
+          NativeMethods.delete(memory, 24u);
       }
       Marshal.FreeHGlobal(nameAnsi);
     }
@@ -442,7 +442,7 @@ namespace TalvaBex
     {
       get
       {
-        return Module1.adx((INexFileVariable*)waveform);
+        return NativeMethods.adx((INexFileVariable*)waveform);
       }
     }
     public virtual unsafe INexFileVariablePointer GetNexVariablePointer()
@@ -453,66 +453,66 @@ namespace TalvaBex
     {
       get
       {
-        return Module1.adk(waveform);
+        return NativeMethods.adk(waveform);
       }
       set
       {
-        Module1.adj(waveform, value);
+        NativeMethods.adj(waveform, value);
       }
     }
     public unsafe int UnitNumber
     {
       get
       {
-        return Module1.adi(waveform);
+        return NativeMethods.adi(waveform);
       }
       set
       {
-        Module1.adh(waveform, value);
+        NativeMethods.adh(waveform, value);
       }
     }
     public unsafe double MilliVoltOffset
     {
       get
       {
-        return Module1.adg(waveform);
+        return NativeMethods.adg(waveform);
       }
       set
       {
-        Module1.adf(waveform, value);
+        NativeMethods.adf(waveform, value);
       }
     }
     public unsafe double ADtoMilliVolt
     {
       get
       {
-        return Module1.ade(waveform);
+        return NativeMethods.ade(waveform);
       }
       set
       {
-        Module1.adc(waveform, value);
+        NativeMethods.adc(waveform, value);
       }
     }
     public unsafe int WaveformSamplePoints
     {
       get
       {
-        return Module1.adb(waveform);
+        return NativeMethods.adb(waveform);
       }
       set
       {
-        Module1.ada(waveform, value);
+        NativeMethods.ada(waveform, value);
       }
     }
     public unsafe double WaveformFrequency
     {
       get
       {
-        return Module1.acz(waveform);
+        return NativeMethods.acz(waveform);
       }
       set
       {
-        Module1.acy(waveform, value);
+        NativeMethods.acy(waveform, value);
       }
     }
     /// <summary>
@@ -521,7 +521,7 @@ namespace TalvaBex
     public unsafe void AddWaveform(int ts, short[] values)
     {
       fixed (short* samples = values)
-        Module1.aeq(waveform, ts, samples, values.Length);
+        NativeMethods.aeq(waveform, ts, samples, values.Length);
     }
     unsafe ~WaveformNet()
     {
@@ -556,14 +556,14 @@ namespace TalvaBex
       this.name = name;
       IntPtr nameAnsi = Marshal.StringToHGlobalAnsi(name);
       sbyte* nameChars = (sbyte*)(void*)nameAnsi;
-      Continuous* memory = (Continuous*)(void*)Module1.@new(24u);
+      Continuous* memory = (Continuous*)(void*)NativeMethods.@new(24u);
       bool constructed = false;
       try
       {
         Continuous* created;
         if (memory != null)
         {
-          created = Module1.aep(memory, nameChars, timestampFrequency);
+          created = NativeMethods.aep(memory, nameChars, timestampFrequency);
           constructed = true;
         }
         else
@@ -576,7 +576,7 @@ namespace TalvaBex
       finally
       {
         if (!constructed)
-          Module1.delete(memory, 24u);
+          NativeMethods.delete(memory, 24u);
       }
       Marshal.FreeHGlobal(nameAnsi);
     }
@@ -595,7 +595,7 @@ namespace TalvaBex
     {
       get
       {
-        return Module1.adx((INexFileVariable*)continuous);
+        return NativeMethods.adx((INexFileVariable*)continuous);
       }
     }
     public virtual unsafe INexFileVariablePointer GetNexVariablePointer()
@@ -606,22 +606,22 @@ namespace TalvaBex
     {
       get
       {
-        return Module1.acx(continuous);
+        return NativeMethods.acx(continuous);
       }
       set
       {
-        Module1.acw(continuous, value);
+        NativeMethods.acw(continuous, value);
       }
     }
     public unsafe double ADtoMilliVolt
     {
       get
       {
-        return Module1.acv(continuous);
+        return NativeMethods.acv(continuous);
       }
       set
       {
-        Module1.acu(continuous, value);
+        NativeMethods.acu(continuous, value);
       }
     }
     /// <summary>
@@ -631,18 +631,18 @@ namespace TalvaBex
     {
       get
       {
-        return Module1.act(continuous);
+        return NativeMethods.act(continuous);
       }
     }
     public unsafe double SampleFrequency
     {
       get
       {
-        return Module1.acs(continuous);
+        return NativeMethods.acs(continuous);
       }
       set
       {
-        Module1.acr(continuous, value);
+        NativeMethods.acr(continuous, value);
       }
     }
     /// <summary>
@@ -651,7 +651,7 @@ namespace TalvaBex
     public unsafe void AddSignalFragment(int ts, short[] values)
     {
       fixed (short* samples = values)
-        Module1.aen(continuous, ts, samples, values.Length);
+        NativeMethods.aen(continuous, ts, samples, values.Length);
     }
     /// <summary>
     /// Appends the values to the last fragment.
@@ -659,7 +659,7 @@ namespace TalvaBex
     public unsafe void ContinueCurrentSignalFragment(short[] values)
     {
       fixed (short* samples = values)
-        Module1.aem(continuous, samples, values.Length);
+        NativeMethods.aem(continuous, samples, values.Length);
     }
     unsafe ~ContinuousNet()
     {
@@ -694,14 +694,14 @@ namespace TalvaBex
       this.name = name;
       IntPtr nameAnsi = Marshal.StringToHGlobalAnsi(name);
       sbyte* nameChars = (sbyte*)(void*)nameAnsi;
-      Marker* memory = (Marker*)(void*)Module1.@new(24u);
+      Marker* memory = (Marker*)(void*)NativeMethods.@new(24u);
       bool constructed = false;
       try
       {
         Marker* created;
         if (memory != null)
         {
-          created = Module1.ael(memory, nameChars, timestampFrequency);
+          created = NativeMethods.ael(memory, nameChars, timestampFrequency);
           constructed = true;
         }
         else
@@ -714,7 +714,7 @@ namespace TalvaBex
       finally
       {
         if (!constructed)
-          Module1.delete(memory, 24u);
+          NativeMethods.delete(memory, 24u);
       }
       Marshal.FreeHGlobal(nameAnsi);
     }
@@ -733,7 +733,7 @@ namespace TalvaBex
     {
       get
       {
-        return Module1.adx((INexFileVariable*)marker);
+        return NativeMethods.adx((INexFileVariable*)marker);
       }
     }
     public virtual unsafe INexFileVariablePointer GetNexVariablePointer()
@@ -747,7 +747,7 @@ namespace TalvaBex
     {
       get
       {
-        return Module1.acq(marker);
+        return NativeMethods.acq(marker);
       }
     }
     unsafe ~MarkerNet()
@@ -813,14 +813,14 @@ namespace TalvaBex
       tsEnd = tsEndAll;
       IntPtr pathAnsi = Marshal.StringToHGlobalAnsi(filePath);
       sbyte* pathChars = (sbyte*)(void*)pathAnsi;
-      NexFile* memory = (NexFile*)(void*)Module1.@new(8u);
+      NexFile* memory = (NexFile*)(void*)NativeMethods.@new(8u);
       bool constructed = false;
       try
       {
         NexFile* created;
         if (memory != null)
         {
-          created = Module1.aeg(memory, pathChars, tsFrequency);
+          created = NativeMethods.aeg(memory, pathChars, tsFrequency);
           // The flag is set as soon as aeg returns, so the finally block frees the raw 8 bytes
           // only when aeg itself throws. After that point the memory belongs to nexFile.
           constructed = true;
@@ -836,12 +836,12 @@ namespace TalvaBex
         nexFile = file;
         // tsStart, tsEnd and variableNumber go to the native object before aec runs. Only aec's
         // result is checked.
-        Module1.aef(file, tsStart);
-        Module1.aee(nexFile, tsEnd);
-        Module1.aed(nexFile, variableNumber);
+        NativeMethods.aef(file, tsStart);
+        NativeMethods.aee(nexFile, tsEnd);
+        NativeMethods.aed(nexFile, variableNumber);
         // Result codes: 0 continues normally, 1 throws UnauthorizedAccessException, and 2 throws
         // IOException.
-        int result = Module1.aec(nexFile);
+        int result = NativeMethods.aec(nexFile);
         if (result != 0)
         {
           if (result == 1)
@@ -862,7 +862,7 @@ namespace TalvaBex
         Marshal.FreeHGlobal(pathAnsi);
         // The size given to delete must match the 8 bytes allocated above.
         if (!constructed)
-          Module1.delete(memory, 8u);
+          NativeMethods.delete(memory, 8u);
       }
     }
     /// <summary>
@@ -873,12 +873,12 @@ namespace TalvaBex
       NexFile* current = nexFile;
       if (current != null)
       {
-        Module1.aeb(current);
+        NativeMethods.aeb(current);
         NexFile* file = nexFile;
         if (file != null)
         {
-          Module1.aea(file);
-          Module1.delete(file, 8u);
+          NativeMethods.aea(file);
+          NativeMethods.delete(file, 8u);
         }
         // Clearing the field makes later calls do nothing, so Dispose followed by the finalizer,
         // or a repeated Dispose, never releases the object twice.
@@ -894,7 +894,7 @@ namespace TalvaBex
     /// </summary>
     public unsafe void SaveFileVariable(INexFileVariableNet variable)
     {
-      Module1.adz(nexFile, variable.GetNexVariablePointer().variable);
+      NativeMethods.adz(nexFile, variable.GetNexVariablePointer().variable);
     }
     /// <summary>
     /// Both branches end in ReleaseNexFile, so the disposing flag does not change what is released.

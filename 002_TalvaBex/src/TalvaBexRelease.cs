@@ -12,8 +12,8 @@ namespace TalvaBex
       Neuron* current = neuron;
       if (current != null)
       {
-        Module1.afg(current);
-        Module1.delete(current, 24u);
+        NativeMethods.afg(current);
+        NativeMethods.delete(current, 24u);
         neuron = null;
       }
     }
@@ -28,8 +28,8 @@ namespace TalvaBex
       Event* current = @event;
       if (current != null)
       {
-        Module1.afb(current);
-        Module1.delete(current, 24u);
+        NativeMethods.afb(current);
+        NativeMethods.delete(current, 24u);
         @event = null;
       }
     }
@@ -44,8 +44,8 @@ namespace TalvaBex
       Interval* current = interval;
       if (current != null)
       {
-        Module1.aew(current);
-        Module1.delete(current, 24u);
+        NativeMethods.aew(current);
+        NativeMethods.delete(current, 24u);
         interval = null;
       }
     }
@@ -60,8 +60,8 @@ namespace TalvaBex
       Waveform* current = waveform;
       if (current != null)
       {
-        Module1.aer(current);
-        Module1.delete(current, 24u);
+        NativeMethods.aer(current);
+        NativeMethods.delete(current, 24u);
         waveform = null;
       }
     }
@@ -76,8 +76,8 @@ namespace TalvaBex
       Continuous* current = continuous;
       if (current != null)
       {
-        Module1.aeo(current);
-        Module1.delete(current, 24u);
+        NativeMethods.aeo(current);
+        NativeMethods.delete(current, 24u);
         continuous = null;
       }
     }
@@ -92,8 +92,8 @@ namespace TalvaBex
       Marker* current = marker;
       if (current != null)
       {
-        Module1.aek(current);
-        Module1.delete(current, 24u);
+        NativeMethods.aek(current);
+        NativeMethods.delete(current, 24u);
         marker = null;
       }
     }

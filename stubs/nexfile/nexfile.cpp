@@ -13,7 +13,7 @@
 //   of markerLength chars.
 // Timestamps are kept in the variable's own timestamp frequency and converted to the file's
 // frequency when the variable is saved. The members are exported with extern "C" under the names
-// 002's Module1 declares; "new" and "delete" get their symbol names through asm labels.
+// 002's NativeMethods declares; "new" and "delete" get their symbol names through asm labels.
 #include <cerrno>
 #include <cmath>
 #include <cstdio>

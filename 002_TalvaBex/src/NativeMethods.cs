@@ -7,7 +7,7 @@ using BranelorNexLib;
 /// Declarations of the native NEX file and variable members (stubs/nexfile). Each member takes the
 /// native object as p0; the constructors build it in memory from @new, and delete frees that memory.
 /// </summary>
-internal class Module1
+internal class NativeMethods
 {
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
