@@ -5,276 +5,277 @@ using BranelorNexLib;
 
 /// <summary>
 /// Declarations of the native NEX file and variable members (stubs/nexfile). Each member takes the
-/// native object as p0; the constructors build it in memory from @new, and delete frees that memory.
+/// native object as its first parameter; the constructors build it in memory from @new, and delete
+/// frees that memory.
 /// </summary>
 internal class NativeMethods
 {
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void* @new(ulong p0);
+    internal static extern unsafe void* @new(ulong size);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void delete(void* p0, ulong p1);
+    internal static extern unsafe void delete(void* memory, ulong size);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe Neuron* afh(Neuron* p0, sbyte* p1, double p2);
+    internal static extern unsafe Neuron* Neuron_ctor(Neuron* memory, sbyte* name, double timestampFrequency);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void afg(Neuron* p0);
+    internal static extern unsafe void Neuron_dtor(Neuron* neuron);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void aff(Neuron* p0, int p1);
+    internal static extern unsafe void Neuron_AddTimestamp(Neuron* neuron, int timestamp);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void afe(Neuron* p0, int* p1, int p2);
+    internal static extern unsafe void Neuron_AddTimestampRange(Neuron* neuron, int* timestamps, int count);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void afd(Neuron* p0, double p1);
+    internal static extern unsafe void Neuron_AddTimestampInSeconds(Neuron* neuron, double seconds);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe int adw(Neuron* p0);
+    internal static extern unsafe int Neuron_GetWireNumber(Neuron* neuron);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void adv(Neuron* p0, int p1);
+    internal static extern unsafe void Neuron_SetWireNumber(Neuron* neuron, int value);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe int adu(Neuron* p0);
+    internal static extern unsafe int Neuron_GetUnitNumber(Neuron* neuron);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void adt(Neuron* p0, int p1);
+    internal static extern unsafe void Neuron_SetUnitNumber(Neuron* neuron, int value);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe int ads(Neuron* p0);
+    internal static extern unsafe int Neuron_GetGain(Neuron* neuron);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void adr(Neuron* p0, int p1);
+    internal static extern unsafe void Neuron_SetGain(Neuron* neuron, int value);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe int adq(Neuron* p0);
+    internal static extern unsafe int Neuron_GetFilter(Neuron* neuron);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void adp(Neuron* p0, int p1);
+    internal static extern unsafe void Neuron_SetFilter(Neuron* neuron, int value);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe double ado(Neuron* p0);
+    internal static extern unsafe double Neuron_GetXPos(Neuron* neuron);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void adn(Neuron* p0, double p1);
+    internal static extern unsafe void Neuron_SetXPos(Neuron* neuron, double value);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe double adm(Neuron* p0);
+    internal static extern unsafe double Neuron_GetYPos(Neuron* neuron);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void adl(Neuron* p0, double p1);
+    internal static extern unsafe void Neuron_SetYPos(Neuron* neuron, double value);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe Event* afc(Event* p0, sbyte* p1, double p2);
+    internal static extern unsafe Event* Event_ctor(Event* memory, sbyte* name, double timestampFrequency);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void afb(Event* p0);
+    internal static extern unsafe void Event_dtor(Event* @event);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void afa(Event* p0, int p1);
+    internal static extern unsafe void Event_AddTimestamp(Event* @event, int timestamp);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void aez(Event* p0, int* p1, int p2);
+    internal static extern unsafe void Event_AddTimestampRange(Event* @event, int* timestamps, int count);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void aey(Event* p0, double p1);
+    internal static extern unsafe void Event_AddTimestampInSeconds(Event* @event, double seconds);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe Interval* aex(Interval* p0, sbyte* p1, double p2);
+    internal static extern unsafe Interval* Interval_ctor(Interval* memory, sbyte* name, double timestampFrequency);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void aew(Interval* p0);
+    internal static extern unsafe void Interval_dtor(Interval* interval);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void aev(Interval* p0, int p1, int p2);
+    internal static extern unsafe void Interval_AddTimestampInterval(Interval* interval, int start, int end);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void aeu(Interval* p0, int* p1, int* p2, int p3);
+    internal static extern unsafe void Interval_AddTimestampIntervalRange(Interval* interval, int* starts, int* ends, int count);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void aet(Interval* p0, double p1, double p2);
+    internal static extern unsafe void Interval_AddTimestampIntervalInSeconds(Interval* interval, double start, double end);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe Waveform* aes(Waveform* p0, sbyte* p1, double p2);
+    internal static extern unsafe Waveform* Waveform_ctor(Waveform* memory, sbyte* name, double timestampFrequency);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void aer(Waveform* p0);
+    internal static extern unsafe void Waveform_dtor(Waveform* waveform);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void aeq(Waveform* p0, int p1, short* p2, int p3);
+    internal static extern unsafe void Waveform_AddWaveform(Waveform* waveform, int timestamp, short* values, int count);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe int adk(Waveform* p0);
+    internal static extern unsafe int Waveform_GetWireNumber(Waveform* waveform);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void adj(Waveform* p0, int p1);
+    internal static extern unsafe void Waveform_SetWireNumber(Waveform* waveform, int value);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe int adi(Waveform* p0);
+    internal static extern unsafe int Waveform_GetUnitNumber(Waveform* waveform);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void adh(Waveform* p0, int p1);
+    internal static extern unsafe void Waveform_SetUnitNumber(Waveform* waveform, int value);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe double adg(Waveform* p0);
+    internal static extern unsafe double Waveform_GetMilliVoltOffset(Waveform* waveform);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void adf(Waveform* p0, double p1);
+    internal static extern unsafe void Waveform_SetMilliVoltOffset(Waveform* waveform, double value);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe double ade(Waveform* p0);
+    internal static extern unsafe double Waveform_GetADtoMilliVolt(Waveform* waveform);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void adc(Waveform* p0, double p1);
+    internal static extern unsafe void Waveform_SetADtoMilliVolt(Waveform* waveform, double value);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe int adb(Waveform* p0);
+    internal static extern unsafe int Waveform_GetWaveformSamplePoints(Waveform* waveform);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void ada(Waveform* p0, int p1);
+    internal static extern unsafe void Waveform_SetWaveformSamplePoints(Waveform* waveform, int value);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe double acz(Waveform* p0);
+    internal static extern unsafe double Waveform_GetWaveformFrequency(Waveform* waveform);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void acy(Waveform* p0, double p1);
+    internal static extern unsafe void Waveform_SetWaveformFrequency(Waveform* waveform, double value);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe Continuous* aep(Continuous* p0, sbyte* p1, double p2);
+    internal static extern unsafe Continuous* Continuous_ctor(Continuous* memory, sbyte* name, double timestampFrequency);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void aeo(Continuous* p0);
+    internal static extern unsafe void Continuous_dtor(Continuous* continuous);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void aen(Continuous* p0, int p1, short* p2, int p3);
+    internal static extern unsafe void Continuous_AddSignalFragment(Continuous* continuous, int timestamp, short* values, int count);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void aem(Continuous* p0, short* p1, int p2);
+    internal static extern unsafe void Continuous_ContinueCurrentSignalFragment(Continuous* continuous, short* values, int count);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe double acx(Continuous* p0);
+    internal static extern unsafe double Continuous_GetMilliVoltOffset(Continuous* continuous);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void acw(Continuous* p0, double p1);
+    internal static extern unsafe void Continuous_SetMilliVoltOffset(Continuous* continuous, double value);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe double acv(Continuous* p0);
+    internal static extern unsafe double Continuous_GetADtoMilliVolt(Continuous* continuous);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void acu(Continuous* p0, double p1);
+    internal static extern unsafe void Continuous_SetADtoMilliVolt(Continuous* continuous, double value);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe int act(Continuous* p0);
+    internal static extern unsafe int Continuous_GetSamplePoints(Continuous* continuous);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe double acs(Continuous* p0);
+    internal static extern unsafe double Continuous_GetSampleFrequency(Continuous* continuous);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void acr(Continuous* p0, double p1);
+    internal static extern unsafe void Continuous_SetSampleFrequency(Continuous* continuous, double value);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe Marker* ael(Marker* p0, sbyte* p1, double p2);
+    internal static extern unsafe Marker* Marker_ctor(Marker* memory, sbyte* name, double timestampFrequency);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void aek(Marker* p0);
+    internal static extern unsafe void Marker_dtor(Marker* marker);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe int acq(Marker* p0);
+    internal static extern unsafe int Marker_GetValuesPerMarker(Marker* marker);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe double adx(INexFileVariable* p0);
+    internal static extern unsafe double INexFileVariable_GetTimestampFrequency(INexFileVariable* variable);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe NexFile* aeg(NexFile* p0, sbyte* p1, double p2);
+    internal static extern unsafe NexFile* NexFile_ctor(NexFile* memory, sbyte* path, double timestampFrequency);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void aef(NexFile* p0, int p1);
+    internal static extern unsafe void NexFile_SetTimestampStart(NexFile* nexFile, int timestamp);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void aee(NexFile* p0, int p1);
+    internal static extern unsafe void NexFile_SetTimestampEnd(NexFile* nexFile, int timestamp);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void aed(NexFile* p0, int p1);
+    internal static extern unsafe void NexFile_SetVariableNumber(NexFile* nexFile, int variableNumber);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe int aec(NexFile* p0);
+    internal static extern unsafe int NexFile_Open(NexFile* nexFile);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void aeb(NexFile* p0);
+    internal static extern unsafe void NexFile_Close(NexFile* nexFile);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void aea(NexFile* p0);
+    internal static extern unsafe void NexFile_dtor(NexFile* nexFile);
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [DllImport("nexfile", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern unsafe void adz(NexFile* p0, INexFileVariable* p1);
+    internal static extern unsafe void NexFile_SaveFileVariable(NexFile* nexFile, INexFileVariable* variable);
 }

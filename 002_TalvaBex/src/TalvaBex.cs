@@ -46,7 +46,7 @@ namespace TalvaBex
       // The native object takes 24 bytes, and the delete in the finally block must use the same
       // size.
       Neuron* memory = (Neuron*)(void*)NativeMethods.@new(24u);
-      // The flag becomes true once afh returns, so the raw block is freed only when afh throws. If
+      // The flag becomes true once Neuron_ctor returns, so the raw block is freed only when it throws. If
       // @new returns null, no constructor runs and the field stays null.
       bool constructed = false;
       try
@@ -54,7 +54,7 @@ namespace TalvaBex
         Neuron* created;
         if (memory != null)
         {
-          created = NativeMethods.afh(memory, nameChars, timestampFrequency);
+          created = NativeMethods.Neuron_ctor(memory, nameChars, timestampFrequency);
           constructed = true;
         }
         else
@@ -87,9 +87,9 @@ namespace TalvaBex
     {
       get
       {
-        // Every variable type reads its frequency through adx by casting its pointer to
-        // INexFileVariable*.
-        return NativeMethods.adx((INexFileVariable*)neuron);
+        // Every variable type reads its frequency through INexFileVariable_GetTimestampFrequency
+        // by casting its pointer to INexFileVariable*.
+        return NativeMethods.INexFileVariable_GetTimestampFrequency((INexFileVariable*)neuron);
       }
     }
     public virtual unsafe INexFileVariablePointer GetNexVariablePointer()
@@ -100,66 +100,66 @@ namespace TalvaBex
     {
       get
       {
-        return NativeMethods.adw(neuron);
+        return NativeMethods.Neuron_GetWireNumber(neuron);
       }
       set
       {
-        NativeMethods.adv(neuron, value);
+        NativeMethods.Neuron_SetWireNumber(neuron, value);
       }
     }
     public unsafe int UnitNumber
     {
       get
       {
-        return NativeMethods.adu(neuron);
+        return NativeMethods.Neuron_GetUnitNumber(neuron);
       }
       set
       {
-        NativeMethods.adt(neuron, value);
+        NativeMethods.Neuron_SetUnitNumber(neuron, value);
       }
     }
     public unsafe int Gain
     {
       get
       {
-        return NativeMethods.ads(neuron);
+        return NativeMethods.Neuron_GetGain(neuron);
       }
       set
       {
-        NativeMethods.adr(neuron, value);
+        NativeMethods.Neuron_SetGain(neuron, value);
       }
     }
     public unsafe int Filter
     {
       get
       {
-        return NativeMethods.adq(neuron);
+        return NativeMethods.Neuron_GetFilter(neuron);
       }
       set
       {
-        NativeMethods.adp(neuron, value);
+        NativeMethods.Neuron_SetFilter(neuron, value);
       }
     }
     public unsafe double XPos
     {
       get
       {
-        return NativeMethods.ado(neuron);
+        return NativeMethods.Neuron_GetXPos(neuron);
       }
       set
       {
-        NativeMethods.adn(neuron, value);
+        NativeMethods.Neuron_SetXPos(neuron, value);
       }
     }
     public unsafe double YPos
     {
       get
       {
-        return NativeMethods.adm(neuron);
+        return NativeMethods.Neuron_GetYPos(neuron);
       }
       set
       {
-        NativeMethods.adl(neuron, value);
+        NativeMethods.Neuron_SetYPos(neuron, value);
       }
     }
     /// <summary>
@@ -167,16 +167,16 @@ namespace TalvaBex
     /// </summary>
     public unsafe void AddTimestamp(int ts)
     {
-      NativeMethods.aff(neuron, ts);
+      NativeMethods.Neuron_AddTimestamp(neuron, ts);
     }
     public unsafe void AddTimestampInSeconds(double ts)
     {
-      NativeMethods.afd(neuron, ts);
+      NativeMethods.Neuron_AddTimestampInSeconds(neuron, ts);
     }
     public unsafe void AddTimestampRange(int[] timestamps)
     {
       fixed (int* values = timestamps)
-        NativeMethods.afe(neuron, values, timestamps.Length);
+        NativeMethods.Neuron_AddTimestampRange(neuron, values, timestamps.Length);
     }
     unsafe ~NeuronNet()
     {
@@ -219,7 +219,7 @@ namespace TalvaBex
         Event* created;
         if (memory != null)
         {
-          created = NativeMethods.afc(memory, nameChars, timestampFrequency);
+          created = NativeMethods.Event_ctor(memory, nameChars, timestampFrequency);
           constructed = true;
         }
         else
@@ -251,7 +251,7 @@ namespace TalvaBex
     {
       get
       {
-        return NativeMethods.adx((INexFileVariable*)@event);
+        return NativeMethods.INexFileVariable_GetTimestampFrequency((INexFileVariable*)@event);
       }
     }
     public virtual unsafe INexFileVariablePointer GetNexVariablePointer()
@@ -260,16 +260,16 @@ namespace TalvaBex
     }
     public unsafe void AddTimestamp(int ts)
     {
-      NativeMethods.afa(@event, ts);
+      NativeMethods.Event_AddTimestamp(@event, ts);
     }
     public unsafe void AddTimestampInSeconds(double ts)
     {
-      NativeMethods.aey(@event, ts);
+      NativeMethods.Event_AddTimestampInSeconds(@event, ts);
     }
     public unsafe void AddTimestampRange(int[] timestamps)
     {
       fixed (int* values = timestamps)
-        NativeMethods.aez(@event, values, timestamps.Length);
+        NativeMethods.Event_AddTimestampRange(@event, values, timestamps.Length);
     }
     unsafe ~EventNet()
     {
@@ -311,7 +311,7 @@ namespace TalvaBex
         Interval* created;
         if (memory != null)
         {
-          created = NativeMethods.aex(memory, nameChars, timestampFrequency);
+          created = NativeMethods.Interval_ctor(memory, nameChars, timestampFrequency);
           constructed = true;
         }
         else
@@ -343,7 +343,7 @@ namespace TalvaBex
     {
       get
       {
-        return NativeMethods.adx((INexFileVariable*)interval);
+        return NativeMethods.INexFileVariable_GetTimestampFrequency((INexFileVariable*)interval);
       }
     }
     public virtual unsafe INexFileVariablePointer GetNexVariablePointer()
@@ -355,11 +355,11 @@ namespace TalvaBex
     /// </summary>
     public unsafe void AddTimestampInterval(int tsStart, int tsEnd)
     {
-      NativeMethods.aev(interval, tsStart, tsEnd);
+      NativeMethods.Interval_AddTimestampInterval(interval, tsStart, tsEnd);
     }
     public unsafe void AddTimestampIntervalInSeconds(double tsStart, double tsEnd)
     {
-      NativeMethods.aet(interval, tsStart, tsEnd);
+      NativeMethods.Interval_AddTimestampIntervalInSeconds(interval, tsStart, tsEnd);
     }
     /// <summary>
     /// Adds the pairs (tsStarts[i], tsEnds[i]); both arrays must have the same length.
@@ -368,7 +368,7 @@ namespace TalvaBex
     {
       fixed (int* starts = tsStarts)
       fixed (int* ends = tsEnds)
-        NativeMethods.aeu(interval, starts, ends, tsStarts.Length);
+        NativeMethods.Interval_AddTimestampIntervalRange(interval, starts, ends, tsStarts.Length);
     }
     unsafe ~IntervalNet()
     {
@@ -410,7 +410,7 @@ namespace TalvaBex
         Waveform* created;
         if (memory != null)
         {
-          created = NativeMethods.aes(memory, nameChars, timestampFrequency);
+          created = NativeMethods.Waveform_ctor(memory, nameChars, timestampFrequency);
           constructed = true;
         }
         else
@@ -442,7 +442,7 @@ namespace TalvaBex
     {
       get
       {
-        return NativeMethods.adx((INexFileVariable*)waveform);
+        return NativeMethods.INexFileVariable_GetTimestampFrequency((INexFileVariable*)waveform);
       }
     }
     public virtual unsafe INexFileVariablePointer GetNexVariablePointer()
@@ -453,66 +453,66 @@ namespace TalvaBex
     {
       get
       {
-        return NativeMethods.adk(waveform);
+        return NativeMethods.Waveform_GetWireNumber(waveform);
       }
       set
       {
-        NativeMethods.adj(waveform, value);
+        NativeMethods.Waveform_SetWireNumber(waveform, value);
       }
     }
     public unsafe int UnitNumber
     {
       get
       {
-        return NativeMethods.adi(waveform);
+        return NativeMethods.Waveform_GetUnitNumber(waveform);
       }
       set
       {
-        NativeMethods.adh(waveform, value);
+        NativeMethods.Waveform_SetUnitNumber(waveform, value);
       }
     }
     public unsafe double MilliVoltOffset
     {
       get
       {
-        return NativeMethods.adg(waveform);
+        return NativeMethods.Waveform_GetMilliVoltOffset(waveform);
       }
       set
       {
-        NativeMethods.adf(waveform, value);
+        NativeMethods.Waveform_SetMilliVoltOffset(waveform, value);
       }
     }
     public unsafe double ADtoMilliVolt
     {
       get
       {
-        return NativeMethods.ade(waveform);
+        return NativeMethods.Waveform_GetADtoMilliVolt(waveform);
       }
       set
       {
-        NativeMethods.adc(waveform, value);
+        NativeMethods.Waveform_SetADtoMilliVolt(waveform, value);
       }
     }
     public unsafe int WaveformSamplePoints
     {
       get
       {
-        return NativeMethods.adb(waveform);
+        return NativeMethods.Waveform_GetWaveformSamplePoints(waveform);
       }
       set
       {
-        NativeMethods.ada(waveform, value);
+        NativeMethods.Waveform_SetWaveformSamplePoints(waveform, value);
       }
     }
     public unsafe double WaveformFrequency
     {
       get
       {
-        return NativeMethods.acz(waveform);
+        return NativeMethods.Waveform_GetWaveformFrequency(waveform);
       }
       set
       {
-        NativeMethods.acy(waveform, value);
+        NativeMethods.Waveform_SetWaveformFrequency(waveform, value);
       }
     }
     /// <summary>
@@ -521,7 +521,7 @@ namespace TalvaBex
     public unsafe void AddWaveform(int ts, short[] values)
     {
       fixed (short* samples = values)
-        NativeMethods.aeq(waveform, ts, samples, values.Length);
+        NativeMethods.Waveform_AddWaveform(waveform, ts, samples, values.Length);
     }
     unsafe ~WaveformNet()
     {
@@ -563,7 +563,7 @@ namespace TalvaBex
         Continuous* created;
         if (memory != null)
         {
-          created = NativeMethods.aep(memory, nameChars, timestampFrequency);
+          created = NativeMethods.Continuous_ctor(memory, nameChars, timestampFrequency);
           constructed = true;
         }
         else
@@ -595,7 +595,7 @@ namespace TalvaBex
     {
       get
       {
-        return NativeMethods.adx((INexFileVariable*)continuous);
+        return NativeMethods.INexFileVariable_GetTimestampFrequency((INexFileVariable*)continuous);
       }
     }
     public virtual unsafe INexFileVariablePointer GetNexVariablePointer()
@@ -606,22 +606,22 @@ namespace TalvaBex
     {
       get
       {
-        return NativeMethods.acx(continuous);
+        return NativeMethods.Continuous_GetMilliVoltOffset(continuous);
       }
       set
       {
-        NativeMethods.acw(continuous, value);
+        NativeMethods.Continuous_SetMilliVoltOffset(continuous, value);
       }
     }
     public unsafe double ADtoMilliVolt
     {
       get
       {
-        return NativeMethods.acv(continuous);
+        return NativeMethods.Continuous_GetADtoMilliVolt(continuous);
       }
       set
       {
-        NativeMethods.acu(continuous, value);
+        NativeMethods.Continuous_SetADtoMilliVolt(continuous, value);
       }
     }
     /// <summary>
@@ -631,18 +631,18 @@ namespace TalvaBex
     {
       get
       {
-        return NativeMethods.act(continuous);
+        return NativeMethods.Continuous_GetSamplePoints(continuous);
       }
     }
     public unsafe double SampleFrequency
     {
       get
       {
-        return NativeMethods.acs(continuous);
+        return NativeMethods.Continuous_GetSampleFrequency(continuous);
       }
       set
       {
-        NativeMethods.acr(continuous, value);
+        NativeMethods.Continuous_SetSampleFrequency(continuous, value);
       }
     }
     /// <summary>
@@ -651,7 +651,7 @@ namespace TalvaBex
     public unsafe void AddSignalFragment(int ts, short[] values)
     {
       fixed (short* samples = values)
-        NativeMethods.aen(continuous, ts, samples, values.Length);
+        NativeMethods.Continuous_AddSignalFragment(continuous, ts, samples, values.Length);
     }
     /// <summary>
     /// Appends the values to the last fragment.
@@ -659,7 +659,7 @@ namespace TalvaBex
     public unsafe void ContinueCurrentSignalFragment(short[] values)
     {
       fixed (short* samples = values)
-        NativeMethods.aem(continuous, samples, values.Length);
+        NativeMethods.Continuous_ContinueCurrentSignalFragment(continuous, samples, values.Length);
     }
     unsafe ~ContinuousNet()
     {
@@ -701,7 +701,7 @@ namespace TalvaBex
         Marker* created;
         if (memory != null)
         {
-          created = NativeMethods.ael(memory, nameChars, timestampFrequency);
+          created = NativeMethods.Marker_ctor(memory, nameChars, timestampFrequency);
           constructed = true;
         }
         else
@@ -733,7 +733,7 @@ namespace TalvaBex
     {
       get
       {
-        return NativeMethods.adx((INexFileVariable*)marker);
+        return NativeMethods.INexFileVariable_GetTimestampFrequency((INexFileVariable*)marker);
       }
     }
     public virtual unsafe INexFileVariablePointer GetNexVariablePointer()
@@ -747,7 +747,7 @@ namespace TalvaBex
     {
       get
       {
-        return NativeMethods.acq(marker);
+        return NativeMethods.Marker_GetValuesPerMarker(marker);
       }
     }
     unsafe ~MarkerNet()
@@ -820,9 +820,9 @@ namespace TalvaBex
         NexFile* created;
         if (memory != null)
         {
-          created = NativeMethods.aeg(memory, pathChars, tsFrequency);
-          // The flag is set as soon as aeg returns, so the finally block frees the raw 8 bytes
-          // only when aeg itself throws. After that point the memory belongs to nexFile.
+          created = NativeMethods.NexFile_ctor(memory, pathChars, tsFrequency);
+          // The flag is set as soon as NexFile_ctor returns, so the finally block frees the raw 8 bytes
+          // only when NexFile_ctor itself throws. After that point the memory belongs to nexFile.
           constructed = true;
         }
         else
@@ -834,14 +834,14 @@ namespace TalvaBex
         // The field is set before any native call that can fail or throw. The finalizer runs even
         // when the constructor throws, so ReleaseNexFile can still release this object.
         nexFile = file;
-        // tsStart, tsEnd and variableNumber go to the native object before aec runs. Only aec's
+        // tsStart, tsEnd and variableNumber go to the native object before NexFile_Open runs. Only its
         // result is checked.
-        NativeMethods.aef(file, tsStart);
-        NativeMethods.aee(nexFile, tsEnd);
-        NativeMethods.aed(nexFile, variableNumber);
+        NativeMethods.NexFile_SetTimestampStart(file, tsStart);
+        NativeMethods.NexFile_SetTimestampEnd(nexFile, tsEnd);
+        NativeMethods.NexFile_SetVariableNumber(nexFile, variableNumber);
         // Result codes: 0 continues normally, 1 throws UnauthorizedAccessException, and 2 throws
         // IOException.
-        int result = NativeMethods.aec(nexFile);
+        int result = NativeMethods.NexFile_Open(nexFile);
         if (result != 0)
         {
           if (result == 1)
@@ -866,18 +866,18 @@ namespace TalvaBex
       }
     }
     /// <summary>
-    /// aeb runs before aea and delete, and both calls use the same pointer.
+    /// NexFile_Close runs before NexFile_dtor and delete, and both calls use the same pointer.
     /// </summary>
     unsafe void ReleaseNexFile()
     {
       NexFile* current = nexFile;
       if (current != null)
       {
-        NativeMethods.aeb(current);
+        NativeMethods.NexFile_Close(current);
         NexFile* file = nexFile;
         if (file != null)
         {
-          NativeMethods.aea(file);
+          NativeMethods.NexFile_dtor(file);
           NativeMethods.delete(file, 8u);
         }
         // Clearing the field makes later calls do nothing, so Dispose followed by the finalizer,
@@ -894,7 +894,7 @@ namespace TalvaBex
     /// </summary>
     public unsafe void SaveFileVariable(INexFileVariableNet variable)
     {
-      NativeMethods.adz(nexFile, variable.GetNexVariablePointer().variable);
+      NativeMethods.NexFile_SaveFileVariable(nexFile, variable.GetNexVariablePointer().variable);
     }
     /// <summary>
     /// Both branches end in ReleaseNexFile, so the disposing flag does not change what is released.

@@ -12,7 +12,7 @@ namespace TalvaBex
       Neuron* current = neuron;
       if (current != null)
       {
-        NativeMethods.afg(current);
+        NativeMethods.Neuron_dtor(current);
         NativeMethods.delete(current, 24u);
         neuron = null;
       }
@@ -28,7 +28,7 @@ namespace TalvaBex
       Event* current = @event;
       if (current != null)
       {
-        NativeMethods.afb(current);
+        NativeMethods.Event_dtor(current);
         NativeMethods.delete(current, 24u);
         @event = null;
       }
@@ -44,7 +44,7 @@ namespace TalvaBex
       Interval* current = interval;
       if (current != null)
       {
-        NativeMethods.aew(current);
+        NativeMethods.Interval_dtor(current);
         NativeMethods.delete(current, 24u);
         interval = null;
       }
@@ -60,7 +60,7 @@ namespace TalvaBex
       Waveform* current = waveform;
       if (current != null)
       {
-        NativeMethods.aer(current);
+        NativeMethods.Waveform_dtor(current);
         NativeMethods.delete(current, 24u);
         waveform = null;
       }
@@ -76,7 +76,7 @@ namespace TalvaBex
       Continuous* current = continuous;
       if (current != null)
       {
-        NativeMethods.aeo(current);
+        NativeMethods.Continuous_dtor(current);
         NativeMethods.delete(current, 24u);
         continuous = null;
       }
@@ -92,7 +92,7 @@ namespace TalvaBex
       Marker* current = marker;
       if (current != null)
       {
-        NativeMethods.aek(current);
+        NativeMethods.Marker_dtor(current);
         NativeMethods.delete(current, 24u);
         marker = null;
       }

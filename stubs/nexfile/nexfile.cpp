@@ -218,79 +218,79 @@ EXPORT void* nex_new(size_t size) { return ::operator new(size); }
 EXPORT void nex_delete(void* p, size_t size) { ::operator delete(p, size); }
 
 // Neuron
-EXPORT Neuron* afh(Neuron* p, const char* name, double f) { return new (p) Neuron(name, f); }
-EXPORT void afg(Neuron* p) { p->~Neuron(); }
-EXPORT void aff(Neuron* p, int ts) { p->AddTimestamp(ts); }
-EXPORT void afe(Neuron* p, const int* ts, int n) { p->AddTimestampRange(ts, n); }
-EXPORT void afd(Neuron* p, double s) { p->AddTimestampInSeconds(s); }
-EXPORT int adw(Neuron* p) { return p->d->header.wireNumber; }
-EXPORT void adv(Neuron* p, int v) { p->d->header.wireNumber = v; }
-EXPORT int adu(Neuron* p) { return p->d->header.unitNumber; }
-EXPORT void adt(Neuron* p, int v) { p->d->header.unitNumber = v; }
-EXPORT int ads(Neuron* p) { return p->d->header.gain; }
-EXPORT void adr(Neuron* p, int v) { p->d->header.gain = v; }
-EXPORT int adq(Neuron* p) { return p->d->header.filter; }
-EXPORT void adp(Neuron* p, int v) { p->d->header.filter = v; }
-EXPORT double ado(Neuron* p) { return p->d->header.xPos; }
-EXPORT void adn(Neuron* p, double v) { p->d->header.xPos = v; }
-EXPORT double adm(Neuron* p) { return p->d->header.yPos; }
-EXPORT void adl(Neuron* p, double v) { p->d->header.yPos = v; }
+EXPORT Neuron* Neuron_ctor(Neuron* p, const char* name, double f) { return new (p) Neuron(name, f); }
+EXPORT void Neuron_dtor(Neuron* p) { p->~Neuron(); }
+EXPORT void Neuron_AddTimestamp(Neuron* p, int ts) { p->AddTimestamp(ts); }
+EXPORT void Neuron_AddTimestampRange(Neuron* p, const int* ts, int n) { p->AddTimestampRange(ts, n); }
+EXPORT void Neuron_AddTimestampInSeconds(Neuron* p, double s) { p->AddTimestampInSeconds(s); }
+EXPORT int Neuron_GetWireNumber(Neuron* p) { return p->d->header.wireNumber; }
+EXPORT void Neuron_SetWireNumber(Neuron* p, int v) { p->d->header.wireNumber = v; }
+EXPORT int Neuron_GetUnitNumber(Neuron* p) { return p->d->header.unitNumber; }
+EXPORT void Neuron_SetUnitNumber(Neuron* p, int v) { p->d->header.unitNumber = v; }
+EXPORT int Neuron_GetGain(Neuron* p) { return p->d->header.gain; }
+EXPORT void Neuron_SetGain(Neuron* p, int v) { p->d->header.gain = v; }
+EXPORT int Neuron_GetFilter(Neuron* p) { return p->d->header.filter; }
+EXPORT void Neuron_SetFilter(Neuron* p, int v) { p->d->header.filter = v; }
+EXPORT double Neuron_GetXPos(Neuron* p) { return p->d->header.xPos; }
+EXPORT void Neuron_SetXPos(Neuron* p, double v) { p->d->header.xPos = v; }
+EXPORT double Neuron_GetYPos(Neuron* p) { return p->d->header.yPos; }
+EXPORT void Neuron_SetYPos(Neuron* p, double v) { p->d->header.yPos = v; }
 // Event
-EXPORT Event* afc(Event* p, const char* name, double f) { return new (p) Event(name, f); }
-EXPORT void afb(Event* p) { p->~Event(); }
-EXPORT void afa(Event* p, int ts) { p->AddTimestamp(ts); }
-EXPORT void aez(Event* p, const int* ts, int n) { p->AddTimestampRange(ts, n); }
-EXPORT void aey(Event* p, double s) { p->AddTimestampInSeconds(s); }
+EXPORT Event* Event_ctor(Event* p, const char* name, double f) { return new (p) Event(name, f); }
+EXPORT void Event_dtor(Event* p) { p->~Event(); }
+EXPORT void Event_AddTimestamp(Event* p, int ts) { p->AddTimestamp(ts); }
+EXPORT void Event_AddTimestampRange(Event* p, const int* ts, int n) { p->AddTimestampRange(ts, n); }
+EXPORT void Event_AddTimestampInSeconds(Event* p, double s) { p->AddTimestampInSeconds(s); }
 // Interval
-EXPORT Interval* aex(Interval* p, const char* name, double f) { return new (p) Interval(name, f); }
-EXPORT void aew(Interval* p) { p->~Interval(); }
-EXPORT void aev(Interval* p, int start, int end) { p->AddTimestampInterval(start, end); }
-EXPORT void aeu(Interval* p, const int* starts, const int* ends, int n) { p->AddTimestampIntervalRange(starts, ends, n); }
-EXPORT void aet(Interval* p, double start, double end)
+EXPORT Interval* Interval_ctor(Interval* p, const char* name, double f) { return new (p) Interval(name, f); }
+EXPORT void Interval_dtor(Interval* p) { p->~Interval(); }
+EXPORT void Interval_AddTimestampInterval(Interval* p, int start, int end) { p->AddTimestampInterval(start, end); }
+EXPORT void Interval_AddTimestampIntervalRange(Interval* p, const int* starts, const int* ends, int n) { p->AddTimestampIntervalRange(starts, ends, n); }
+EXPORT void Interval_AddTimestampIntervalInSeconds(Interval* p, double start, double end)
 {
     double f = p->GetTimestampFrequency();
     p->AddTimestampInterval((int)std::llround(start * f), (int)std::llround(end * f));
 }
 // Waveform
-EXPORT Waveform* aes(Waveform* p, const char* name, double f) { return new (p) Waveform(name, f); }
-EXPORT void aer(Waveform* p) { p->~Waveform(); }
-EXPORT void aeq(Waveform* p, int ts, const short* v, int n) { p->AddWaveform(ts, v, n); }
-EXPORT int adk(Waveform* p) { return p->d->header.wireNumber; }
-EXPORT void adj(Waveform* p, int v) { p->d->header.wireNumber = v; }
-EXPORT int adi(Waveform* p) { return p->d->header.unitNumber; }
-EXPORT void adh(Waveform* p, int v) { p->d->header.unitNumber = v; }
-EXPORT double adg(Waveform* p) { return p->d->header.mvOffset; }
-EXPORT void adf(Waveform* p, double v) { p->d->header.mvOffset = v; }
-EXPORT double ade(Waveform* p) { return p->d->header.adToMv; }
-EXPORT void adc(Waveform* p, double v) { p->d->header.adToMv = v; }
-EXPORT int adb(Waveform* p) { return p->d->header.nPointsWave; }
-EXPORT void ada(Waveform* p, int v) { p->d->header.nPointsWave = v; }
-EXPORT double acz(Waveform* p) { return p->d->header.wFrequency; }
-EXPORT void acy(Waveform* p, double v) { p->d->header.wFrequency = v; }
+EXPORT Waveform* Waveform_ctor(Waveform* p, const char* name, double f) { return new (p) Waveform(name, f); }
+EXPORT void Waveform_dtor(Waveform* p) { p->~Waveform(); }
+EXPORT void Waveform_AddWaveform(Waveform* p, int ts, const short* v, int n) { p->AddWaveform(ts, v, n); }
+EXPORT int Waveform_GetWireNumber(Waveform* p) { return p->d->header.wireNumber; }
+EXPORT void Waveform_SetWireNumber(Waveform* p, int v) { p->d->header.wireNumber = v; }
+EXPORT int Waveform_GetUnitNumber(Waveform* p) { return p->d->header.unitNumber; }
+EXPORT void Waveform_SetUnitNumber(Waveform* p, int v) { p->d->header.unitNumber = v; }
+EXPORT double Waveform_GetMilliVoltOffset(Waveform* p) { return p->d->header.mvOffset; }
+EXPORT void Waveform_SetMilliVoltOffset(Waveform* p, double v) { p->d->header.mvOffset = v; }
+EXPORT double Waveform_GetADtoMilliVolt(Waveform* p) { return p->d->header.adToMv; }
+EXPORT void Waveform_SetADtoMilliVolt(Waveform* p, double v) { p->d->header.adToMv = v; }
+EXPORT int Waveform_GetWaveformSamplePoints(Waveform* p) { return p->d->header.nPointsWave; }
+EXPORT void Waveform_SetWaveformSamplePoints(Waveform* p, int v) { p->d->header.nPointsWave = v; }
+EXPORT double Waveform_GetWaveformFrequency(Waveform* p) { return p->d->header.wFrequency; }
+EXPORT void Waveform_SetWaveformFrequency(Waveform* p, double v) { p->d->header.wFrequency = v; }
 // Continuous
-EXPORT Continuous* aep(Continuous* p, const char* name, double f) { return new (p) Continuous(name, f); }
-EXPORT void aeo(Continuous* p) { p->~Continuous(); }
-EXPORT void aen(Continuous* p, int ts, const short* v, int n) { p->AddSignalFragment(ts, v, n); }
-EXPORT void aem(Continuous* p, const short* v, int n) { p->ContinueCurrentSignalFragment(v, n); }
-EXPORT double acx(Continuous* p) { return p->d->header.mvOffset; }
-EXPORT void acw(Continuous* p, double v) { p->d->header.mvOffset = v; }
-EXPORT double acv(Continuous* p) { return p->d->header.adToMv; }
-EXPORT void acu(Continuous* p, double v) { p->d->header.adToMv = v; }
-EXPORT int act(Continuous* p) { return p->GetSamplePoints(); }
-EXPORT double acs(Continuous* p) { return p->d->header.wFrequency; }
-EXPORT void acr(Continuous* p, double v) { p->d->header.wFrequency = v; }
+EXPORT Continuous* Continuous_ctor(Continuous* p, const char* name, double f) { return new (p) Continuous(name, f); }
+EXPORT void Continuous_dtor(Continuous* p) { p->~Continuous(); }
+EXPORT void Continuous_AddSignalFragment(Continuous* p, int ts, const short* v, int n) { p->AddSignalFragment(ts, v, n); }
+EXPORT void Continuous_ContinueCurrentSignalFragment(Continuous* p, const short* v, int n) { p->ContinueCurrentSignalFragment(v, n); }
+EXPORT double Continuous_GetMilliVoltOffset(Continuous* p) { return p->d->header.mvOffset; }
+EXPORT void Continuous_SetMilliVoltOffset(Continuous* p, double v) { p->d->header.mvOffset = v; }
+EXPORT double Continuous_GetADtoMilliVolt(Continuous* p) { return p->d->header.adToMv; }
+EXPORT void Continuous_SetADtoMilliVolt(Continuous* p, double v) { p->d->header.adToMv = v; }
+EXPORT int Continuous_GetSamplePoints(Continuous* p) { return p->GetSamplePoints(); }
+EXPORT double Continuous_GetSampleFrequency(Continuous* p) { return p->d->header.wFrequency; }
+EXPORT void Continuous_SetSampleFrequency(Continuous* p, double v) { p->d->header.wFrequency = v; }
 // Marker
-EXPORT Marker* ael(Marker* p, const char* name, double f) { return new (p) Marker(name, f); }
-EXPORT void aek(Marker* p) { p->~Marker(); }
-EXPORT int acq(Marker* p) { return p->d->header.nMarkers; }
+EXPORT Marker* Marker_ctor(Marker* p, const char* name, double f) { return new (p) Marker(name, f); }
+EXPORT void Marker_dtor(Marker* p) { p->~Marker(); }
+EXPORT int Marker_GetValuesPerMarker(Marker* p) { return p->d->header.nMarkers; }
 // Any variable
-EXPORT double adx(INexFileVariable* p) { return p->GetTimestampFrequency(); }
+EXPORT double INexFileVariable_GetTimestampFrequency(INexFileVariable* p) { return p->GetTimestampFrequency(); }
 // NexFile
-EXPORT NexFile* aeg(NexFile* p, const char* path, double f) { return new (p) NexFile(path, f); }
-EXPORT void aef(NexFile* p, int ts) { p->SetTimestampStart(ts); }
-EXPORT void aee(NexFile* p, int ts) { p->SetTimestampEnd(ts); }
-EXPORT void aed(NexFile* p, int n) { p->SetVariableNumber(n); }
-EXPORT int aec(NexFile* p) { return p->Open(); }
-EXPORT void aeb(NexFile* p) { p->Close(); }
-EXPORT void aea(NexFile* p) { p->~NexFile(); }
-EXPORT void adz(NexFile* p, INexFileVariable* v) { p->SaveVariable(v); }
+EXPORT NexFile* NexFile_ctor(NexFile* p, const char* path, double f) { return new (p) NexFile(path, f); }
+EXPORT void NexFile_SetTimestampStart(NexFile* p, int ts) { p->SetTimestampStart(ts); }
+EXPORT void NexFile_SetTimestampEnd(NexFile* p, int ts) { p->SetTimestampEnd(ts); }
+EXPORT void NexFile_SetVariableNumber(NexFile* p, int n) { p->SetVariableNumber(n); }
+EXPORT int NexFile_Open(NexFile* p) { return p->Open(); }
+EXPORT void NexFile_Close(NexFile* p) { p->Close(); }
+EXPORT void NexFile_dtor(NexFile* p) { p->~NexFile(); }
+EXPORT void NexFile_SaveFileVariable(NexFile* p, INexFileVariable* v) { p->SaveVariable(v); }
