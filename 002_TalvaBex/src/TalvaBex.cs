@@ -12,7 +12,7 @@ namespace TalvaBex
   public partial class NeuronNet : INexFileVariableNet, IDisposable
   {
     /// <summary>
-    /// Both branches call afi: the disposing path reaches it through Destroy, and the finalizer
+    /// Both branches call ReleaseNeuron: the disposing path reaches it through Destroy, and the finalizer
     /// path calls it directly.
     /// </summary>
     [HandleProcessCorruptedStateExceptions]
@@ -23,12 +23,12 @@ namespace TalvaBex
         Destroy();
         return;
       }
-      afi();
+      ReleaseNeuron();
     }
     public void Dispose()
     {
       Dispose(true);
-      // Suppressing finalization after Dispose(true) keeps ~NeuronNet from calling afi again. If
+      // Suppressing finalization after Dispose(true) keeps ~NeuronNet from calling ReleaseNeuron again. If
       // Dispose(true) throws, the finalizer stays registered.
       GC.SuppressFinalize(this);
     }
@@ -74,7 +74,7 @@ namespace TalvaBex
     }
     void Destroy()
     {
-      afi();
+      ReleaseNeuron();
     }
     public virtual string Name
     {
@@ -186,7 +186,7 @@ namespace TalvaBex
   public partial class EventNet : INexFileVariableNet, IDisposable
   {
     /// <summary>
-    /// Both branches call afk.
+    /// Both branches call ReleaseEvent.
     /// </summary>
     [HandleProcessCorruptedStateExceptions] 
     protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
@@ -196,7 +196,7 @@ namespace TalvaBex
         Destroy();
         return;
       }
-      afk();
+      ReleaseEvent();
     }
     public void Dispose()
     {
@@ -238,7 +238,7 @@ namespace TalvaBex
     }
     void Destroy()
     {
-      afk();
+      ReleaseEvent();
     }
     public virtual string Name
     {
@@ -279,7 +279,7 @@ namespace TalvaBex
   public partial class IntervalNet : INexFileVariableNet, IDisposable
   {
     /// <summary>
-    /// Both branches call afm.
+    /// Both branches call ReleaseInterval.
     /// </summary>
     [HandleProcessCorruptedStateExceptions] 
     protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
@@ -289,7 +289,7 @@ namespace TalvaBex
         Destroy();
         return;
       }
-      afm();
+      ReleaseInterval();
     }
     public void Dispose()
     {
@@ -330,7 +330,7 @@ namespace TalvaBex
     }
     void Destroy()
     {
-      afm();
+      ReleaseInterval();
     }
     public virtual string Name
     {
@@ -378,7 +378,7 @@ namespace TalvaBex
   public partial class WaveformNet : INexFileVariableNet, IDisposable
   {
     /// <summary>
-    /// Both branches call afo.
+    /// Both branches call ReleaseWaveform.
     /// </summary>
     [HandleProcessCorruptedStateExceptions] 
     protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
@@ -388,7 +388,7 @@ namespace TalvaBex
         Destroy();
         return;
       }
-      afo();
+      ReleaseWaveform();
     }
     public void Dispose()
     {
@@ -429,7 +429,7 @@ namespace TalvaBex
     }
     void Destroy()
     {
-      afo();
+      ReleaseWaveform();
     }
     public virtual string Name
     {
@@ -531,7 +531,7 @@ namespace TalvaBex
   public partial class ContinuousNet : INexFileVariableNet, IDisposable
   {
     /// <summary>
-    /// Both branches call afq.
+    /// Both branches call ReleaseContinuous.
     /// </summary>
     [HandleProcessCorruptedStateExceptions] 
     protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
@@ -541,7 +541,7 @@ namespace TalvaBex
         Destroy();
         return;
       }
-      afq();
+      ReleaseContinuous();
     }
     public void Dispose()
     {
@@ -582,7 +582,7 @@ namespace TalvaBex
     }
     void Destroy()
     {
-      afq();
+      ReleaseContinuous();
     }
     public virtual string Name
     {
@@ -669,7 +669,7 @@ namespace TalvaBex
   public partial class MarkerNet : INexFileVariableNet, IDisposable
   {
     /// <summary>
-    /// Both branches call afs.
+    /// Both branches call ReleaseMarker.
     /// </summary>
     [HandleProcessCorruptedStateExceptions] 
     protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
@@ -679,7 +679,7 @@ namespace TalvaBex
         Destroy();
         return;
       }
-      afs();
+      ReleaseMarker();
     }
     public void Dispose()
     {
@@ -720,7 +720,7 @@ namespace TalvaBex
     }
     void Destroy()
     {
-      afs();
+      ReleaseMarker();
     }
     public virtual string Name
     {

@@ -7,7 +7,7 @@ namespace TalvaBex
     /// <summary>
     /// Destroys the native Neuron and frees its 24 bytes; clearing the field makes a second call do nothing.
     /// </summary>
-    unsafe void afi()
+    unsafe void ReleaseNeuron()
     {
       Neuron* current = neuron;
       if (current != null)
@@ -23,7 +23,7 @@ namespace TalvaBex
     /// <summary>
     /// Destroys the native Event and frees its 24 bytes; clearing the field makes a second call do nothing.
     /// </summary>
-    unsafe void afk()
+    unsafe void ReleaseEvent()
     {
       Event* current = @event;
       if (current != null)
@@ -39,7 +39,7 @@ namespace TalvaBex
     /// <summary>
     /// Destroys the native Interval and frees its 24 bytes; clearing the field makes a second call do nothing.
     /// </summary>
-    unsafe void afm()
+    unsafe void ReleaseInterval()
     {
       Interval* current = interval;
       if (current != null)
@@ -55,7 +55,7 @@ namespace TalvaBex
     /// <summary>
     /// Destroys the native Waveform and frees its 24 bytes; clearing the field makes a second call do nothing.
     /// </summary>
-    unsafe void afo()
+    unsafe void ReleaseWaveform()
     {
       Waveform* current = waveform;
       if (current != null)
@@ -71,7 +71,7 @@ namespace TalvaBex
     /// <summary>
     /// Destroys the native Continuous and frees its 24 bytes; clearing the field makes a second call do nothing.
     /// </summary>
-    unsafe void afq()
+    unsafe void ReleaseContinuous()
     {
       Continuous* current = continuous;
       if (current != null)
@@ -87,7 +87,7 @@ namespace TalvaBex
     /// <summary>
     /// Destroys the native Marker and frees its 24 bytes; clearing the field makes a second call do nothing.
     /// </summary>
-    unsafe void afs()
+    unsafe void ReleaseMarker()
     {
       Marker* current = marker;
       if (current != null)
