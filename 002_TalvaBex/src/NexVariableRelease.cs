@@ -9,11 +9,10 @@ namespace TalvaBex
     /// </summary>
     unsafe void ReleaseNeuron()
     {
-      Neuron* current = neuron;
-      if (current != null)
+      if (neuron != null)
       {
-        NativeMethods.Neuron_dtor(current);
-        NativeMethods.delete(current, 24u);
+        NativeMethods.Neuron_dtor(neuron);
+        NativeMethods.delete(neuron, 24u);
         neuron = null;
       }
     }
@@ -25,11 +24,10 @@ namespace TalvaBex
     /// </summary>
     unsafe void ReleaseEvent()
     {
-      Event* current = @event;
-      if (current != null)
+      if (@event != null)
       {
-        NativeMethods.Event_dtor(current);
-        NativeMethods.delete(current, 24u);
+        NativeMethods.Event_dtor(@event);
+        NativeMethods.delete(@event, 24u);
         @event = null;
       }
     }
@@ -41,11 +39,10 @@ namespace TalvaBex
     /// </summary>
     unsafe void ReleaseInterval()
     {
-      Interval* current = interval;
-      if (current != null)
+      if (interval != null)
       {
-        NativeMethods.Interval_dtor(current);
-        NativeMethods.delete(current, 24u);
+        NativeMethods.Interval_dtor(interval);
+        NativeMethods.delete(interval, 24u);
         interval = null;
       }
     }
@@ -57,11 +54,10 @@ namespace TalvaBex
     /// </summary>
     unsafe void ReleaseWaveform()
     {
-      Waveform* current = waveform;
-      if (current != null)
+      if (waveform != null)
       {
-        NativeMethods.Waveform_dtor(current);
-        NativeMethods.delete(current, 24u);
+        NativeMethods.Waveform_dtor(waveform);
+        NativeMethods.delete(waveform, 24u);
         waveform = null;
       }
     }
@@ -73,11 +69,10 @@ namespace TalvaBex
     /// </summary>
     unsafe void ReleaseContinuous()
     {
-      Continuous* current = continuous;
-      if (current != null)
+      if (continuous != null)
       {
-        NativeMethods.Continuous_dtor(current);
-        NativeMethods.delete(current, 24u);
+        NativeMethods.Continuous_dtor(continuous);
+        NativeMethods.delete(continuous, 24u);
         continuous = null;
       }
     }
@@ -89,11 +84,10 @@ namespace TalvaBex
     /// </summary>
     unsafe void ReleaseMarker()
     {
-      Marker* current = marker;
-      if (current != null)
+      if (marker != null)
       {
-        NativeMethods.Marker_dtor(current);
-        NativeMethods.delete(current, 24u);
+        NativeMethods.Marker_dtor(marker);
+        NativeMethods.delete(marker, 24u);
         marker = null;
       }
     }

@@ -42,10 +42,10 @@ namespace TalvaBex
       // outside that code page are not kept as typed. The Name property returns the managed string
       // stored above, not the converted text.
       IntPtr nameAnsi = Marshal.StringToHGlobalAnsi(name);
-      sbyte* nameChars = (sbyte*)(void*)nameAnsi;
+      sbyte* nameChars = (sbyte*)nameAnsi;
       // The native object takes 24 bytes, and the delete in the finally block must use the same
       // size.
-      Neuron* memory = (Neuron*)(void*)NativeMethods.@new(24u);
+      Neuron* memory = (Neuron*)NativeMethods.@new(24u);
       // The flag becomes true once Neuron_ctor returns, so the raw block is freed only when it throws. If
       // @new returns null, no constructor runs and the field stays null.
       bool constructed = false;
@@ -210,9 +210,9 @@ namespace TalvaBex
     {
       this.name = name;
       IntPtr nameAnsi = Marshal.StringToHGlobalAnsi(name);
-      sbyte* nameChars = (sbyte*)(void*)nameAnsi;
+      sbyte* nameChars = (sbyte*)nameAnsi;
       // The object uses the same 24-byte allocation and the same ownership handoff as NeuronNet.
-      Event* memory = (Event*)(void*)NativeMethods.@new(24u);
+      Event* memory = (Event*)NativeMethods.@new(24u);
       bool constructed = false;
       try
       {
@@ -303,8 +303,8 @@ namespace TalvaBex
     {
       this.name = name;
       IntPtr nameAnsi = Marshal.StringToHGlobalAnsi(name);
-      sbyte* nameChars = (sbyte*)(void*)nameAnsi;
-      Interval* memory = (Interval*)(void*)NativeMethods.@new(24u);
+      sbyte* nameChars = (sbyte*)nameAnsi;
+      Interval* memory = (Interval*)NativeMethods.@new(24u);
       bool constructed = false;
       try
       {
@@ -402,8 +402,8 @@ namespace TalvaBex
     {
       this.name = name;
       IntPtr nameAnsi = Marshal.StringToHGlobalAnsi(name);
-      sbyte* nameChars = (sbyte*)(void*)nameAnsi;
-      Waveform* memory = (Waveform*)(void*)NativeMethods.@new(24u);
+      sbyte* nameChars = (sbyte*)nameAnsi;
+      Waveform* memory = (Waveform*)NativeMethods.@new(24u);
       bool constructed = false;
       try
       {
@@ -555,8 +555,8 @@ namespace TalvaBex
     {
       this.name = name;
       IntPtr nameAnsi = Marshal.StringToHGlobalAnsi(name);
-      sbyte* nameChars = (sbyte*)(void*)nameAnsi;
-      Continuous* memory = (Continuous*)(void*)NativeMethods.@new(24u);
+      sbyte* nameChars = (sbyte*)nameAnsi;
+      Continuous* memory = (Continuous*)NativeMethods.@new(24u);
       bool constructed = false;
       try
       {
@@ -693,8 +693,8 @@ namespace TalvaBex
     {
       this.name = name;
       IntPtr nameAnsi = Marshal.StringToHGlobalAnsi(name);
-      sbyte* nameChars = (sbyte*)(void*)nameAnsi;
-      Marker* memory = (Marker*)(void*)NativeMethods.@new(24u);
+      sbyte* nameChars = (sbyte*)nameAnsi;
+      Marker* memory = (Marker*)NativeMethods.@new(24u);
       bool constructed = false;
       try
       {
@@ -812,8 +812,8 @@ namespace TalvaBex
       tsStart = tsStartAll;
       tsEnd = tsEndAll;
       IntPtr pathAnsi = Marshal.StringToHGlobalAnsi(filePath);
-      sbyte* pathChars = (sbyte*)(void*)pathAnsi;
-      NexFile* memory = (NexFile*)(void*)NativeMethods.@new(8u);
+      sbyte* pathChars = (sbyte*)pathAnsi;
+      NexFile* memory = (NexFile*)NativeMethods.@new(8u);
       bool constructed = false;
       try
       {
@@ -830,13 +830,12 @@ namespace TalvaBex
           created = null;
           constructed = true;
         }
-        NexFile* file = created;
         // The field is set before any native call that can fail or throw. The finalizer runs even
         // when the constructor throws, so ReleaseNexFile can still release this object.
-        nexFile = file;
+        nexFile = created;
         // tsStart, tsEnd and variableNumber go to the native object before NexFile_Open runs. Only its
         // result is checked.
-        NativeMethods.NexFile_SetTimestampStart(file, tsStart);
+        NativeMethods.NexFile_SetTimestampStart(nexFile, tsStart);
         NativeMethods.NexFile_SetTimestampEnd(nexFile, tsEnd);
         NativeMethods.NexFile_SetVariableNumber(nexFile, variableNumber);
         // Result codes: 0 continues normally, 1 throws UnauthorizedAccessException, and 2 throws
