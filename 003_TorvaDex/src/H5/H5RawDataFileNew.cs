@@ -124,7 +124,7 @@ namespace TorvaDex.H5
                         // kHz sampling), 1000000 / 50 / 10 = 2000 frames. The integer division
                         // truncates, so a Tick above 100000 would give zero frames; the buffer then
                         // holds one frame.
-                        ulong lengthNumberOfFrames = (ulong)Math.Max(1, (1000000 / ((InfoBaseAnalog)entityInfo).Tick) / 10); // always span the data buffer over a tenth of a second, irrespective of its length
+                        ulong lengthNumberOfFrames = (ulong)Math.Max(1, (1000000 / entityInfo.Tick) / 10); // always span the data buffer over a tenth of a second, irrespective of its length
                         DataBlockMeta lastMeta = new DataBlockMeta() { From = -1, To = -1 };
 
                         // Note that the chunk lengths may differ and are not stable, hence we need to aggregate and write to H5 only as soon as the buffer is full (otherwise only the first frame would be written!)
@@ -154,7 +154,7 @@ namespace TorvaDex.H5
                             {
                                 // To is one sampling interval past the last frame's timestamp, so
                                 // the block covers the last frame's whole period.
-                                lastMeta.To = chunk.TimeStamp + ((InfoBaseAnalog)entityInfo).Tick; //+ one sampling interval
+                                lastMeta.To = chunk.TimeStamp + entityInfo.Tick; //+ one sampling interval
                                 int[] dimensions = new int[3] {
                                 (int)lengthNumberOfFrames,
                                 entityInfo.Frame.Width,
@@ -165,12 +165,12 @@ namespace TorvaDex.H5
                                 bufferNumberOfFrames = 0;
                                 // The From marker is reset along with the buffer so the next chunk
                                 // read starts a new block.
-                                Array.Clear(buffer, (0 * buffer.Length), buffer.Length);
+                                Array.Clear(buffer, 0, buffer.Length);
                                 lastMeta.From = -1;
                             }
                             else if (chunk.Last)
                             {
-                                lastMeta.To = chunk.TimeStamp + ((InfoBaseAnalog)entityInfo).Tick; //+ one sampling interval
+                                lastMeta.To = chunk.TimeStamp + entityInfo.Tick; //+ one sampling interval
                                 int[] dimensions = new int[3] {
                                     bufferNumberOfFrames,
                                     entityInfo.Frame.Width,
@@ -226,7 +226,7 @@ namespace TorvaDex.H5
 
 
                     //12 bit signals are UInt16
-                    if (streamInfo.Entities.GetItems().Values.All(channelInfo => ((InfoBaseAnalog)channelInfo).RawDataType == enRawDataType.UInt16))
+                    if (streamInfo.Entities.GetItems().Values.All(channelInfo => channelInfo.RawDataType == enRawDataType.UInt16))
                     {
 
                         DataChunk<int> dataChunk = null;
@@ -244,7 +244,7 @@ namespace TorvaDex.H5
                                         test.ID,
                                         test.TimeStamp,
                                         test.Last,
-                                        Array.ConvertAll(test.Data, x => x - ((InfoBaseAnalog)streamInfo.Entities[entityID]).ADZero)    //Apply ZeroAD values
+                                        Array.ConvertAll(test.Data, x => x - streamInfo.Entities[entityID].ADZero)    //Apply ZeroAD values
                                  );
                                 signalChunk[entityID] = dataChunk;
                             }

@@ -518,7 +518,7 @@ namespace TorvaDex.HDF5
             // around zero, e.g. a raw 33000 with ADZero 32768 becomes 232; the caller later sets
             // ADZero to 0 so readers do not subtract it a second time.
             return new DataChunk<int>(converted.ID, converted.TimeStamp, converted.Last,
-                Array.ConvertAll(converted.Data, x => x - ((InfoBaseAnalog)channelInfos[entity]).ADZero));
+                Array.ConvertAll(converted.Data, x => x - channelInfos[entity].ADZero));
         }
 
         private ResultTuple AddDataAnalogStream(H5GroupId groupId, int recordingId, IReadOnlyList<int> entityList,
@@ -540,7 +540,7 @@ namespace TorvaDex.HDF5
                     return ResultTuple.CreateFailTuple("Could not get entity size of stream " + infoStreamAnalog.Label);
                 }
             }
-            int columns = EstimateOptimalChunkSize(new long[] { numberOfEntities }, (long)entitySize, (int)4);
+            int columns = EstimateOptimalChunkSize(new long[] { numberOfEntities }, entitySize, 4);
 
             // The reader is positioned once so that one chunk can be read to learn the chunk
             // length, then repositioned before the real pass; without the second reset the first
@@ -614,7 +614,7 @@ namespace TorvaDex.HDF5
                         H5Utils.WriteStringAttribute(attrObjId, "Column-2", "LastIndex");
                     };
 
-                int timeStampDataChunkSize = EstimateOptimalChunkSize(new long[] { 3 }, analogStreamDatasetLastTimeStampIndexData.Count, (int)8);
+                int timeStampDataChunkSize = EstimateOptimalChunkSize(new long[] { 3 }, analogStreamDatasetLastTimeStampIndexData.Count, 8);
                 // The chunk size of the timestamp table is never below 1000 rows, whatever the
                 // estimate returns.
                 timeStampDataChunkSize = timeStampDataChunkSize < 1000 ? 1000 : timeStampDataChunkSize;
@@ -717,7 +717,7 @@ namespace TorvaDex.HDF5
                 return ResultTuple.CreateFailTuple("Could not get entity size of stream " + infoStreamFrame.Label);
 
             // Frames are 16-bit, so the element size passed to the estimate is 2 bytes.
-            int slabSize = EstimateOptimalChunkSize(new long[] { rows, columns }, entitySize, (int)2);
+            int slabSize = EstimateOptimalChunkSize(new long[] { rows, columns }, entitySize, 2);
 
             const int hyperSlabs = 1000;
 
@@ -797,7 +797,7 @@ namespace TorvaDex.HDF5
                         H5Utils.WriteStringAttribute(attrObjId, "Column-2", "LastIndex");
                     };
 
-                int timeStampDataChunkSize = EstimateOptimalChunkSize(new long[] { 3 }, analogStreamDatasetLastTimeStampIndexData.Count, (int)8);
+                int timeStampDataChunkSize = EstimateOptimalChunkSize(new long[] { 3 }, analogStreamDatasetLastTimeStampIndexData.Count, 8);
                 timeStampDataChunkSize = timeStampDataChunkSize < 1000 ? 1000 : timeStampDataChunkSize;
 
                 H5Utils.WriteArray(groupId, "FrameDataTimeStamps", new long[] { analogStreamDatasetLastTimeStampIndexData.Count, 3 }, analogStreamDatasetLastTimeStampIndexValues, this.DataFilterPipeline, timeStampDataChunkSize, 0, addAttributes);
@@ -892,7 +892,7 @@ namespace TorvaDex.HDF5
                 rawDataReader.SetReaderPosition(recordingId, infoStreamEvent.Stream, entityList[n]);
 
                 int columns = 5;
-                int chunkSize = EstimateOptimalChunkSize(new long[] { columns }, (long)entitySize, (int)8);
+                int chunkSize = EstimateOptimalChunkSize(new long[] { columns }, entitySize, 8);
 
                 rawDataReader.SetReaderPosition(recordingId, infoStreamEvent.Stream, entityList[n]);
 
@@ -1196,7 +1196,7 @@ namespace TorvaDex.HDF5
 
                     var segmentTimestamps = new List<long>();
 
-                    int chunkSizeTs = EstimateOptimalChunkSize(new long[] { 1 }, bufferSize, (int)8);
+                    int chunkSizeTs = EstimateOptimalChunkSize(new long[] { 1 }, bufferSize, 8);
 
                     // Timestamps are flushed in blocks of at most 1000, independent of the segment
                     // buffer size.
@@ -1220,7 +1220,7 @@ namespace TorvaDex.HDF5
                             int columns = tempKeyValuePair.Value.Length;
                             int rows = listEntityIds.Count;
 
-                            int chunkSize = EstimateOptimalChunkSize(new long[] { columns, rows }, bufferSize, (int)4);
+                            int chunkSize = EstimateOptimalChunkSize(new long[] { columns, rows }, bufferSize, 4);
                             int bufferSizeSegmentData;
 
                             if (bufferSize != -1 && bufferSize < chunkSize)
@@ -1280,7 +1280,7 @@ namespace TorvaDex.HDF5
                             int columns = actDataSegment.Segments[currentKey].Length;
                             int rows = 1;
 
-                            int chunkSize = EstimateOptimalChunkSize(new long[] { columns }, bufferSize, (int)4);
+                            int chunkSize = EstimateOptimalChunkSize(new long[] { columns }, bufferSize, 4);
 
                             int bufferSizeSegmentData;
                             if (bufferSize != -1 && bufferSize < chunkSize)
@@ -1404,7 +1404,7 @@ namespace TorvaDex.HDF5
                 string averageDataSetName = "AverageData_" + entityList[n];
                 string averageDataTimeStampDataSetName = "AverageData_Range_" + entityList[n];
 
-                int chunkSize = EstimateOptimalChunkSize(new long[] { 3 }, entitySize, (int)8);
+                int chunkSize = EstimateOptimalChunkSize(new long[] { 3 }, entitySize, 8);
                 int bufferSize;
                 if (entitySize != -1 && entitySize < chunkSize)
                 {
@@ -1424,7 +1424,7 @@ namespace TorvaDex.HDF5
                         int columns = actData.Mean.Length;
                         // Each average is a 2 x columns slice: row 0 Mean, row 1 StdDev.
                         int rows = 2;
-                        int chunkSizeData = EstimateOptimalChunkSize(new long[] { rows, columns }, entitySize, (int)4);
+                        int chunkSizeData = EstimateOptimalChunkSize(new long[] { rows, columns }, entitySize, 4);
                         int bufferSizeAveragedData;
                         if (entitySize != -1 && entitySize < chunkSizeData)
                         {
@@ -1542,7 +1542,7 @@ namespace TorvaDex.HDF5
 
                 rawDataReader.SetReaderPosition(recordingId, infoStreamTimeStamp.Stream, entityList[i]);
 
-                var chunkSize = EstimateOptimalChunkSize(new long[] { 1 }, entitySize, (int)8);
+                var chunkSize = EstimateOptimalChunkSize(new long[] { 1 }, entitySize, 8);
 
                 // Timestamp buffers hold at most 1000 values, or the entity size when smaller and
                 // known (not -1).

@@ -491,7 +491,7 @@ namespace TorvaDex.HDF5
             var defPropIdDSet = new H5PropertyListId(H5P.Template.DEFAULT);
 
             var prop = H5P.create(H5P.PropertyListClass.DATASET_CREATE); // properties of the data set - chunking for compression
-            H5P.setChunk(prop, new[] { (long)2, slabSize });
+            H5P.setChunk(prop, new[] { 2L, slabSize });
             H5P.setShuffle(prop);
             H5P.setDeflate(prop, 9);
 
