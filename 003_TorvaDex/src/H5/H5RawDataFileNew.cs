@@ -239,12 +239,12 @@ namespace TorvaDex.H5
                             {
                                 // The reader is called with streamID here, while the frame and
                                 // event paths pass streamInfo.Stream.
-                                DataChunk<ushort> test = dataReader.ReadNextAnalog<ushort>(streamID, entityID, 2);
+                                DataChunk<ushort> rawChunk = dataReader.ReadNextAnalog<ushort>(streamID, entityID, 2);
                                 dataChunk = new DataChunk<int>(
-                                        test.ID,
-                                        test.TimeStamp,
-                                        test.Last,
-                                        Array.ConvertAll(test.Data, x => x - streamInfo.Entities[entityID].ADZero)    //Apply ZeroAD values
+                                        rawChunk.ID,
+                                        rawChunk.TimeStamp,
+                                        rawChunk.Last,
+                                        Array.ConvertAll(rawChunk.Data, x => x - streamInfo.Entities[entityID].ADZero)    //Apply ZeroAD values
                                  );
                                 signalChunk[entityID] = dataChunk;
                             }

@@ -247,7 +247,7 @@ namespace TorvaDex.HDF5
                 Version.TryParse(softwareVersion, out Version currentVersion);
                 // serials are passed only for files whose software version is at or below this
                 // version.
-                bool streamGuidIsInGuids = currentVersion != null && currentVersion.CompareTo(new Version("2.18.93.21273")) <= 0;
+                bool useSerials = currentVersion != null && currentVersion.CompareTo(new Version("2.18.93.21273")) <= 0;
 
                 switch (streamType)
                 {
@@ -263,7 +263,7 @@ namespace TorvaDex.HDF5
                                 case EnStreamSpecificType.BRANELORNetworkBurstCh:
                                 case EnStreamSpecificType.ThresholdCrossings:
                                     resultTuple = AddAnalogStream(streamGroupId, recordingId, streamList[n].Value,
-                                        getSizeOfStreamEntity, streamGuidIsInGuids ? serials : null);
+                                        getSizeOfStreamEntity, useSerials ? serials : null);
                                     break;
                                 case EnStreamSpecificType.StimulationCurrent:
                                 case EnStreamSpecificType.BranelorActiveMap:
@@ -319,7 +319,7 @@ namespace TorvaDex.HDF5
                                     break;
                                 case enEventSubType.LightStimulus:
                                     resultTuple = AddEventStream(streamGroupId, recordingId, streamList[n].Value,
-                                        getSizeOfStreamEntity, streamGuidIsInGuids ? serials : null);
+                                        getSizeOfStreamEntity, useSerials ? serials : null);
                                     break;
                                 default:
                                     resultTuple = AddEventStream(streamGroupId, recordingId, streamList[n].Value,
@@ -337,7 +337,7 @@ namespace TorvaDex.HDF5
                         if (isMcExperimenterFile)
                         {
                             resultTuple = AddSegmentStream(streamGroupId, recordingId, streamList[n].Value,
-                                getSizeOfStreamEntity, streamGuidIsInGuids ? serials : null);
+                                getSizeOfStreamEntity, useSerials ? serials : null);
                         }
                         else
                         {
@@ -349,7 +349,7 @@ namespace TorvaDex.HDF5
                         if (isMcExperimenterFile)
                         {
                             resultTuple = AddTimeStampStream(streamGroupId, recordingId, streamList[n].Value,
-                                getSizeOfStreamEntity, streamGuidIsInGuids ? serials : null);
+                                getSizeOfStreamEntity, useSerials ? serials : null);
                         }
                         else
                         {
@@ -1136,8 +1136,8 @@ namespace TorvaDex.HDF5
             H5RawDataTypes.SourceInfoChannel.DefaultAdcBits = defaultAdcBits;
             foreach (var entity in sourceInfoChannels.Keys)
             {
-                var sourceChannelnfoChannelSerialNumber = serials != null ? serials[sourceInfoChannels[entity].GroupID] : String.Empty;
-                H5RawDataTypes.SourceInfoChannel.WriteToMemoryStream(binaryWriter, sourceInfoChannels[entity], sourceChannelnfoChannelSerialNumber);
+                var sourceInfoChannelSerialNumber = serials != null ? serials[sourceInfoChannels[entity].GroupID] : String.Empty;
+                H5RawDataTypes.SourceInfoChannel.WriteToMemoryStream(binaryWriter, sourceInfoChannels[entity], sourceInfoChannelSerialNumber);
             }
 
             var data = stream.ToArray();

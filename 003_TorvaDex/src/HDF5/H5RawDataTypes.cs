@@ -102,7 +102,7 @@ namespace TorvaDex.HDF5
         public static class AnalogInfoChannel
         {
             /// <summary>
-            /// Sometime ADBits is -1(EventFile) and need to be set to the same value that DefaultAdcBits (From H5FileHandler)
+            /// Sometime ADBits is -1(EventFile) and need to be set to the same value that DefaultAdcBits (From H5RawDataFile)
             /// </summary>
             public static int DefaultAdcBits;
 
@@ -237,7 +237,7 @@ namespace TorvaDex.HDF5
         public static class SourceInfoChannel
         {
             /// <summary>
-            /// Sometime ADBits is -1(EventFile) and need to be set to the same value that DefaultAdcBits (From H5FileHandler)
+            /// Sometime ADBits is -1(EventFile) and need to be set to the same value that DefaultAdcBits (From H5RawDataFile)
             /// </summary>
             public static int DefaultAdcBits;
 
@@ -355,7 +355,7 @@ namespace TorvaDex.HDF5
         public static class InfoFrame
         {
             /// <summary>
-            /// Sometime ADBits is -1(EventFile) and need to be set to the same value that DefaultAdcBits (From H5FileHandler)
+            /// Sometime ADBits is -1(EventFile) and need to be set to the same value that DefaultAdcBits (From H5RawDataFile)
             /// </summary>
             public static int DefaultAdcBits;
 
@@ -576,7 +576,7 @@ namespace TorvaDex.HDF5
             /// <summary>
             /// MemberName(Label)/MemeberType
             /// </summary>
-            public static readonly List<Tuple<string, H5T.H5Type>> InfoEventType = new List<Tuple<string, H5T.H5Type>>
+            public static readonly List<Tuple<string, H5T.H5Type>> InfoSegmentType = new List<Tuple<string, H5T.H5Type>>
             {
                 new Tuple<string, H5T.H5Type>("SegmentID", H5T.H5Type.NATIVE_INT),
                 new Tuple<string, H5T.H5Type>("GroupID", H5T.H5Type.NATIVE_INT),
@@ -590,7 +590,7 @@ namespace TorvaDex.HDF5
             /// <summary>
             /// MemberName(Label)/MemeberType
             /// </summary>
-            public static readonly List<Tuple<string, H5T.H5Type>> InfoEventTypeWithUnit = new List<Tuple<string, H5T.H5Type>>
+            public static readonly List<Tuple<string, H5T.H5Type>> InfoSegmentTypeWithUnit = new List<Tuple<string, H5T.H5Type>>
             {
                 new Tuple<string, H5T.H5Type>("SegmentID", H5T.H5Type.NATIVE_INT),
                 new Tuple<string, H5T.H5Type>("Sorter Unit", H5T.H5Type.NATIVE_INT),
@@ -604,12 +604,12 @@ namespace TorvaDex.HDF5
 
             public static H5DataTypeId GetMemoryType()
             {
-                return CompoundDataType.CreateMemoryType(InfoEventType);
+                return CompoundDataType.CreateMemoryType(InfoSegmentType);
             }
 
             public static H5DataTypeId GetMemoryTypeWithUnit()
             {
-                return CompoundDataType.CreateMemoryType(InfoEventTypeWithUnit);
+                return CompoundDataType.CreateMemoryType(InfoSegmentTypeWithUnit);
             }
 
             private static string ConvertListToCSVString<T>(List<T> list, char separator = ',')
@@ -695,7 +695,7 @@ namespace TorvaDex.HDF5
             /// <summary>
             /// MemberName(Label)/MemeberType
             /// </summary>
-            public static readonly List<Tuple<string, H5T.H5Type>> InfoEventType = new List<Tuple<string, H5T.H5Type>>
+            public static readonly List<Tuple<string, H5T.H5Type>> InfoTimeStampType = new List<Tuple<string, H5T.H5Type>>
             {
                 new Tuple<string, H5T.H5Type>("TimeStampEntityID", H5T.H5Type.NATIVE_INT),
                 new Tuple<string, H5T.H5Type>("GroupID", H5T.H5Type.NATIVE_INT),
@@ -708,7 +708,7 @@ namespace TorvaDex.HDF5
 
             public static H5DataTypeId GetMemoryType()
             {
-                return CompoundDataType.CreateMemoryType(InfoEventType);
+                return CompoundDataType.CreateMemoryType(InfoTimeStampType);
             }
 
             /// <summary>
@@ -739,7 +739,7 @@ namespace TorvaDex.HDF5
             }
 
             /// <summary>
-            /// Writes one record in InfoEventType order for time stamps. Both the entity label and
+            /// Writes one record in InfoTimeStampType order for time stamps. Both the entity label and
             /// each source label are prefixed with the serial.
             /// </summary>
             public static void WriteToMemoryStream(BinaryWriter writer, Branelor.DataStream.InfoTimeStamp infoTimeStamp,

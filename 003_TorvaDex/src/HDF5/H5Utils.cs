@@ -110,10 +110,10 @@ namespace TorvaDex.HDF5
             // The runtime element type is used rather than T, so its full name decides the
             // mapping.
             var type = Attr.GetType().GetElementType();
-            var clrType = MapClrTypeToH5Type(type.FullName);
+            var h5Type = MapClrTypeToH5Type(type.FullName);
 
             // Unmapped element types are skipped without writing anything and without any error.
-            if (!clrType.HasValue)
+            if (!h5Type.HasValue)
             {
                 return;
             }
@@ -129,7 +129,7 @@ namespace TorvaDex.HDF5
             {
                 spaceId = H5S.create_simple(1, new[] { (long)Attr.Length });
             }
-            var typeId = H5T.copy(clrType.Value);
+            var typeId = H5T.copy(h5Type.Value);
 
             // Every string is written, each padded with zeros to the size of the longest one.
             if (type.FullName == "System.String")
@@ -191,12 +191,12 @@ namespace TorvaDex.HDF5
             // Unsigned int is the fallback when the element type has no mapping.
             var typeId = H5T.copy(H5T.H5Type.NATIVE_UINT);
 
-            H5T.H5Type? clrType = MapClrTypeToH5Type(dataArray.GetType().GetElementType().FullName);
+            H5T.H5Type? h5Type = MapClrTypeToH5Type(dataArray.GetType().GetElementType().FullName);
 
-            if (clrType.HasValue)
+            if (h5Type.HasValue)
             {
                 H5T.close(typeId);
-                typeId = H5T.copy(clrType.Value);
+                typeId = H5T.copy(h5Type.Value);
             }
 
             var datasetId = H5D.create(groupId, dataLabel, typeId, spaceId);
@@ -217,12 +217,12 @@ namespace TorvaDex.HDF5
             var spaceId = H5S.create_simple(dimensions.Length, dimensions, maxDims);
             var typeId = H5T.copy(H5T.H5Type.NATIVE_UINT);
 
-            H5T.H5Type? clrType = MapClrTypeToH5Type(dataArray.GetType().GetElementType().FullName);
+            H5T.H5Type? h5Type = MapClrTypeToH5Type(dataArray.GetType().GetElementType().FullName);
 
-            if (clrType.HasValue)
+            if (h5Type.HasValue)
             {
                 H5T.close(typeId);
-                typeId = H5T.copy(clrType.Value);
+                typeId = H5T.copy(h5Type.Value);
             }
 
             // Chunking is needed both for compression and for an unlimited dimension.
@@ -319,12 +319,12 @@ namespace TorvaDex.HDF5
 
             var typeId = H5T.copy(H5T.H5Type.NATIVE_UINT);
 
-            H5T.H5Type? clrType = MapClrTypeToH5Type(dataArray.GetType().GetElementType().FullName);
+            H5T.H5Type? h5Type = MapClrTypeToH5Type(dataArray.GetType().GetElementType().FullName);
 
-            if (clrType.HasValue)
+            if (h5Type.HasValue)
             {
                 H5T.close(typeId);
-                typeId = H5T.copy(clrType.Value);
+                typeId = H5T.copy(h5Type.Value);
             }
 
             var prop = H5P.create(H5P.PropertyListClass.DATASET_CREATE);
@@ -404,12 +404,12 @@ namespace TorvaDex.HDF5
 
             var typeId = H5T.copy(H5T.H5Type.NATIVE_UINT);
 
-            H5T.H5Type? clrType = MapClrTypeToH5Type(dataArray.GetType().GetElementType().FullName);
+            H5T.H5Type? h5Type = MapClrTypeToH5Type(dataArray.GetType().GetElementType().FullName);
 
-            if (clrType.HasValue)
+            if (h5Type.HasValue)
             {
                 H5T.close(typeId);
-                typeId = H5T.copy(clrType.Value);
+                typeId = H5T.copy(h5Type.Value);
             }
 
             var prop = H5P.create(H5P.PropertyListClass.DATASET_CREATE);
