@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Branelor.Hdf5.FileIO;
-using FileIO = Branelor.Hdf5.FileIO;
 using Branelor.RawDataFileIO;
 using TorvaDex.HDF5;
 
-using System.IO;
 using Branelor.DataStream;
 
 namespace TorvaDex.H5
