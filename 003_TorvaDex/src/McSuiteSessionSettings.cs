@@ -1,12 +1,9 @@
 using System;
 using System.IO;
-using System.Linq;
 
 using Branelor.DataInterface;
-using Branelor.DataStream;
 using Branelor.RawDataFileIO;
 
-using TorvaDex;
 using NorneMex.Core.Streams;
 
 namespace TorvaDex

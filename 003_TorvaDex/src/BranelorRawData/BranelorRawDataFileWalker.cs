@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Branelor.RawDataFileIO;
-using Branelor.DataInterface;
 using Branelor.DataStream;
 
 namespace TorvaDex.BranelorRawData

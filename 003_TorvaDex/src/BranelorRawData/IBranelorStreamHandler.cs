@@ -5,7 +5,7 @@ namespace TorvaDex.BranelorRawData
     /// <summary>
     /// Contract for handlers of a data stream typed by an info stream class.
     /// </summary>
-    public interface IBranelorStreamHandler<T> where T : Branelor.DataStream.InfoStreamBase
+    public interface IBranelorStreamHandler<T> where T : InfoStreamBase
     {
         /// <summary>
         /// Handles the stream's items; the stream is opened first.

@@ -1,5 +1,3 @@
-using TorvaDex.Utilities;
-
 namespace TorvaDex.EdfBdf
 {
     /// <summary>
