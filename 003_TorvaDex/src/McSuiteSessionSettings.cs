@@ -76,7 +76,7 @@ namespace TorvaDex
                 var reader = new Reader();
                 reader.FileOpen(filePath);
 
-                Guid streamGuid = (Guid)this.StreamSettings.GetElectrodeRawDataSettings().StreamID.Guid;
+                Guid streamGuid = this.StreamSettings.GetElectrodeRawDataSettings().StreamID.Guid;
                 int channelIndex = 0;
                 foreach (var channelId in channelIds)
                 {
@@ -124,7 +124,7 @@ namespace TorvaDex
                 var reader = new Reader();
                 reader.FileOpen(filePath);
 
-                Guid streamGuid = (Guid)this.StreamSettings.GetElectrodeRawDataSettings().StreamID.Guid;
+                Guid streamGuid = this.StreamSettings.GetElectrodeRawDataSettings().StreamID.Guid;
                 int channelIndex = 0;
                 foreach (var channelId in channelIds)
                 {

@@ -220,7 +220,7 @@ namespace TorvaDex.ASCII
                     // An empty line separates the file header from the data block.
                     writer.Write(Environment.NewLine);
 
-                    WriteRawData(writer, reader, (InfoStreamAnalog)stream, recordingId, entityIDs, sampleTypeSize);
+                    WriteRawData(writer, reader, analogStream, recordingId, entityIDs, sampleTypeSize);
                 }
                 else if (stream.StreamType == enStreamType.EVENT)
                 {
@@ -268,9 +268,9 @@ namespace TorvaDex.ASCII
                     // Average streams use their own two-table layout. All other segment subtypes
                     // share one writer.
                     if (infoStreamSegment.DataSubType == enSegmentSubType.SEGMENT_AVERAGE)
-                        WriteAverageData(writer, reader, (InfoStreamSegment)stream, recordingId, entityIDs, sampleTypeSize);
+                        WriteAverageData(writer, reader, infoStreamSegment, recordingId, entityIDs, sampleTypeSize);
                     else
-                        WriteSegmentData(writer, reader, (InfoStreamSegment)stream, recordingId, entityIDs, sampleTypeSize);
+                        WriteSegmentData(writer, reader, infoStreamSegment, recordingId, entityIDs, sampleTypeSize);
                 }
 
                 writer.Flush();
@@ -696,8 +696,8 @@ namespace TorvaDex.ASCII
                                     writer.Write(",");
                                     // Scaled value = (raw − ADZero) × conversion factor. Example:
                                     // raw 2100, ADZero 2048 and factor 10 give 520.
-                                    writer.Write((((value - ((InfoBaseAnalog)segmentInfo.SourceChannels[channel]).ADZero)) * segmentInfo.SourceChannels[channel].ConversionFactor).ToString(CultureInfo.InvariantCulture));
-                                    segmentTimeStamp[channel] += ((InfoBaseAnalog)segmentInfo.SourceChannels[channel]).Tick;
+                                    writer.Write(((value - segmentInfo.SourceChannels[channel].ADZero) * segmentInfo.SourceChannels[channel].ConversionFactor).ToString(CultureInfo.InvariantCulture));
+                                    segmentTimeStamp[channel] += segmentInfo.SourceChannels[channel].Tick;
                                 }
                             }
 
@@ -737,8 +737,8 @@ namespace TorvaDex.ASCII
                                     writer.Write(",");
                                     writer.Write(segmentInfo.SourceChannels[channel].Label);
                                     writer.Write(",");
-                                    writer.Write((((value - ((InfoBaseAnalog)segmentInfo.SourceChannels[channel]).ADZero)) * segmentInfo.SourceChannels[channel].ConversionFactor).ToString(CultureInfo.InvariantCulture));
-                                    segmentTimeStamp[channel] += ((InfoBaseAnalog)segmentInfo.SourceChannels[channel]).Tick;
+                                    writer.Write(((value - segmentInfo.SourceChannels[channel].ADZero) * segmentInfo.SourceChannels[channel].ConversionFactor).ToString(CultureInfo.InvariantCulture));
+                                    segmentTimeStamp[channel] += segmentInfo.SourceChannels[channel].Tick;
                                 }
                             }
                             subSegmentId++;
