@@ -71,17 +71,17 @@ namespace TorvaDex.BranelorRawData
                                 continue;
                             }
 
-                            var minMaxInfo1 = new MinMaxInfo();
+                            var minMaxInfo = new MinMaxInfo();
                             // ADCBits comes from the first entity only.
-                            minMaxInfo1.AdcBits = infoStream.Entities.First().ADCBits;
+                            minMaxInfo.AdcBits = infoStream.Entities.First().ADCBits;
 
                             //Uint16 streams: assumption that this stream has 16 Bits (we save the data as int32)
                             if (infoStream.DataSubType == enAnalogSubType.Uint16Stream)
                             {
                                 // Fixed signed 16-bit range (-32768..32767) without reading data,
                                 // as the data is stored as int32.
-                                minMaxInfo1.StreamMax = 32767;
-                                minMaxInfo1.StreamMin = -minMaxInfo1.StreamMax - 1;
+                                minMaxInfo.StreamMax = 32767;
+                                minMaxInfo.StreamMin = -minMaxInfo.StreamMax - 1;
 
                             }
                             else
@@ -102,21 +102,21 @@ namespace TorvaDex.BranelorRawData
 
                                             for (int index = 0; index < chunk.Data.Length; index++)
                                             {
-                                                if (chunk.Data[index] > minMaxInfo1.StreamMax)
+                                                if (chunk.Data[index] > minMaxInfo.StreamMax)
                                                 {
-                                                    minMaxInfo1.StreamMax = chunk.Data[index];
+                                                    minMaxInfo.StreamMax = chunk.Data[index];
                                                 }
-                                                if (chunk.Data[index] < minMaxInfo1.StreamMin)
+                                                if (chunk.Data[index] < minMaxInfo.StreamMin)
                                                 {
-                                                    minMaxInfo1.StreamMin = chunk.Data[index];
+                                                    minMaxInfo.StreamMin = chunk.Data[index];
                                                 }
                                             }
                                         }
                                     }
                                 } while (chunk != null && chunk.Last == false);
                             }
-                            minMaxInfo1.Stream = infoStream.Stream;
-                            resultMinMax.Add(minMaxInfo1);
+                            minMaxInfo.Stream = infoStream.Stream;
+                            resultMinMax.Add(minMaxInfo);
                         }
                     }
 
@@ -134,9 +134,9 @@ namespace TorvaDex.BranelorRawData
                                 continue;
                             }
 
-                            var minMaxInfo1 = new MinMaxInfo();
+                            var minMaxInfo = new MinMaxInfo();
                             // ADCBits is taken from the first source channel of the first entity.
-                            minMaxInfo1.AdcBits = infoStream.Entities.First().SourceChannels.First().Value.ADCBits; //Take adcBits of the first segment
+                            minMaxInfo.AdcBits = infoStream.Entities.First().SourceChannels.First().Value.ADCBits; //Take adcBits of the first segment
 
                             for (int partitionChannelIndex = 0; partitionChannelIndex < channelIDs.Count; partitionChannelIndex++)
                             {
@@ -167,13 +167,13 @@ namespace TorvaDex.BranelorRawData
                                                 int cId = chunkSegment.Segments.Keys.First();
                                                 for (int index = 0; index < chunkSegment.Segments[cId].Length; index++)
                                                 {
-                                                    if (chunkSegment.Segments[cId][index] > minMaxInfo1.StreamMax)
+                                                    if (chunkSegment.Segments[cId][index] > minMaxInfo.StreamMax)
                                                     {
-                                                        minMaxInfo1.StreamMax = chunkSegment.Segments[cId][index];
+                                                        minMaxInfo.StreamMax = chunkSegment.Segments[cId][index];
                                                     }
-                                                    if (chunkSegment.Segments[cId][index] < minMaxInfo1.StreamMin)
+                                                    if (chunkSegment.Segments[cId][index] < minMaxInfo.StreamMin)
                                                     {
-                                                        minMaxInfo1.StreamMin = chunkSegment.Segments[cId][index];
+                                                        minMaxInfo.StreamMin = chunkSegment.Segments[cId][index];
                                                     }
                                                 }
                                             }
@@ -195,13 +195,13 @@ namespace TorvaDex.BranelorRawData
                                             {
                                                 for (int index = 0; index < chunkAverage.Mean.Length; index++)
                                                 {
-                                                    if (chunkAverage.Mean[index] > minMaxInfo1.StreamMax)
+                                                    if (chunkAverage.Mean[index] > minMaxInfo.StreamMax)
                                                     {
-                                                        minMaxInfo1.StreamMax = chunkAverage.Mean[index];
+                                                        minMaxInfo.StreamMax = chunkAverage.Mean[index];
                                                     }
-                                                    if (chunkAverage.Mean[index] < minMaxInfo1.StreamMin)
+                                                    if (chunkAverage.Mean[index] < minMaxInfo.StreamMin)
                                                     {
-                                                        minMaxInfo1.StreamMin = chunkAverage.Mean[index];
+                                                        minMaxInfo.StreamMin = chunkAverage.Mean[index];
                                                     }
                                                 }
                                             }
@@ -212,8 +212,8 @@ namespace TorvaDex.BranelorRawData
 
 
 
-                            minMaxInfo1.Stream = infoStream.Stream;
-                            resultMinMax.Add(minMaxInfo1);
+                            minMaxInfo.Stream = infoStream.Stream;
+                            resultMinMax.Add(minMaxInfo);
                         }
                     }
                 }

@@ -150,35 +150,35 @@ namespace TorvaDex.CED
 
                 var handle = new CED64LibNet();
 
-                var name1 = filename;
+                var recordingFileName = filename;
                 // With several recordings, the recording index is inserted before the extension, for
                 // example "data.smr" with recCount 2 becomes "data2.smr" and "data.smrx" "data2.smrx".
                 if (rawDataReader.RecordingHdr.Count > 1)
                 {
-                    name1 = filename.Insert(filename.Length - System.IO.Path.GetExtension(filename).Length, recCount.ToString());
+                    recordingFileName = filename.Insert(filename.Length - System.IO.Path.GetExtension(filename).Length, recCount.ToString());
                 }
                 // The library returns a negative value on failure. Otherwise the returned file id
                 // is used for every later call on this recording.
-                int nFid = handle.Create(name1, rdFileStatistics.NumberOfEntities, -1);
+                int nFid = handle.Create(recordingFileName, rdFileStatistics.NumberOfEntities, -1);
                 if (nFid < 0)
                 {
-                    string message = String.Format("Error creating file {0}. Error Code {1:d}. ", name1, nFid);
+                    string message = String.Format("Error creating file {0}. Error Code {1:d}. ", recordingFileName, nFid);
 
                     // Umlauts get a specific hint, and any other character above 127 gets the
                     // generic non-ASCII hint. Either way the conversion aborts with an exception
                     // rather than a warning.
-                    if (name1.Contains('ä') ||
-                        name1.Contains('ö') ||
-                        name1.Contains('ü') ||
-                        name1.Contains('Ä') ||
-                        name1.Contains('Ö') ||
-                        name1.Contains('Ü') ||
-                        name1.Contains('ß'))
+                    if (recordingFileName.Contains('ä') ||
+                        recordingFileName.Contains('ö') ||
+                        recordingFileName.Contains('ü') ||
+                        recordingFileName.Contains('Ä') ||
+                        recordingFileName.Contains('Ö') ||
+                        recordingFileName.Contains('Ü') ||
+                        recordingFileName.Contains('ß'))
                     {
                         message +=
                             "A path which contains Umlaut (ä,ö,ü etc.) or other non ASCII characters is not supported by the CED library";
                     }
-                    else if (IsNonASCIICharacter(name1))
+                    else if (IsNonASCIICharacter(recordingFileName))
                     {
                         message +=
                             "Non ASCII characters in the file path is not supported by the CED library";
@@ -295,7 +295,7 @@ namespace TorvaDex.CED
                                     break;                                
                             }
 
-                            var tick1 = GetTickForSegments(stream.Value.Entities);
+                            var segmentTick = GetTickForSegments(stream.Value.Entities);
                             // With no usable average, the channels are still created so the
                             // channel numbering stays consistent, but no data is written.
                             if (spikeProfileAve == null || spikeProfileAve.Mean.Length == 0)
@@ -303,9 +303,9 @@ namespace TorvaDex.CED
                                 // The point count is derived from the pre-interval: PreInterval /
                                 // tick, rounded down, plus 1. For example, PreInterval 1000 and
                                 // tick 50 give 20 + 1 = 21 points.
-                                var maximumNumberOfSpikeAverages = getPreInterval(stream, tick1) + 1;
+                                var maximumNumberOfSpikeAverages = getPreInterval(stream, segmentTick) + 1;
 
-                                SetSegmentChannels(nFid, handle, stream, tick1, numChannels, 0, maximumNumberOfSpikeAverages);
+                                SetSegmentChannels(nFid, handle, stream, segmentTick, numChannels, 0, maximumNumberOfSpikeAverages);
                                 
                                 numChannels += stream.Value.Entities.Count;
                             }
@@ -325,7 +325,7 @@ namespace TorvaDex.CED
                                 // these channel numbers.
                                 try
                                 {
-                                    SetSegmentChannels(nFid, handle, stream, tick1, numChannels, scaleConversionFactor,
+                                    SetSegmentChannels(nFid, handle, stream, segmentTick, numChannels, scaleConversionFactor,
                                         numberOfSpikeDataPoints);
 
                                     WriteSegmentData(nFid, handle, segmentStream.Stream, entities);
@@ -358,13 +358,13 @@ namespace TorvaDex.CED
                                     break;
                             }
 
-                            var tick1 = GetTickForSegments(stream.Value.Entities);
+                            var segmentTick = GetTickForSegments(stream.Value.Entities);
                              
                             if (spikeSegments == null || spikeSegments.Segments.Count == 0)
                             {
-                                var maximumNumberOfSpikes = getPreInterval(stream, tick1) + 1;
+                                var maximumNumberOfSpikes = getPreInterval(stream, segmentTick) + 1;
 
-                                SetSegmentChannels(nFid, handle, stream, tick1, numChannels, 0, maximumNumberOfSpikes);
+                                SetSegmentChannels(nFid, handle, stream, segmentTick, numChannels, 0, maximumNumberOfSpikes);
                                 
                                 numChannels += stream.Value.Entities.Count;
                             }
@@ -383,7 +383,7 @@ namespace TorvaDex.CED
                                 }
                                 try
                                 {
-                                    SetSegmentChannels(nFid, handle, stream, tick1, numChannels, scaleConversionFactor,
+                                    SetSegmentChannels(nFid, handle, stream, segmentTick, numChannels, scaleConversionFactor,
                                         numberOfSpikeDataPoints);
 
                                     WriteSegmentData(nFid, handle, segmentStream.Stream, entities);

@@ -19,7 +19,7 @@ namespace TorvaDex.EdfBdf
         private readonly string filename;
         private readonly EdfBdfExportType exportType;
         private readonly DateTime timeRecorderStart;
-        private (List<MinMaxInfo> minMaxInfo, List<Guid> streamsWithMinMax) listMinMaxInfo;
+        private (List<MinMaxInfo> minMaxInfo, List<Guid> streamsWithoutChannel) listMinMaxInfo;
 
         private void Verify(int retValue)
         {
@@ -146,9 +146,9 @@ namespace TorvaDex.EdfBdf
             int chId = 0;
             foreach (Guid guid in guidsForExport)
             {
-                // Streams that appear in streamsWithMinMax get no channel info here, and
+                // Streams that appear in streamsWithoutChannel get no channel info here, and
                 // WriteMergedChunks skips them in the same way.
-                if (!this.listMinMaxInfo.streamsWithMinMax.Contains(guid))
+                if (!this.listMinMaxInfo.streamsWithoutChannel.Contains(guid))
                 {
                     MinMaxInfo minMaxInfo = this.listMinMaxInfo.minMaxInfo.Find(info => info.Stream == guid);
 
@@ -372,7 +372,7 @@ namespace TorvaDex.EdfBdf
             int length = 0;
             // This buffer holds at most 50000 samples across up to 10 reads. Longer input makes
             // CopyTo throw.
-            int[] dummy = new int[50000];
+            int[] buffer = new int[50000];
             for (int i = 0; i < 10; i++)
             {
                 dataChunk = dataReader.ReadNextAnalog<int>(guid, channel.Value.ID, 4);
@@ -386,7 +386,7 @@ namespace TorvaDex.EdfBdf
                         return null;
                     }
                 }
-                dataChunk.Data.CopyTo(dummy, length);
+                dataChunk.Data.CopyTo(buffer, length);
                 length += dataChunk.Data.Length;
 
                 if (dataChunk.Last)
@@ -395,7 +395,7 @@ namespace TorvaDex.EdfBdf
                 }
             }
             int[] resizedData = new int[length];
-            Array.Copy(dummy, 0, resizedData, 0, length);
+            Array.Copy(buffer, 0, resizedData, 0, length);
 
             // The merged chunk keeps the first read's timestamp and the last read's end flag.
             return new DataChunk<int>(channel.Value.ID, firstDataChunk.TimeStamp, dataChunk.Last, resizedData);
@@ -468,7 +468,7 @@ namespace TorvaDex.EdfBdf
             {
                 foreach(Guid guid in guidsForExport)
                 {
-                    if (!this.listMinMaxInfo.streamsWithMinMax.Contains(guid))
+                    if (!this.listMinMaxInfo.streamsWithoutChannel.Contains(guid))
                     {
                         foreach (var channel in analogStreams[guid].Entities.GetItems())
                         {
@@ -860,7 +860,7 @@ namespace TorvaDex.EdfBdf
                 // Clearing the lists makes WriteBuffer take the direct mapping path, and no stream
                 // is skipped.
                 this.listMinMaxInfo.minMaxInfo.Clear();
-                this.listMinMaxInfo.streamsWithMinMax.Clear();
+                this.listMinMaxInfo.streamsWithoutChannel.Clear();
             }
         }
 

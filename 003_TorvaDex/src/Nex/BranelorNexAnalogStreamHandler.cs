@@ -63,11 +63,11 @@ namespace TorvaDex.Nex
                         signalNet.SampleFrequency = (double)analogFreq;
                         // Channels with fewer than 1,000,000 samples are read whole. Larger ones
                         // are streamed chunk by chunk with reader option 4 to limit memory use.
-                        int hdrId = nexRawDataFile.RawDataReader.RecordingHdr[this.recordingHdrId].GetSize(item.Key, entity.ID) < 1000000
+                        int readOption = nexRawDataFile.RawDataReader.RecordingHdr[this.recordingHdrId].GetSize(item.Key, entity.ID) < 1000000
                             ? 1 
                             : 4;
                         
-                        if (hdrId == 1)
+                        if (readOption == 1)
                         {
                             foreach (var signalData in nexRawDataFile.RawDataReader.GetChannelData<int>(this.recordingHdrId, item.Key, entity.ID))
                             {
@@ -95,7 +95,7 @@ namespace TorvaDex.Nex
                             DataChunk<int> chunk;
                             do
                             {
-                                chunk = nexRawDataFile.RawDataReader.ReadNextAnalogForTheSameID<int>(item.Key, entity.ID, hdrId);
+                                chunk = nexRawDataFile.RawDataReader.ReadNextAnalogForTheSameID<int>(item.Key, entity.ID, readOption);
                                 if (chunk.Data.Length != 0)
                                 {
                                     analogValues.AddRange(AdcConversion.ShiftingBits(chunk.Data, bitsToShift));
@@ -177,10 +177,10 @@ namespace TorvaDex.Nex
                         signalNet.ADtoMilliVolt = conversion.Item1;
                         signalNet.MilliVoltOffset = conversion.Item2;
                         signalNet.SampleFrequency = (double)analogFreq;
-                        int hdrId = nexRawDataFile.RawDataReader.RecordingHdr[this.recordingHdrId].GetSize(item.Key, entity.ID) < 1000000
+                        int readOption = nexRawDataFile.RawDataReader.RecordingHdr[this.recordingHdrId].GetSize(item.Key, entity.ID) < 1000000
                             ? 1
                             : 4;
-                        if (hdrId == 1)
+                        if (readOption == 1)
                         {
                             foreach (var signalData in nexRawDataFile.RawDataReader.GetChannelData<int>(this.recordingHdrId, item.Key, entity.ID))
                             {
@@ -204,7 +204,7 @@ namespace TorvaDex.Nex
                             DataChunk<int> chunk;
                             do
                             {
-                                chunk = nexRawDataFile.RawDataReader.ReadNextAnalogForTheSameID<int>(item.Key, entity.ID, hdrId);
+                                chunk = nexRawDataFile.RawDataReader.ReadNextAnalogForTheSameID<int>(item.Key, entity.ID, readOption);
                                 if (chunk.Data.Length != 0)
                                 {
                                     analogValues.AddRange(chunk.Data.Select(AdcConversion.MapAdcIntValueToShort));

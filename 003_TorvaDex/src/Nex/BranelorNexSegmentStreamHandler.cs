@@ -47,21 +47,21 @@ namespace TorvaDex.Nex
 
                     // Only the first source channel is written. An entity with no source channels
                     // would fail here.
-                    var channelSampleRate = entity.SourceChannels.Values.FirstOrDefault();
-                    if(channelSampleRate.Unit.Type == enUnit.None)
+                    var sourceChannel = entity.SourceChannels.Values.FirstOrDefault();
+                    if(sourceChannel.Unit.Type == enUnit.None)
                     {
                         // When no unit is set, the entity is treated as volts with exponent -12.
                         var defaultUnit = new Unit(enUnit.V, -12);
-                        channelSampleRate.Unit = defaultUnit;
+                        sourceChannel.Unit = defaultUnit;
                     }
                     var conversion = AdcConversion.ScalingADCtoMilliVoltWithAdcScaleFactor(
-                                    channelSampleRate.ConversionFactor,
-                                    channelSampleRate.Unit,
-                                    channelSampleRate.ADZero,
+                                    sourceChannel.ConversionFactor,
+                                    sourceChannel.Unit,
+                                    sourceChannel.ADZero,
                                     bitsToShift);
                     nexWaveformNet.ADtoMilliVolt = conversion.Item1;
                     nexWaveformNet.MilliVoltOffset = conversion.Item2;
-                    var analogFreq = BranelorRawDataDefintions.ConvertTickInMicroSecToFrequencyInHz((int)channelSampleRate.Tick);
+                    var analogFreq = BranelorRawDataDefintions.ConvertTickInMicroSecToFrequencyInHz((int)sourceChannel.Tick);
                     nexWaveformNet.WaveformFrequency = (double) analogFreq;
                     // This converts the pre-trigger time in microseconds to samples. For example,
                     // 1000 µs at 20 kHz gives 20 samples.
@@ -83,7 +83,7 @@ namespace TorvaDex.Nex
                                 // The waveform length is fixed by the first segment written.
                                 if (nexWaveformNet.WaveformSamplePoints == 0)
                                 {
-                                    nexWaveformNet.WaveformSamplePoints = lastChunk.Segments[channelSampleRate.ID].Length;                                    
+                                    nexWaveformNet.WaveformSamplePoints = lastChunk.Segments[sourceChannel.ID].Length;                                    
                                 }
                                 int nexSegmenTs = NexRawDataFile.ConvertBranelorTimestampToNexTimestamp(lastChunk.TimeStamp, analogFreq);
                                 // The start is moved back by the pre-trigger part. Waveforms that
@@ -91,7 +91,7 @@ namespace TorvaDex.Nex
                                 nexSegmenTs -= preInterval;
                                 if(nexSegmenTs >= 0)
                                 {
-                                    nexWaveformNet.AddWaveform(nexSegmenTs, AdcConversion.ShiftingBits(lastChunk.Segments[channelSampleRate.ID], bitsToShift));
+                                    nexWaveformNet.AddWaveform(nexSegmenTs, AdcConversion.ShiftingBits(lastChunk.Segments[sourceChannel.ID], bitsToShift));
                                 }
                             }
                         } while (!lastChunk.Last);
@@ -132,19 +132,19 @@ namespace TorvaDex.Nex
 
                 using (var nexWaveformNet = new WaveformNet(evSeriesName, (double)BranelorRawDataDefintions.ConvertTickInMicroSecToFrequencyInHz((int)entity.SourceChannels.Values.First().Tick)))
                 {
-                    var channelSampleRate = entity.SourceChannels.Values.FirstOrDefault();
-                    if (channelSampleRate.Unit.Type == enUnit.None)
+                    var sourceChannel = entity.SourceChannels.Values.FirstOrDefault();
+                    if (sourceChannel.Unit.Type == enUnit.None)
                     {
                         var defaultUnit = new Unit(enUnit.V, -12);
-                        channelSampleRate.Unit = defaultUnit;
+                        sourceChannel.Unit = defaultUnit;
                     }
                     var conversion = AdcConversion.ScalingADCtoMilliVoltWithFixRange(
-                                    channelSampleRate.ConversionFactor,
-                                    channelSampleRate.Unit,
-                                    channelSampleRate.ADZero);
+                                    sourceChannel.ConversionFactor,
+                                    sourceChannel.Unit,
+                                    sourceChannel.ADZero);
                     nexWaveformNet.ADtoMilliVolt = conversion.Item1;
                     nexWaveformNet.MilliVoltOffset = conversion.Item2;
-                    var analogFreq = BranelorRawDataDefintions.ConvertTickInMicroSecToFrequencyInHz((int)channelSampleRate.Tick);
+                    var analogFreq = BranelorRawDataDefintions.ConvertTickInMicroSecToFrequencyInHz((int)sourceChannel.Tick);
                     nexWaveformNet.WaveformFrequency = (double)analogFreq;
                     int preInterval = (int)(entity.PreInterval * (analogFreq / 1000000M)); // samples
 
@@ -160,14 +160,14 @@ namespace TorvaDex.Nex
                         {
                             if (nexWaveformNet.WaveformSamplePoints == 0)
                             {
-                                nexWaveformNet.WaveformSamplePoints = lastChunk.Segments[channelSampleRate.ID].Length;
+                                nexWaveformNet.WaveformSamplePoints = lastChunk.Segments[sourceChannel.ID].Length;
                                 
                             }
                             int nexSegmenTs = NexRawDataFile.ConvertBranelorTimestampToNexTimestamp(lastChunk.TimeStamp, analogFreq);
                             nexSegmenTs -= preInterval;
                             if (nexSegmenTs >= 0)
                             {
-                                nexWaveformNet.AddWaveform(nexSegmenTs, Array.ConvertAll(lastChunk.Segments[channelSampleRate.ID], AdcConversion.MapAdcIntValueToShort));
+                                nexWaveformNet.AddWaveform(nexSegmenTs, Array.ConvertAll(lastChunk.Segments[sourceChannel.ID], AdcConversion.MapAdcIntValueToShort));
                             }
                         }
                     } while (!lastChunk.Last);

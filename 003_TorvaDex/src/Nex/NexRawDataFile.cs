@@ -143,10 +143,10 @@ namespace TorvaDex.Nex
             this.rawDataReader = dataReader;
             // Only the first recording header is used. If there are no headers, the default pair
             // has a null value and nothing is converted.
-            var lastPair = dataReader.RecordingHdr.FirstOrDefault();
-            int j = dataReader.RecordingHdr.Count;
-            var lastRecordingHdr = lastPair.Value;
-            if (lastRecordingHdr != null)
+            var firstPair = dataReader.RecordingHdr.FirstOrDefault();
+            int recordingCount = dataReader.RecordingHdr.Count;
+            var firstRecordingHdr = firstPair.Value;
+            if (firstRecordingHdr != null)
             {
                 var rawDataStat = new BranelorRawDataFileStatistics(dataReader, BranelorRawDataFileStatistics.ExportType.Nex);
 
@@ -175,7 +175,7 @@ namespace TorvaDex.Nex
                     }
                     else
                     {
-                        var minMaxInfos = MinMaxInfo.CalcMinMax(dataReader, streamGuids, j - 1);
+                        var minMaxInfos = MinMaxInfo.CalcMinMax(dataReader, streamGuids, recordingCount - 1);
                         // The dictionary is replaced with one shift per stream. Streams of 16 bits
                         // or fewer get 0, and wider streams get a shift chosen from their min/max
                         // so that values fit into Int16.
@@ -195,7 +195,7 @@ namespace TorvaDex.Nex
                     // Open needs the tick, duration and entity count computed above, and it must
                     // precede Process because the handlers write through this object. For example,
                     // a duration of 10,000,000 µs at 50000 Hz gives an end timestamp of 500000.
-                    Open(TsFrequency, 0, ConvertBranelorTimestampToNexTimestamp(lastRecordingHdr.Duration, (decimal)TsFrequency), rawDataStat.NumberOfEntities);
+                    Open(TsFrequency, 0, ConvertBranelorTimestampToNexTimestamp(firstRecordingHdr.Duration, (decimal)TsFrequency), rawDataStat.NumberOfEntities);
                     walker.Process(dataReader, streamGuids);
                     Close();
                 }

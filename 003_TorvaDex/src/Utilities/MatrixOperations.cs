@@ -67,32 +67,32 @@ namespace TorvaDex.Utilities
             if (storagePolicy == MatrixStoragePolicy.RowMajor)
             {
                 int z = 0;
-                int nullValue = -1;
+                int offset = -1;
                 for (int i = 0; i < array.Length; i++)
                 {
                     if (i % rows == 0)
                     {
                         z = 0;
-                        nullValue = i / rows;
+                        offset = i / rows;
                     }
 
-                    reshapedArray[nullValue + z] = array[i];
+                    reshapedArray[offset + z] = array[i];
                     z = z + cols;
                 }
             }
             else
             {
                 int x = 0;
-                int nullValue = -1;
+                int offset = -1;
                 for (int i = 0; i < array.Length; i++)
                 {
                     if (i % cols == 0)
                     {
                         x = 0;
-                        nullValue = i / cols;
+                        offset = i / cols;
                     }
 
-                    reshapedArray[nullValue + x] = array[i];
+                    reshapedArray[offset + x] = array[i];
                     x = x + rows;
                 }
             }
@@ -111,18 +111,18 @@ namespace TorvaDex.Utilities
                 return false;
             }
 
-            int nullValue = 0;
+            int offset = 0;
             for (int i = 0; i <= matrix.GetUpperBound(0); i++)
             {
                 for (int j = 0; j <= matrix.GetUpperBound(1); j++)
                 {
-                    if (!matrix[i, j].Equals(array[nullValue + j]))
+                    if (!matrix[i, j].Equals(array[offset + j]))
                     {
                         return false;
                     }
                 }
 
-                nullValue = nullValue + matrix.GetUpperBound(1) + 1;
+                offset = offset + matrix.GetUpperBound(1) + 1;
             }
 
             return true;
@@ -135,18 +135,18 @@ namespace TorvaDex.Utilities
                 return false;
             }
 
-            int nullValue = 0;
+            int offset = 0;
             for (int i = 0; i <= matrix.GetUpperBound(1); i++)
             {
                 for (int j = 0; j <= matrix.GetUpperBound(0); j++)
                 {
-                    if (!matrix[j, i].Equals(array[nullValue + j]))
+                    if (!matrix[j, i].Equals(array[offset + j]))
                     {
                         return false;
                     }
                 }
 
-                nullValue = nullValue + matrix.GetUpperBound(0) + 1;
+                offset = offset + matrix.GetUpperBound(0) + 1;
             }
 
             return true;
