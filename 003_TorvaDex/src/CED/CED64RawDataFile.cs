@@ -620,12 +620,9 @@ namespace TorvaDex.CED
         /// <param name="currentNumChannels"></param>
         private void SetWaveChannels(Int32 nFid, CED64LibNet filehandle, KeyValuePair<Guid, InfoStreamAnalog> stream, Int64 tick, int scaleConversionFactor, int currentNumChannels)
         {
-            
-            Int64 dSampleInSecond = tick;
-
             // A stream tick counts file timebase units, so the rate is 1 / (tick * Timebase). For
             // example, a tick of 50 gives 1 / (50 * 1e-6) = 20000 Hz.
-            double dSamplingFrequency = 1.0 / (dSampleInSecond * Timebase);
+            double dSamplingFrequency = 1.0 / (tick * Timebase);
             
             Tuple<Int64, Unit, int> gain_unitPrefix_ADCBits = GetConversionFactorAndADCBitsAnalog(stream);
 
@@ -684,9 +681,7 @@ namespace TorvaDex.CED
         {
             var nIdx = currentNumChannels;
             
-            Int64 dSampleInSecond = tick;
-
-            double dSamplingFrequency = 1.0 / (dSampleInSecond * Timebase);
+            double dSamplingFrequency = 1.0 / (tick * Timebase);
             
             var segmentStream = stream.Value;
             var entities = segmentStream.Entities.GetIDs();
@@ -934,8 +929,6 @@ namespace TorvaDex.CED
 
             for (int channel = 0; channel < entityList.Count; channel++)
             {
-                Int64 eventCount = 1;
-
                 do
                 {
                     eventFrame = rawDataReader.ReadNextEvent<Int32>(streamGuid, entityList[channel], 4);
@@ -949,8 +942,6 @@ namespace TorvaDex.CED
                         // Each event is written on its own as a one-element tick array, at channel
                         // + numChannels.
                         filehandle.WriteEvents(nFid, channel + numChannels, ticks, 1);
-
-                        eventCount++;
                     }
                 } while (eventFrame != null && (!eventFrame.Last));
             }

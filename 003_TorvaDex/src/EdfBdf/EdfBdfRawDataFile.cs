@@ -86,11 +86,10 @@ namespace TorvaDex.EdfBdf
                     // Every channel of a stream is assumed to share the first channel's tick.
                     long tick = kvp.Value.Entities.GetItems().Values.First().Tick;
                     Guid streamID = kvp.Key;
-                    int sampleRate = 0;
                     // A tick of 31 µs is treated as exactly 32 kHz, because 1000000 / 31 truncates
                     // to 32258. All other ticks convert by integer division, so a tick of 0
                     // throws.
-                    sampleRate = tick == 31 ? 32000 : (int)(1000000 / tick);
+                    int sampleRate = tick == 31 ? 32000 : (int)(1000000 / tick);
                     Tuple<int, int> streamInfo = Tuple.Create(kvp.Value.Entities.GetItems().Count, sampleRate);
                     streamInfos.Add(streamID, streamInfo);
                 }
@@ -186,8 +185,7 @@ namespace TorvaDex.EdfBdf
                         }
                         else
                         {
-                            long conversionFactor;
-                            conversionFactor = kvp.Value.ConversionFactor == 1 ? 1 : kvp.Value.ConversionFactor;
+                            long conversionFactor = kvp.Value.ConversionFactor;
                             GetPhysicalMinMax(minMaxInfo, digitalMinimum, digitalMaximum, adcBits, conversionFactor,
                                 out double physicalMinimum, out double physicalMaximum);
                             SetChannelInfo(edfNetLib, handle, chId, label, digitalMinimum, digitalMaximum, physicalMinimum, physicalMaximum, (int)samplesPerChannelPerEdfRecord[guid],

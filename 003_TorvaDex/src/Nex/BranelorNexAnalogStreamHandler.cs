@@ -52,7 +52,6 @@ namespace TorvaDex.Nex
                         // below, or the mV scale would be off by a power of two.
                         int bitsToShift = nexRawDataFile.StreamScaleConversionFactor[item.Key];
                         long conversionFactor = entity.ConversionFactor;
-                        if (conversionFactor == 1) conversionFactor = 1;
                         var conversion = AdcConversion.ScalingADCtoMilliVoltWithAdcScaleFactor(
                             conversionFactor, 
                             entity.Unit, 
@@ -169,7 +168,6 @@ namespace TorvaDex.Nex
                         (double)analogFreq))
                     {
                         long conversionFactor = entity.ConversionFactor;
-                        if (conversionFactor == 1) conversionFactor = 1;
                         var conversion = AdcConversion.ScalingADCtoMilliVoltWithFixRange(
                             conversionFactor,
                             entity.Unit,

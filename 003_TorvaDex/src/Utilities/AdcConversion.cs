@@ -168,8 +168,7 @@ namespace TorvaDex.Utilities
                 var offset = -adZero * scalingFactor;
                 scalingFactor *= System.Math.Pow(2, adcScaleFactor);
 
-                var returnValue = new System.Tuple<double, double>(scalingFactor, offset);
-                return returnValue;
+                return new System.Tuple<double, double>(scalingFactor, offset);
             }
             var errorMsg = "Expected a unit of eclectrical potential difference (like Volt) to convert the scaling factor but found: " + unit.Type.ToString() + "!";
             throw new System.NotSupportedException(errorMsg);
@@ -186,8 +185,7 @@ namespace TorvaDex.Utilities
                 var scalingFactor = conversionFactor * System.Math.Pow(10, exponent);
                 var offset = -adZero * scalingFactor;
 
-                var returnValue = new System.Tuple<double, double>(scalingFactor, offset);
-                return returnValue;
+                return new System.Tuple<double, double>(scalingFactor, offset);
             }
             var errorMsg = "Expected a unit of eclectrical potential difference (like Volt) to convert the scaling factor but found: " + unit.Type.ToString() + "!";
             throw new System.NotSupportedException(errorMsg);
