@@ -80,7 +80,7 @@ namespace TorvaDex.BranelorRawData
                             {
                                 // Fixed signed 16-bit range (-32768..32767) without reading data,
                                 // as the data is stored as int32.
-                                minMaxInfo.StreamMax = 32767;
+                                minMaxInfo.StreamMax = short.MaxValue;
                                 minMaxInfo.StreamMin = -minMaxInfo.StreamMax - 1;
 
                             }

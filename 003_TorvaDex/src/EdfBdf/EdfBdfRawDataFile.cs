@@ -180,7 +180,7 @@ namespace TorvaDex.EdfBdf
                         // 0..65535 after WriteBuffer offsets each sample.
                         if (analogStreamsForExport.TryGetValue(guid, out InfoStreamAnalog infoStreamAnalog) && infoStreamAnalog != null && infoStreamAnalog.DataSubType == enAnalogSubType.Other)
                         {
-                            SetChannelInfo(edfNetLib, handle, chId, label, short.MinValue, short.MaxValue, 0, 65535, (int)samplesPerChannelPerEdfRecord[guid], true);
+                            SetChannelInfo(edfNetLib, handle, chId, label, short.MinValue, short.MaxValue, 0, ushort.MaxValue, (int)samplesPerChannelPerEdfRecord[guid], true);
 
                         }
                         else
@@ -800,14 +800,14 @@ namespace TorvaDex.EdfBdf
                 // set values manually so that shift becomes 0
                 if (digitalMaximum == 0 && digitalMinimum == 0)
                 {
-                    digitalMaximum = 32767;
+                    digitalMaximum = short.MaxValue;
                     digitalMinimum = -digitalMaximum - 1;
                 }
 
             }
             else
             {
-                digitalMaximum = this.exportType == EdfBdfExportType.Bdf ? 8388607 : 32767;
+                digitalMaximum = this.exportType == EdfBdfExportType.Bdf ? 8388607 : short.MaxValue;
                 digitalMinimum = -digitalMaximum - 1;
             }
         }
