@@ -154,8 +154,8 @@ namespace TorvaDex.ASCII
             // Only the file name part is cleaned. Running the whole path through the cleaner would
             // also replace the directory separators.
             string folderpath = Path.GetDirectoryName(name);
-            string filename2 = Path.GetFileName(name);
-            string cleanfilename = StringTools.ReplaceInvalidFileChars(filename2, '_');
+            string streamFileName = Path.GetFileName(name);
+            string cleanfilename = StringTools.ReplaceInvalidFileChars(streamFileName, '_');
             // GetDirectoryName returns null for a root path. In that case the cleaned name is used
             // on its own.
             string validname = (folderpath != null) ? Path.Combine(folderpath, cleanfilename) : cleanfilename;

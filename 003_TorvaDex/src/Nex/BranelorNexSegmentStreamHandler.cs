@@ -39,9 +39,9 @@ namespace TorvaDex.Nex
         {
             foreach (InfoSegment entity in item.Value.Entities.GetItems().Values)
             {
-                string evSeriesName = "SeSt-Label_" + entity.Label + "_ID_" + entity.ID.ToString() + "_Str_" + item.Value.Label;
+                string seSeriesName = "SeSt-Label_" + entity.Label + "_ID_" + entity.ID.ToString() + "_Str_" + item.Value.Label;
 
-                using (var nexWaveformNet = new WaveformNet(evSeriesName, (double)BranelorRawDataDefintions.ConvertTickInMicroSecToFrequencyInHz((int)entity.SourceChannels.Values.First().Tick)))
+                using (var nexWaveformNet = new WaveformNet(seSeriesName, (double)BranelorRawDataDefintions.ConvertTickInMicroSecToFrequencyInHz((int)entity.SourceChannels.Values.First().Tick)))
                 {
                     int bitsToShift = nexRawDataFile.StreamScaleConversionFactor[item.Key];
 
@@ -128,9 +128,9 @@ namespace TorvaDex.Nex
         {
             foreach (InfoSegment entity in item.Value.Entities.GetItems().Values)
             {
-                string evSeriesName = "SeSt-Label_" + entity.Label + "_ID_" + entity.ID.ToString() + "_Str_" + item.Value.Label;
+                string seSeriesName = "SeSt-Label_" + entity.Label + "_ID_" + entity.ID.ToString() + "_Str_" + item.Value.Label;
 
-                using (var nexWaveformNet = new WaveformNet(evSeriesName, (double)BranelorRawDataDefintions.ConvertTickInMicroSecToFrequencyInHz((int)entity.SourceChannels.Values.First().Tick)))
+                using (var nexWaveformNet = new WaveformNet(seSeriesName, (double)BranelorRawDataDefintions.ConvertTickInMicroSecToFrequencyInHz((int)entity.SourceChannels.Values.First().Tick)))
                 {
                     var sourceChannel = entity.SourceChannels.Values.FirstOrDefault();
                     if (sourceChannel.Unit.Type == enUnit.None)
