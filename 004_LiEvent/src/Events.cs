@@ -195,8 +195,7 @@ namespace LiEvent
 
 		public void AddInformation(string name, string value)
 		{
-			Information information = new Information(name, value);
-			AddInformation(information);
+			AddInformation(new Information(name, value));
 		}
 
 		public void AddInformation(Information information)
@@ -318,10 +317,8 @@ namespace LiEvent
 			// to rescale.
 			foreach (var ei in exportInformation)
 			{
-				long sessionLength = Convert.ToInt64(ei.sessionLength);
-				long sessionOffset = Convert.ToInt64(ei.sessionOffset);
-				events.SessionDuration = sessionLength;
-				events.SessionOffset = sessionOffset;
+				events.SessionDuration = Convert.ToInt64(ei.sessionLength);
+				events.SessionOffset = Convert.ToInt64(ei.sessionOffset);
 				events.SessionIdentifier = ei.sessionIdentifier;
 			}
 			var sessionInformation = from item in document.Descendants(NameInformation)
@@ -353,12 +350,10 @@ namespace LiEvent
 			// Sequence numbers restart whenever the marker name differs from the previous marker's
 			// name. Names A, A, B, A get 0, 1, 0, 0. SaveFile writes markers grouped by name, so a
 			// file it produced numbers each name from 0 upward.
-			var sequenceMarkers = eventMarkerData.Select((marker, i) => new { index = i, marker });
 			var lastMarkerName = string.Empty;
 			var sequenceCounter = 0;
-			foreach (var item in sequenceMarkers)
+			foreach (Marker marker in eventMarkerData)
 			{
-                Marker marker = item.marker;
 				if (marker.Name != lastMarkerName)
 				{
 					lastMarkerName = marker.Name;
