@@ -17,7 +17,7 @@ namespace LiEvent
 		private readonly Mutex myEventMutex = new Mutex();
 
 		private readonly List<Information> myInformations = new List<Information>();
-		private decimal myCorrectionValue = new decimal (1.0);
+		private decimal myCorrectionValue = 1.0m;
 		private long mySessionDuration;
 		private long mySessionOffset;
 		private long myCorrectionDuration;
