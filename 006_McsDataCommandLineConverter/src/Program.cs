@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Branelor.DataInterface;
-using Branelor.DataStream;
 using Branelor.RawDataFileIO;
 using Branelor.Tools;
 using TorvaDex;
@@ -15,7 +14,6 @@ using TorvaDex.H5;
 using TorvaDex.HDF5;
 using TorvaDex.Nex;
 using TorvaDex.Utilities;
-using Branelor.DeviceTools;
 using NorneMex.Core.Streams;
 
 namespace McsDataCommandLineConverter
