@@ -236,7 +236,7 @@ namespace McsDataCommandLineConverter
 					GenerateH5File(outputFileName, reader, aci);
 					break;
 				case EnExportFileType.HDF5:
-					generatedErrorMessage = GenerateHdf5File(outputFileName, reader, aci, expInfos, isMcExperimenterFile, softwareVersion, serials, compressionLevel).Item2;
+					generatedErrorMessage = GenerateHdf5File(outputFileName, reader, aci, expInfos, isMcExperimenterFile, softwareVersion, serials, compressionLevel).generatedErrorMessages;
 					break;
 				case EnExportFileType.CED:
 				case EnExportFileType.CED64:
@@ -380,9 +380,7 @@ namespace McsDataCommandLineConverter
 				StreamSettings setting = ssp.AllSettings.Find(x => x.StreamID.Guid == values.Key);
 				EnStreamSpecificType specificType = setting.StreamID.SpecificType;
 				ExportSettingsInfo info = new ExportSettingsInfo(values.Key, values.Name, values.Label, setting.StreamID.StreamType, specificType);
-				// Item5 is the DataSubType picked in the Select above; each stream kind keeps it
-				// in its own sub-type property.
-				info.AnalogSubType = values.Item5;
+				info.AnalogSubType = values.DataSubType;
 				info.SourceInstrumentID = setting.StreamID.SourceInstrumentID;
 				infos.AddExportSettingsInfo(info);
 			}
@@ -392,7 +390,7 @@ namespace McsDataCommandLineConverter
 				StreamSettings setting = ssp.AllSettings.Find(x => x.StreamID.Guid == values.Key);
 				EnStreamSpecificType specificType = setting.StreamID.SpecificType;
 				ExportSettingsInfo info = new ExportSettingsInfo(values.Key, values.Name, values.Label, setting.StreamID.StreamType, specificType);
-				info.EventSubType = values.Item5;
+				info.EventSubType = values.DataSubType;
 				info.SourceInstrumentID = setting.StreamID.SourceInstrumentID;
 				infos.AddExportSettingsInfo(info);
 			}
@@ -402,7 +400,7 @@ namespace McsDataCommandLineConverter
 				StreamSettings setting = ssp.AllSettings.Find(x => x.StreamID.Guid == values.Key);
 				EnStreamSpecificType specificType = setting.StreamID.SpecificType;
 				ExportSettingsInfo info = new ExportSettingsInfo(values.Key, values.Name, values.Label, setting.StreamID.StreamType, specificType);
-				info.FrameSubType = values.Item5;
+				info.FrameSubType = values.DataSubType;
 				info.SourceInstrumentID = setting.StreamID.SourceInstrumentID;
 				infos.AddExportSettingsInfo(info);
 			}
@@ -412,7 +410,7 @@ namespace McsDataCommandLineConverter
 				StreamSettings setting = ssp.AllSettings.Find(x => x.StreamID.Guid == values.Key);
 				EnStreamSpecificType specificType = setting.StreamID.SpecificType;
 				ExportSettingsInfo info = new ExportSettingsInfo(values.Key, values.Name, values.Label, setting.StreamID.StreamType, specificType);
-				info.SegmentSubType = values.Item5;
+				info.SegmentSubType = values.DataSubType;
 				info.SourceInstrumentID = setting.StreamID.SourceInstrumentID;
 				infos.AddExportSettingsInfo(info);
 			}
@@ -422,7 +420,7 @@ namespace McsDataCommandLineConverter
 				StreamSettings setting = ssp.AllSettings.Find(x => x.StreamID.Guid == values.Key);
 				EnStreamSpecificType specificType = setting.StreamID.SpecificType;
 				ExportSettingsInfo info = new ExportSettingsInfo(values.Key, values.Name, values.Label, setting.StreamID.StreamType, specificType);
-				info.TimeStampSubType = values.Item5;
+				info.TimeStampSubType = values.DataSubType;
 				info.SourceInstrumentID = setting.StreamID.SourceInstrumentID;
 				infos.AddExportSettingsInfo(info);
 			}
