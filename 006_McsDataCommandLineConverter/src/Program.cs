@@ -86,8 +86,7 @@ namespace McsDataCommandLineConverter
 				Environment.Exit(1);
 			}
 
-			var compressionLevel = parser.Hdf5CompressionLevel;
-			ProcessFiles(parser.InputFiles, parser.ExportFileType, parser.OutputDirectory, compressionLevel);
+			ProcessFiles(parser.InputFiles, parser.ExportFileType, parser.OutputDirectory, parser.Hdf5CompressionLevel);
 		}
 
 		private static void ProcessFiles(List<InputFileInfo> files, EnExportFileType exportType, string outputDirectory,
@@ -378,8 +377,7 @@ namespace McsDataCommandLineConverter
 				// entry, not from the header. Find returns null when no entry has this guid, and
 				// the next line then throws, which ends the conversion of this input file.
 				StreamSettings setting = ssp.AllSettings.Find(x => x.StreamID.Guid == values.Key);
-				EnStreamSpecificType specificType = setting.StreamID.SpecificType;
-				ExportSettingsInfo info = new ExportSettingsInfo(values.Key, values.Name, values.Label, setting.StreamID.StreamType, specificType);
+				ExportSettingsInfo info = new ExportSettingsInfo(values.Key, values.Name, values.Label, setting.StreamID.StreamType, setting.StreamID.SpecificType);
 				info.AnalogSubType = values.DataSubType;
 				info.SourceInstrumentID = setting.StreamID.SourceInstrumentID;
 				infos.AddExportSettingsInfo(info);
@@ -388,8 +386,7 @@ namespace McsDataCommandLineConverter
 			foreach (var values in header.EventStreams.Select(x => (x.Key, x.Value.Name, x.Value.Label, x.Value.StreamType, x.Value.DataSubType)))
 			{
 				StreamSettings setting = ssp.AllSettings.Find(x => x.StreamID.Guid == values.Key);
-				EnStreamSpecificType specificType = setting.StreamID.SpecificType;
-				ExportSettingsInfo info = new ExportSettingsInfo(values.Key, values.Name, values.Label, setting.StreamID.StreamType, specificType);
+				ExportSettingsInfo info = new ExportSettingsInfo(values.Key, values.Name, values.Label, setting.StreamID.StreamType, setting.StreamID.SpecificType);
 				info.EventSubType = values.DataSubType;
 				info.SourceInstrumentID = setting.StreamID.SourceInstrumentID;
 				infos.AddExportSettingsInfo(info);
@@ -398,8 +395,7 @@ namespace McsDataCommandLineConverter
 			foreach (var values in header.FrameStreams.Select(x => (x.Key, x.Value.Name, x.Value.Label, x.Value.StreamType, x.Value.DataSubType)))
 			{
 				StreamSettings setting = ssp.AllSettings.Find(x => x.StreamID.Guid == values.Key);
-				EnStreamSpecificType specificType = setting.StreamID.SpecificType;
-				ExportSettingsInfo info = new ExportSettingsInfo(values.Key, values.Name, values.Label, setting.StreamID.StreamType, specificType);
+				ExportSettingsInfo info = new ExportSettingsInfo(values.Key, values.Name, values.Label, setting.StreamID.StreamType, setting.StreamID.SpecificType);
 				info.FrameSubType = values.DataSubType;
 				info.SourceInstrumentID = setting.StreamID.SourceInstrumentID;
 				infos.AddExportSettingsInfo(info);
@@ -408,8 +404,7 @@ namespace McsDataCommandLineConverter
 			foreach (var values in header.SegmentStreams.Select(x => (x.Key, x.Value.Name, x.Value.Label, x.Value.StreamType, x.Value.DataSubType)))
 			{
 				StreamSettings setting = ssp.AllSettings.Find(x => x.StreamID.Guid == values.Key);
-				EnStreamSpecificType specificType = setting.StreamID.SpecificType;
-				ExportSettingsInfo info = new ExportSettingsInfo(values.Key, values.Name, values.Label, setting.StreamID.StreamType, specificType);
+				ExportSettingsInfo info = new ExportSettingsInfo(values.Key, values.Name, values.Label, setting.StreamID.StreamType, setting.StreamID.SpecificType);
 				info.SegmentSubType = values.DataSubType;
 				info.SourceInstrumentID = setting.StreamID.SourceInstrumentID;
 				infos.AddExportSettingsInfo(info);
@@ -418,8 +413,7 @@ namespace McsDataCommandLineConverter
 			foreach (var values in header.TimeStampStreams.Select(x => (x.Key, x.Value.Name, x.Value.Label, x.Value.StreamType, x.Value.DataSubType)))
 			{
 				StreamSettings setting = ssp.AllSettings.Find(x => x.StreamID.Guid == values.Key);
-				EnStreamSpecificType specificType = setting.StreamID.SpecificType;
-				ExportSettingsInfo info = new ExportSettingsInfo(values.Key, values.Name, values.Label, setting.StreamID.StreamType, specificType);
+				ExportSettingsInfo info = new ExportSettingsInfo(values.Key, values.Name, values.Label, setting.StreamID.StreamType, setting.StreamID.SpecificType);
 				info.TimeStampSubType = values.DataSubType;
 				info.SourceInstrumentID = setting.StreamID.SourceInstrumentID;
 				infos.AddExportSettingsInfo(info);
@@ -492,15 +486,13 @@ namespace McsDataCommandLineConverter
 			AdditionalConversionInfo aci, ExportSettingsInfos info)
 		{
 			var asciiDataFile = new ASCIIRawDataFile(outputFileName);
-			var generationErrorMessages = asciiDataFile.ConvertData(reader, aci, info);
-			return generationErrorMessages;
+			return asciiDataFile.ConvertData(reader, aci, info);
 		}
 
 		private static string GetOutputFileName(string fileName, EnInputFileType fileType, EnExportFileType exportType,
 			string outputDirectory)
 		{
-			string name = fileName;
-			string directory = Path.GetDirectoryName(name);
+			string directory = Path.GetDirectoryName(fileName);
 			// The output folder is used only when it is given and already exists; otherwise the
 			// output goes next to the input file without a warning.
 			if (outputDirectory != string.Empty && Directory.Exists(outputDirectory))
@@ -508,14 +500,14 @@ namespace McsDataCommandLineConverter
 				directory = outputDirectory;
 			}
 
-			string baseFileName = Path.GetFileNameWithoutExtension(name);
+			string baseFileName = Path.GetFileNameWithoutExtension(fileName);
 			baseFileName = Path.Combine(directory, baseFileName);
 
 			// Multiwell inputs put the input extension into the output name, so two inputs that
 			// differ only in extension do not write to the same output file.
 			if (fileType == EnInputFileType.Multiwell)
 			{
-				return GetMultiwellOutputFileName(exportType, name, baseFileName);
+				return GetMultiwellOutputFileName(exportType, fileName, baseFileName);
 			}
 
 			switch (exportType)
@@ -665,8 +657,7 @@ namespace McsDataCommandLineConverter
 				new SettingsFileHandler(Path.GetDirectoryName(fileName), configFilePath);
 			// The settings file is looked up by base name in the input's directory; the config
 			// folder supplies the definitions used to read it.
-			var result = handler.OpenSettingsFile(baseName, out ssp, false, out ExperimentSettingsInfo _);
-			return result;
+			return handler.OpenSettingsFile(baseName, out ssp, false, out ExperimentSettingsInfo _);
 		}
 
 		private static IRawDataReader GetRawDataReaderForOtherFiles(string fileName)
