@@ -18,7 +18,7 @@ namespace Tests
     {
         private static readonly string Sample = TestFiles.Sample("Recording.msrd");
 
-        // As Program's GenerateH5File converts a raw data file.
+        // As Program's GenerateHdf5NewFile converts a raw data file.
         private static string Export(string input)
         {
             var output = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + "_New.h5");

@@ -232,7 +232,7 @@ namespace McsDataCommandLineConverter
 			switch (exportType)
 			{
 				case EnExportFileType.HDF5New:
-					GenerateH5File(outputFileName, reader, aci);
+					GenerateHdf5NewFile(outputFileName, reader, aci);
 					break;
 				case EnExportFileType.HDF5:
 					generatedErrorMessage = GenerateHdf5File(outputFileName, reader, aci, expInfos, isMcExperimenterFile, softwareVersion, serials, compressionLevel).generatedErrorMessages;
@@ -432,7 +432,7 @@ namespace McsDataCommandLineConverter
 			}
 		}
 
-		private static void GenerateH5File(string outputFileName, IRawDataReader reader, AdditionalConversionInfo aci)
+		private static void GenerateHdf5NewFile(string outputFileName, IRawDataReader reader, AdditionalConversionInfo aci)
 		{
 			var h5dataFile = new H5RawDataFileNew(outputFileName, H5FilterPipelineFactory.GetConfiguredH5FilterPipeline());
 			h5dataFile.ConvertData(reader, aci);
