@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace EdfNetLib
 {
     /// <summary>
-    /// A thin wrapper over Module1. Every method returns the native status or handle as is, so
+    /// A thin wrapper over NativeMethods. Every method returns the native status or handle as is, so
     /// errors surface only as return values and never as exceptions.
     /// </summary>
     public class CEdfNetLib
@@ -18,32 +18,32 @@ namespace EdfNetLib
             // The path is converted to the system ANSI code page, so characters outside it may not
             // survive the conversion.
             IntPtr pathptr = Marshal.StringToHGlobalAnsi(path);
-            int result = Module1.edfopen_file_writeonly((sbyte*)pathptr.ToPointer(), filetype, number_of_signals);
+            int result = NativeMethods.edfopen_file_writeonly((sbyte*)pathptr.ToPointer(), filetype, number_of_signals);
             Marshal.FreeHGlobal(pathptr);
             return result;
         }
 
         public int EdfClose_File(int handle)
         {
-            return Module1.edfclose_file(handle);
+            return NativeMethods.edfclose_file(handle);
         }
 
         public int Edf_Set_StartDateTime(int handle, int startdate_year, int startdate_month, int startdate_day, int starttime_hour, int starttime_minute, int starttime_second)
         {
-            return Module1.edf_set_startdatetime(handle, startdate_year, startdate_month, startdate_day, starttime_hour, starttime_minute, starttime_second);
+            return NativeMethods.edf_set_startdatetime(handle, startdate_year, startdate_month, startdate_day, starttime_hour, starttime_minute, starttime_second);
         }
 
         public int Edf_Set_SampleFrequency(int handle, int edfsignal, int samplefrequency)
         {
-            return Module1.edf_set_samplefrequency(handle, edfsignal, samplefrequency);
+            return NativeMethods.edf_set_samplefrequency(handle, edfsignal, samplefrequency);
         }
         public int Edf_Set_Physical_Maximum(int handle, int edfsignal, double phys_max)
         {
-            return Module1.edf_set_physical_maximum(handle, edfsignal, phys_max);
+            return NativeMethods.edf_set_physical_maximum(handle, edfsignal, phys_max);
         }
         public int Edf_Set_Physical_Minimum(int handle, int edfsignal, double phys_min)
         {
-            return Module1.edf_set_physical_minimum(handle, edfsignal, phys_min);
+            return NativeMethods.edf_set_physical_minimum(handle, edfsignal, phys_min);
         }
 
         /// <summary>
@@ -54,18 +54,18 @@ namespace EdfNetLib
         {
             IntPtr pathptr = Marshal.StringToHGlobalAnsi(phys_dim);
             sbyte* buffer = (sbyte*)pathptr.ToPointer();
-            int result = Module1.edf_set_physical_dimension(handle, edfsignal, buffer);
+            int result = NativeMethods.edf_set_physical_dimension(handle, edfsignal, buffer);
             Marshal.FreeHGlobal(pathptr);
             return result;
         }
 
         public int Edf_Set_Digital_Maximum(int handle, int edfsignal, int dig_max)
         {
-            return Module1.edf_set_digital_maximum(handle, edfsignal, dig_max);
+            return NativeMethods.edf_set_digital_maximum(handle, edfsignal, dig_max);
         }
         public int Edf_Set_Digital_Minimum(int handle, int edfsignal, int dig_min)
         {
-            return Module1.edf_set_digital_minimum(handle, edfsignal, dig_min);
+            return NativeMethods.edf_set_digital_minimum(handle, edfsignal, dig_min);
         }
         /// <summary>
         /// The label is converted to ANSI before the native call, the same way as the units.
@@ -74,19 +74,19 @@ namespace EdfNetLib
         {
             IntPtr pathptr = Marshal.StringToHGlobalAnsi(label);
             sbyte* buffer = (sbyte*)pathptr.ToPointer();
-            int result = Module1.edf_set_label(handle, edfsignal, buffer);
+            int result = NativeMethods.edf_set_label(handle, edfsignal, buffer);
             Marshal.FreeHGlobal(pathptr);
             return result;
         }
 
         public int Edf_Set_Samples_Per_Record(int handle, int edfsignal, int samples_per_record)
         {
-            return Module1.edf_set_samples_per_record(handle, edfsignal, samples_per_record);
+            return NativeMethods.edf_set_samples_per_record(handle, edfsignal, samples_per_record);
         }
 
         public int Edf_Set_Datarecord_Duration(int handle, int duration)
         {
-            return Module1.edf_set_datarecord_duration(handle, duration);
+            return NativeMethods.edf_set_datarecord_duration(handle, duration);
         }
 
         /// <summary>
@@ -96,7 +96,7 @@ namespace EdfNetLib
         {
             fixed (short* p = buf)
             {
-                return Module1.edfwrite_digital_short_samples(handle, p);
+                return NativeMethods.edfwrite_digital_short_samples(handle, p);
             }
         }
 
@@ -107,7 +107,7 @@ namespace EdfNetLib
         {
             fixed (int* p = buf)
             {
-                return Module1.edfwrite_digital_samples(handle, p);
+                return NativeMethods.edfwrite_digital_samples(handle, p);
             }
         }
         /// <summary>

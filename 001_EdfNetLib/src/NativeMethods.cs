@@ -6,7 +6,7 @@ using System.Security;
 /// Declarations of the native EDFlib entry points. Every call except open takes the handle returned
 /// by edfopen_file_writeonly as p0. The per-signal calls take the signal index as p1.
 /// </summary>
-internal class Module1
+internal class NativeMethods
 {
     /// <summary>
     /// PreserveSig means the native int return comes back unchanged and is not
