@@ -52,10 +52,10 @@ namespace EdfNetLib
         /// </summary>
         public unsafe int Edf_Set_Physical_Dimension(int handle, int edfsignal, string phys_dim)
         {
-            IntPtr pathptr = Marshal.StringToHGlobalAnsi(phys_dim);
-            sbyte* buffer = (sbyte*)pathptr.ToPointer();
+            IntPtr dimptr = Marshal.StringToHGlobalAnsi(phys_dim);
+            sbyte* buffer = (sbyte*)dimptr.ToPointer();
             int result = NativeMethods.edf_set_physical_dimension(handle, edfsignal, buffer);
-            Marshal.FreeHGlobal(pathptr);
+            Marshal.FreeHGlobal(dimptr);
             return result;
         }
 
@@ -72,10 +72,10 @@ namespace EdfNetLib
         /// </summary>
         public unsafe int Edf_Set_Label(int handle, int edfsignal, string label)
         {
-            IntPtr pathptr = Marshal.StringToHGlobalAnsi(label);
-            sbyte* buffer = (sbyte*)pathptr.ToPointer();
+            IntPtr labelptr = Marshal.StringToHGlobalAnsi(label);
+            sbyte* buffer = (sbyte*)labelptr.ToPointer();
             int result = NativeMethods.edf_set_label(handle, edfsignal, buffer);
-            Marshal.FreeHGlobal(pathptr);
+            Marshal.FreeHGlobal(labelptr);
             return result;
         }
 
