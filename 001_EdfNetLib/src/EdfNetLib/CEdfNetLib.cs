@@ -53,8 +53,7 @@ namespace EdfNetLib
         public unsafe int Edf_Set_Physical_Dimension(int handle, int edfsignal, string phys_dim)
         {
             IntPtr dimptr = Marshal.StringToHGlobalAnsi(phys_dim);
-            sbyte* buffer = (sbyte*)dimptr.ToPointer();
-            int result = NativeMethods.edf_set_physical_dimension(handle, edfsignal, buffer);
+            int result = NativeMethods.edf_set_physical_dimension(handle, edfsignal, (sbyte*)dimptr.ToPointer());
             Marshal.FreeHGlobal(dimptr);
             return result;
         }
@@ -73,8 +72,7 @@ namespace EdfNetLib
         public unsafe int Edf_Set_Label(int handle, int edfsignal, string label)
         {
             IntPtr labelptr = Marshal.StringToHGlobalAnsi(label);
-            sbyte* buffer = (sbyte*)labelptr.ToPointer();
-            int result = NativeMethods.edf_set_label(handle, edfsignal, buffer);
+            int result = NativeMethods.edf_set_label(handle, edfsignal, (sbyte*)labelptr.ToPointer());
             Marshal.FreeHGlobal(labelptr);
             return result;
         }
