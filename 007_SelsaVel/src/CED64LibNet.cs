@@ -22,21 +22,21 @@ namespace SelsaVel
         unsafe public int OpenFile(string Filename, int nFlag)
         {
             var p = Marshal.StringToHGlobalAnsi(Filename);
-            var result = Module1.S64Open((sbyte*)p.ToPointer(), nFlag);
+            var result = NativeMethods.S64Open((sbyte*)p.ToPointer(), nFlag);
             Marshal.FreeHGlobal(p);
             return result;
         }
         public int CloseFile(int nFid)
         {
-            return Module1.S64Close(nFid);
+            return NativeMethods.S64Close(nFid);
         }
         public int FileCount()
         {
-            return Module1.S64FileCount();
+            return NativeMethods.S64FileCount();
         }
         public int CloseAll()
         {
-            return Module1.S64CloseAll();
+            return NativeMethods.S64CloseAll();
         }
         /// <summary>
         /// The name is marshalled the same way as in OpenFile, so the same ANSI code-page rule
@@ -45,17 +45,17 @@ namespace SelsaVel
         unsafe public int Create(string Filename, int nChans, int nBig)
         {
             var p = Marshal.StringToHGlobalAnsi(Filename);
-            var result = Module1.S64Create((sbyte*)p.ToPointer(), nChans, nBig);
+            var result = NativeMethods.S64Create((sbyte*)p.ToPointer(), nChans, nBig);
             Marshal.FreeHGlobal(p);
             return result;
         }
         public int isOpen(int nFid)
         {
-            return Module1.S64IsOpen(nFid);
+            return NativeMethods.S64IsOpen(nFid);
         }
         public int Empty(int nFid)
         {
-            return Module1.S64Empty(nFid);
+            return NativeMethods.S64Empty(nFid);
         }
         /// <summary>
         /// The native call writes the comment into an unmanaged buffer of nGetSize bytes, which is
@@ -65,7 +65,7 @@ namespace SelsaVel
         {
             var p = Marshal.AllocHGlobal(nGetSize);
             var pchar = (sbyte*)p.ToPointer();
-            var result = Module1.S64GetFileComment(nFid, nInd, pchar, nGetSize);
+            var result = NativeMethods.S64GetFileComment(nFid, nInd, pchar, nGetSize);
             Comment = Marshal.PtrToStringAnsi(p);
             Marshal.FreeHGlobal(p);
             return result;
@@ -78,37 +78,37 @@ namespace SelsaVel
         {
             var p = Marshal.StringToHGlobalAnsi(Comment);
             var pchar = (sbyte*)p.ToPointer();
-            var result = Module1.S64SetFileComment(nFid, nInd, pchar);
+            var result = NativeMethods.S64SetFileComment(nFid, nInd, pchar);
             Marshal.FreeHGlobal(p);
             return result;
         }
         public int GetFreeChan(int nFid)
         {
-            return Module1.S64GetFreeChan(nFid);
+            return NativeMethods.S64GetFreeChan(nFid);
         }
         public int MaxChans(int nFid)
         {
-            return Module1.S64MaxChans(nFid);
+            return NativeMethods.S64MaxChans(nFid);
         }
         public double GetTimeBase(int nFid)
         {
-            return Module1.S64GetTimeBase(nFid);
+            return NativeMethods.S64GetTimeBase(nFid);
         }
         public int SetTimeBase(int nFid, double dSecPerTick)
         {
-            return Module1.S64SetTimeBase(nFid, dSecPerTick);
+            return NativeMethods.S64SetTimeBase(nFid, dSecPerTick);
         }
         public Int64 SecsToTicks(int nFid, double dSec)
         {
-            return Module1.S64SecsToTicks(nFid, dSec);
+            return NativeMethods.S64SecsToTicks(nFid, dSec);
         }
         public double TicksToSecs(int nFid, Int64 tSec)
         {
-            return Module1.S64TicksToSecs(nFid, tSec);
+            return NativeMethods.S64TicksToSecs(nFid, tSec);
         }
         public int GetVersion(int nFid)
         {
-            return Module1.S64GetVersion(nFid);
+            return NativeMethods.S64GetVersion(nFid);
         }
         /// <summary>
         /// The native result is cast to UInt64. A negative native value therefore comes back as a
@@ -116,7 +116,7 @@ namespace SelsaVel
         /// </summary>
         public UInt64 FileSize(int nFid)
         {
-            return ((UInt64)Module1.S64FileSize(nFid));
+            return ((UInt64)NativeMethods.S64FileSize(nFid));
         }
         /// <summary>
         /// The same signed-to-unsigned cast as FileSize applies here, so a negative native result
@@ -124,26 +124,26 @@ namespace SelsaVel
         /// </summary>
         public UInt64 MaxTime(int nFid)
         {
-            return ((UInt64)Module1.S64MaxTime(nFid));
+            return ((UInt64)NativeMethods.S64MaxTime(nFid));
         }
         public int ChanType(int nFid, int nChan)
         {
-            return Module1.S64ChanType(nFid, nChan);
+            return NativeMethods.S64ChanType(nFid, nChan);
         }
         /// <summary>
         /// Cast to UInt64 like FileSize, so any negative native value becomes a very large divide.
         /// </summary>
         public UInt64 ChanDivide(int nFid, int nChan)
         {
-            return (UInt64)Module1.S64ChanDivide(nFid, nChan);
+            return (UInt64)NativeMethods.S64ChanDivide(nFid, nChan);
         }
         public double GetIdealRate(int nFid, int nChan)
         {
-            return Module1.S64GetIdealRate(nFid, nChan);
+            return NativeMethods.S64GetIdealRate(nFid, nChan);
         }
         public double SetIdealRate(int nFid, int nChan, double dRate)
         {
-            return Module1.S64SetIdealRate(nFid, nChan, dRate);
+            return NativeMethods.S64SetIdealRate(nFid, nChan, dRate);
         }
         /// <summary>
         /// Like GetFileComment, the native side fills a buffer of nGetSize bytes that comes back as
@@ -153,7 +153,7 @@ namespace SelsaVel
         {
             var p = Marshal.AllocHGlobal(nGetSize);
             var pchar = (sbyte*)p.ToPointer();
-            var result = Module1.S64GetChanComment(nFid, nChan, pchar, nGetSize);
+            var result = NativeMethods.S64GetChanComment(nFid, nChan, pchar, nGetSize);
             Comment = Marshal.PtrToStringAnsi(p);
             Marshal.FreeHGlobal(p);
             return result;
@@ -162,7 +162,7 @@ namespace SelsaVel
         {
             var p = Marshal.StringToHGlobalAnsi(Comment);
             var pchar = (sbyte*)p.ToPointer();
-            var result = Module1.S64SetChanComment(nFid, nChan, pchar);
+            var result = NativeMethods.S64SetChanComment(nFid, nChan, pchar);
             Marshal.FreeHGlobal(p);
             return result;
         }
@@ -173,7 +173,7 @@ namespace SelsaVel
         {
             var p = Marshal.AllocHGlobal(nGetSize);
             var pchar = (sbyte*)p.ToPointer();
-            var result = Module1.S64GetChanTitle(nFid, nChan, pchar, nGetSize);
+            var result = NativeMethods.S64GetChanTitle(nFid, nChan, pchar, nGetSize);
             Title = Marshal.PtrToStringAnsi(p);
             Marshal.FreeHGlobal(p);
             return result;
@@ -182,17 +182,17 @@ namespace SelsaVel
         {
             var p = Marshal.StringToHGlobalAnsi(Title);
             var pchar = (sbyte*)p.ToPointer();
-            var result = Module1.S64SetChanTitle(nFid, nChan, pchar);
+            var result = NativeMethods.S64SetChanTitle(nFid, nChan, pchar);
             Marshal.FreeHGlobal(p);
             return result;
         }
         public int SetChanScale(int nFid, int nChan, double dScale)
         {
-            return Module1.S64SetChanScale(nFid, nChan, dScale);
+            return NativeMethods.S64SetChanScale(nFid, nChan, dScale);
         }
         public int SetChanOffset(int nFid, int nChan, double dOffset)
         {
-            return Module1.S64SetChanOffset(nFid, nChan, dOffset);
+            return NativeMethods.S64SetChanOffset(nFid, nChan, dOffset);
         }
         /// <summary>
         /// Units follows the same buffer pattern as GetChanComment.
@@ -201,7 +201,7 @@ namespace SelsaVel
         {
             var p = Marshal.AllocHGlobal(nGetSize);
             var pchar = (sbyte*)p.ToPointer();
-            var result = Module1.S64GetChanUnits(nFid, nChan, pchar, nGetSize);
+            var result = NativeMethods.S64GetChanUnits(nFid, nChan, pchar, nGetSize);
             Units = Marshal.PtrToStringAnsi(p);
             Marshal.FreeHGlobal(p);
             return result;
@@ -210,7 +210,7 @@ namespace SelsaVel
         {
             var p = Marshal.StringToHGlobalAnsi(Units);
             var pchar = (sbyte*)p.ToPointer();
-            var result = Module1.S64SetChanUnits(nFid, nChan, pchar);
+            var result = NativeMethods.S64SetChanUnits(nFid, nChan, pchar);
             Marshal.FreeHGlobal(p);
             return result;
         }
@@ -219,7 +219,7 @@ namespace SelsaVel
         /// </summary>
         public UInt64 ChanMaxTime(int nFid, int nChan)
         {
-            return ((UInt64)Module1.S64ChanMaxTime(nFid, nChan));
+            return ((UInt64)NativeMethods.S64ChanMaxTime(nFid, nChan));
         }
         /// <summary>
         /// tFrom and tTo are cast unchecked to Int64, so values above Int64.MaxValue wrap to
@@ -227,78 +227,78 @@ namespace SelsaVel
         /// </summary>
         public UInt64 PrevNTime(int nFid, int nChan, UInt64 tFrom, UInt64 tTo, int n, int nMask, int nAsWave)
         {
-            return ((UInt64)Module1.S64PrevNTime(nFid, nChan, (Int64)tFrom, (Int64)tTo, n, nMask, nAsWave));
+            return ((UInt64)NativeMethods.S64PrevNTime(nFid, nChan, (Int64)tFrom, (Int64)tTo, n, nMask, nAsWave));
         }
         public int ChanDelete(int nFid, int nChan)
         {
-            return Module1.S64ChanDelete(nFid, nChan);
+            return NativeMethods.S64ChanDelete(nFid, nChan);
         }
         public int ChanUndelete(int nFid, int nChan)
         {
-            return Module1.S64ChanUndelete(nFid, nChan);
+            return NativeMethods.S64ChanUndelete(nFid, nChan);
         }
         public int SetChanYRange(int nFid, int nChan, double dLow, double dHigh)
         {
-            return Module1.S64SetChanYRange(nFid, nChan, dLow, dHigh);
+            return NativeMethods.S64SetChanYRange(nFid, nChan, dLow, dHigh);
         }
         public int ItemSize(int nFid, int nChan)
         {
-            return Module1.S64ItemSize(nFid, nChan);
+            return NativeMethods.S64ItemSize(nFid, nChan);
         }
         public int SetEventChan(int nFid, int nChan, double dRate, int iType)
         {
-            return Module1.S64SetEventChan(nFid, nChan, dRate, iType);
+            return NativeMethods.S64SetEventChan(nFid, nChan, dRate, iType);
         }
         public int SetMarkerChan(int nFid, int nChan, double dRate, int nkind)
         {
-            return Module1.S64SetMarkerChan(nFid, nChan, dRate, nkind);
+            return NativeMethods.S64SetMarkerChan(nFid, nChan, dRate, nkind);
         }
         /// <summary>
         /// The mask calls take no file handle, so their mask state is not tied to any one file.
         /// </summary>
         public int GetMaskMode(int nMask)
         {
-            return Module1.S64GetMaskMode(nMask);
+            return NativeMethods.S64GetMaskMode(nMask);
         }
         public int SetMaskMode(int nMask, int nMode)
         {
-            return Module1.S64SetMaskMode(nMask, nMode);
+            return NativeMethods.S64SetMaskMode(nMask, nMode);
         }
         public int SetMaskCol(int nMask, int nCol)
         {
-            return Module1.S64SetMaskCol(nMask, nCol);
+            return NativeMethods.S64SetMaskCol(nMask, nCol);
         }
         public int GetMaskCol(int nMask)
         {
-            return Module1.S64GetMaskCol(nMask);
+            return NativeMethods.S64GetMaskCol(nMask);
         }
         public int ResetMask(int nMask)
         {
-            return Module1.S64ResetMask(nMask);
+            return NativeMethods.S64ResetMask(nMask);
         }
         public int ResetAllMasks()
         {
-            return Module1.S64ResetAllMasks();
+            return NativeMethods.S64ResetAllMasks();
         }
         public int SetLevelChan(int nFid, int nChan, double dRate)
         {
-            return Module1.S64SetLevelChan(nFid, nChan, dRate);
+            return NativeMethods.S64SetLevelChan(nFid, nChan, dRate);
         }
         public int SetInitLevel(int nFid, int nChan, int nLevel)
         {
-            return Module1.S64SetInitLevel(nFid, nChan, nLevel);
+            return NativeMethods.S64SetInitLevel(nFid, nChan, nLevel);
         }
         public int SetTextMarkChan(int nFid, int nChan, double dRate, int nMax)
         {
-            return Module1.S64SetTextMarkChan(nFid, nChan, dRate, nMax);
+            return NativeMethods.S64SetTextMarkChan(nFid, nChan, dRate, nMax);
         }
         public int SetExtMarkChan(int nFid, int nChan, double dRate, int nType, int nRows, int nCols, Int64 tDiv)
         {
-            return Module1.S64SetExtMarkChan(nFid, nChan, dRate, nType, nRows, nCols, tDiv);
+            return NativeMethods.S64SetExtMarkChan(nFid, nChan, dRate, nType, nRows, nCols, tDiv);
         }
         public int SetWaveChan(int nFid, int nChan, Int64 tDiv, int nType, double dRate)
         {
-            return Module1.S64SetWaveChan(nFid, nChan, tDiv, nType, dRate);
+            return NativeMethods.S64SetWaveChan(nFid, nChan, tDiv, nType, dRate);
         }
 
         /// <summary>
@@ -309,7 +309,7 @@ namespace SelsaVel
         {
             fixed (short* p = Data)
             {
-                return Module1.S64WriteWaveS(nFid, nChan, p, nCount, tFrom);
+                return NativeMethods.S64WriteWaveS(nFid, nChan, p, nCount, tFrom);
             }
         }
         /// <summary>
@@ -320,14 +320,14 @@ namespace SelsaVel
             var m = ToNative(Marker);
             fixed (short* p = Data)
             {
-                return Module1.S64Write1WaveMark(nFid, nChan, &m, p, nCount);
+                return NativeMethods.S64Write1WaveMark(nFid, nChan, &m, p, nCount);
             }
         }
         unsafe public int WriteEvents(int nFid, int nChan, Int64[] Times, int nCount)
         {
             fixed (Int64* p = Times)
             {
-                return Module1.S64WriteEvents(nFid, nChan, p, nCount);
+                return NativeMethods.S64WriteEvents(nFid, nChan, p, nCount);
             }
         }
         /// <summary>
@@ -336,7 +336,7 @@ namespace SelsaVel
         unsafe public int WriteMarkers(int nFid, int nChan, S64MarkerNet Marker, int nCount)
         {
             var m = ToNative(Marker);
-            return Module1.S64WriteMarkers(nFid, nChan, &m, Math.Min(nCount, 1));
+            return NativeMethods.S64WriteMarkers(nFid, nChan, &m, Math.Min(nCount, 1));
         }
         /// <summary>
         /// Reads up to nMax contiguous samples from the first one at or after tFrom and before
@@ -348,7 +348,7 @@ namespace SelsaVel
             int result;
             fixed (short* p = Data)
             {
-                result = Module1.S64ReadWaveS(nFid, nChan, p, nMax, tFrom, tUpto, &t, nMask);
+                result = NativeMethods.S64ReadWaveS(nFid, nChan, p, nMax, tFrom, tUpto, &t, nMask);
             }
             tFirst = t;
             return result;
@@ -360,14 +360,14 @@ namespace SelsaVel
         /// </summary>
         unsafe public int ReadExtMarks(int nFid, int nChan, S64MarkerNet[] Markers, short[] Data, int nMax, Int64 tFrom, Int64 tUpto, int nMask)
         {
-            int size = Module1.S64ItemSize(nFid, nChan);
+            int size = NativeMethods.S64ItemSize(nFid, nChan);
             if (size < 0)
                 return size;
             var buffer = new byte[size * nMax];
             int result;
             fixed (byte* p = buffer)
             {
-                result = Module1.S64ReadExtMarks(nFid, nChan, p, nMax, tFrom, tUpto, nMask);
+                result = NativeMethods.S64ReadExtMarks(nFid, nChan, p, nMax, tFrom, tUpto, nMask);
             }
             int points = (size - 16) / 2;
             for (int i = 0; i < result; i++)

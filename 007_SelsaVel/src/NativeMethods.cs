@@ -7,7 +7,7 @@ using System.Security;
 /// and the mask calls takes the file id returned by S64Open or S64Create as p0; the per-channel calls take the
 /// channel number as p1.
 /// </summary>
-internal class Module1
+internal class NativeMethods
 {
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig)]
