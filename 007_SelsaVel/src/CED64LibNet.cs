@@ -64,8 +64,7 @@ namespace SelsaVel
         unsafe public int GetFileComment(int nFid, int nInd, out string Comment, int nGetSize)
         {
             var p = Marshal.AllocHGlobal(nGetSize);
-            var pchar = (sbyte*)p.ToPointer();
-            var result = NativeMethods.S64GetFileComment(nFid, nInd, pchar, nGetSize);
+            var result = NativeMethods.S64GetFileComment(nFid, nInd, (sbyte*)p.ToPointer(), nGetSize);
             Comment = Marshal.PtrToStringAnsi(p);
             Marshal.FreeHGlobal(p);
             return result;
@@ -77,8 +76,7 @@ namespace SelsaVel
         unsafe public int SetFileComment(int nFid, int nInd, string Comment)
         {
             var p = Marshal.StringToHGlobalAnsi(Comment);
-            var pchar = (sbyte*)p.ToPointer();
-            var result = NativeMethods.S64SetFileComment(nFid, nInd, pchar);
+            var result = NativeMethods.S64SetFileComment(nFid, nInd, (sbyte*)p.ToPointer());
             Marshal.FreeHGlobal(p);
             return result;
         }
@@ -152,8 +150,7 @@ namespace SelsaVel
         unsafe public int GetChanComment(int nFid, int nChan, out string Comment, int nGetSize)
         {
             var p = Marshal.AllocHGlobal(nGetSize);
-            var pchar = (sbyte*)p.ToPointer();
-            var result = NativeMethods.S64GetChanComment(nFid, nChan, pchar, nGetSize);
+            var result = NativeMethods.S64GetChanComment(nFid, nChan, (sbyte*)p.ToPointer(), nGetSize);
             Comment = Marshal.PtrToStringAnsi(p);
             Marshal.FreeHGlobal(p);
             return result;
@@ -161,8 +158,7 @@ namespace SelsaVel
         unsafe public int SetChanComment(int nFid, int nChan, string Comment)
         {
             var p = Marshal.StringToHGlobalAnsi(Comment);
-            var pchar = (sbyte*)p.ToPointer();
-            var result = NativeMethods.S64SetChanComment(nFid, nChan, pchar);
+            var result = NativeMethods.S64SetChanComment(nFid, nChan, (sbyte*)p.ToPointer());
             Marshal.FreeHGlobal(p);
             return result;
         }
@@ -172,8 +168,7 @@ namespace SelsaVel
         unsafe public int GetChanTitle(int nFid, int nChan, out string Title, int nGetSize)
         {
             var p = Marshal.AllocHGlobal(nGetSize);
-            var pchar = (sbyte*)p.ToPointer();
-            var result = NativeMethods.S64GetChanTitle(nFid, nChan, pchar, nGetSize);
+            var result = NativeMethods.S64GetChanTitle(nFid, nChan, (sbyte*)p.ToPointer(), nGetSize);
             Title = Marshal.PtrToStringAnsi(p);
             Marshal.FreeHGlobal(p);
             return result;
@@ -181,8 +176,7 @@ namespace SelsaVel
         unsafe public int SetChanTitle(int nFid, int nChan, string Title)
         {
             var p = Marshal.StringToHGlobalAnsi(Title);
-            var pchar = (sbyte*)p.ToPointer();
-            var result = NativeMethods.S64SetChanTitle(nFid, nChan, pchar);
+            var result = NativeMethods.S64SetChanTitle(nFid, nChan, (sbyte*)p.ToPointer());
             Marshal.FreeHGlobal(p);
             return result;
         }
@@ -200,8 +194,7 @@ namespace SelsaVel
         unsafe public int GetChanUnits(int nFid, int nChan, out string Units, int nGetSize) 
         {
             var p = Marshal.AllocHGlobal(nGetSize);
-            var pchar = (sbyte*)p.ToPointer();
-            var result = NativeMethods.S64GetChanUnits(nFid, nChan, pchar, nGetSize);
+            var result = NativeMethods.S64GetChanUnits(nFid, nChan, (sbyte*)p.ToPointer(), nGetSize);
             Units = Marshal.PtrToStringAnsi(p);
             Marshal.FreeHGlobal(p);
             return result;
@@ -209,8 +202,7 @@ namespace SelsaVel
         unsafe public int SetChanUnits(int nFid, int nChan, string Units)
         {
             var p = Marshal.StringToHGlobalAnsi(Units);
-            var pchar = (sbyte*)p.ToPointer();
-            var result = NativeMethods.S64SetChanUnits(nFid, nChan, pchar);
+            var result = NativeMethods.S64SetChanUnits(nFid, nChan, (sbyte*)p.ToPointer());
             Marshal.FreeHGlobal(p);
             return result;
         }
