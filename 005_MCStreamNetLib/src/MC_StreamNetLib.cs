@@ -273,7 +273,7 @@ internal struct CMCSAStreamFile
 
 /// <summary>
 /// Only native code reads these 48 bytes. The managed side reaches the fields only through the
-/// Module1 accessors.
+/// NativeMethods accessors.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 48)]
 [NativeCppClass]

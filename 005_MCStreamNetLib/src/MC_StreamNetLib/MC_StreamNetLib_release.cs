@@ -10,8 +10,8 @@ namespace MC_StreamNetLib
             CMCSATimeStamp* timestamp = m_timestamp;
             if (timestamp != null)
             {
-                Module1.CMCSATimeStamp_dtor(timestamp);
-                Module1.delete((void*)timestamp, 48u);
+                NativeMethods.CMCSATimeStamp_dtor(timestamp);
+                NativeMethods.delete((void*)timestamp, 48u);
                 m_timestamp = null;
             }
         }
@@ -24,8 +24,8 @@ namespace MC_StreamNetLib
             CMCLayout* layout = this.m_layout;
             if (layout != null)
             {
-                Module1.CMCLayout_dtor(layout);
-                Module1.delete((void*)layout, 248u);
+                NativeMethods.CMCLayout_dtor(layout);
+                NativeMethods.delete((void*)layout, 248u);
                 this.m_layout = null;
             }
         }
@@ -38,8 +38,8 @@ namespace MC_StreamNetLib
             CMCSAStreamFile* streamfile = this.m_streamfile;
             if (streamfile != null)
             {
-                Module1.CMCSAStreamFile_dtor(streamfile);
-                Module1.delete((void*)streamfile, 960u);
+                NativeMethods.CMCSAStreamFile_dtor(streamfile);
+                NativeMethods.delete((void*)streamfile, 960u);
                 this.m_streamfile = null;
             }
         }

@@ -17,17 +17,17 @@ namespace MC_StreamNetLib
 
         public void SetChID(int lChID)
         {
-            Module1.yi(m_channel, lChID);
+            NativeMethods.yi(m_channel, lChID);
         }
 
         public short GetHWID()
         {
-            return Module1.CMCSAChannel_GetHWID(m_channel);
+            return NativeMethods.CMCSAChannel_GetHWID(m_channel);
         }
 
         public string GetName()
         {
-            return new string(Module1.CMCSAChannel_GetName(m_channel));
+            return new string(NativeMethods.CMCSAChannel_GetName(m_channel));
         }
     }
 
@@ -45,17 +45,17 @@ namespace MC_StreamNetLib
         /// </summary>
         public CMC_TimeStampNet GetTimeStampFrom()
         {
-            return new CMC_TimeStampNet(Module1.yk(m_chunk));
+            return new CMC_TimeStampNet(NativeMethods.yk(m_chunk));
         }
 
         public CMC_TimeStampNet GetTimeStampTo()
         {
-            return new CMC_TimeStampNet(Module1.yj(m_chunk));
+            return new CMC_TimeStampNet(NativeMethods.yj(m_chunk));
         }
 
         public int GetSize()
         {
-            return Module1.yo(m_chunk);
+            return NativeMethods.yo(m_chunk);
         }
 
         /// <summary>
@@ -63,7 +63,7 @@ namespace MC_StreamNetLib
         /// </summary>
         public short GetADData(int iIndex)
         {
-            return Module1.CMCSAChunk_GetADData(m_chunk, iIndex);
+            return NativeMethods.CMCSAChunk_GetADData(m_chunk, iIndex);
         }
 
         /// <summary>
@@ -71,13 +71,13 @@ namespace MC_StreamNetLib
         /// </summary>
         public CMC_EvtTriggerNet GetFirstEvtTrigger()
         {
-            CMCSAEvent* evt = Module1.CMCSAChunk_GetFirstEvent(m_chunk);
+            CMCSAEvent* evt = NativeMethods.CMCSAChunk_GetFirstEvent(m_chunk);
             return evt == null ? null : new CMC_EvtTriggerNet((CMCSAEvtTrigger*)evt);
         }
 
         public CMC_EvtSpikeNet GetFirstEvtSpike()
         {
-            CMCSAEvent* evt = Module1.CMCSAChunk_GetFirstEvent(m_chunk);
+            CMCSAEvent* evt = NativeMethods.CMCSAChunk_GetFirstEvent(m_chunk);
             return evt == null ? null : new CMC_EvtSpikeNet((CMCSAEvtSpike*)evt);
         }
     }
@@ -91,7 +91,7 @@ namespace MC_StreamNetLib
         /// </summary>
         public CMC_TimeStampNet(CMCSATimeStamp* timestamp)
         {
-            m_timestamp = Module1.acf(timestamp);
+            m_timestamp = NativeMethods.acf(timestamp);
         }
 
         /// <summary>
@@ -101,13 +101,13 @@ namespace MC_StreamNetLib
         public DateTime GetGmtDateTime()
         {
             DateTime ldatetime = new DateTime
-                ((int)Module1.aby(m_timestamp),
-                (int)Module1.abz(m_timestamp),
-                (int)Module1.aca(m_timestamp),
-                (int)Module1.acb(m_timestamp),
-                (int)Module1.acc(m_timestamp),
-                (int)Module1.acd(m_timestamp),
-                (int)Module1.ace(m_timestamp),
+                ((int)NativeMethods.aby(m_timestamp),
+                (int)NativeMethods.abz(m_timestamp),
+                (int)NativeMethods.aca(m_timestamp),
+                (int)NativeMethods.acb(m_timestamp),
+                (int)NativeMethods.acc(m_timestamp),
+                (int)NativeMethods.acd(m_timestamp),
+                (int)NativeMethods.ace(m_timestamp),
                 DateTimeKind.Utc);
             return ldatetime;
         }
@@ -120,19 +120,19 @@ namespace MC_StreamNetLib
         {
             long ldotnetticks;
             DateTime ldatetime = new DateTime
-                ((int)Module1.aby(m_timestamp),
-                (int)Module1.abz(m_timestamp),
-                (int)Module1.aca(m_timestamp),
-                (int)Module1.acb(m_timestamp),
-                (int)Module1.acc(m_timestamp),
-                (int)Module1.acd(m_timestamp),
-                (int)Module1.ace(m_timestamp),
+                ((int)NativeMethods.aby(m_timestamp),
+                (int)NativeMethods.abz(m_timestamp),
+                (int)NativeMethods.aca(m_timestamp),
+                (int)NativeMethods.acb(m_timestamp),
+                (int)NativeMethods.acc(m_timestamp),
+                (int)NativeMethods.acd(m_timestamp),
+                (int)NativeMethods.ace(m_timestamp),
                 DateTimeKind.Local);
             ldotnetticks = ldatetime.Ticks;
             // abw is scaled by 10 and abv by 1/100, truncating. For example, abw 250 and abv 370
             // add 2500 + 3 = 2503 ticks.
-            ldotnetticks = Module1.abw(m_timestamp) * 10 + ldotnetticks;
-            return Module1.abv(m_timestamp) / 100 + ldotnetticks;
+            ldotnetticks = NativeMethods.abw(m_timestamp) * 10 + ldotnetticks;
+            return NativeMethods.abv(m_timestamp) / 100 + ldotnetticks;
         }
 
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
@@ -161,67 +161,67 @@ namespace MC_StreamNetLib
 
         public short GetYear()
         {
-            return Module1.zc(m_event);
+            return NativeMethods.zc(m_event);
         }
 
         public short GetMonth()
         {
-            return Module1.zb(m_event);
+            return NativeMethods.zb(m_event);
         }
 
         public short GetDay()
         {
-            return Module1.za(m_event);
+            return NativeMethods.za(m_event);
         }
 
         public short GetHour()
         {
-            return Module1.yz(m_event);
+            return NativeMethods.yz(m_event);
         }
 
         public short GetMinute()
         {
-            return Module1.yy(m_event);
+            return NativeMethods.yy(m_event);
         }
 
         public short GetSecond()
         {
-            return Module1.yx(m_event);
+            return NativeMethods.yx(m_event);
         }
 
         public short GetMillisecond()
         {
-            return Module1.yw(m_event);
+            return NativeMethods.yw(m_event);
         }
 
         public short GetMicrosecond()
         {
-            return Module1.yv(m_event);
+            return NativeMethods.yv(m_event);
         }
 
         public short GetNanosecond()
         {
-            return Module1.yu(m_event);
+            return NativeMethods.yu(m_event);
         }
 
         public int GetSecondFromStart()
         {
-            return Module1.yt(m_event);
+            return NativeMethods.yt(m_event);
         }
 
         public short GetMillisecondFromStart()
         {
-            return Module1.ys(m_event);
+            return NativeMethods.ys(m_event);
         }
 
         public short GetMicrosecondFromStart()
         {
-            return Module1.yr(m_event);
+            return NativeMethods.yr(m_event);
         }
 
         public short GetNanosecondFromStart()
         {
-            return Module1.yq(m_event);
+            return NativeMethods.yq(m_event);
         }
 
         /// <summary>
@@ -230,7 +230,7 @@ namespace MC_StreamNetLib
         [return: MarshalAs(UnmanagedType.U1)]
         public bool Next()
         {
-            return Module1.yp(m_event);
+            return NativeMethods.yp(m_event);
         }
     }
 
@@ -255,27 +255,27 @@ namespace MC_StreamNetLib
 
         public int GetCount()
         {
-            return Module1.zk((CMCSAEvtSpike*)m_event);
+            return NativeMethods.zk((CMCSAEvtSpike*)m_event);
         }
 
         public int GetPreEvent()
         {
-            return Module1.zj((CMCSAEvtSpike*)m_event);
+            return NativeMethods.zj((CMCSAEvtSpike*)m_event);
         }
 
         public short GetChannel()
         {
-            return Module1.zi((CMCSAEvtSpike*)m_event);
+            return NativeMethods.zi((CMCSAEvtSpike*)m_event);
         }
 
         public short GetUnitID()
         {
-            return Module1.zh((CMCSAEvtSpike*)m_event);
+            return NativeMethods.zh((CMCSAEvtSpike*)m_event);
         }
 
         public short GetHWID()
         {
-            return Module1.zg((CMCSAEvtSpike*)m_event);
+            return NativeMethods.zg((CMCSAEvtSpike*)m_event);
         }
 
         /// <summary>
@@ -283,12 +283,12 @@ namespace MC_StreamNetLib
         /// </summary>
         public short GetADData(int iIndex)
         {
-            return Module1.ze((CMCSAEvtSpike*)m_event, iIndex);
+            return NativeMethods.ze((CMCSAEvtSpike*)m_event, iIndex);
         }
 
         public CMC_TimeStampNet GetTimeStamp()
         {
-            return new CMC_TimeStampNet(Module1.zd(m_event));
+            return new CMC_TimeStampNet(NativeMethods.zd(m_event));
         }
     }
 
@@ -310,27 +310,27 @@ namespace MC_StreamNetLib
 
         public CMC_TimeStampNet GetTimeStamp()
         {
-            return new CMC_TimeStampNet(Module1.zd(m_event));
+            return new CMC_TimeStampNet(NativeMethods.zd(m_event));
         }
 
         public int GetTrialNumber()
         {
-            return Module1.zo((CMCSAEvtTrigger*)m_event);
+            return NativeMethods.zo((CMCSAEvtTrigger*)m_event);
         }
 
         public int GetStimulusNumber()
         {
-            return Module1.zn((CMCSAEvtTrigger*)m_event);
+            return NativeMethods.zn((CMCSAEvtTrigger*)m_event);
         }
 
         public int GetManualTriggerCount()
         {
-            return Module1.zm((CMCSAEvtTrigger*)m_event);
+            return NativeMethods.zm((CMCSAEvtTrigger*)m_event);
         }
 
         public short GetADData()
         {
-            return Module1.zl((CMCSAEvtTrigger*)m_event);
+            return NativeMethods.zl((CMCSAEvtTrigger*)m_event);
         }
     }
 
@@ -345,12 +345,12 @@ namespace MC_StreamNetLib
 
         public int GetPreTrigger_us()
         {
-            return Module1.zq(m_InfoSpike);
+            return NativeMethods.zq(m_InfoSpike);
         }
 
         public int GetPostTrigger_us()
         {
-            return Module1.zp(m_InfoSpike);
+            return NativeMethods.zp(m_InfoSpike);
         }
     }
 }

@@ -25,13 +25,13 @@ namespace std
         [global::System.Runtime.CompilerServices.SpecialName]
         public unsafe static void CopyPointer(exception_ptr* target, exception_ptr* source)
         {
-            Module1.__ExceptionPtrCopy((void*)target, (void*)source);
+            NativeMethods.__ExceptionPtrCopy((void*)target, (void*)source);
         }
 
         [global::System.Runtime.CompilerServices.SpecialName]
         public unsafe static void DestroyPointer(exception_ptr* target)
         {
-            Module1.__ExceptionPtrDestroy((void*)target);
+            NativeMethods.__ExceptionPtrDestroy((void*)target);
         }
 
         private long m_data;
@@ -44,22 +44,22 @@ namespace MC_StreamNetLib
     {
         public unsafe uint GetCount()
         {
-            return Module1.aaz(this.m_layout);
+            return NativeMethods.aaz(this.m_layout);
         }
 
         public unsafe void InitLayoutIfNeeded(MeaSourceTypeNet iLayoutType, uint iTotal, uint iElec, uint iAnlg, uint iDigi)
         {
-            Module1.aal(this.m_layout, (MeaSourceType)iLayoutType, iTotal, iElec, iAnlg, iDigi, false);
+            NativeMethods.aal(this.m_layout, (MeaSourceType)iLayoutType, iTotal, iElec, iAnlg, iDigi, false);
         }
 
         public unsafe int GetNumberOfConfigAmps()
         {
-            return Module1.aai(this.m_layout);
+            return NativeMethods.aai(this.m_layout);
         }
 
         public unsafe int GetNumberOfConfigMEAs()
         {
-            return Module1.aag(this.m_layout);
+            return NativeMethods.aag(this.m_layout);
         }
 
         public unsafe int GetRelativeChannelPosX(int MeaIndex, uint HWID)
@@ -69,13 +69,13 @@ namespace MC_StreamNetLib
             Debug.Assert(HWID <= 264u);
             // The cast keeps only the low 16 bits, so a uint above 65535 wraps (65536 becomes 0)
             // before the native call sees it.
-            return Module1.aad(this.m_layout, MeaIndex, (ushort)HWID);
+            return NativeMethods.aad(this.m_layout, MeaIndex, (ushort)HWID);
         }
 
         public unsafe int GetRelativeChannelPosY(int MeaIndex, uint HWID)
         {
             Debug.Assert(HWID <= 264u);
-            return Module1.aac(this.m_layout, MeaIndex, (ushort)HWID);
+            return NativeMethods.aac(this.m_layout, MeaIndex, (ushort)HWID);
         }
 
         /// <summary>
@@ -84,27 +84,27 @@ namespace MC_StreamNetLib
         /// </summary>
         public unsafe CMC_LayoutNet.CConfigurationNet GetMeaConfig()
         {
-            return new CMC_LayoutNet.CConfigurationNet(Module1.aaa(this.m_layout));
+            return new CMC_LayoutNet.CConfigurationNet(NativeMethods.aaa(this.m_layout));
         }
 
         public unsafe CMC_LayoutNet.CConfigurationNet GetAmplConfig()
         {
-            return new CMC_LayoutNet.CConfigurationNet(Module1.zz(this.m_layout));
+            return new CMC_LayoutNet.CConfigurationNet(NativeMethods.zz(this.m_layout));
         }
 
         public unsafe CMC_LayoutNet.CConfigurationNet GetHwConfig()
         {
-            return new CMC_LayoutNet.CConfigurationNet(Module1.zy(this.m_layout));
+            return new CMC_LayoutNet.CConfigurationNet(NativeMethods.zy(this.m_layout));
         }
 
         public unsafe int GetMeaNumber(ushort HWID)
         {
-            return Module1.zx(this.m_layout, HWID);
+            return NativeMethods.zx(this.m_layout, HWID);
         }
 
         public unsafe MeaSubTypeNet GetMeaSubType(ushort HWID)
         {
-            return (MeaSubTypeNet)Module1.zw(this.m_layout, HWID);
+            return (MeaSubTypeNet)NativeMethods.zw(this.m_layout, HWID);
         }
 
         /// <summary>
@@ -122,7 +122,7 @@ namespace MC_StreamNetLib
         /// </summary>
         public unsafe CMC_LayoutNet()
         {
-            CMCLayout* ptr = (CMCLayout*)Module1.@new(248);
+            CMCLayout* ptr = (CMCLayout*)NativeMethods.@new(248);
             bool flag = false;
             CMCLayout* result;
             try
@@ -131,7 +131,7 @@ namespace MC_StreamNetLib
                 // to native code.
                 if (ptr != null)
                 {
-                    result = Module1.zs(ptr);
+                    result = NativeMethods.zs(ptr);
                     flag = true;
                 }
                 else
@@ -144,7 +144,7 @@ namespace MC_StreamNetLib
             {
                 if (!flag)
                 {
-                    Module1.delete((void*)ptr, 248u);
+                    NativeMethods.delete((void*)ptr, 248u);
                 }
             }
             this.m_layout = result;
@@ -182,7 +182,7 @@ namespace MC_StreamNetLib
                 sbyte* ptr;
                 IntPtr intPtr2 = Marshal.StringToHGlobalAnsi(type);
                 ptr = (sbyte*)intPtr2.ToPointer();
-                int availTypeIndex = Module1.aax(this.m_avail, ptr);
+                int availTypeIndex = NativeMethods.aax(this.m_avail, ptr);
                 IntPtr intPtr = new IntPtr((void*)ptr);
                 Marshal.FreeHGlobal(intPtr);
                 return availTypeIndex;
@@ -190,12 +190,12 @@ namespace MC_StreamNetLib
 
             public unsafe int GetAvailOffsetAsInt(int typeindex, int offsetindex)
             {
-                return Module1.aau(this.m_avail, typeindex, offsetindex);
+                return NativeMethods.aau(this.m_avail, typeindex, offsetindex);
             }
 
             public unsafe int GetAvailOffsetIndex(int typeindex, int offset)
             {
-                return Module1.aat(this.m_avail, typeindex, offset);
+                return NativeMethods.aat(this.m_avail, typeindex, offset);
             }
 
             /// <summary>
@@ -217,57 +217,57 @@ namespace MC_StreamNetLib
             public unsafe CMC_LayoutNet.CAvailTypesNet GetAvail()
             {
                 // A new wrapper is made per call, and none owns the pointer it holds.
-                return new CMC_LayoutNet.CAvailTypesNet { m_avail = Module1.abk(this.m_conf) };
+                return new CMC_LayoutNet.CAvailTypesNet { m_avail = NativeMethods.abk(this.m_conf) };
             }
 
             public unsafe int GetNumberOfLayouts()
             {
-                return Module1.abj(this.m_conf);
+                return NativeMethods.abj(this.m_conf);
             }
 
             public unsafe void AddNewType(int meaindex, int offsetindex)
             {
-                Module1.abi(this.m_conf, meaindex, offsetindex);
+                NativeMethods.abi(this.m_conf, meaindex, offsetindex);
             }
 
             public unsafe void ChangeType(int index, int meaindex)
             {
-                Module1.abh(this.m_conf, index, meaindex);
+                NativeMethods.abh(this.m_conf, index, meaindex);
             }
 
             public unsafe void ChangeTypeOffset(int index, int offsetindex)
             {
-                Module1.abg(this.m_conf, index, offsetindex);
+                NativeMethods.abg(this.m_conf, index, offsetindex);
             }
 
             public unsafe void RemoveType(int index)
             {
-                Module1.abf(this.m_conf, index);
+                NativeMethods.abf(this.m_conf, index);
             }
 
             public unsafe void RemoveAll()
             {
-                Module1.abe(this.m_conf);
+                NativeMethods.abe(this.m_conf);
             }
 
             public unsafe void MoveType(int index, int direction)
             {
-                Module1.abd(this.m_conf, index, direction);
+                NativeMethods.abd(this.m_conf, index, direction);
             }
 
             public unsafe int GetSelectedTypeIndex(int index)
             {
-                return Module1.abc(this.m_conf, index);
+                return NativeMethods.abc(this.m_conf, index);
             }
 
             public unsafe int GetSelectedOffsetIndex(int index)
             {
-                return Module1.abb(this.m_conf, index);
+                return NativeMethods.abb(this.m_conf, index);
             }
 
             public unsafe int GetSelectedOffsetAsInt(int index)
             {
-                return Module1.aba(this.m_conf, index);
+                return NativeMethods.aba(this.m_conf, index);
             }
 
             public unsafe CMCLayout.CConfiguration* m_conf;
@@ -345,14 +345,14 @@ namespace MC_StreamNetLib
         /// </summary>
         public unsafe CMC_StreamFileNet()
         {
-            CMCSAStreamFile* ptr = (CMCSAStreamFile*)Module1.@new(960);
+            CMCSAStreamFile* ptr = (CMCSAStreamFile*)NativeMethods.@new(960);
             bool flag = false;
             CMCSAStreamFile* result;
             try
             {
                 if (ptr != null)
                 {
-                    result = Module1.abt(ptr);
+                    result = NativeMethods.abt(ptr);
                     flag = true;
                 }
                 else
@@ -365,7 +365,7 @@ namespace MC_StreamNetLib
             {
                 if (!flag)
                 {
-                    Module1.delete((void*)ptr, 960u);
+                    NativeMethods.delete((void*)ptr, 960u);
                 }
             }
             this.m_streamfile = result;
@@ -382,7 +382,7 @@ namespace MC_StreamNetLib
             try
             {
                 cStringTransition = new CStringTransition(szFileName);
-                result = (FileOpenResultNet)Module1.abs(this.m_streamfile, cStringTransition.GetLPCTSTR());
+                result = (FileOpenResultNet)NativeMethods.abs(this.m_streamfile, cStringTransition.GetLPCTSTR());
             }
             finally
             {
@@ -397,54 +397,54 @@ namespace MC_StreamNetLib
 
         public unsafe short CloseFile()
         {
-            return Module1.abr(this.m_streamfile);
+            return NativeMethods.abr(this.m_streamfile);
         }
 
         public unsafe string GetDataSourceName()
         {
             // Copies native text up to its terminator into a new managed string. The native buffer
             // is not kept.
-            return new string(Module1.abq(this.m_streamfile));
+            return new string(NativeMethods.abq(this.m_streamfile));
         }
 
         public unsafe int GetVoltageRange()
         {
-            return Module1.abp(this.m_streamfile);
+            return NativeMethods.abp(this.m_streamfile);
         }
 
         public unsafe short GetElectrodeChannels()
         {
-            return Module1.abo(this.m_streamfile);
+            return NativeMethods.abo(this.m_streamfile);
         }
 
         public unsafe short GetAnalogChannels()
         {
-            return Module1.abn(this.m_streamfile);
+            return NativeMethods.abn(this.m_streamfile);
         }
 
         public unsafe short GetDigitalChannels()
         {
-            return Module1.abm(this.m_streamfile);
+            return NativeMethods.abm(this.m_streamfile);
         }
 
         public unsafe short GetTotalChannels()
         {
-            return Module1.abl(this.m_streamfile);
+            return NativeMethods.abl(this.m_streamfile);
         }
 
         public unsafe CMC_TimeStampNet GetStartTime()
         {
-            return new CMC_TimeStampNet(Module1.CMCSAStreamFile_GetStartTime(this.m_streamfile));
+            return new CMC_TimeStampNet(NativeMethods.CMCSAStreamFile_GetStartTime(this.m_streamfile));
         }
 
         public unsafe int GetStreamCount()
         {
-            return Module1.CMCSAStreamFile_GetStreamCount(this.m_streamfile);
+            return NativeMethods.CMCSAStreamFile_GetStreamCount(this.m_streamfile);
         }
 
         public unsafe CMC_StreamNet GetStream(int index)
         {
-            return new CMC_StreamNet(Module1.CMCSAStreamFile_GetStream(this.m_streamfile, index));
+            return new CMC_StreamNet(NativeMethods.CMCSAStreamFile_GetStream(this.m_streamfile, index));
         }
 
         protected virtual void Dispose([global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing)
@@ -530,52 +530,52 @@ namespace MC_StreamNetLib
 
         public unsafe string GetBufferID()
         {
-            return new string(Module1.abu(this.m_stream));
+            return new string(NativeMethods.abu(this.m_stream));
         }
 
         public unsafe string GetName()
         {
-            return new string(Module1.CMCSAStream_GetName(this.m_stream));
+            return new string(NativeMethods.CMCSAStream_GetName(this.m_stream));
         }
 
         public unsafe int GetSampleRate()
         {
-            return Module1.CMCSAStream_GetSampleRate(this.m_stream);
+            return NativeMethods.CMCSAStream_GetSampleRate(this.m_stream);
         }
 
         public unsafe int GetADZero()
         {
-            return Module1.CMCSAStream_GetADZero(this.m_stream);
+            return NativeMethods.CMCSAStream_GetADZero(this.m_stream);
         }
 
         public unsafe double GetUnitsPerAD()
         {
-            return Module1.CMCSAStream_GetUnitsPerAD(this.m_stream);
+            return NativeMethods.CMCSAStream_GetUnitsPerAD(this.m_stream);
         }
 
         public unsafe string GetUnitSign()
         {
-            return new string(Module1.CMCSAStream_GetUnitSign(this.m_stream));
+            return new string(NativeMethods.CMCSAStream_GetUnitSign(this.m_stream));
         }
 
         public unsafe int GetChannelCount()
         {
-            return Module1.CMCSAStream_GetChannelCount(this.m_stream);
+            return NativeMethods.CMCSAStream_GetChannelCount(this.m_stream);
         }
 
         public unsafe CMC_ChannelNet GetChannel(int index)
         {
-            return new CMC_ChannelNet(Module1.CMCSAStream_GetChannel(this.m_stream, index));
+            return new CMC_ChannelNet(NativeMethods.CMCSAStream_GetChannel(this.m_stream, index));
         }
 
         public unsafe int GetChunkCount()
         {
-            return Module1.CMCSAStream_GetChunkCount(this.m_stream);
+            return NativeMethods.CMCSAStream_GetChunkCount(this.m_stream);
         }
 
         public unsafe CMC_ChunkNet GetChunk(int index)
         {
-            return new CMC_ChunkNet(Module1.CMCSAStream_GetChunk(this.m_stream, index));
+            return new CMC_ChunkNet(NativeMethods.CMCSAStream_GetChunk(this.m_stream, index));
         }
 
         /// <summary>
@@ -583,7 +583,7 @@ namespace MC_StreamNetLib
         /// </summary>
         public unsafe CMC_InfoSpikeNet GetInfoSpike()
         {
-            CMCSAInfoSpike* info = Module1.CMCSAStream_GetInfoSpike(this.m_stream);
+            CMCSAInfoSpike* info = NativeMethods.CMCSAStream_GetInfoSpike(this.m_stream);
             return info == null ? null : new CMC_InfoSpikeNet(info);
         }
 

@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 /// Declarations of the native MC_Stream entry points (libmcstream.so beside the assemblies). The
 /// first argument of a member call is the native object it acts on.
 /// </summary>
-internal class Module1
+internal class NativeMethods
 {
     [DllImport("mcstream", CallingConvention = CallingConvention.Cdecl, EntryPoint = "mcs_new")]
     internal static extern unsafe void* @new(ulong size);
