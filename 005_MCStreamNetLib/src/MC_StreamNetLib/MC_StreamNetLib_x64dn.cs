@@ -17,7 +17,7 @@ namespace MC_StreamNetLib
 
         public void SetChID(int lChID)
         {
-            NativeMethods.yi(m_channel, lChID);
+            NativeMethods.CMCSAChannel_SetChID(m_channel, lChID);
         }
 
         public short GetHWID()
@@ -45,17 +45,17 @@ namespace MC_StreamNetLib
         /// </summary>
         public CMC_TimeStampNet GetTimeStampFrom()
         {
-            return new CMC_TimeStampNet(NativeMethods.yk(m_chunk));
+            return new CMC_TimeStampNet(NativeMethods.CMCSAChunk_GetTimeStampFrom(m_chunk));
         }
 
         public CMC_TimeStampNet GetTimeStampTo()
         {
-            return new CMC_TimeStampNet(NativeMethods.yj(m_chunk));
+            return new CMC_TimeStampNet(NativeMethods.CMCSAChunk_GetTimeStampTo(m_chunk));
         }
 
         public int GetSize()
         {
-            return NativeMethods.yo(m_chunk);
+            return NativeMethods.CMCSAChunk_GetSize(m_chunk);
         }
 
         /// <summary>
@@ -87,11 +87,11 @@ namespace MC_StreamNetLib
         private CMCSATimeStamp* m_timestamp;
 
         /// <summary>
-        /// Stores what acf returns, not the pointer passed in.
+        /// Stores the copy CMCSATimeStamp_Copy returns, not the pointer passed in.
         /// </summary>
         public CMC_TimeStampNet(CMCSATimeStamp* timestamp)
         {
-            m_timestamp = NativeMethods.acf(timestamp);
+            m_timestamp = NativeMethods.CMCSATimeStamp_Copy(timestamp);
         }
 
         /// <summary>
@@ -101,13 +101,13 @@ namespace MC_StreamNetLib
         public DateTime GetGmtDateTime()
         {
             DateTime ldatetime = new DateTime
-                ((int)NativeMethods.aby(m_timestamp),
-                (int)NativeMethods.abz(m_timestamp),
-                (int)NativeMethods.aca(m_timestamp),
-                (int)NativeMethods.acb(m_timestamp),
-                (int)NativeMethods.acc(m_timestamp),
-                (int)NativeMethods.acd(m_timestamp),
-                (int)NativeMethods.ace(m_timestamp),
+                ((int)NativeMethods.CMCSATimeStamp_GetYear(m_timestamp),
+                (int)NativeMethods.CMCSATimeStamp_GetMonth(m_timestamp),
+                (int)NativeMethods.CMCSATimeStamp_GetDay(m_timestamp),
+                (int)NativeMethods.CMCSATimeStamp_GetHour(m_timestamp),
+                (int)NativeMethods.CMCSATimeStamp_GetMinute(m_timestamp),
+                (int)NativeMethods.CMCSATimeStamp_GetSecond(m_timestamp),
+                (int)NativeMethods.CMCSATimeStamp_GetMillisecond(m_timestamp),
                 DateTimeKind.Utc);
             return ldatetime;
         }
@@ -120,19 +120,19 @@ namespace MC_StreamNetLib
         {
             long ldotnetticks;
             DateTime ldatetime = new DateTime
-                ((int)NativeMethods.aby(m_timestamp),
-                (int)NativeMethods.abz(m_timestamp),
-                (int)NativeMethods.aca(m_timestamp),
-                (int)NativeMethods.acb(m_timestamp),
-                (int)NativeMethods.acc(m_timestamp),
-                (int)NativeMethods.acd(m_timestamp),
-                (int)NativeMethods.ace(m_timestamp),
+                ((int)NativeMethods.CMCSATimeStamp_GetYear(m_timestamp),
+                (int)NativeMethods.CMCSATimeStamp_GetMonth(m_timestamp),
+                (int)NativeMethods.CMCSATimeStamp_GetDay(m_timestamp),
+                (int)NativeMethods.CMCSATimeStamp_GetHour(m_timestamp),
+                (int)NativeMethods.CMCSATimeStamp_GetMinute(m_timestamp),
+                (int)NativeMethods.CMCSATimeStamp_GetSecond(m_timestamp),
+                (int)NativeMethods.CMCSATimeStamp_GetMillisecond(m_timestamp),
                 DateTimeKind.Local);
             ldotnetticks = ldatetime.Ticks;
-            // abw is scaled by 10 and abv by 1/100, truncating. For example, abw 250 and abv 370
+            // Microseconds are scaled by 10 and nanoseconds by 1/100, truncating. For example, 250 µs and 370 ns
             // add 2500 + 3 = 2503 ticks.
-            ldotnetticks = NativeMethods.abw(m_timestamp) * 10 + ldotnetticks;
-            return NativeMethods.abv(m_timestamp) / 100 + ldotnetticks;
+            ldotnetticks = NativeMethods.CMCSATimeStamp_GetMicrosecond(m_timestamp) * 10 + ldotnetticks;
+            return NativeMethods.CMCSATimeStamp_GetNanosecond(m_timestamp) / 100 + ldotnetticks;
         }
 
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
@@ -161,67 +161,67 @@ namespace MC_StreamNetLib
 
         public short GetYear()
         {
-            return NativeMethods.zc(m_event);
+            return NativeMethods.CMCSAEvent_GetYear(m_event);
         }
 
         public short GetMonth()
         {
-            return NativeMethods.zb(m_event);
+            return NativeMethods.CMCSAEvent_GetMonth(m_event);
         }
 
         public short GetDay()
         {
-            return NativeMethods.za(m_event);
+            return NativeMethods.CMCSAEvent_GetDay(m_event);
         }
 
         public short GetHour()
         {
-            return NativeMethods.yz(m_event);
+            return NativeMethods.CMCSAEvent_GetHour(m_event);
         }
 
         public short GetMinute()
         {
-            return NativeMethods.yy(m_event);
+            return NativeMethods.CMCSAEvent_GetMinute(m_event);
         }
 
         public short GetSecond()
         {
-            return NativeMethods.yx(m_event);
+            return NativeMethods.CMCSAEvent_GetSecond(m_event);
         }
 
         public short GetMillisecond()
         {
-            return NativeMethods.yw(m_event);
+            return NativeMethods.CMCSAEvent_GetMillisecond(m_event);
         }
 
         public short GetMicrosecond()
         {
-            return NativeMethods.yv(m_event);
+            return NativeMethods.CMCSAEvent_GetMicrosecond(m_event);
         }
 
         public short GetNanosecond()
         {
-            return NativeMethods.yu(m_event);
+            return NativeMethods.CMCSAEvent_GetNanosecond(m_event);
         }
 
         public int GetSecondFromStart()
         {
-            return NativeMethods.yt(m_event);
+            return NativeMethods.CMCSAEvent_GetSecondFromStart(m_event);
         }
 
         public short GetMillisecondFromStart()
         {
-            return NativeMethods.ys(m_event);
+            return NativeMethods.CMCSAEvent_GetMillisecondFromStart(m_event);
         }
 
         public short GetMicrosecondFromStart()
         {
-            return NativeMethods.yr(m_event);
+            return NativeMethods.CMCSAEvent_GetMicrosecondFromStart(m_event);
         }
 
         public short GetNanosecondFromStart()
         {
-            return NativeMethods.yq(m_event);
+            return NativeMethods.CMCSAEvent_GetNanosecondFromStart(m_event);
         }
 
         /// <summary>
@@ -230,7 +230,7 @@ namespace MC_StreamNetLib
         [return: MarshalAs(UnmanagedType.U1)]
         public bool Next()
         {
-            return NativeMethods.yp(m_event);
+            return NativeMethods.CMCSAEvent_Next(m_event);
         }
     }
 
@@ -255,27 +255,27 @@ namespace MC_StreamNetLib
 
         public int GetCount()
         {
-            return NativeMethods.zk((CMCSAEvtSpike*)m_event);
+            return NativeMethods.CMCSAEvtSpike_GetCount((CMCSAEvtSpike*)m_event);
         }
 
         public int GetPreEvent()
         {
-            return NativeMethods.zj((CMCSAEvtSpike*)m_event);
+            return NativeMethods.CMCSAEvtSpike_GetPreEvent((CMCSAEvtSpike*)m_event);
         }
 
         public short GetChannel()
         {
-            return NativeMethods.zi((CMCSAEvtSpike*)m_event);
+            return NativeMethods.CMCSAEvtSpike_GetChannel((CMCSAEvtSpike*)m_event);
         }
 
         public short GetUnitID()
         {
-            return NativeMethods.zh((CMCSAEvtSpike*)m_event);
+            return NativeMethods.CMCSAEvtSpike_GetUnitID((CMCSAEvtSpike*)m_event);
         }
 
         public short GetHWID()
         {
-            return NativeMethods.zg((CMCSAEvtSpike*)m_event);
+            return NativeMethods.CMCSAEvtSpike_GetHWID((CMCSAEvtSpike*)m_event);
         }
 
         /// <summary>
@@ -283,12 +283,12 @@ namespace MC_StreamNetLib
         /// </summary>
         public short GetADData(int iIndex)
         {
-            return NativeMethods.ze((CMCSAEvtSpike*)m_event, iIndex);
+            return NativeMethods.CMCSAEvtSpike_GetADData((CMCSAEvtSpike*)m_event, iIndex);
         }
 
         public CMC_TimeStampNet GetTimeStamp()
         {
-            return new CMC_TimeStampNet(NativeMethods.zd(m_event));
+            return new CMC_TimeStampNet(NativeMethods.CMCSAEvent_GetTimeStamp(m_event));
         }
     }
 
@@ -310,27 +310,27 @@ namespace MC_StreamNetLib
 
         public CMC_TimeStampNet GetTimeStamp()
         {
-            return new CMC_TimeStampNet(NativeMethods.zd(m_event));
+            return new CMC_TimeStampNet(NativeMethods.CMCSAEvent_GetTimeStamp(m_event));
         }
 
         public int GetTrialNumber()
         {
-            return NativeMethods.zo((CMCSAEvtTrigger*)m_event);
+            return NativeMethods.CMCSAEvtTrigger_GetTrialNumber((CMCSAEvtTrigger*)m_event);
         }
 
         public int GetStimulusNumber()
         {
-            return NativeMethods.zn((CMCSAEvtTrigger*)m_event);
+            return NativeMethods.CMCSAEvtTrigger_GetStimulusNumber((CMCSAEvtTrigger*)m_event);
         }
 
         public int GetManualTriggerCount()
         {
-            return NativeMethods.zm((CMCSAEvtTrigger*)m_event);
+            return NativeMethods.CMCSAEvtTrigger_GetManualTriggerCount((CMCSAEvtTrigger*)m_event);
         }
 
         public short GetADData()
         {
-            return NativeMethods.zl((CMCSAEvtTrigger*)m_event);
+            return NativeMethods.CMCSAEvtTrigger_GetADData((CMCSAEvtTrigger*)m_event);
         }
     }
 
@@ -345,12 +345,12 @@ namespace MC_StreamNetLib
 
         public int GetPreTrigger_us()
         {
-            return NativeMethods.zq(m_InfoSpike);
+            return NativeMethods.CMCSAInfoSpike_GetPreTrigger_us(m_InfoSpike);
         }
 
         public int GetPostTrigger_us()
         {
-            return NativeMethods.zp(m_InfoSpike);
+            return NativeMethods.CMCSAInfoSpike_GetPostTrigger_us(m_InfoSpike);
         }
     }
 }

@@ -44,22 +44,22 @@ namespace MC_StreamNetLib
     {
         public unsafe uint GetCount()
         {
-            return NativeMethods.aaz(this.m_layout);
+            return NativeMethods.CMCLayout_GetCount(this.m_layout);
         }
 
         public unsafe void InitLayoutIfNeeded(MeaSourceTypeNet iLayoutType, uint iTotal, uint iElec, uint iAnlg, uint iDigi)
         {
-            NativeMethods.aal(this.m_layout, (MeaSourceType)iLayoutType, iTotal, iElec, iAnlg, iDigi, false);
+            NativeMethods.CMCLayout_InitLayoutIfNeeded(this.m_layout, (MeaSourceType)iLayoutType, iTotal, iElec, iAnlg, iDigi, false);
         }
 
         public unsafe int GetNumberOfConfigAmps()
         {
-            return NativeMethods.aai(this.m_layout);
+            return NativeMethods.CMCLayout_GetNumberOfConfigAmps(this.m_layout);
         }
 
         public unsafe int GetNumberOfConfigMEAs()
         {
-            return NativeMethods.aag(this.m_layout);
+            return NativeMethods.CMCLayout_GetNumberOfConfigMEAs(this.m_layout);
         }
 
         public unsafe int GetRelativeChannelPosX(int MeaIndex, uint HWID)
@@ -69,13 +69,13 @@ namespace MC_StreamNetLib
             Debug.Assert(HWID <= 264u);
             // The cast keeps only the low 16 bits, so a uint above 65535 wraps (65536 becomes 0)
             // before the native call sees it.
-            return NativeMethods.aad(this.m_layout, MeaIndex, (ushort)HWID);
+            return NativeMethods.CMCLayout_GetRelativeChannelPosX(this.m_layout, MeaIndex, (ushort)HWID);
         }
 
         public unsafe int GetRelativeChannelPosY(int MeaIndex, uint HWID)
         {
             Debug.Assert(HWID <= 264u);
-            return NativeMethods.aac(this.m_layout, MeaIndex, (ushort)HWID);
+            return NativeMethods.CMCLayout_GetRelativeChannelPosY(this.m_layout, MeaIndex, (ushort)HWID);
         }
 
         /// <summary>
@@ -84,27 +84,27 @@ namespace MC_StreamNetLib
         /// </summary>
         public unsafe CMC_LayoutNet.CConfigurationNet GetMeaConfig()
         {
-            return new CMC_LayoutNet.CConfigurationNet(NativeMethods.aaa(this.m_layout));
+            return new CMC_LayoutNet.CConfigurationNet(NativeMethods.CMCLayout_GetMeaConfig(this.m_layout));
         }
 
         public unsafe CMC_LayoutNet.CConfigurationNet GetAmplConfig()
         {
-            return new CMC_LayoutNet.CConfigurationNet(NativeMethods.zz(this.m_layout));
+            return new CMC_LayoutNet.CConfigurationNet(NativeMethods.CMCLayout_GetAmplConfig(this.m_layout));
         }
 
         public unsafe CMC_LayoutNet.CConfigurationNet GetHwConfig()
         {
-            return new CMC_LayoutNet.CConfigurationNet(NativeMethods.zy(this.m_layout));
+            return new CMC_LayoutNet.CConfigurationNet(NativeMethods.CMCLayout_GetHwConfig(this.m_layout));
         }
 
         public unsafe int GetMeaNumber(ushort HWID)
         {
-            return NativeMethods.zx(this.m_layout, HWID);
+            return NativeMethods.CMCLayout_GetMeaNumber(this.m_layout, HWID);
         }
 
         public unsafe MeaSubTypeNet GetMeaSubType(ushort HWID)
         {
-            return (MeaSubTypeNet)NativeMethods.zw(this.m_layout, HWID);
+            return (MeaSubTypeNet)NativeMethods.CMCLayout_GetMeaSubType(this.m_layout, HWID);
         }
 
         /// <summary>
@@ -117,7 +117,7 @@ namespace MC_StreamNetLib
 
         /// <summary>
         /// Allocates 248 bytes, matching CMCLayout's declared Size, then constructs in place with
-        /// zs. If zs throws, flag stays false and finally frees the raw block. On success m_layout
+        /// CMCLayout_ctor. If it throws, flag stays false and finally frees the raw block. On success m_layout
         /// owns the result.
         /// </summary>
         public unsafe CMC_LayoutNet()
@@ -131,7 +131,7 @@ namespace MC_StreamNetLib
                 // to native code.
                 if (ptr != null)
                 {
-                    result = NativeMethods.zs(ptr);
+                    result = NativeMethods.CMCLayout_ctor(ptr);
                     flag = true;
                 }
                 else
@@ -182,7 +182,7 @@ namespace MC_StreamNetLib
                 sbyte* ptr;
                 IntPtr intPtr2 = Marshal.StringToHGlobalAnsi(type);
                 ptr = (sbyte*)intPtr2.ToPointer();
-                int availTypeIndex = NativeMethods.aax(this.m_avail, ptr);
+                int availTypeIndex = NativeMethods.CAvailTypes_GetAvailTypeIndex(this.m_avail, ptr);
                 IntPtr intPtr = new IntPtr((void*)ptr);
                 Marshal.FreeHGlobal(intPtr);
                 return availTypeIndex;
@@ -190,12 +190,12 @@ namespace MC_StreamNetLib
 
             public unsafe int GetAvailOffsetAsInt(int typeindex, int offsetindex)
             {
-                return NativeMethods.aau(this.m_avail, typeindex, offsetindex);
+                return NativeMethods.CAvailTypes_GetAvailOffsetAsInt(this.m_avail, typeindex, offsetindex);
             }
 
             public unsafe int GetAvailOffsetIndex(int typeindex, int offset)
             {
-                return NativeMethods.aat(this.m_avail, typeindex, offset);
+                return NativeMethods.CAvailTypes_GetAvailOffsetIndex(this.m_avail, typeindex, offset);
             }
 
             /// <summary>
@@ -217,57 +217,57 @@ namespace MC_StreamNetLib
             public unsafe CMC_LayoutNet.CAvailTypesNet GetAvail()
             {
                 // A new wrapper is made per call, and none owns the pointer it holds.
-                return new CMC_LayoutNet.CAvailTypesNet { m_avail = NativeMethods.abk(this.m_conf) };
+                return new CMC_LayoutNet.CAvailTypesNet { m_avail = NativeMethods.CConfiguration_GetAvail(this.m_conf) };
             }
 
             public unsafe int GetNumberOfLayouts()
             {
-                return NativeMethods.abj(this.m_conf);
+                return NativeMethods.CConfiguration_GetNumberOfLayouts(this.m_conf);
             }
 
             public unsafe void AddNewType(int meaindex, int offsetindex)
             {
-                NativeMethods.abi(this.m_conf, meaindex, offsetindex);
+                NativeMethods.CConfiguration_AddNewType(this.m_conf, meaindex, offsetindex);
             }
 
             public unsafe void ChangeType(int index, int meaindex)
             {
-                NativeMethods.abh(this.m_conf, index, meaindex);
+                NativeMethods.CConfiguration_ChangeType(this.m_conf, index, meaindex);
             }
 
             public unsafe void ChangeTypeOffset(int index, int offsetindex)
             {
-                NativeMethods.abg(this.m_conf, index, offsetindex);
+                NativeMethods.CConfiguration_ChangeTypeOffset(this.m_conf, index, offsetindex);
             }
 
             public unsafe void RemoveType(int index)
             {
-                NativeMethods.abf(this.m_conf, index);
+                NativeMethods.CConfiguration_RemoveType(this.m_conf, index);
             }
 
             public unsafe void RemoveAll()
             {
-                NativeMethods.abe(this.m_conf);
+                NativeMethods.CConfiguration_RemoveAll(this.m_conf);
             }
 
             public unsafe void MoveType(int index, int direction)
             {
-                NativeMethods.abd(this.m_conf, index, direction);
+                NativeMethods.CConfiguration_MoveType(this.m_conf, index, direction);
             }
 
             public unsafe int GetSelectedTypeIndex(int index)
             {
-                return NativeMethods.abc(this.m_conf, index);
+                return NativeMethods.CConfiguration_GetSelectedTypeIndex(this.m_conf, index);
             }
 
             public unsafe int GetSelectedOffsetIndex(int index)
             {
-                return NativeMethods.abb(this.m_conf, index);
+                return NativeMethods.CConfiguration_GetSelectedOffsetIndex(this.m_conf, index);
             }
 
             public unsafe int GetSelectedOffsetAsInt(int index)
             {
-                return NativeMethods.aba(this.m_conf, index);
+                return NativeMethods.CConfiguration_GetSelectedOffsetAsInt(this.m_conf, index);
             }
 
             public unsafe CMCLayout.CConfiguration* m_conf;
@@ -352,7 +352,7 @@ namespace MC_StreamNetLib
             {
                 if (ptr != null)
                 {
-                    result = NativeMethods.abt(ptr);
+                    result = NativeMethods.CMCSAStreamFile_ctor(ptr);
                     flag = true;
                 }
                 else
@@ -382,7 +382,7 @@ namespace MC_StreamNetLib
             try
             {
                 cStringTransition = new CStringTransition(szFileName);
-                result = (FileOpenResultNet)NativeMethods.abs(this.m_streamfile, cStringTransition.GetLPCTSTR());
+                result = (FileOpenResultNet)NativeMethods.CMCSAStreamFile_OpenFile(this.m_streamfile, cStringTransition.GetLPCTSTR());
             }
             finally
             {
@@ -397,39 +397,39 @@ namespace MC_StreamNetLib
 
         public unsafe short CloseFile()
         {
-            return NativeMethods.abr(this.m_streamfile);
+            return NativeMethods.CMCSAStreamFile_CloseFile(this.m_streamfile);
         }
 
         public unsafe string GetDataSourceName()
         {
             // Copies native text up to its terminator into a new managed string. The native buffer
             // is not kept.
-            return new string(NativeMethods.abq(this.m_streamfile));
+            return new string(NativeMethods.CMCSAStreamFile_GetDataSourceName(this.m_streamfile));
         }
 
         public unsafe int GetVoltageRange()
         {
-            return NativeMethods.abp(this.m_streamfile);
+            return NativeMethods.CMCSAStreamFile_GetVoltageRange(this.m_streamfile);
         }
 
         public unsafe short GetElectrodeChannels()
         {
-            return NativeMethods.abo(this.m_streamfile);
+            return NativeMethods.CMCSAStreamFile_GetElectrodeChannels(this.m_streamfile);
         }
 
         public unsafe short GetAnalogChannels()
         {
-            return NativeMethods.abn(this.m_streamfile);
+            return NativeMethods.CMCSAStreamFile_GetAnalogChannels(this.m_streamfile);
         }
 
         public unsafe short GetDigitalChannels()
         {
-            return NativeMethods.abm(this.m_streamfile);
+            return NativeMethods.CMCSAStreamFile_GetDigitalChannels(this.m_streamfile);
         }
 
         public unsafe short GetTotalChannels()
         {
-            return NativeMethods.abl(this.m_streamfile);
+            return NativeMethods.CMCSAStreamFile_GetTotalChannels(this.m_streamfile);
         }
 
         public unsafe CMC_TimeStampNet GetStartTime()
@@ -530,7 +530,7 @@ namespace MC_StreamNetLib
 
         public unsafe string GetBufferID()
         {
-            return new string(NativeMethods.abu(this.m_stream));
+            return new string(NativeMethods.CMCSAStream_GetBufferID(this.m_stream));
         }
 
         public unsafe string GetName()
