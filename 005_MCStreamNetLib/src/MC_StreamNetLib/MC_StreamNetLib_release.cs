@@ -5,7 +5,7 @@ namespace MC_StreamNetLib
     /// </summary>
     public unsafe partial class CMC_TimeStampNet
     {
-        private void adj()
+        private void DestroyTimeStamp()
         {
             CMCSATimeStamp* timestamp = m_timestamp;
             if (timestamp != null)
@@ -19,7 +19,7 @@ namespace MC_StreamNetLib
 
     public partial class CMC_LayoutNet
     {
-        private unsafe void agu()
+        private unsafe void DestroyLayout()
         {
             CMCLayout* layout = this.m_layout;
             if (layout != null)
@@ -33,7 +33,7 @@ namespace MC_StreamNetLib
 
     public partial class CMC_StreamFileNet
     {
-        private unsafe void aii()
+        private unsafe void DestroyStreamFile()
         {
             CMCSAStreamFile* streamfile = this.m_streamfile;
             if (streamfile != null)

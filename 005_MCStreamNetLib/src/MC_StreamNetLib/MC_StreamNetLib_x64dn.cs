@@ -139,7 +139,7 @@ namespace MC_StreamNetLib
         {
             if (disposing)
             {
-                adj();
+                DestroyTimeStamp();
             }
         }
 

@@ -152,13 +152,13 @@ namespace MC_StreamNetLib
 
         /// <summary>
         /// Native cleanup runs only through an explicit Dispose. There is no finalizer, so an
-        /// undisposed wrapper never reaches agu.
+        /// undisposed wrapper never reaches DestroyLayout.
         /// </summary>
         protected virtual void Dispose([global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing)
         {
             if (disposing)
             {
-                agu();
+                DestroyLayout();
             }
         }
 
@@ -451,7 +451,7 @@ namespace MC_StreamNetLib
         {
             if (disposing)
             {
-                aii();
+                DestroyStreamFile();
             }
         }
 
