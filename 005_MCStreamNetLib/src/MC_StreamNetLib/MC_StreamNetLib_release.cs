@@ -11,7 +11,7 @@ namespace MC_StreamNetLib
             if (timestamp != null)
             {
                 NativeMethods.CMCSATimeStamp_dtor(timestamp);
-                NativeMethods.delete((void*)timestamp, 48u);
+                NativeMethods.delete(timestamp, 48u);
                 m_timestamp = null;
             }
         }
@@ -25,7 +25,7 @@ namespace MC_StreamNetLib
             if (layout != null)
             {
                 NativeMethods.CMCLayout_dtor(layout);
-                NativeMethods.delete((void*)layout, 248u);
+                NativeMethods.delete(layout, 248u);
                 this.m_layout = null;
             }
         }
@@ -39,7 +39,7 @@ namespace MC_StreamNetLib
             if (streamfile != null)
             {
                 NativeMethods.CMCSAStreamFile_dtor(streamfile);
-                NativeMethods.delete((void*)streamfile, 960u);
+                NativeMethods.delete(streamfile, 960u);
                 this.m_streamfile = null;
             }
         }

@@ -101,13 +101,13 @@ namespace MC_StreamNetLib
         public DateTime GetGmtDateTime()
         {
             DateTime ldatetime = new DateTime
-                ((int)NativeMethods.CMCSATimeStamp_GetYear(m_timestamp),
-                (int)NativeMethods.CMCSATimeStamp_GetMonth(m_timestamp),
-                (int)NativeMethods.CMCSATimeStamp_GetDay(m_timestamp),
-                (int)NativeMethods.CMCSATimeStamp_GetHour(m_timestamp),
-                (int)NativeMethods.CMCSATimeStamp_GetMinute(m_timestamp),
-                (int)NativeMethods.CMCSATimeStamp_GetSecond(m_timestamp),
-                (int)NativeMethods.CMCSATimeStamp_GetMillisecond(m_timestamp),
+                (NativeMethods.CMCSATimeStamp_GetYear(m_timestamp),
+                NativeMethods.CMCSATimeStamp_GetMonth(m_timestamp),
+                NativeMethods.CMCSATimeStamp_GetDay(m_timestamp),
+                NativeMethods.CMCSATimeStamp_GetHour(m_timestamp),
+                NativeMethods.CMCSATimeStamp_GetMinute(m_timestamp),
+                NativeMethods.CMCSATimeStamp_GetSecond(m_timestamp),
+                NativeMethods.CMCSATimeStamp_GetMillisecond(m_timestamp),
                 DateTimeKind.Utc);
             return ldatetime;
         }
@@ -120,13 +120,13 @@ namespace MC_StreamNetLib
         {
             long ldotnetticks;
             DateTime ldatetime = new DateTime
-                ((int)NativeMethods.CMCSATimeStamp_GetYear(m_timestamp),
-                (int)NativeMethods.CMCSATimeStamp_GetMonth(m_timestamp),
-                (int)NativeMethods.CMCSATimeStamp_GetDay(m_timestamp),
-                (int)NativeMethods.CMCSATimeStamp_GetHour(m_timestamp),
-                (int)NativeMethods.CMCSATimeStamp_GetMinute(m_timestamp),
-                (int)NativeMethods.CMCSATimeStamp_GetSecond(m_timestamp),
-                (int)NativeMethods.CMCSATimeStamp_GetMillisecond(m_timestamp),
+                (NativeMethods.CMCSATimeStamp_GetYear(m_timestamp),
+                NativeMethods.CMCSATimeStamp_GetMonth(m_timestamp),
+                NativeMethods.CMCSATimeStamp_GetDay(m_timestamp),
+                NativeMethods.CMCSATimeStamp_GetHour(m_timestamp),
+                NativeMethods.CMCSATimeStamp_GetMinute(m_timestamp),
+                NativeMethods.CMCSATimeStamp_GetSecond(m_timestamp),
+                NativeMethods.CMCSATimeStamp_GetMillisecond(m_timestamp),
                 DateTimeKind.Local);
             ldotnetticks = ldatetime.Ticks;
             // Microseconds are scaled by 10 and nanoseconds by 1/100, truncating. For example, 250 µs and 370 ns

@@ -25,13 +25,13 @@ namespace std
         [global::System.Runtime.CompilerServices.SpecialName]
         public unsafe static void CopyPointer(exception_ptr* target, exception_ptr* source)
         {
-            NativeMethods.__ExceptionPtrCopy((void*)target, (void*)source);
+            NativeMethods.__ExceptionPtrCopy(target, source);
         }
 
         [global::System.Runtime.CompilerServices.SpecialName]
         public unsafe static void DestroyPointer(exception_ptr* target)
         {
-            NativeMethods.__ExceptionPtrDestroy((void*)target);
+            NativeMethods.__ExceptionPtrDestroy(target);
         }
 
         private long m_data;
@@ -144,7 +144,7 @@ namespace MC_StreamNetLib
             {
                 if (!flag)
                 {
-                    NativeMethods.delete((void*)ptr, 248u);
+                    NativeMethods.delete(ptr, 248u);
                 }
             }
             this.m_layout = result;
@@ -183,7 +183,7 @@ namespace MC_StreamNetLib
                 IntPtr intPtr2 = Marshal.StringToHGlobalAnsi(type);
                 ptr = (sbyte*)intPtr2.ToPointer();
                 int availTypeIndex = NativeMethods.CAvailTypes_GetAvailTypeIndex(this.m_avail, ptr);
-                IntPtr intPtr = new IntPtr((void*)ptr);
+                IntPtr intPtr = new IntPtr(ptr);
                 Marshal.FreeHGlobal(intPtr);
                 return availTypeIndex;
             }
@@ -365,7 +365,7 @@ namespace MC_StreamNetLib
             {
                 if (!flag)
                 {
-                    NativeMethods.delete((void*)ptr, 960u);
+                    NativeMethods.delete(ptr, 960u);
                 }
             }
             this.m_streamfile = result;
@@ -482,7 +482,7 @@ internal class CStringTransition : IDisposable
         sbyte* ptr = this.m_ptr;
         if (ptr != null)
         {
-            IntPtr intPtr = new IntPtr((void*)ptr);
+            IntPtr intPtr = new IntPtr(ptr);
             Marshal.FreeHGlobal(intPtr);
         }
     }
