@@ -7,11 +7,10 @@ namespace MC_StreamNetLib
     {
         private void DestroyTimeStamp()
         {
-            CMCSATimeStamp* timestamp = m_timestamp;
-            if (timestamp != null)
+            if (m_timestamp != null)
             {
-                NativeMethods.CMCSATimeStamp_dtor(timestamp);
-                NativeMethods.delete(timestamp, 48u);
+                NativeMethods.CMCSATimeStamp_dtor(m_timestamp);
+                NativeMethods.delete(m_timestamp, 48u);
                 m_timestamp = null;
             }
         }
@@ -21,11 +20,10 @@ namespace MC_StreamNetLib
     {
         private unsafe void DestroyLayout()
         {
-            CMCLayout* layout = this.m_layout;
-            if (layout != null)
+            if (this.m_layout != null)
             {
-                NativeMethods.CMCLayout_dtor(layout);
-                NativeMethods.delete(layout, 248u);
+                NativeMethods.CMCLayout_dtor(this.m_layout);
+                NativeMethods.delete(this.m_layout, 248u);
                 this.m_layout = null;
             }
         }
@@ -35,11 +33,10 @@ namespace MC_StreamNetLib
     {
         private unsafe void DestroyStreamFile()
         {
-            CMCSAStreamFile* streamfile = this.m_streamfile;
-            if (streamfile != null)
+            if (this.m_streamfile != null)
             {
-                NativeMethods.CMCSAStreamFile_dtor(streamfile);
-                NativeMethods.delete(streamfile, 960u);
+                NativeMethods.CMCSAStreamFile_dtor(this.m_streamfile);
+                NativeMethods.delete(this.m_streamfile, 960u);
                 this.m_streamfile = null;
             }
         }

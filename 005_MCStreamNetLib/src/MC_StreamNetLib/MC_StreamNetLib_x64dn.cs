@@ -100,7 +100,7 @@ namespace MC_StreamNetLib
         /// </summary>
         public DateTime GetGmtDateTime()
         {
-            DateTime ldatetime = new DateTime
+            return new DateTime
                 (NativeMethods.CMCSATimeStamp_GetYear(m_timestamp),
                 NativeMethods.CMCSATimeStamp_GetMonth(m_timestamp),
                 NativeMethods.CMCSATimeStamp_GetDay(m_timestamp),
@@ -109,7 +109,6 @@ namespace MC_StreamNetLib
                 NativeMethods.CMCSATimeStamp_GetSecond(m_timestamp),
                 NativeMethods.CMCSATimeStamp_GetMillisecond(m_timestamp),
                 DateTimeKind.Utc);
-            return ldatetime;
         }
 
         /// <summary>
@@ -118,8 +117,7 @@ namespace MC_StreamNetLib
         /// </summary>
         public long GetLocalDateTimeTicks()
         {
-            long ldotnetticks;
-            DateTime ldatetime = new DateTime
+            long ldotnetticks = new DateTime
                 (NativeMethods.CMCSATimeStamp_GetYear(m_timestamp),
                 NativeMethods.CMCSATimeStamp_GetMonth(m_timestamp),
                 NativeMethods.CMCSATimeStamp_GetDay(m_timestamp),
@@ -127,8 +125,7 @@ namespace MC_StreamNetLib
                 NativeMethods.CMCSATimeStamp_GetMinute(m_timestamp),
                 NativeMethods.CMCSATimeStamp_GetSecond(m_timestamp),
                 NativeMethods.CMCSATimeStamp_GetMillisecond(m_timestamp),
-                DateTimeKind.Local);
-            ldotnetticks = ldatetime.Ticks;
+                DateTimeKind.Local).Ticks;
             // Microseconds are scaled by 10 and nanoseconds by 1/100, truncating. For example, 250 µs and 370 ns
             // add 2500 + 3 = 2503 ticks.
             ldotnetticks = NativeMethods.CMCSATimeStamp_GetMicrosecond(m_timestamp) * 10 + ldotnetticks;

@@ -179,12 +179,9 @@ namespace MC_StreamNetLib
             /// </summary>
             public unsafe int GetAvailTypeIndex(string type)
             {
-                sbyte* ptr;
-                IntPtr intPtr2 = Marshal.StringToHGlobalAnsi(type);
-                ptr = (sbyte*)intPtr2.ToPointer();
+                sbyte* ptr = (sbyte*)Marshal.StringToHGlobalAnsi(type).ToPointer();
                 int availTypeIndex = NativeMethods.CAvailTypes_GetAvailTypeIndex(this.m_avail, ptr);
-                IntPtr intPtr = new IntPtr(ptr);
-                Marshal.FreeHGlobal(intPtr);
+                Marshal.FreeHGlobal(new IntPtr(ptr));
                 return availTypeIndex;
             }
 
@@ -386,10 +383,9 @@ namespace MC_StreamNetLib
             }
             finally
             {
-                IDisposable disposable = cStringTransition;
-                if (disposable != null)
+                if (cStringTransition != null)
                 {
-                    disposable.Dispose();
+                    cStringTransition.Dispose();
                 }
             }
             return result;
@@ -479,11 +475,9 @@ internal class CStringTransition : IDisposable
 
     private unsafe void FreeString()
     {
-        sbyte* ptr = this.m_ptr;
-        if (ptr != null)
+        if (this.m_ptr != null)
         {
-            IntPtr intPtr = new IntPtr(ptr);
-            Marshal.FreeHGlobal(intPtr);
+            Marshal.FreeHGlobal(new IntPtr(this.m_ptr));
         }
     }
 
@@ -494,8 +488,7 @@ internal class CStringTransition : IDisposable
     {
         if (this.m_ptr == null)
         {
-            IntPtr intPtr = Marshal.StringToHGlobalAnsi(this.m_str);
-            this.m_ptr = (sbyte*)intPtr.ToPointer();
+            this.m_ptr = (sbyte*)Marshal.StringToHGlobalAnsi(this.m_str).ToPointer();
         }
         return this.m_ptr;
     }
