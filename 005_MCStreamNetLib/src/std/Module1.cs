@@ -584,7 +584,7 @@ namespace MC_StreamNetLib
     }
 }
 
-namespace b
+namespace CrtImplementationDetails
 {
     /// <summary>
     /// Process-wide stack of cleanup handlers. One shared handler is hooked to both DomainUnload
