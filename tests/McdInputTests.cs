@@ -85,7 +85,7 @@ namespace Tests
         public void LayoutFromTheSampleCountsGivesKindAndPositionAndKeepsItsConfigurations()
         {
             using var file = new CMC_StreamFileNet();
-            Assert.Equal(FileOpenResultNet.Type1, file.OpenFile(Sample));
+            Assert.Equal(FileOpenResultNet.Opened, file.OpenFile(Sample));
             using var layout = new CMC_LayoutNet();
             layout.InitLayoutIfNeeded(MeaSourceTypeNet.FINALMEA, (uint)file.GetTotalChannels(), (uint)file.GetElectrodeChannels(),
                 (uint)file.GetAnalogChannels(), (uint)file.GetDigitalChannels());

@@ -62,7 +62,7 @@ namespace TorvaDex
             using (CMC_StreamFileNet file = new CMC_StreamFileNet())
             {
                 FileOpenResultNet result = file.OpenFile(fileName);
-                if (result != FileOpenResultNet.Type1)
+                if (result != FileOpenResultNet.Opened)
                     throw new ExcFileIO("Cannot open .mcd file " + fileName + " (result " + (int)result + ")");
                 try
                 {
