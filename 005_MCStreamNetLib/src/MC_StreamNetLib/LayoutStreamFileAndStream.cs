@@ -117,13 +117,13 @@ namespace MC_StreamNetLib
 
         /// <summary>
         /// Allocates 248 bytes, matching CMCLayout's declared Size, then constructs in place with
-        /// CMCLayout_ctor. If it throws, flag stays false and finally frees the raw block. On success m_layout
+        /// CMCLayout_ctor. If it throws, succeeded stays false and finally frees the raw block. On success m_layout
         /// owns the result.
         /// </summary>
         public unsafe CMC_LayoutNet()
         {
             CMCLayout* ptr = (CMCLayout*)NativeMethods.@new(248);
-            bool flag = false;
+            bool succeeded = false;
             CMCLayout* result;
             try
             {
@@ -132,17 +132,17 @@ namespace MC_StreamNetLib
                 if (ptr != null)
                 {
                     result = NativeMethods.CMCLayout_ctor(ptr);
-                    flag = true;
+                    succeeded = true;
                 }
                 else
                 {
                     result = null;
-                    flag = true;
+                    succeeded = true;
                 }
             }
             finally
             {
-                if (!flag)
+                if (!succeeded)
                 {
                     NativeMethods.delete(ptr, 248u);
                 }
@@ -343,24 +343,24 @@ namespace MC_StreamNetLib
         public unsafe CMC_StreamFileNet()
         {
             CMCSAStreamFile* ptr = (CMCSAStreamFile*)NativeMethods.@new(960);
-            bool flag = false;
+            bool succeeded = false;
             CMCSAStreamFile* result;
             try
             {
                 if (ptr != null)
                 {
                     result = NativeMethods.CMCSAStreamFile_ctor(ptr);
-                    flag = true;
+                    succeeded = true;
                 }
                 else
                 {
                     result = null;
-                    flag = true;
+                    succeeded = true;
                 }
             }
             finally
             {
-                if (!flag)
+                if (!succeeded)
                 {
                     NativeMethods.delete(ptr, 960u);
                 }
@@ -613,22 +613,22 @@ namespace CrtImplementationDetails
         [SecuritySafeCritical]
         internal void AddHandler(EventHandler handler)
         {
-            bool flag = false;
+            bool lockTaken = false;
             // Constrained regions plus PrepareDelegate prepare the handler ahead of time, so it
             // can run during unload without being compiled then.
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
                 RuntimeHelpers.PrepareConstrainedRegions();
-                // The ref flag records whether the lock was really taken, so finally releases only
+                // The ref argument records whether the lock was really taken, so finally releases only
                 // a lock that is held.
-                Monitor.Enter(ModuleUninitializer.@lock, ref flag);
+                Monitor.Enter(ModuleUninitializer.@lock, ref lockTaken);
                 RuntimeHelpers.PrepareDelegate(handler);
                 base.Push(handler);
             }
             finally
             {
-                if (flag)
+                if (lockTaken)
                 {
                     Monitor.Exit(ModuleUninitializer.@lock);
                 }
@@ -639,12 +639,12 @@ namespace CrtImplementationDetails
         [SecurityCritical]
         private void SingletonDomainUnload(object source, EventArgs arguments)
         {
-            bool flag = false;
+            bool lockTaken = false;
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
                 RuntimeHelpers.PrepareConstrainedRegions();
-                Monitor.Enter(ModuleUninitializer.@lock, ref flag);
+                Monitor.Enter(ModuleUninitializer.@lock, ref lockTaken);
                 // A Stack enumerates the last pushed handler first, so cleanups run in reverse
                 // order of registration.
                 foreach (EventHandler handler in this)
@@ -654,7 +654,7 @@ namespace CrtImplementationDetails
             }
             finally
             {
-                if (flag)
+                if (lockTaken)
                 {
                     Monitor.Exit(ModuleUninitializer.@lock);
                 }
